@@ -27,7 +27,7 @@ public sealed class InstalledUpdates : IDisposable
     /// newer result.
     /// </summary>
     public async Task<bool> CheckAsync() { if (!IsInstalled) return false; update = await manager.CheckForUpdatesAsync(); downloaded = false; return update is not null; }
-    public async Task DownloadAsync(Action<int> progress, CancellationToken token)
+    public async Task DownloadAsync(Action<int> progress, CancellationToken token = default)
     { if (update is null) throw new InvalidOperationException("Check for an update first."); await manager.DownloadUpdatesAsync(update, progress, token); downloaded = true; }
     /// <summary>
     /// Throws unless the current check result was downloaded.

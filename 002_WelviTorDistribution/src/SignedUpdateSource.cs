@@ -115,7 +115,7 @@ public sealed class SignedUpdateSource : IUpdateSource, IDisposable
         // purpose with the same key does not verify. Only whole 3072 or 4096-bit keys are
         // accepted.
         if (keyRead != publicKey.Length || key.KeySize is not (3072 or 4096) || !key.VerifyData([.. Encoding.UTF8.GetBytes(Domain), .. payload],
-            Convert.FromBase64String(envelope.Signature), HashAlgorithmName.SHA256, RSASignaturePadding.Pss))
+            Convert.FromBase64String(envelope.Signature).AsSpan(), HashAlgorithmName.SHA256, RSASignaturePadding.Pss))
             throw new InvalidDataException("Update publisher signature is invalid.");
         ReleaseFeed value = OnlineProtocol.ReadStrict<ReleaseFeed>(payload);
         var manifest = ValidateUrl(policy.ManifestUrl); var baseUrl = ValidateUrl(value.BaseUrl);

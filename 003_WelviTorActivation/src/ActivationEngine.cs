@@ -2,7 +2,7 @@ using System.Security.Cryptography;
 
 namespace WelviTor.Activation;
 
-public enum ActivationState { Preview, Licensed, Expired, NotYetValid, Invalid }
+public enum ActivationState { Preview, Licensed, Expired, NotYetValid, Invalid, NotActivated }
 
 /// <summary>
 /// Connection status phases, separate from ActivationState.

@@ -114,7 +114,7 @@ public static class OnlineProtocol
         rsa.ImportSubjectPublicKeyInfo(der, out var consumed);
         if (consumed != der.Length) throw new ActivationException("Invalid issuer key.");
         // Signature is checked over raw payload bytes before any JSON parsing.
-        if (rsa.KeySize is not (3072 or 4096) || !rsa.VerifyData([.. Encoding.UTF8.GetBytes(LeaseDomain), .. payload], global::System.Convert.FromBase64String(signed.Signature), HashAlgorithmName.SHA256, RSASignaturePadding.Pss))
+        if (rsa.KeySize is not (3072 or 4096) || !rsa.VerifyData([.. Encoding.UTF8.GetBytes(LeaseDomain), .. payload], global::System.Convert.FromBase64String(signed.Signature).AsSpan(), HashAlgorithmName.SHA256, RSASignaturePadding.Pss))
             throw new ActivationException("Activation response signature is invalid.");
         var lease = ReadStrict<OnlineLease>(payload);
         // Lease must echo the request's schema, device, key hash and nonce; issued time may be at

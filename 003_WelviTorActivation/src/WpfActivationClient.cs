@@ -61,7 +61,7 @@ public sealed partial class OnlineActivationClient:IDisposable
    if(code is not ("active"or"checking"))shown+=" "+message;
   }
   else if(code=="active")shown="Reconnecting to confirm this PC's saved licence. Access resumes after a verified response; no new trial is started.";
-  return new(active?ActivationState.Active:expiredNow?ActivationState.Expired:ActivationState.NotActivated,shown,"DormeLin.Studio",active?lease!.LicenseId:null,active?"This PC":null,active?lease!.IssuedUtc:null,active?lease!.ExpiresUtc:null,active?lease!.Features.ToArray():Array.Empty<string>())
+  return new(active?ActivationState.Licensed:expiredNow?ActivationState.Expired:ActivationState.NotActivated,shown,"WelviTorer.Studio",active?lease!.LicenseId:null,active?"This PC":null,active?lease!.IssuedUtc:null,active?lease!.ExpiresUtc:null,active?lease!.Features.ToArray():Array.Empty<string>())
   {IssuerKeyId=active?config.KeyId:null,IssuerPublicKeySha256=active?Convert.ToHexStringLower(SHA256.HashData(Convert.FromBase64String(config.PublicKey))):null,IssuerPolicyBounded=active,LicenseExpiresUtc=known?.EntitlementExpiresUtc,TrialExpiresUtc=known?.TrialExpiresUtc,EntitlementKind=known?.EntitlementKind,OnlinePhase=phase,CanStartTrial=savedStateKnown&&!hasSavedLicense&&phase==OnlineActivationPhase.NotActivated,DiagnosticCode=code,LastCheckUtc=lastCheckUtc,LastConfirmedUtc=lastConfirmedUtc};
  }}}
 
