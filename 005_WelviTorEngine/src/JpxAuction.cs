@@ -1,8 +1,5 @@
 namespace WelviTor.Engine;
 
-/// <summary>Visible-queue fill model. No hidden liquidity is modeled.</summary>
-public enum JpxLimitFillModel { ExplicitFills, TouchFirst, QueueEstimate }
-
 /// <summary>Versioned execution assumptions for unlicensed JPX auction replay.</summary>
 public sealed record JpxAuctionReplayOptions(
     int MaximumQuoteAgeMilliseconds = 1000,

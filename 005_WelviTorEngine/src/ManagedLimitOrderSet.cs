@@ -139,7 +139,7 @@ public sealed class ManagedLimitOrderSet
             // starts only if an order was actually captured.
             if (automatic && !HasSubmitted)
             {
-                using (context.CaptureManagedLimitOrders(symbol, Submitted, allowCoveringExits: false, allowInitialMaintenance: valid, explicitRefresh: explicitRefreshOnly))
+                using (context.CaptureManagedLimitOrders(symbol, Submitted, strict: false, usable: valid, explicitRefreshOnly: explicitRefreshOnly))
                     callback();
                 if (HasSubmitted)
                 { remainingQuotes = everyQuotes - 1; lastDecision = decision; decisionRevision = revision; Status = "Fresh limit orders submitted; awaiting broker or replay observations"; }
@@ -171,7 +171,7 @@ public sealed class ManagedLimitOrderSet
             if (owned.Count > 0) { Status = "Waiting for owned order completion or cancellation confirmation; no replacement orders"; return; }
             // Owned orders are still cancelled on an unusable quote; only the replacement waits.
             if (!valid) { Status = "Waiting for a usable two-sided quote"; return; }
-            using (context.CaptureManagedLimitOrders(symbol, Submitted, allowCoveringExits: !automatic, allowInitialMaintenance: valid, explicitRefresh: false))
+            using (context.CaptureManagedLimitOrders(symbol, Submitted, strict: !automatic, usable: valid, explicitRefreshOnly: false))
                 callback();
             refreshing = false;
             remainingQuotes = everyQuotes - 1;
@@ -254,8 +254,8 @@ public sealed class ManagedLimitOrderSet
         maintenancePosition = position;
         var unused = book.Keys.ToHashSet();
         var deferred = false;
-        using (context.CaptureManagedLimitOrders(symbol, Submitted, allowCoveringExits: !automatic, allowInitialMaintenance: true, explicitRefresh: false,
-            maintain: (desired, submit) =>
+        using (context.CaptureManagedLimitOrders(symbol, Submitted, strict: !automatic, usable: true, explicitRefreshOnly: false,
+            reconcile: (desired, submit) =>
             {
                 // Prefer an existing order at the desired price, then the best-priced and oldest one,
                 // so it keeps its queue position instead of a new order being submitted.

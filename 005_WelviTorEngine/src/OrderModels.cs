@@ -140,7 +140,7 @@ public sealed record InformationEvent : MarketEvent
         // each basis then pins availability to one exact instant, the fetch time or the
         // publication time.
         if (PublishedUtc > Timestamp || SnapshotFetchedUtc < PublishedUtc ||
-            (timingBasis == InformationTimingBasis.BacktestStartSnapshot &&
+            (timingBasis == InformationTimingBasis.SnapshotFetched &&
                 Timestamp != SnapshotFetchedUtc) ||
             (timingBasis == InformationTimingBasis.PublicationApproximation &&
                 Timestamp != PublishedUtc))

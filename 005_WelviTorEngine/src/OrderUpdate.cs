@@ -1,22 +1,5 @@
 namespace WelviTor.Engine;
 
-/// <summary>Reason an order changed state.</summary>
-public enum OrderUpdateKind
-{
-    /// <summary>The order was accepted into the pending order book.</summary>
-    Submitted,
-    /// <summary>The order was only partially filled and remains pending.</summary>
-    PartiallyFilled,
-    /// <summary>The order was completely filled and removed.</summary>
-    Filled,
-    /// <summary>The order was explicitly cancelled and removed.</summary>
-    Cancelled,
-    /// <summary>The order was rejected and never entered the pending book.</summary>
-    Rejected,
-    /// <summary>The order's time-in-force expired.</summary>
-    Expired
-}
-
 /// <summary>Semantic order lifecycle notification.</summary>
 /// <param name="Order">Snapshot of the order after the transition.</param>
 /// <param name="Kind">Reason for the transition.</param>

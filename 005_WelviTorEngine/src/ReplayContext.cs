@@ -44,7 +44,7 @@ public sealed class ReplayContext
         // the bar is not recorded.
         if (_external is null || _external is IStrategyMarketHistoryBackend)
         {
-            History.Observe(bar, includeInOutput: true);
+            History.Observe(bar, derived: true);
         }
         return new ReplayContext(parent: this, bar);
     }
@@ -345,7 +345,7 @@ public sealed class ReplayContext
     public QuoteHistory Quotes => GetQuotes(HistorySymbol);
     public BarHistory GetBars(string symbol) =>
         History.Bars(CheckHistorySymbol(symbol),
-            includeCurrentProvisional: derivedObservation is BarOpen or BarClose);
+            derived: derivedObservation is BarOpen or BarClose);
 
     public QuoteHistory GetQuotes(string symbol) =>
         History.Quotes(CheckHistorySymbol(symbol));

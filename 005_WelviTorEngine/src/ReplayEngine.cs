@@ -444,6 +444,155 @@ public sealed class ReplayEngine
     }
 
     /// <summary>
+    /// Matches pending orders of one instrument against one price observation of its execution
+    /// feed: trades (Trade feed), quotes (Quote feed, or a fresh quote for Trade-feed market orders)
+    /// and bar opens (BarOpen feed). Orders are taken in book order and only after the event that
+    /// accepted them, unless onlyOrderId names an order that executes on submission. Stops trigger
+    /// when the executable price crosses them; EventVolume bounds fills by the event's size.
+    /// </summary>
+    private static void ExecutePendingOrders(
+        ReplayState state,
+        InstrumentDefinition instrument,
+        MarketEvent observation,
+        long onlyOrderId = 0)
+    {
+        var feed = instrument.ExecutionFeedMode;
+        var bounded = state.Configuration.LiquidityModel == LiquidityModel.EventVolume;
+        var quoteAge = instrument.MarketOrderQuoteMaximumAge.HasValue;
+        // Trade-feed market orders execute against quotes only through a fresh remembered quote,
+        // whose sizes are consumed across events until the next quote replaces it.
+        var remembered = observation is Quote && quoteAge ? state.FreshExecutableQuote(instrument) : null;
+        bool marketOnly;
+        switch (observation)
+        {
+            case Trade when feed == ExecutionFeedMode.Trade:
+            case BarOpen when feed == ExecutionFeedMode.BarOpen:
+                marketOnly = false;
+                break;
+            case Quote when feed == ExecutionFeedMode.Quote:
+                marketOnly = onlyOrderId != 0;
+                break;
+            case Quote when remembered is not null || (onlyOrderId != 0 && !quoteAge):
+                marketOnly = true;
+                break;
+            default:
+                return;
+        }
+        var tradeCapacity = observation is Trade { } print ? print.Volume : 0m;
+        var ids = onlyOrderId != 0 ? [onlyOrderId]
+            : state.Orders.Where(o => o.Symbol == instrument.Symbol).Select(o => o.Id).ToArray();
+        var index = 0;
+        while (NextTradingCandidate(state, ids, ref index) is { } node)
+        {
+            state.ThrowIfAborted();
+            var order = node.Value;
+            if (order.Symbol != instrument.Symbol || order.TimeInForce == TimeInForce.OpeningAuction ||
+                (marketOnly && order.Type != OrderType.Market) ||
+                (onlyOrderId == 0 && order.SubmittedAfterEventOrdinal >= state.EventOrdinal)) continue;
+            var price = observation switch
+            {
+                Trade trade => trade.Price,
+                Quote quote => order.Side == OrderSide.Buy ? quote.Ask : quote.Bid,
+                BarOpen open => open.Open,
+                _ => throw new InvalidOperationException()
+            };
+            // A quote side without a price or with an explicit zero size offers nothing to trade.
+            if (observation is Quote side && (price <= 0 || (order.Side == OrderSide.Buy ? side.AskSize : side.BidSize) == 0)) continue;
+            if (order.Type is OrderType.Stop or OrderType.StopLimit && !order.IsTriggered)
+            {
+                // A buy stop triggers at or above its stop and a sell stop at or below it.
+                if (order.Side == OrderSide.Buy ? price < order.StopPrice!.Value : price > order.StopPrice!.Value)
+                {
+                    CancelIoc(state, order.Id);
+                    continue;
+                }
+                node.Value = order = order with { IsTriggered = true };
+                state.NotifyOrder(order, OrderUpdateKind.Triggered, "Stop price reached.");
+                if (!state.OrderNodes.TryGetValue(order.Id, out node!)) continue;
+                order = node.Value;
+            }
+            var limited = order.Type is OrderType.Limit or OrderType.StopLimit;
+            if (limited && !LimitAllows(order, price))
+            {
+                CancelIoc(state, order.Id);
+                continue;
+            }
+            var quantity = state.ReducibleQuantity(order);
+            if (remembered is not null)
+                quantity = Math.Min(quantity, order.Side == OrderSide.Buy ? remembered.BuyCapacity : remembered.SellCapacity);
+            else if (bounded && observation is Quote)
+                quantity = Math.Min(quantity, order.Side == OrderSide.Buy ? state.QuoteBuyCapacity : state.QuoteSellCapacity);
+            else if (bounded && observation is Trade)
+                quantity = Math.Min(quantity, tradeCapacity);
+            if (quantity > 0)
+            {
+                if (remembered is not null)
+                {
+                    if (order.Side == OrderSide.Buy) remembered.BuyCapacity -= quantity; else remembered.SellCapacity -= quantity;
+                }
+                else if (observation is Quote)
+                {
+                    if (order.Side == OrderSide.Buy) state.QuoteBuyCapacity -= quantity; else state.QuoteSellCapacity -= quantity;
+                }
+                else tradeCapacity -= quantity;
+                Fill(state, node, quantity, price, observation switch
+                {
+                    Trade => limited ? "Limit reached by trade" : "Market at trade",
+                    Quote => limited ? "Limit reached by quote" : "Market at quote",
+                    _ => limited ? "Limit reached at bar open" : "Market at bar open"
+                });
+            }
+            CancelIoc(state, order.Id);
+        }
+    }
+
+    /// <summary>An IOC order keeps no remainder after its one execution opportunity.</summary>
+    private static void CancelIoc(ReplayState state, long id)
+    {
+        if (!state.OrderNodes.TryGetValue(id, out var node) || node.Value.TimeInForce != TimeInForce.Ioc) return;
+        state.RemoveOrder(node);
+        state.NotifyOrder(node.Value, OrderUpdateKind.Cancelled, "IOC remainder cancelled after its execution opportunity.");
+    }
+
+    /// <summary>
+    /// Books one fill: margin check, net-position plan, ledger, trade history, then the fill,
+    /// order and position notifications and finally the bracket synchronisation.
+    /// </summary>
+    private static void Fill(ReplayState state, LinkedListNode<PendingOrder> node, decimal quantity,
+        decimal price, string reason)
+    {
+        var order = node.Value;
+        var instrument = state.Configuration.GetInstrument(order.Symbol);
+        var commission = state.Configuration.CommissionPerFill;
+        if (!state.Ledger.MarginPermitsFill(instrument, order.Side, quantity, price, commission))
+        {
+            state.RemoveOrder(node);
+            state.NotifyOrder(order, OrderUpdateKind.Rejected, "Explicit margin policy rejected replay fill.");
+            return;
+        }
+        var plan = state.TradingEnabled ? state.PrepareTradingFill(order, quantity, price) : null;
+        var current = state.CurrentEvent!;
+        var execution = new ExecutionFill(order.Id, current.Timestamp, current.Sequence,
+            state.EventOrdinal, order.Symbol, order.Side, quantity, price, commission);
+        var lifecycleBefore = state.LifecycleEnabled ? state.Ledger.LifecyclePosition(order.Symbol) : default;
+        var positionQuantityBefore = state.RecordedFills is null ? 0 : state.Ledger.LifecyclePosition(order.Symbol).Quantity;
+        state.ObservePositionExcursion(order.Symbol);
+        var realized = state.Ledger.ApplyFill(instrument, order.Side, quantity, price, commission);
+        if (state.RecordedFills is not null)
+            state.RecordTradeFill(new RecordedFill(order.Id, execution.Timestamp, execution.EventSequence,
+                execution.EventOrdinal, order.Symbol, order.Side, quantity, price, realized, commission,
+                instrument.Currency, order.Label, reason), positionQuantityBefore);
+        node.Value = order = order with { FilledQuantity = order.FilledQuantity + quantity };
+        if (order.RemainingQuantity == 0) state.RemoveOrder(node);
+        state.FillCount = checked(state.FillCount + 1);
+        state.CommitTradingPosition(plan);
+        state.NotifyFill(execution);
+        state.NotifyOrder(order, order.RemainingQuantity == 0 ? OrderUpdateKind.Filled : OrderUpdateKind.PartiallyFilled, reason);
+        state.NotifyPositionChange(order.Symbol, lifecycleBefore, StrategyPositionCause.Fill, order.Id);
+        state.ApplyTradingFill(plan);
+    }
+
+    /// <summary>
     /// Ids whose orders were filled or cancelled since the id list was taken are skipped; index
     /// advances past every id it reads.
     /// </summary>

@@ -121,8 +121,8 @@ internal sealed partial class ReplayState(
         var order = node.Value;
         // These time-in-force kinds were counted into DayOrderCount, so removing one of them must
         // decrement it to keep the count exact.
-        if (order.TimeInForce is TimeInForce.Day or TimeInForce.GoodForTickSize
-            or TimeInForce.GoodForTickSizeCloseout) DayOrderCount--;
+        if (order.TimeInForce is TimeInForce.Day or TimeInForce.Gtd
+            or TimeInForce.OpeningAuction) DayOrderCount--;
         // Any JPX queue estimate is dropped with the order, so a reused lookup never finds a stale
         // queue position.
         if (JpxBooks.TryGetValue(node.Value.Symbol, out var jpx))
@@ -694,7 +694,7 @@ internal sealed partial class ReplayState(
         var kind = before.Quantity == 0 && after.Quantity != 0
             ? StrategyPositionUpdateKind.Opened
             : before.Quantity != 0 && after.Quantity == 0
-                ? StrategyPositionUpdateKind.Flat
+                ? StrategyPositionUpdateKind.Closed
                 : before.Quantity != 0 && after.Quantity != 0 &&
                     Math.Sign(before.Quantity) != Math.Sign(after.Quantity)
                     ? StrategyPositionUpdateKind.Reversed
@@ -977,7 +977,7 @@ internal sealed partial class ReplayState(
                 type, EventOrdinal, 0,
                 kind == ProtectionOrderKind.TakeProfit ? price : null,
                 kind == ProtectionOrderKind.StopLoss ? price : null,
-                TimeInForce.GoodTillCancelled, null, false, priority)
+                TimeInForce.Gtc, null, false, priority)
             {
                 Label = position.Label, Comment = position.Comment, HasStrategyMetadata = true,
                 ProtectionPositionId = position.Id, ProtectionKind = kind

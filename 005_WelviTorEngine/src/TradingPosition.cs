@@ -109,12 +109,12 @@ public sealed class TradingPosition
     /// <summary>Modifies this member.</summary>
     /// <param name="value">Requested value.</param>
     /// <returns>The result of this operation.</returns>
-    public bool ModifyTakeProfitPipsDecimal(decimal? value) => context.ModifyPositionProtectionPart(this, value, isTakeProfit: true);
+    public bool ModifyTakeProfitPipsDecimal(decimal? value) => context.ModifyPositionProtectionPart(this, value, takeProfit: true);
 
     /// <summary>Modifies this member.</summary>
     /// <param name="value">Requested value.</param>
     /// <returns>The result of this operation.</returns>
-    public bool ModifyStopLossPipsDecimal(decimal? value) => context.ModifyPositionProtectionPart(this, value, isTakeProfit: false);
+    public bool ModifyStopLossPipsDecimal(decimal? value) => context.ModifyPositionProtectionPart(this, value, takeProfit: false);
     /// <summary>Requests closing this position; repeated calls return the first request.</summary>
     /// <returns>The result of this operation.</returns>
     public long? Close()
@@ -209,12 +209,12 @@ public sealed class TradingPendingOrder
     /// <summary>Modifies this member.</summary>
     /// <param name="value">Requested value.</param>
     /// <returns>The result of this operation.</returns>
-    public bool ModifyTakeProfitPipsDecimal(decimal? value) => context.ModifyPendingProtectionPart(Id, value, isTakeProfit: true);
+    public bool ModifyTakeProfitPipsDecimal(decimal? value) => context.ModifyPendingProtectionPart(Id, value, takeProfit: true);
 
     /// <summary>Modifies this member.</summary>
     /// <param name="value">Requested value.</param>
     /// <returns>The result of this operation.</returns>
-    public bool ModifyStopLossPipsDecimal(decimal? value) => context.ModifyPendingProtectionPart(Id, value, isTakeProfit: false);
+    public bool ModifyStopLossPipsDecimal(decimal? value) => context.ModifyPendingProtectionPart(Id, value, takeProfit: false);
 
     /// <summary>Cancels this pending order.</summary>
     /// <returns>The result of this operation.</returns>

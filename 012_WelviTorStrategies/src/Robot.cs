@@ -119,7 +119,7 @@ public abstract class Robot : ResearchStrategy, IStrategyContextAware, IStrategy
         foreach (var symbol in context.Symbols)
         {
             // On a tick-stream feed, no bars are built unless a subclass overrides BarTimeframe.
-            if (context.ExecutionFeed(symbol) == ExecutionFeedMode.TickStream &&
+            if (context.ExecutionFeed(symbol) is ExecutionFeedMode.Trade or ExecutionFeedMode.Quote &&
                 GetType().GetProperty("BarTimeframe")?.DeclaringType == typeof(Robot)) continue;
             var bars = Indicators.Bars(BarTimeframe, symbol, BarSource);
             callbackBars.Add(bars);
@@ -134,7 +134,7 @@ public abstract class Robot : ResearchStrategy, IStrategyContextAware, IStrategy
         // during this observation.
         closedBars.Clear();
         openedBars.Clear();
-        _indicators?.ObserveBars(observation, live: true);
+        _indicators?.ObserveBars(observation, callbacks: true);
         DispatchMarketDecision(context, observation);
         // Bar callbacks run after the market decision for the same event. Closes come before
         // opens, and each bar callback is stamped with the observation's timestamp and sequence.
@@ -152,7 +152,7 @@ public abstract class Robot : ResearchStrategy, IStrategyContextAware, IStrategy
         base.OnEvent(context, observation);
     }
 
-    void IReplayWarmupStrategy.ObserveWarmup(MarketEvent value) => _indicators?.ObserveBars(value, live: false);
+    void IReplayWarmupStrategy.ObserveWarmup(MarketEvent value) => _indicators?.ObserveBars(value, callbacks: false);
     void IReplayWarmupStrategy.CompleteWarmup(DateTimeOffset start) => _indicators?.CompleteWarmup(start);
 
     private void Derived(ReplayContext parent, MarketEvent value)

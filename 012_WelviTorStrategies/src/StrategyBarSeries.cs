@@ -98,7 +98,7 @@ public sealed class StrategyBarSeries
         decimal price, volume;
         switch (value, Source)
         {
-            case (Quote quote, BarPriceSource.Bid or BarPriceSource.Ask or BarPriceSource.Mid):
+            case (Quote quote, BarPriceSource.Bid or BarPriceSource.Ask or BarPriceSource.Midpoint):
                 // Mid is computed as Bid plus half the spread rather than (Bid + Ask) / 2.
                 price = Source == BarPriceSource.Bid ? quote.Bid
                     : Source == BarPriceSource.Ask ? quote.Ask

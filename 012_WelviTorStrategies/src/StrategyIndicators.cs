@@ -166,7 +166,7 @@ public sealed class StrategyIndicators
         decimal sum;
         decimal lastInput;
         long? lastOrdinal;
-        SimpleMovingAverage snapshot=null!;
+        SimpleMovingAverage snapshot=default;
         public SimpleMovingAverage Update(decimal value,long ordinal)
         {
             // Repeated calls within one event return the cached snapshot and do not push a second
@@ -226,8 +226,8 @@ public sealed class StrategyIndicators
         // series key.
         if (source == BarPriceSource.Automatic)
             source = ctx.ExecutionFeed(symbol) switch {
-                ExecutionFeedMode.Trades => BarPriceSource.Trade,
-                ExecutionFeedMode.Quotes => BarPriceSource.Bid,
+                ExecutionFeedMode.Trade => BarPriceSource.Trade,
+                ExecutionFeedMode.Quote => BarPriceSource.Bid,
                 _ => BarPriceSource.NativeBars
             };
         var id = (symbol, timeframe, source);
