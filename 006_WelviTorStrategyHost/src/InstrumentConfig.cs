@@ -14,7 +14,7 @@ public sealed record InstrumentConfig(
     decimal? PriceTickSize = null,
     decimal? QuantityStep = null,
     decimal ContractMultiplier = 1m,
-    InstrumentAccounting Accounting = InstrumentAccounting.Cash,
+    InstrumentAccounting Accounting = InstrumentAccounting.CashEquity,
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] decimal? PipSize = null,
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? ExchangeTimeZoneId = null)
 {

@@ -22,6 +22,21 @@ public sealed class PreparedDataCache
     public long Hits => Interlocked.Read(ref hits);
     public long Builds => Interlocked.Read(ref builds);
 
+    /// <summary>
+    /// Prepared files are kept in the directory, which the cache owns through an exclusively held
+    /// lock file, so two caches never share it.
+    /// </summary>
+    public PreparedDataCache(string directory, long maximumBytes)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(directory);
+        ArgumentOutOfRangeException.ThrowIfNegativeOrZero(maximumBytes);
+        this.directory = Path.GetFullPath(directory);
+        this.maximumBytes = maximumBytes;
+        Directory.CreateDirectory(this.directory);
+        owner = new FileStream(Path.Combine(this.directory, "cache.lock"), FileMode.OpenOrCreate,
+            FileAccess.ReadWrite, FileShare.None);
+    }
+
     /// <summary>Drops the verified proof for a source path and the unused entries built from it.</summary>
     public void ForgetSource(string path)
     {

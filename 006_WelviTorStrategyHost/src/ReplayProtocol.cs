@@ -19,8 +19,8 @@ public sealed record ReplayConfig(
     decimal InitialCash,
     InstrumentConfig[] Instruments,
     decimal CommissionPerFill = 0m,
-    MarginModel MarginModel = MarginModel.Spot,
-    LiquidityModel LiquidityModel = LiquidityModel.ExecutableTopOfBook,
+    MarginModel MarginModel = MarginModel.ResearchLedger,
+    LiquidityModel LiquidityModel = LiquidityModel.Unbounded,
     long? FxMaximumAgeTicks = null)
 {
     /// <summary>Optional market rules.</summary>

@@ -22,7 +22,7 @@ public sealed record StrategyDataRequirement(
 
     public void ValidateDeclaration()
     {
-        const MarketDataKinds allowedMask = MarketDataKinds.Quote | MarketDataKinds.Trade | MarketDataKinds.Candle1m | MarketDataKinds.JpxIndicativePrice;
+        const MarketDataKinds allowedMask = MarketDataKinds.Quote | MarketDataKinds.Trade | MarketDataKinds.Bar | MarketDataKinds.JpxAuction;
         // Required must be a non-empty subset of Allowed, and Allowed may only use the four listed
         // kinds. The symbol parameter must be an identifier of 1 to 64 ASCII letters, digits or
         // underscores, not starting with a digit.
@@ -153,14 +153,14 @@ public static class StrategyInputRequirements
             if (configuration.Instruments.Length != 1) throw new ArgumentException("This strategy requires exactly one market-data symbol. Combine Quote and Trade for the same symbol; do not select different instruments.");
             // Maps the instrument's execution feed to a data kind. An unmapped feed becomes None
             // and is always rejected.
-            MarketDataKinds kind = configuration.Instruments[0].ExecutionFeedMode switch { ExecutionFeedMode.Quote => MarketDataKinds.Quote, ExecutionFeedMode.Trade => MarketDataKinds.Trade, ExecutionFeedMode.Candle1m => MarketDataKinds.Candle1m, ExecutionFeedMode.JpxDailyAuction => MarketDataKinds.JpxIndicativePrice, _ => MarketDataKinds.None };
+            MarketDataKinds kind = configuration.Instruments[0].ExecutionFeedMode switch { ExecutionFeedMode.Quote => MarketDataKinds.Quote, ExecutionFeedMode.Trade => MarketDataKinds.Trade, ExecutionFeedMode.BarOpen => MarketDataKinds.Bar, ExecutionFeedMode.JpxAuction => MarketDataKinds.JpxAuction, _ => MarketDataKinds.None };
             if (kind == MarketDataKinds.None || (data.Allowed & kind) == 0) throw new ArgumentException($"This strategy allows {data.Allowed} data; the selected execution feed is {kind}.");
         }
         var needed = Read(artifact, strategyType);
         // With no feed declaration, or when every instrument matches it, no further check applies.
         if (needed is null || configuration.Instruments.All(x => x.ExecutionFeedMode == needed.Value)) return;
         var actual = string.Join(", ", configuration.Instruments.Select(x => x.ExecutionFeedMode).Distinct());
-        var guidance = needed.Value == ExecutionFeedMode.JpxDailyAuction ? " Select prepared JPX auction datasets with opening-auction, session/status and depth evidence. Ordinary quotes, trades and candles cannot substitute for this data." : $" Select datasets configured for {needed}.";
+        var guidance = needed.Value == ExecutionFeedMode.JpxAuction ? " Select prepared JPX auction datasets with opening-auction, session/status and depth evidence. Ordinary quotes, trades and candles cannot substitute for this data." : $" Select datasets configured for {needed}.";
         throw new ArgumentException($"{strategyType} requires {needed} for every instrument; the selected configuration uses {actual}.{guidance} No replay data has been prepared.");
     }
 

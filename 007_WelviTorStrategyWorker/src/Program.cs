@@ -253,7 +253,7 @@ internal static class Program
                             Quote => MarketDataKinds.Quote,
                             Trade => MarketDataKinds.Trade,
                             BarClose or BarOpen => MarketDataKinds.Bar,
-                            JpxAuctionSession or JpxMarket => MarketDataKinds.Session,
+                            JpxAuctionSession or JpxMarket => MarketDataKinds.JpxAuction,
                             _ => MarketDataKinds.None
                         };
                         if (actual != MarketDataKinds.None)
