@@ -22,7 +22,7 @@ public static class AutomaticCsvImport
         // not the expanded text.
         const long maximumSourceBytes = 1L << 36;
         if (source.Length > maximumSourceBytes) throw new InvalidDataException($"Source contains {source.Length:N0} bytes, exceeding the configured import size limit of {maximumSourceBytes:N0} bytes.");
-        var format = path.EndsWith(".gz", StringComparison.OrdinalIgnoreCase) ? DataFormat.GzipCsv : DataFormat.Csv;
+        var format = path.EndsWith(".gz", StringComparison.OrdinalIgnoreCase) ? DataFormat.CsvGzip : DataFormat.Csv;
         if (path.EndsWith(".jpx.csv", StringComparison.OrdinalIgnoreCase))
         {
             var request = JpxAuctionImport.Prepare(path);
@@ -59,10 +59,10 @@ public static class AutomaticCsvImport
         // The stream has not been read since opening except on the JPX path, so hashing here
         // covers the whole file; any read of source before this would shift the digest.
         var digest = Convert.ToHexStringLower(await SHA256.HashDataAsync(source, token).ConfigureAwait(false));
-        var executionFeed = inferred.Kind switch { DataKind.Quote => ExecutionFeedMode.BidAsk, DataKind.Bar => ExecutionFeedMode.BarOhlc, _ => ExecutionFeedMode.Synthetic };
+        var executionFeed = inferred.Kind switch { DataKind.Quote => ExecutionFeedMode.Quote, DataKind.Bar => ExecutionFeedMode.BarOpen, _ => ExecutionFeedMode.Trade };
         // The dataset id uses the first 16 hex characters of the digest, so identical content
         // gives the same id regardless of filename.
-        var metadata = new DatasetMetadata(Path.GetFileName(path), "import_" + digest[..16] + "_" + inferred.Kind, inferred.Vendor ?? "Unknown", inferred.Kind!.Value, new InstrumentConfig(inferred.Symbol!, currency!, ExecutionFeed: executionFeed));
+        var metadata = new DatasetMetadata(Path.GetFileName(path), "import_" + digest[..16] + "_" + inferred.Kind, inferred.Vendor ?? "Unknown", inferred.Kind!.Value, new InstrumentConfig(inferred.Symbol!, currency!, ExecutionFeedMode: executionFeed));
         var layout = new CsvLayout(new Dictionary<string, string>(inferred.Mapping, StringComparer.Ordinal), inferred.Delimiter!.Value, time, inferred.BarStamp,
             inferred.BarStamp.GetValueOrDefault() == BarStamp.ExplicitOpenClose ? null : inferred.BarIntervalTicks)
         { SourceIdentifiers = inferred.SourceIdentifiers, SkipInvalidRows = true };

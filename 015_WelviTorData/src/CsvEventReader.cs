@@ -222,15 +222,14 @@ public static class CsvEventReader
         DateTimeOffset OptionalUtc(string key)
         {
             var required = Required(key);
-            var proof = new TimestampRule(TimestampMode.ExplicitOffset, null, null);
             // A NUMERIC snapshot mapping keeps the declared epoch convention for its event
             // instants too (H-18): an offset cannot apply to a bare epoch value.
-            proof.TextFormat = request.Layout.Time.TextFormat switch
+            var proof = new TimestampRule(TimestampMode.ExplicitOffset, null, null) { TextFormat = request.Layout.Time.TextFormat switch
             {
                 { } format when TimestampSyntax.IsEpoch(request.Layout.Time.TextFormat) =>
                     TimestampTextFormat.Auto,
                 var format => format,
-            };
+            } };
             return DataProtocol.Timestamp(required, proof);
         }
         // A separate time column is joined with its date column before parsing, removing a

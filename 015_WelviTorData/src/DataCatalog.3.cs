@@ -111,7 +111,7 @@ public sealed partial class DataCatalog {
         // Deletion runs in chunks of 64, and each chunk rechecks that the removal head and index
         // revision are unchanged under both locks, aborting if either moved.
         foreach (var chunk in garbage.Chunk(64)) { token.ThrowIfCancellationRequested(); FileStream storageControl; try { storageControl = StorageLease(true); } catch (IOException) { return null; } using (storageControl)
-            using (AcquireControl(token, true)) { if (ReadRemovalHead() != head || IndexRevision() != indexRevision) return null; foreach ((string file, string id) in chunk) { token.ThrowIfCancellationRequested(); CheckSafePath(file); if (File.Exists(file)) { long size = new FileInfo(file).Length; lock (objectCacheGate) if (objectCache.Remove(id, out var cached)) cached.Resource.Dispose(); try { File.Delete(file); instances++; bytes += size; } catch (IOException) { incomplete = true; } } } } }
+            using (AcquireControl(token, true)) { if (ReadRemovalHead() != head || IndexRevision() != indexRevision) return null; foreach ((string file, string id) in chunk) { token.ThrowIfCancellationRequested(); CheckSafePath(file); if (File.Exists(file)) { long size = new FileInfo(file).Length; lock (objectCacheGate) if (objectCache.Remove(id, out var cached)) cached.Guard.Dispose(); try { File.Delete(file); instances++; bytes += size; } catch (IOException) { incomplete = true; } } } } }
         if (incomplete) return null;
         FileStream receiptControl; try { receiptControl = StorageLease(true); } catch (IOException) { return null; } using (receiptControl)
         using (AcquireControl(token, true)) {
@@ -171,11 +171,11 @@ public sealed partial class DataCatalog {
     public Task<DatasetLifecycleResult> UnloadPermanentlyAsync(string[] datasetIds, IProgress<DatasetLifecycleProgress>? progress = null, CancellationToken cancellationToken = default, string[]? additionalProtectedIds = null) {
         var ids = SnapshotIds(datasetIds); var protectedIds = additionalProtectedIds is null ? new HashSet<string>(StringComparer.Ordinal) : additionalProtectedIds.ToHashSet(StringComparer.Ordinal);
         return Task.Run(() => {
-            var marked = new List<DatasetLifecycleItem>(); var quarantined = new List<(string Id, string Revision)>(); string batch = Revision(); if (ids.Length == 0) return new DatasetLifecycleResult(batch, [], [], [], []);
+            var marked = new List<DatasetLifecycleItem>(); var quarantined = new List<(string Id, string Revision)>(); string batch = Revision(); if (ids.Length == 0) return new DatasetLifecycleResult([]);
             var control = AcquireControl(cancellationToken); try {
                 CheckCatalog(); CheckRoot(); var occurred = DateTimeOffset.UtcNow; var states = ReadStates(); for (int index = 0; index < ids.Length; index++) {
-                    cancellationToken.ThrowIfCancellationRequested(); progress?.Report(new(index, ids.Length, ids[index], "Removing from Studio")); string id = ids[index];
-                    if (Directory.Exists(Path.Combine(datasets, id))) { ValidateOwnedFiles(Path.Combine(datasets, id), false); ReadManifestDirectory(id, Path.Combine(datasets, id), false); } else if (states.TryGetValue(id, out var retained)) ReadManifestDirectory(id, unloaded, false);
+                    cancellationToken.ThrowIfCancellationRequested(); progress?.Report(new("Removing from Studio", index, ids.Length)); string id = ids[index];
+                    if (Directory.Exists(Path.Combine(datasets, id))) { ValidateOwnedFiles(Path.Combine(datasets, id), false); ReadManifestDirectory(id, Path.Combine(datasets, id), false); } else if (states.TryGetValue(id, out var retained)) ReadManifestDirectory(id, QuarantinePath(id), false);
                     else throw new FileNotFoundException("Unknown dataset id.");
                     var previous = ReadState(id); if (previous?.Protected == true) throw new InvalidOperationException("Protected data cannot be removed.");
                     // An id that already appears in the protected set, given by the caller or
@@ -183,19 +183,19 @@ public sealed partial class DataCatalog {
                     if (!protectedIds.Add(id)) { marked.Add(new(id, "protected", "A referenced context was preserved.")); continue; }
                     // The new state keeps the previous payload, manifest hash and protection flag
                     // and only switches to "unloaded" with this batch as revision.
-                    bool had = previous != null; states[id] = NewActive(DatasetManifest.FromProtocol(previous!.Payload), previous.ManifestSha256, previous.Protected) with { State = "unloaded", Revision = batch, OccurredAtUtc = occurred };
+                    bool had = previous != null; states[id] = NewActive(DatasetManifest.FromProtocol(previous?.Manifest ?? ReadManifest(id)), previous?.ManifestSha256 ?? HashManifest(Path.Combine(datasets, id)), previous?.Protected == true) with { State = "unloaded", Revision = batch, UnloadedUtc = occurred };
                     quarantined.Add((id, batch)); marked.Add(new(id, had ? "marked" : "already_removed"));
                 }
                 var publishedAt = DateTimeOffset.UtcNow; HashSet<string> filterIds = new(quarantined.Select(x => x.Id), StringComparer.Ordinal); var current = LoadEntries(false);
-                var lifecycle = new DatasetLifecycleResult(batch, [.. ids.Where(filterIds.Contains)], [], [.. marked.Where(x => x.Status == "already_removed").Select(x => x.Id)], [.. marked.Where(x => x.Status == "protected")]);
+                var lifecycle = new DatasetLifecycleResult([.. marked]);
                 // The unload record is written before the removal batch is committed, and indexes
                 // are quarantined afterwards, so the id list and the published catalogue are
                 // filtered against the committed batch.
-                WriteUnloadBatch(batch, lifecycle, publishedAt, cancellationToken); CommitRemovalBatch([.. quarantined.Select(x => x.Id)], batch, cancellationToken); QuarantineMaterializedIndexes(batch); DataCatalogIndexSnapshot stateOnlyIndex = LoadIndexSnapshot(cancellationToken); var remaining = FilterPermanentUnloads(current, cancellationToken);
-                CatalogIndexSnapshot? stateOnlyFull; var stateOnlySummaryPages = LoadSummaryPages(out stateOnlyFull, remaining, stateOnlyIndex);
+                WriteUnloadBatch(batch, lifecycle, publishedAt, cancellationToken); CommitRemovalBatch([.. quarantined.Select(x => x.Id)], batch, cancellationToken); QuarantineMaterializedIndexes(batch); CatalogIndex? stateOnlyIndex = LoadIndexSnapshot(cancellationToken); var remaining = FilterPermanentUnloads(current, cancellationToken);
+                CatalogIndex? stateOnlyFull; var stateOnlySummaryPages = LoadSummaryPages(out stateOnlyFull, remaining, stateOnlyIndex);
                 records = remaining.Select(x => new DatasetRecord(x, 1)).ToArray();
-                progress?.Report(new(ids.Length, ids.Length, null, "Marked"));
-                return new DatasetLifecycleResult(batch, [.. ids.Where(filterIds.Contains)], [], [.. marked.Where(x => x.Status == "already_removed").Select(x => x.Id)], [.. marked.Where(x => x.Status == "protected")]);
+                progress?.Report(new("Marked", ids.Length, ids.Length));
+                return lifecycle;
             } finally { control.Dispose(); }
         }, cancellationToken);
     }
@@ -214,7 +214,7 @@ public sealed partial class DataCatalog {
         // The source is copied into a private staging folder and hashed; if an expected hash is
         // given and differs, the preview fails. On any failure the whole staging folder is
         // removed.
-        return Task.Run(() => { cancellationToken.ThrowIfCancellationRequested(); CheckCatalog(); string prepared = Path.Combine(staging, $"preview-{Guid.NewGuid():N}"); CreateSafeDirectory(prepared); try { string source = Path.Combine(prepared, "source.bin"), payload = Path.Combine(prepared, "payload.csv"); FileEvidence copiedSource; using (var input = new FileStream(snapshot.SourcePath, FileMode.Open, FileAccess.Read, FileShare.Read)) copiedSource = Copy(input, source, snapshot.Limits.MaximumSourceBytes, cancellationToken); if (snapshot.ExpectedSourceSha256 is string expectedHash && !string.Equals(copiedSource.Hash, expectedHash, StringComparison.Ordinal)) throw new InvalidDataException("Source changed since preview."); var decoded = Decode(source, payload, snapshot, cancellationToken, true); if (snapshot.Format is DataFormat.Binary or DataFormat.ItchEntitled) BinaryImport.ReadEvidence(Path.Combine(prepared, "conversion-receipt.json"), snapshot.Format, copiedSource.Hash, decoded.Hash, decoded.Bytes, snapshot.Binary); return new ImportSourcePreview(prepared, payload, copiedSource.Hash, CsvEventReader.ReadHeader(payload, snapshot.Layout.Delimiter, snapshot.Limits)); } catch { if (Directory.Exists(prepared)) Directory.Delete(prepared, recursive: true); throw; } }, cancellationToken); }
+        return Task.Run(() => { cancellationToken.ThrowIfCancellationRequested(); CheckCatalog(); string prepared = Path.Combine(staging, $"preview-{Guid.NewGuid():N}"); CreateSafeDirectory(prepared); try { string source = Path.Combine(prepared, "source.bin"), payload = Path.Combine(prepared, "payload.csv"); FileEvidence copiedSource; using (var input = new FileStream(snapshot.SourcePath, FileMode.Open, FileAccess.Read, FileShare.Read)) copiedSource = Copy(input, source, snapshot.Limits.MaximumSourceBytes, cancellationToken); if (snapshot.ExpectedSourceSha256 is string expectedHash && !string.Equals(copiedSource.Hash, expectedHash, StringComparison.Ordinal)) throw new InvalidDataException("Source changed since preview."); var decoded = Decode(source, payload, snapshot, cancellationToken, true); if (snapshot.Format is DataFormat.Parquet or DataFormat.DbnZstd) BinaryImport.ReadEvidence(Path.Combine(prepared, "conversion-receipt.json"), snapshot.Format, copiedSource.Hash, decoded.Hash, decoded.Bytes, snapshot.Binary); return new ImportSourcePreview(prepared, payload, copiedSource.Hash, CsvEventReader.ReadHeader(payload, snapshot.Layout.Delimiter, snapshot.Limits)); } catch { if (Directory.Exists(prepared)) Directory.Delete(prepared, recursive: true); throw; } }, cancellationToken); }
     private DatasetManifest ReuseExplicitImport(string id, CancellationToken token, Action? onWaiting) {
         LifecycleState? state;
         FileStream lease;

@@ -14,16 +14,6 @@ namespace WelviTor.Data;
 
 public sealed partial class DataCatalog
 {
-    private readonly partial struct FileEvidence : IEquatable<FileEvidence>
-    {
-        public void Deconstruct(out string Hash, out long Bytes, out uint Crc32)
-        {
-            Hash = this.Hash;
-            Bytes = this.Bytes;
-            Crc32 = this.Crc32;
-        }
-    }
-
     private sealed class Crc32
     {
         /// <summary>

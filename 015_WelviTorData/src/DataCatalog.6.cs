@@ -6,16 +6,6 @@ using System.Text.Json.Serialization;
 namespace WelviTor.Data;
 public sealed partial class DataCatalog
 {
-    private sealed partial record LifecycleState(
-        int SchemaVersion,
-        string DatasetId,
-        string Revision,
-        string State,
-        bool Protected,
-        DateTimeOffset? UnloadedUtc,
-        DateTimeOffset? RetainUntilUtc,
-        string ManifestSha256,
-        DatasetManifest Manifest);
     /// <summary>
     /// Holds a file stream and a semaphore slot together; disposing releases both exactly once.
     /// </summary>

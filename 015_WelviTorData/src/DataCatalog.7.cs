@@ -6,8 +6,6 @@ namespace WelviTor.Data;
 
 public sealed partial class DataCatalog
 {
-    private sealed partial record RemovalHead(int Version, long Sequence, string Revision, string Sha256);
-
     /// <summary>
     /// Each batch records its parent head, so batches chain back through earlier revisions and
     /// hashes.

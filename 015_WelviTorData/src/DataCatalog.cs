@@ -83,7 +83,7 @@ public sealed partial class DataCatalog
                 // The lease is opened while holding control and is then held without it. This lets
                 // the long copy run without blocking other catalogue operations while keeping the
                 // dataset pinned.
-                barrier=OpenLease(datasetId);
+                barrier=OpenLease(datasetId,false);
             }
             using(barrier)
             {
@@ -136,7 +136,7 @@ public sealed partial class DataCatalog
         using (AcquireControl(token))
         {
             if (!IsActive(id)) throw new InvalidOperationException("Dataset is unloaded. Restore it before previewing.");
-            barrier = OpenLease(id);
+            barrier = OpenLease(id, false);
         }
         using (barrier)
         {
@@ -179,15 +179,8 @@ public sealed partial class DataCatalog
 
         void Flush()
         {
-            var requested = record.ToArray();
-            var normalized = SessionBoundary.NormalizeTrainingTradeEvent(requested);
-            record.SetLength(0);
-            var item = DataProtocol.NormalizeEvent(normalized);
-            var instrument = manifest.Instrument;
-            rows.Add(new(item.Sequence, item.TimestampNanoseconds, item.Kind.ToString(),
-                instrument.PriceTick is { } tick ? DecimalTick.Format(item.Price, tick) : item.Price.ToString("R"),
-                item.Size.ToString(), item.BidPrice.ToString("R"), item.AskPrice.ToString("R"), item.BidSize.ToString(),
-                item.AskSize.ToString(), DataProtocol.EncodeFlags(item.Flags)));
+            var state = new PreviewState(record, rows);
+            AddStoredRow(ref state);
         }
     }
     }

@@ -37,7 +37,7 @@ public static class DataProtocol
             throw new ArgumentException("The mapped column count exceeds MaximumFields.", nameof(request));
         if (request.ExpectedSourceSha256 is not null)
             ValidateHash(request.ExpectedSourceSha256, nameof(request.ExpectedSourceSha256));
-        BinaryImportOptions? binary = request.Format is DataFormat.DbnZstd or DataFormat.LobsterZip
+        BinaryImportOptions? binary = request.Format is DataFormat.DbnZstd or DataFormat.Parquet
             ? BinaryImport.Validate(request.Binary, request.Format)
             : null;
         // A binary options object is accepted only for the binary formats. For CSV it is rejected
@@ -288,8 +288,8 @@ public static class DataProtocol
         {
             DataKind.Trade => ExecutionFeedMode.Trade,
             DataKind.Quote => ExecutionFeedMode.Quote,
-            DataKind.Bar => ExecutionFeedMode.Bar,
-            DataKind.JpxAuction => ExecutionFeedMode.Jpx,
+            DataKind.Bar => ExecutionFeedMode.BarOpen,
+            DataKind.JpxAuction => ExecutionFeedMode.JpxAuction,
             _ => null
         };
         // Kinds without a matching feed mode (FxRate, settlements, information and corporate
@@ -299,7 +299,7 @@ public static class DataProtocol
         if (metadata.Kind == DataKind.FuturesSettlement && i.Accounting != InstrumentAccounting.Futures)
             throw new ArgumentException("FuturesSettlement requires Futures instrument accounting.", nameof(metadata));
         if (metadata.Kind is DataKind.StockSplit or DataKind.DividendEntitlement or DataKind.DividendPayment &&
-            i.Accounting != InstrumentAccounting.Cash)
+            i.Accounting != InstrumentAccounting.CashEquity)
             throw new ArgumentException("Corporate action datasets require cash equity accounting.", nameof(metadata));
         if (metadata.Kind == DataKind.FxRate)
         {

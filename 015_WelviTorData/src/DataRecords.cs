@@ -45,7 +45,11 @@ public sealed record DatasetManifest(
     string ArchiveEntry,
     SourceEvidence Source,
     EventEvidence Events,
-    DateTimeOffset ImportedUtc);
+    DateTimeOffset ImportedUtc)
+{
+    /// <summary>Accepts a manifest carried in a stored record only when it still matches its identity.</summary>
+    public static DatasetManifest FromProtocol(DatasetManifest manifest) => DataProtocol.ValidateManifest(manifest);
+}
 /// <summary>
 /// StoredEventBytes stays null unless set explicitly.
 /// </summary>

@@ -44,7 +44,7 @@ public static class DatabentoImport
         var kind=info.Schema=="trades"?DataKind.Trade:info.Schema.StartsWith("ohlcv-",StringComparison.Ordinal)?DataKind.Bar:DataKind.Quote;
         // Every bar schema maps to Bars1Min, whatever its interval; the interval itself goes into
         // the layout.
-        var mode=kind==DataKind.Trade?ExecutionFeedMode.TradesOnly:kind==DataKind.Bar?ExecutionFeedMode.Bars1Min:ExecutionFeedMode.QuotesOnly;
+        var mode=kind==DataKind.Trade?ExecutionFeedMode.Trade:kind==DataKind.Bar?ExecutionFeedMode.BarOpen:ExecutionFeedMode.Quote;
         // Seconds per bar, e.g. ohlcv-1h gives 3600, stored as 3600 * TicksPerSecond =
         // 36,000,000,000 ticks; 0 means not a bar schema.
         var interval=info.Schema switch{"ohlcv-1s"=>1,"ohlcv-1m"=>60,"ohlcv-1h"=>3600,"ohlcv-1d"or"ohlcv-eod"=>86400,_=>0};

@@ -293,7 +293,7 @@ public sealed partial class DataCatalog
         finally { guard?.Dispose(); }
     }
     private string ObjectRoot => Path.Combine(root, "data-objects", "v1");
-    private static bool NeedsPayloadCheckpoint(DatasetManifest manifest) => manifest.Format is not (DataFormat.Csv or DataFormat.NtBta);
+    private static bool NeedsPayloadCheckpoint(DatasetManifest manifest) => manifest.Format is not (DataFormat.Csv or DataFormat.CsvGzip);
     private string ObjectPath(string hash)
     { DataProtocol.ValidateDatasetId(hash); var path = Path.Combine(ObjectRoot, hash[..2], hash + ".gz"); CheckSafePath(path); return path; }
     private FileStream StorageLease(bool exclusive = false)

@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 
 using System.Text.Json;
+using WelviTor.StrategyHost;
 
 namespace WelviTor.Data;
 

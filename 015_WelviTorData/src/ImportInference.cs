@@ -8,30 +8,6 @@ using System.Text.RegularExpressions;
 
 namespace WelviTor.Data;
 
-public sealed record ImportInferenceResult(
-    string SourcePath,
-    long SourceBytes,
-    DateTimeOffset SourceLastWriteUtc,
-    int SampledBytes,
-    int SampledRows,
-    string SampledSha256,
-    IReadOnlyList<string> Headers,
-    IReadOnlyDictionary<string, string> ColumnMapping,
-    string? Symbol,
-    string? SourceCurrency,
-    DataKind? DataKind,
-    string? Vendor,
-    TimestampRule? Timestamp,
-    TimestampFormatInference? TimestampSyntax,
-    long? BarIntervalTicks,
-    BarStamp? BarStamp,
-    char? Delimiter,
-    IReadOnlyList<ImportInferenceField> Fields,
-    IReadOnlyList<string> Issues)
-{
-    public IReadOnlyDictionary<string, string>? SourceIdentifiers { get; init; }
-}
-
 public static class ImportInference
 {
     public const int MaximumSampleBytes = 128 * 1024;
@@ -120,7 +96,7 @@ public static class ImportInference
         // An event kind is chosen only when exactly one schema fits. Several matches are reported
         // as Ambiguous, and none as Unknown.
         var inferredKind = candidates.Count == 1 ? candidates[0] : (DataKind?)null;
-        fields.Add(new("Kind", inferredKind is null ? candidates.Count > 1 ? ImportInferenceConfidence.Ambiguous : ImportInferenceConfidence.Unknown : ImportInferenceConfidence.Deterministic,
+        fields.Add(new("Kind", inferredKind is null ? candidates.Count > 1 ? ImportInferenceConfidence.Ambiguous : ImportInferenceConfidence.Missing : ImportInferenceConfidence.Certain,
             inferredKind is not null ? $"Column schema identifies {inferredKind}; the filename's currency pair does not select a data type." :
             candidates.Count > 1 ? "Columns support multiple event types: " + string.Join(", ", candidates) + ". Choose the intended event type." :
             "Column schema does not identify one supported event type. Select it explicitly."));
@@ -135,7 +111,7 @@ public static class ImportInference
         // filename. The filename is used only when no identifier column exists.
         var symbol = identifierIssue is null ? hasIdentifierColumn ? sampled : filename : null;
         if (identifierIssue is not null) issues.Add(identifierIssue);
-        fields.Add(new("Symbol", identifierIssue is not null ? ImportInferenceConfidence.Ambiguous : symbol is null ? ImportInferenceConfidence.Unknown : ImportInferenceConfidence.Inferred,
+        fields.Add(new("Symbol", identifierIssue is not null ? ImportInferenceConfidence.Ambiguous : symbol is null ? ImportInferenceConfidence.Missing : ImportInferenceConfidence.Suggested,
             identifierIssue ?? (sampled is not null ? $"Sampled identifier column contains {sampled}; it takes precedence over the filename. Full-file identity is checked during import." : filename is not null ? $"Filename starts with instrument token {filename}." : "No unambiguous source symbol was found.")));
 
         var pair = symbol is null ? null : CurrencyPair(symbol);
@@ -150,7 +126,7 @@ public static class ImportInference
         }
         else if (currencyIssue is null && currency is null) currency = pair?.Quote;
         if (currencyIssue is not null) issues.Add(currencyIssue);
-        fields.Add(new("Currency", currencyIssue is not null ? ImportInferenceConfidence.Ambiguous : currency is null ? ImportInferenceConfidence.Unknown : ImportInferenceConfidence.Inferred,
+        fields.Add(new("Currency", currencyIssue is not null ? ImportInferenceConfidence.Ambiguous : currency is null ? ImportInferenceConfidence.Missing : ImportInferenceConfidence.Suggested,
             currencyIssue ?? (currency is null ? "Declare the price currency; portfolio base currency is not source evidence." :
             pair is not null ? $"Recognized price pair {symbol} uses quote currency {currency}." : "Sampled source currency column contains " + currency + ".")));
         // Runs after currency inference, so the pair's quote currency is still reported while the
@@ -174,10 +150,10 @@ public static class ImportInference
         var vendors = new[] { ("ctrader", "cTrader"), ("jquants", "JQuants"), ("databento", "Databento"), ("tickdata", "TickData.com") }
             .Where(item => Normalize(path).Contains(item.Item1, StringComparison.Ordinal)).Select(item => item.Item2).ToArray();
         var vendor = vendors.Length == 1 ? vendors[0] : null;
-        fields.Add(new("Vendor", vendors.Length > 1 ? ImportInferenceConfidence.Ambiguous : vendor is null ? ImportInferenceConfidence.Unknown : ImportInferenceConfidence.Inferred,
+        fields.Add(new("Vendor", vendors.Length > 1 ? ImportInferenceConfidence.Ambiguous : vendor is null ? ImportInferenceConfidence.Missing : ImportInferenceConfidence.Suggested,
             vendor is not null ? $"Source path contains a {vendor} clue; this is provenance supplied by the path, not provider authentication." :
             vendors.Length > 1 ? "Source path contains several vendor clues. Confirm provenance." : "No vendor clue; Unknown remains appropriate unless you know the source."));
-        fields.Add(new("Delimiter", delimiter is null ? ImportInferenceConfidence.Unknown : ImportInferenceConfidence.Deterministic,
+        fields.Add(new("Delimiter", delimiter is null ? ImportInferenceConfidence.Missing : ImportInferenceConfidence.Certain,
             delimiter is null ? "Choose a supported comma or tab delimiter." :
             $"Header and {rows.Length} complete sampled rows consistently use {(delimiter == ',' ? "comma" : "tab")}."));
 
@@ -213,15 +189,15 @@ public static class ImportInference
             // header zone is used only when it is the sole clue. Otherwise no rule is produced.
             if (explicitFormat is not null) timestampRule = new TimestampRule(TimestampMode.Utc) { TextFormat = format, AllowDateOnly = false };
             else if (syntax.HasExplicitOffset == true) timestampRule = new TimestampRule(TimestampMode.ExplicitOffset) { TextFormat = format, AllowDateOnly = syntax.DateOnly };
-            else if (zoneClues.Length == 1) timestampRule = new TimestampRule(zoneClues[0] == "UTC" ? TimestampMode.Utc : TimestampMode.Named, zoneClues[0] == "UTC" ? null : zoneClues[0]) { TextFormat = format, AllowDateOnly = syntax.DateOnly };
+            else if (zoneClues.Length == 1) timestampRule = new TimestampRule(zoneClues[0] == "UTC" ? TimestampMode.Utc : TimestampMode.TimeZone, zoneClues[0] == "UTC" ? null : zoneClues[0]) { TextFormat = format, AllowDateOnly = syntax.DateOnly };
         }
         var timestampIssue = syntax?.Issue ?? (timestampRule is null ? zoneClues.Length > 1 ? "Source path/header contains conflicting timezone clues. Choose the actual source timezone." :
             "Timestamps do not establish a source timezone. Choose it explicitly; the computer and display timezone are not used." :
             timestampRule.Mode == TimestampMode.ExplicitOffset ? "Every sampled timestamp contains its own offset; preserve those instants." :
             explicitFormat is not null ? $"Timestamp header explicitly declares {explicitFormat}; numeric magnitude is not used to choose epoch units." :
             $"Path/header explicitly names {zoneClues[0]}; parsed calendar format is {syntax!.Format}.");
-        fields.Add(new("Time", timestampRule is not null ? timestampRule.Mode == TimestampMode.ExplicitOffset ? ImportInferenceConfidence.Deterministic : ImportInferenceConfidence.Inferred :
-            syntax?.Issue is not null || zoneClues.Length > 1 ? ImportInferenceConfidence.Ambiguous : ImportInferenceConfidence.Unknown, timestampIssue));
+        fields.Add(new("Time", timestampRule is not null ? timestampRule.Mode == TimestampMode.ExplicitOffset ? ImportInferenceConfidence.Certain : ImportInferenceConfidence.Suggested :
+            syntax?.Issue is not null || zoneClues.Length > 1 ? ImportInferenceConfidence.Ambiguous : ImportInferenceConfidence.Missing, timestampIssue));
         if (syntax?.Issue is not null) issues.Add(syntax.Issue);
         // Conflicting zone clues are not an issue when every value carries its own offset.
         if (zoneClues.Length > 1 && timestampRule?.Mode != TimestampMode.ExplicitOffset) issues.Add(timestampIssue);
@@ -238,13 +214,13 @@ public static class ImportInference
             // cTrader, and the file has exactly the six cTrader OHLCV headers.
             bool cTraderProfile = stamp is null && vendor == "cTrader" && IsCTraderBarProfile(path, headers, timestampHeader);
             if (cTraderProfile) stamp = BarStamp.Open;
-            fields.Add(new("BarStamp", cTraderProfile ? ImportInferenceConfidence.Inferred : stamp is null ? ImportInferenceConfidence.Unknown : ImportInferenceConfidence.Deterministic,
+            fields.Add(new("BarStamp", cTraderProfile ? ImportInferenceConfidence.Suggested : stamp is null ? ImportInferenceConfidence.Missing : ImportInferenceConfidence.Certain,
                 cTraderProfile ? "cTrader OHLCV export profile: Timestamp uses the bar opening time (Bars.OpenTimes). Review file can override this convention." :
                 stamp is not null ? $"Header explicitly identifies {stamp} bar timestamps." :
                 "OHLC columns and minute spacing do not say whether timestamps mean bar open or bar close. Select the source convention."));
             interval = InferInterval(path, times, syntax, out var intervalEvidence, out var ambiguous);
-            fields.Add(new("BarIntervalTicks", interval is not null ? ImportInferenceConfidence.Inferred :
-                ambiguous ? ImportInferenceConfidence.Ambiguous : ImportInferenceConfidence.Unknown, intervalEvidence));
+            fields.Add(new("BarIntervalTicks", interval is not null ? ImportInferenceConfidence.Suggested :
+                ambiguous ? ImportInferenceConfidence.Ambiguous : ImportInferenceConfidence.Missing, intervalEvidence));
             if (ambiguous) issues.Add(intervalEvidence);
         }
 
@@ -258,7 +234,7 @@ public static class ImportInference
         // Required columns are checked after pruning. An unknown kind requires nothing.
         var required = inferredKind is null ? Array.Empty<string>() : Required(inferredKind.Value).Where(key => !mapping.ContainsKey(key)).ToArray();
         if (required.Length > 0) issues.Add("Map required source columns: " + string.Join(", ", required) + ". Missing values are not fabricated.");
-        fields.Add(new("Mapping", required.Length == 0 && mapping.Count > 0 ? ImportInferenceConfidence.Deterministic : ImportInferenceConfidence.Unknown,
+        fields.Add(new("Mapping", required.Length == 0 && mapping.Count > 0 ? ImportInferenceConfidence.Certain : ImportInferenceConfidence.Missing,
             mapping.Count > 0 ? string.Join("; ", mapping.Select(pair => pair.Key + " ← " + pair.Value)) : "No unambiguous column mapping is available."));
         if (rows.Length == 0) issues.Add("No complete data rows were available in the bounded sample. Header suggestions still require an event preview.");
 
@@ -459,7 +435,7 @@ public static class ImportInference
             // The length and write time are taken before and after sampling. A change in between
             // means the sample may mix two file states.
             var beforeLocal = Stamp(source);
-            if (format is DataFormat.Databento or DataFormat.DatabentoZstd)
+            if (format is DataFormat.DbnZstd)
                 return Analyze(source, beforeLocal.Length, beforeLocal.Write, [], [], null, [],
                     ["Read the pinned local decoder's preview to infer binary columns; filename hints alone do not define its schema."]);
             if (format == DataFormat.ZipCsv)

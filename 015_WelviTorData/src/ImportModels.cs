@@ -6,10 +6,10 @@ namespace WelviTor.Data;
 public sealed record ImportInferenceField(string Field, ImportInferenceConfidence Confidence, string Evidence);
 public sealed record ImportInferenceResult(string SourcePath, long SourceLength, DateTimeOffset SourceLastWriteUtc,
     int SampledBytes, int SampledRows, string SampleSha256, string[] Columns,
-    IReadOnlyDictionary<string, string> Mapping, string Symbol, string Currency, DataKind? Kind,
-    string Vendor, TimestampRule Time, TimestampFormatInference TimestampFormat, long? BarIntervalTicks, BarStamp? BarStamp, char? Delimiter,
+    IReadOnlyDictionary<string, string> Mapping, string? Symbol, string? Currency, DataKind? Kind,
+    string? Vendor, TimestampRule? Time, TimestampFormatInference? TimestampFormat, long? BarIntervalTicks, BarStamp? BarStamp, char? Delimiter,
     ImportInferenceField[] Fields, string[] Issues)
-{ public Dictionary<string, string> SourceIdentifiers { get; init; } }
+{ public Dictionary<string, string>? SourceIdentifiers { get; init; } }
 public sealed record ImportRowIssue(long Row, string Reason);
 public sealed record ImportQualityEvidence(long DroppedRows, ImportRowIssue[] Examples);
 internal sealed class ImportQualityCollector

@@ -51,6 +51,28 @@ public static class TimestampSyntax {
         return parsed.Wall.ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff", CultureInfo.InvariantCulture) + parsed.Offset;
     }
 
+    /// <summary>
+    /// Reads a signed integer count of the rule's Unix unit as a UTC instant. Nanoseconds must be
+    /// whole 100 ns ticks; nothing is rounded.
+    /// </summary>
+    internal static DateTimeOffset ParseEpoch(string text, TimestampRule rule) {
+        var value = text?.Trim() ?? "";
+        if (value.Length is < 1 or > 24 || !long.TryParse(value, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out var count))
+            throw Error(TimestampInputProblem.EpochUnit, "Epoch timestamps must be whole numbers in the declared unit.");
+        long ticks;
+        try {
+            ticks = rule.TextFormat switch {
+                TimestampTextFormat.UnixSeconds => checked(count * TimeSpan.TicksPerSecond),
+                TimestampTextFormat.UnixMilliseconds => checked(count * TimeSpan.TicksPerMillisecond),
+                TimestampTextFormat.UnixMicroseconds => checked(count * 10),
+                TimestampTextFormat.UnixNanoseconds => count % 100 == 0 ? count / 100 : throw Error(TimestampInputProblem.Precision, "Nanosecond epochs finer than 100 nanoseconds cannot be represented exactly. No rounding is performed."),
+                _ => throw Error(TimestampInputProblem.EpochUnit, "The timestamp rule does not declare an epoch unit."),
+            };
+            return DateTimeOffset.UnixEpoch.AddTicks(ticks);
+        }
+        catch (Exception error) when (error is OverflowException or ArgumentOutOfRangeException) { throw new TimestampInputException(TimestampInputProblem.EpochUnit, "Epoch timestamp is outside the supported date range.", error); }
+    }
+
     internal static bool IsEpoch(TimestampTextFormat? format) => format is TimestampTextFormat.UnixSeconds or TimestampTextFormat.UnixMilliseconds or TimestampTextFormat.UnixMicroseconds or TimestampTextFormat.UnixNanoseconds;
 
     private static readonly Regex Calendar = new("^(?<date>(?:[0-9]{4}[-/.][0-9]{1,2}[-/.][0-9]{1,2}|[0-9]{1,2}[-/.][0-9]{1,2}[-/.][0-9]{4}|[0-9]{8}))(?:(?:T| +)(?<clock>[0-9]{1,2}:[0-9]{1,2}(?::[0-9]{1,2})?|[0-9]{4}(?:[0-9]{2})?)(?<fraction>\\.[0-9]{1,9})?(?: +(?<ampm>AM|PM))?)?(?<offset>Z|[+-][0-9]{2}:?[0-9]{2})?$", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase | RegexOptions.Compiled, TimeSpan.FromMilliseconds(100));
