@@ -220,6 +220,38 @@ public static class ResearchProtocol
     }
 
     /// <summary>
+    /// Stores one candidate replay as a trial. The outcome is deep-copied; a worker rejection of the
+    /// candidate's parameters becomes skipped_invalid, any other failure keeps the worker status, and
+    /// a success is scored with its exact terminal net profit, equity less initial cash. A success
+    /// whose result is missing or malformed, or whose profit is not exact, becomes a failed
+    /// research_result trial.
+    /// </summary>
+    public static TrialRecord Trial(Candidate candidate, WorkerOutcome outcome, ReplayConfig configuration)
+    {
+        ArgumentNullException.ThrowIfNull(candidate);
+        ArgumentNullException.ThrowIfNull(outcome);
+        ArgumentNullException.ThrowIfNull(configuration);
+        candidate = candidate with { Parameters = new Dictionary<string, string>(candidate.Parameters, StringComparer.Ordinal) };
+        WorkerOutcome copy;
+        try { copy = CopyOutcome(outcome); }
+        catch (Exception error) when (error is InvalidDataException or ArgumentException)
+        { return new(candidate, "failed", null, InvalidTrialOutcome(outcome, "The replay result is invalid: " + error.Message)); }
+        if (copy.Status != "succeeded")
+        {
+            var trial = new TrialRecord(candidate, CandidateSkips.Status, null, copy);
+            return CandidateSkips.IsSkipped(trial) ? trial : trial with { Status = copy.Status };
+        }
+        if (copy.Response is not { Status: "succeeded", Result.Portfolio: { } portfolio })
+            return new(candidate, "failed", null, InvalidTrialOutcome(copy, "The successful worker outcome carries no replay portfolio."));
+        decimal score;
+        try { score = portfolio.Equity - configuration.InitialCash; }
+        catch (OverflowException) { score = 0m; }
+        if (!ExactDifference(portfolio.Equity, configuration.InitialCash, score))
+            return new(candidate, "failed", null, InvalidTrialOutcome(copy, "The terminal net profit cannot be represented exactly as a decimal."));
+        return new(candidate, "succeeded", score, copy);
+    }
+
+    /// <summary>
     /// Error text is cut to its first 8192 UTF-16 characters; null and shorter strings are returned
     /// unchanged.
     /// </summary>

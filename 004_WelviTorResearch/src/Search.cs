@@ -253,7 +253,7 @@ public sealed class ResearchCoordinator
                 {
                     Configuration = input.Search.Configuration with
                     {
-                        RunMode = WelviTor.Engine.StrategyRunMode.ResearchReplay,
+                        RunMode = WelviTor.Engine.StrategyRunMode.Research,
                     },
                 },
             };
@@ -296,8 +296,8 @@ public sealed class ResearchCoordinator
                 input.Search.Streams,
                 _workRoot,
                 token,
-                inspector: null,
-                preparedCache: inputCache).ConfigureAwait(false);
+                progress: null,
+                inputCache: inputCache).ConfigureAwait(false);
             var original = input.Search with { Streams = snapshot.Streams };
             await snapshot.ValidateResearchWindowsAsync(input.Folds, token).ConfigureAwait(false);
             stage = "inspect";
@@ -361,7 +361,7 @@ public sealed class ResearchCoordinator
                     $"fold{foldIndex:D2}_train",
                     plan.Train,
                     token,
-                    keepInMemory: true).ConfigureAwait(false);
+                    includeWarmup: true).ConfigureAwait(false);
                 folds[activeFold] = folds[activeFold] with { TrainingInput = trainInput };
                 stage = "search";
                 // Warmup is bounded by each window's start, so warmup data does not run into the
@@ -411,7 +411,7 @@ public sealed class ResearchCoordinator
                     $"fold{foldIndex:D2}_validation",
                     plan.Validation,
                     token,
-                    keepInMemory: true).ConfigureAwait(false);
+                    includeWarmup: true).ConfigureAwait(false);
                 folds[activeFold] = folds[activeFold] with { ValidationInput = validationInput };
                 var evaluation = original with { Streams = validationInput.Streams, Configuration = original.Configuration with { WarmupBefore = plan.Validation.Start } };
                 stage = "validation_replay";
@@ -458,7 +458,7 @@ public sealed class ResearchCoordinator
                     $"fold{foldIndex:D2}_oos",
                     plan.OutOfSample,
                     token,
-                    keepInMemory: true).ConfigureAwait(false);
+                    includeWarmup: true).ConfigureAwait(false);
                 folds[activeFold] = folds[activeFold] with { OutOfSampleInput = oosInput };
                 var frozen = original with
                 {
