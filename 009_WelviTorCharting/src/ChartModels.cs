@@ -2,12 +2,6 @@ namespace WelviTor.Charting;
 
 using System.Text.Json.Serialization;
 
-/// <summary>Requested candle interval.</summary>
-public enum ChartInterval { Native, Minute1, Minute5, Minute15, Hour1, Day1 }
-
-/// <summary>Supported technical-analysis overlay.</summary>
-public enum IndicatorKind { SimpleMovingAverage, ExponentialMovingAverage, WeightedMovingAverage, VolumeWeightedMovingAverage, Bollinger, Rsi, Macd, Atr }
-
 /// <summary>Serializable indicator definition.</summary>
 public sealed record IndicatorSpec(
     IndicatorKind Kind,

@@ -148,7 +148,7 @@ internal sealed class IndicatorEngine
 
         internal override void Add(ChartCandle candle, double?[] values)
         {
-            window.Add(candle.Close);
+            window.Add((double)candle.Close);
             if (window.Ready) values[offset] = window.Mean;
         }
     }
@@ -181,7 +181,7 @@ internal sealed class IndicatorEngine
         private readonly Exponential mean = new(period);
 
         internal override void Add(ChartCandle candle, double?[] values) =>
-            values[offset] = mean.Add(candle.Close);
+            values[offset] = mean.Add((double)candle.Close);
     }
 
     private sealed class BollingerState(int period, double deviations, int offset) : State
@@ -191,7 +191,7 @@ internal sealed class IndicatorEngine
 
         internal override void Add(ChartCandle candle, double?[] values)
         {
-            window.Add(candle.Close);
+            window.Add((double)candle.Close);
             if (!window.Ready)
                 return;
             var middle = window.Mean;
@@ -232,7 +232,7 @@ internal sealed class IndicatorEngine
 
         internal override void Add(ChartCandle candle, double?[] values)
         {
-            var current = candle.Close;
+            var current = (double)candle.Close;
             // The first candle only records a close. Gains and losses start on the second candle,
             // so RSI appears after period+1 candles.
             if (previous is double last)
@@ -266,8 +266,8 @@ internal sealed class IndicatorEngine
 
         internal override void Add(ChartCandle candle, double?[] values)
         {
-            var fastValue = fast.Add(candle.Close);
-            var slowValue = slow.Add(candle.Close);
+            var fastValue = fast.Add((double)candle.Close);
+            var slowValue = slow.Add((double)candle.Close);
             // Both averages must be seeded first. The signal average therefore starts from the
             // MACD line values only, and needs signalPeriod more candles.
             if (fastValue is not { } fastNumber || slowValue is not { } slowNumber)
@@ -290,8 +290,8 @@ internal sealed class IndicatorEngine
 
         internal override void Add(ChartCandle candle, double?[] values)
         {
-            var high = candle.High;
-            var low = candle.Low;
+            var high = (double)candle.High;
+            var low = (double)candle.Low;
             // On the first candle there is no previous close, so the true range is just high minus
             // low.
             var maximum = high - low;
@@ -302,7 +302,7 @@ internal sealed class IndicatorEngine
             }
             // The first ATR value is the mean of the first period true ranges.
             values[offset] = average.Add(maximum);
-            previousClose = candle.Close;
+            previousClose = (double)candle.Close;
         }
     }
 }

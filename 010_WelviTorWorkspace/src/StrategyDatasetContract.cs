@@ -43,7 +43,7 @@ public static class StrategyDatasetContract
     private static MarketDataKinds Kind(DataKind kind) => kind switch
     {
         DataKind.Bar => MarketDataKinds.Bar,
-        DataKind.Tick => MarketDataKinds.Tick,
+        DataKind.JpxAuction => MarketDataKinds.JpxAuction,
         DataKind.Quote => MarketDataKinds.Quote,
         DataKind.Trade => MarketDataKinds.Trade,
         _ => MarketDataKinds.None

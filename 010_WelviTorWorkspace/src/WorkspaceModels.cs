@@ -5,19 +5,6 @@ using WelviTor.StrategyHost;
 
 namespace WelviTor.Workspace;
 
-/// <summary>Supported report-backed workflow operations exposed by the Workspace layer.</summary>
-public enum WorkflowOperation
-{
-    /// <summary>Runs one backtest over one or more strictly timestamp-aligned input datasets.</summary>
-    Backtest,
-
-    /// <summary>Selects the highest-ranking candidate from an explicit finite search domain.</summary>
-    BestRun,
-
-    /// <summary>Performs a deterministic selected-parameter walk-forward validation.</summary>
-    ResearchValidation
-}
-
 /// <summary>Typed, deterministic Workspace request independent of any UI framework.</summary>
 /// <param name="Operation">One explicitly supported report-backed operation.</param>
 /// <param name="Artifact">Accepted strategy artifact and exact Host/compiler identities.</param>

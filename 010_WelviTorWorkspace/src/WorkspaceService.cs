@@ -129,7 +129,7 @@ public sealed partial class WorkspaceService
                 {
                     WorkflowOperation.Backtest => StrategyRunMode.Backtest,
                     WorkflowOperation.Optimize => StrategyRunMode.Optimize,
-                    WorkflowOperation.Research => StrategyRunMode.Validate,
+                    WorkflowOperation.Research => StrategyRunMode.Research,
                     _ => throw new ArgumentOutOfRangeException(nameof(request.Operation))
                 }
             }
@@ -236,7 +236,7 @@ public sealed partial class WorkspaceService
         var configuration = request.Configuration;
         // Sort heterogeneous streams into replay clock order before aligned workers read them.
         if (datasets
-            .Where(static x => x.Metadata.Kind is DataKind.PrimaryBar or DataKind.Trade or DataKind.Quote or DataKind.TripleBarOhlc)
+            .Where(static x => x.Metadata.Kind is DataKind.Bar or DataKind.Trade or DataKind.Quote or DataKind.JpxAuction)
             .GroupBy(static x => (x.Metadata.Instrument.Symbol, x.Metadata.Kind))
             .Any(static x => x.Count() > 1))
         {
@@ -554,11 +554,11 @@ public sealed partial class WorkspaceService
         // Explicit corporate actions already adjust positions, so executable prices for those
         // symbols must be Raw.
         var corporateActionSymbols = datasets
-            .Where(x => x.Metadata.Kind is DataKind.CorporateAction or DataKind.DividendAnnouncement or DataKind.SplitAnnouncement)
+            .Where(x => x.Metadata.Kind is DataKind.StockSplit or DataKind.DividendEntitlement or DataKind.DividendPayment)
             .Select(x => x.Metadata.Instrument.Symbol).ToHashSet(StringComparer.Ordinal);
         foreach (var dataset in datasets)
             if (corporateActionSymbols.Contains(dataset.Metadata.Instrument.Symbol)
-                && dataset.Metadata.Kind is DataKind.PrimaryBar or DataKind.Trade or DataKind.Quote or DataKind.TripleBarOhlc
+                && dataset.Metadata.Kind is DataKind.Bar or DataKind.Trade or DataKind.Quote or DataKind.JpxAuction
                 && dataset.Metadata.PriceBasis != PriceBasis.Raw)
                 throw new ArgumentException("Explicit corporate actions require Raw executable prices; adjusted or unspecified prices would double count actions.");
         var configured = configuration.Instruments.ToDictionary(value => value.Symbol, StringComparer.Ordinal);
@@ -574,7 +574,7 @@ public sealed partial class WorkspaceService
         {
             var data = dataset.Metadata;
             var instrument = data.Instrument;
-            if (data.Kind == DataKind.Fx)
+            if (data.Kind == DataKind.FxRate)
             {
                 // Each FX series must convert one configured foreign currency into the account
                 // currency, and each currency may appear only once.
@@ -590,7 +590,7 @@ public sealed partial class WorkspaceService
             // Unspecified price basis is accepted for JPX tick rules only when the instrument
             // explicitly confirms raw prices.
             if (configuredInstrument.JpxTickPeriods is { Length: > 0 } &&
-                data.Kind is DataKind.PrimaryBar or DataKind.Trade or DataKind.Quote &&
+                data.Kind is DataKind.Bar or DataKind.Trade or DataKind.Quote &&
                 data.PriceBasis != PriceBasis.Raw &&
                 (data.PriceBasis != PriceBasis.Unspecified || !configuredInstrument.JpxRawPricesConfirmed))
                 throw new ArgumentException("JPX exchange tick rules require explicitly raw, unadjusted market prices.");
@@ -613,33 +613,33 @@ public sealed partial class WorkspaceService
                 throw new ArgumentException($"Selected metadata conflicts with configured instrument '{instrument.Symbol}'.");
             switch (data.Kind)
             {
-                case DataKind.Settlement when configuredInstrument.Accounting != InstrumentAccounting.Futures:
+                case DataKind.FuturesSettlement when configuredInstrument.Accounting != InstrumentAccounting.Futures:
                     throw new ArgumentException("Settlement data requires futures accounting.");
-                case DataKind.Settlement:
+                case DataKind.FuturesSettlement:
                     break;
-                case DataKind.FixedIncomeReference:
+                case DataKind.Information:
                     break;
-                case DataKind.CorporateAction or DataKind.DividendAnnouncement or DataKind.SplitAnnouncement
+                case DataKind.StockSplit or DataKind.DividendEntitlement or DataKind.DividendPayment
                     when configuredInstrument.Accounting != InstrumentAccounting.CashEquity ||
                          configuration.MarketRules?.CorporateActions != true:
                     throw new ArgumentException("Corporate action data requires enabled cash equity corporate action rules.");
-                case DataKind.CorporateAction or DataKind.DividendAnnouncement or DataKind.SplitAnnouncement:
+                case DataKind.StockSplit or DataKind.DividendEntitlement or DataKind.DividendPayment:
                     break;
                 default:
                     var feed = configuredInstrument.ExecutionFeedMode switch
                     {
-                        ExecutionFeedMode.PrimaryBars => DataKind.PrimaryBar,
-                        ExecutionFeedMode.Trades => DataKind.Trade,
-                        ExecutionFeedMode.MidQuotes => DataKind.Quote,
-                        ExecutionFeedMode.TripleBarOhlc => DataKind.TripleBarOhlc,
+                        ExecutionFeedMode.BarOpen => DataKind.Bar,
+                        ExecutionFeedMode.Trade => DataKind.Trade,
+                        ExecutionFeedMode.Quote => DataKind.Quote,
+                        ExecutionFeedMode.JpxAuction => DataKind.JpxAuction,
                         _ => throw new ArgumentException("Unknown configured execution feed.")
                     };
                     var datasetFeed = data.Kind switch
                     {
-                        DataKind.PrimaryBar => ExecutionFeedMode.PrimaryBars,
-                        DataKind.Trade => ExecutionFeedMode.Trades,
-                        DataKind.Quote => ExecutionFeedMode.MidQuotes,
-                        DataKind.TripleBarOhlc => ExecutionFeedMode.TripleBarOhlc,
+                        DataKind.Bar => ExecutionFeedMode.BarOpen,
+                        DataKind.Trade => ExecutionFeedMode.Trade,
+                        DataKind.Quote => ExecutionFeedMode.Quote,
+                        DataKind.JpxAuction => ExecutionFeedMode.JpxAuction,
                         _ => throw new ArgumentException("Unsupported market data kind.")
                     };
                     if (instrument.ExecutionFeedMode != datasetFeed)
