@@ -11,7 +11,7 @@ public sealed record FmpHistoryRequest(
     DateOnly From,
     DateOnly Through,
     FmpHistoryKind Kind,
-    PriceBasis PriceBasis = PriceBasis.Adjusted,
+    PriceBasis PriceBasis = PriceBasis.SplitAdjusted,
     string FinancialPeriod = "quarter",
     HistoryAvailabilityMode Availability = HistoryAvailabilityMode.SnapshotFetchedUtc,
     bool ConfirmLicensedUse = false,

@@ -37,7 +37,7 @@ internal static class HistoryJson {
  /// Offsets are kept through parsing and the value is only then normalised to UTC, so the instant
  /// is preserved.
  /// </summary>
- internal static DateTimeOffset UtcTimestamp(string text) { DateTimeOffset value = DataProtocol.Timestamp(text, new TimestampRule(TimestampMode.None, null, null)); return value.ToUniversalTime(); }
+ internal static DateTimeOffset UtcTimestamp(string text) { DateTimeOffset value = DataProtocol.Timestamp(text, new TimestampRule(TimestampMode.ExplicitOffset, null, null)); return value.ToUniversalTime(); }
  internal static decimal Decimal(JsonElement parent, string name) => Decimal(Required(parent, name));
  /// <summary>
  /// Only the raw JSON token is used, never a double, so no binary rounding can occur. Example:

@@ -109,14 +109,14 @@ internal sealed class HistoryNormalizer(FmpHistoryRequest fmp, NewsHistoryReques
             // Under snapshot availability every row shares the fetch time, so the event id alone
             // fixes the output order. Otherwise rows are ordered by publication time, with the id
             // breaking ties.
-            foreach (var row in information.OrderBy(row => availability == HistoryAvailabilityMode.SnapshotFetch ? fetchedUtc : row.PublishedUtc).ThenBy(row => row.EventId, StringComparer.Ordinal))
+            foreach (var row in information.OrderBy(row => availability == HistoryAvailabilityMode.SnapshotFetchedUtc ? fetchedUtc : row.PublishedUtc).ThenBy(row => row.EventId, StringComparer.Ordinal))
             {
                 token.ThrowIfCancellationRequested();
                 // Publication must not come after the capture time, so no row becomes available
                 // before it was fetched.
                 if (row.PublishedUtc > fetchedUtc) throw HistoryProtocol.Error("Response", "A publication timestamp is after this capture's observed fetch time.");
-                var available = availability == HistoryAvailabilityMode.SnapshotFetch ? fetchedUtc : row.PublishedUtc;
-                var timing = availability == HistoryAvailabilityMode.SnapshotFetch ? InformationTimingBasis.SnapshotFetch : InformationTimingBasis.ProviderPublication;
+                var available = availability == HistoryAvailabilityMode.SnapshotFetchedUtc ? fetchedUtc : row.PublishedUtc;
+                var timing = availability == HistoryAvailabilityMode.SnapshotFetchedUtc ? InformationTimingBasis.SnapshotFetched : InformationTimingBasis.PublicationApproximation;
                 Add(builder, HistoryProtocol.Timestamp(available), HistoryProtocol.Provider(fmpRequest), row.EventId, fmpRequest is null ? "News" : "Financial", row.Headline, row.SourceUrl ?? "", HistoryProtocol.Timestamp(row.PublishedUtc), HistoryProtocol.Timestamp(fetchedUtc), timing.ToString(), JsonSerializer.Serialize(row.Metrics, HistoryProtocol.JsonOptions));
             }
         }
@@ -136,7 +136,7 @@ internal sealed class HistoryNormalizer(FmpHistoryRequest fmp, NewsHistoryReques
         // always supply both From and Through.
         if (date < query.From!.Value || date > query.Through!.Value) throw HistoryProtocol.Error("Response", "A daily row lies outside its requested date chunk.");
         Unique("price:" + HistoryProtocol.Date(date));
-        var adjusted = fmpRequest!.PriceBasis == PriceBasis.Adjusted;
+        var adjusted = fmpRequest!.PriceBasis == PriceBasis.SplitAdjusted;
         var open = HistoryJson.Decimal(row, adjusted ? "adjOpen" : "open"); var high = HistoryJson.Decimal(row, adjusted ? "adjHigh" : "high");
         var low = HistoryJson.Decimal(row, adjusted ? "adjLow" : "low"); var close = HistoryJson.Decimal(row, adjusted ? "adjClose" : "close");
         var volume = HistoryJson.Decimal(row, "volume");

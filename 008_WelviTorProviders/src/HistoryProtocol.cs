@@ -197,14 +197,14 @@ public static class HistoryProtocol
         var headers = columns.ToDictionary(
             name => name, name => name == "timestamp" && !daily ? "time" : name,
             StringComparer.Ordinal);
-        return new(sourcePath, DataFormat.CanonicalCsv, new(
+        return new(sourcePath, DataFormat.ZipCsv, new(
             provider + " " + symbol + " " + kind,
             "history_" + kind + "_" + Hash(Encoding.UTF8.GetBytes(symbol))[..16],
-            provider, daily ? DataKind.Bars : DataKind.Events,
-            new(symbol, fmp?.Currency ?? news!.Currency, ExecutionFeedMode.LastTrade,
+            provider, daily ? DataKind.Bar : DataKind.Information,
+            new(symbol, fmp?.Currency ?? news!.Currency, daily ? ExecutionFeedMode.BarOpen : ExecutionFeedMode.Trade,
                 fmp?.PriceTickSize ?? news!.PriceTickSize, fmp?.QuantityStep ?? news!.QuantityStep),
             daily ? fmp!.PriceBasis : PriceBasis.Unspecified),
-            new(headers, ',', new(TimestampMode.Column), daily ? BarStamp.Close : null),
+            new(headers, ',', new(TimestampMode.ExplicitOffset), daily ? BarStamp.ExplicitOpenClose : null),
             "data.csv", new(160L * 1024 * 1024, MaximumTotalBytes, 128L * 1024 * 1024,
                 MaximumRows, MaximumReceiptBytes, 128));
     }

@@ -21,7 +21,7 @@ public static class JQuantsArchiveBudget
     {
         // A negative count or one already at the cap is rejected before incrementing, so the
         // returned value never exceeds MaximumRows and never overflows.
-        if (previous is < 0 or >= JQuantsProtocol.MaximumRows)
+        if (previous is < 0 or >= JQuantsHistoryProtocol.MaximumSelectedRows)
         {
             throw JQuantsProtocol.Error("Limit", "More than five million selected trade rows; narrow the selected dates. The physical all-issue archive may remain the same size.");
         }
@@ -90,7 +90,7 @@ public static class JQuantsArchiveBudget
         // negative or huge argument; the raw limit is 48 GiB plus the 256 MiB reserve.
         if (rawBytes is < 0 or > 48L * 1024 * 1024 * 1024 + 256L * 1024 * 1024 ||
             csvBytes is < 0 or > 2L * 1024 * 1024 * 1024 ||
-            selectedRows is < 0 or > JQuantsProtocol.MaximumRows)
+            selectedRows is < 0 or > JQuantsHistoryProtocol.MaximumSelectedRows)
         {
             throw JQuantsProtocol.Error("Limit", "Invalid publication storage bounds.");
         }

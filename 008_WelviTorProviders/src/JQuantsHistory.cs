@@ -2,7 +2,6 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json.Serialization;
 using WelviTor.Data;
-using WelviTor.MinuteBars;
 
 namespace WelviTor.Providers;
 

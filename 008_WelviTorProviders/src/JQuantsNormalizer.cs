@@ -38,6 +38,28 @@ internal sealed class JQuantsNormalizer
         // The encoder writes no BOM and throws on invalid characters instead of replacing them.
         return new UTF8Encoding(false, true).GetBytes(builder.ToString());
     }
+    /// <summary>
+    /// Reads one response page and returns its pagination key, or null on the last page. A null
+    /// secret (re-verification of a stored page) skips the credential scan.
+    /// </summary>
+    internal string? ReadPage(byte[] body, string? secret, CancellationToken token)
+    {
+        if (secret is not null && Encoding.UTF8.GetString(body).Contains(secret, StringComparison.Ordinal)) throw JQuantsProtocol.Error("SecretEcho", "The provider response echoed the credential; no response was retained.");
+        JsonDocument document;
+        try { document = JsonDocument.Parse(body, new JsonDocumentOptions { MaxDepth = 64 }); }
+        catch (JsonException) { throw JQuantsProtocol.Error("Response", "The provider returned invalid JSON."); }
+        using (document)
+        {
+            CheckTree(document.RootElement, secret, token);
+            if (document.RootElement.ValueKind != JsonValueKind.Object || !document.RootElement.TryGetProperty("data", out var data) || data.ValueKind != JsonValueKind.Array) throw JQuantsProtocol.Error("Response", "The provider did not return a data array.");
+            LastPageRows = data.GetArrayLength();
+            foreach (var row in data.EnumerateArray()) ReadRow(row);
+            if (_rows.Count > JQuantsProtocol.MaximumRows) throw JQuantsProtocol.Error("Limit", "Daily history exceeds 20,000 rows.");
+            if (!document.RootElement.TryGetProperty("pagination_key", out var key) || key.ValueKind == JsonValueKind.Null || key.ValueKind == JsonValueKind.String && key.GetString()!.Length == 0) return null;
+            if (key.ValueKind != JsonValueKind.String || key.GetString()!.Length > 4096 || key.GetString()!.Any(char.IsControl)) throw JQuantsProtocol.Error("Response", "Invalid pagination token.");
+            return key.GetString();
+        }
+    }
     private void ReadRow(JsonElement row)
     {
         if (row.ValueKind != JsonValueKind.Object) throw JQuantsProtocol.Error("Response", "Every daily record must be an object.");

@@ -21,6 +21,8 @@ public static class JQuantsProtocol
     public const int MaximumPageBytes = 8 * 1024 * 1024;
     public const long MaximumTotalBytes = 64L * 1024 * 1024;
     public const int MaximumReceiptBytes = 1024 * 1024;
+    /// <summary>Trade-archive bounds: 32 GiB per file, 48 GiB per request, 256 GiB expanded.</summary>
+    public const long MaximumArchiveBytes = JQuantsHistoryProtocol.MaximumBulkFileBytes, MaximumCompressedBytes = JQuantsHistoryProtocol.MaximumBulkTotalBytes, MaximumTotalExpandedBytes = JQuantsHistoryProtocol.MaximumExpandedBytes;
     public static TimeSpan PageTimeout { get; } = TimeSpan.FromSeconds(60);
     public static TimeSpan OperationTimeout { get; } = TimeSpan.FromMinutes(5);
     public static JsonSerializerOptions JsonOptions { get; } = MakeJsonOptions();
@@ -52,9 +54,9 @@ public static class JQuantsProtocol
         "&from=" + request.From.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) +
         "&to=" + request.Through.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) +
         (token is null ? "" : "&pagination_key=" + Uri.EscapeDataString(token));
-    internal static ImportRequest Import(string sourcePath, JQuantsDailyRequest request) => new(sourcePath, DataFormat.Csv,
-        new DatasetMetadata("J-Quants " + request.Code + " daily " + request.PriceBasis, "jq_" + request.Code, Provider, DataKind.DailyBars, new InstrumentConfig(request.Code, "JPY", ExecutionFeedMode.Disabled, request.PriceTickSize, request.QuantityStep, 1m, InstrumentAccounting.Cash, null, null), request.PriceBasis, null),
-        new CsvLayout(new Dictionary<string,string>(StringComparer.Ordinal){["timestamp"]="timestamp",["closeTimestamp"]="closeTimestamp",["open"]="open",["high"]="high",["low"]="low",["close"]="close",["volume"]="volume"},',',new TimestampRule(TimestampMode.Iso8601,null,null),BarStamp.Open,null),"bars.csv",new ImportLimits(80L*1024*1024,16*1024*1024,MaximumTotalBytes,MaximumRows,MaximumReceiptBytes,128));
+    internal static ImportRequest Import(string sourcePath, JQuantsDailyRequest request) => new(sourcePath, DataFormat.ZipCsv,
+        new DatasetMetadata("J-Quants " + request.Code + " daily " + request.PriceBasis, "jq_" + request.Code, Provider, DataKind.Bar, new InstrumentConfig(request.Code, "JPY", ExecutionFeedMode.BarOpen, request.PriceTickSize, request.QuantityStep, 1m, InstrumentAccounting.CashEquity, null, null), request.PriceBasis, null),
+        new CsvLayout(new Dictionary<string,string>(StringComparer.Ordinal){["timestamp"]="timestamp",["closeTimestamp"]="closeTimestamp",["open"]="open",["high"]="high",["low"]="low",["close"]="close",["volume"]="volume"},',',new TimestampRule(TimestampMode.ExplicitOffset,null,null),BarStamp.ExplicitOpenClose,null),"bars.csv",new ImportLimits(80L*1024*1024,16*1024*1024,MaximumTotalBytes,MaximumRows,MaximumReceiptBytes,128));
     internal static string Hash(ReadOnlySpan<byte> bytes) => Convert.ToHexStringLower(SHA256.HashData(bytes));
     internal static JQuantsDownloadException Error(string code, string message) => new(code, message);
     /// <summary>

@@ -21,7 +21,7 @@ public static class JQuantsHistoryProtocol
             throw JQuantsProtocol.Error("InvalidRequest","Choose a supported J-Quants history type and information timing.");
         // Routes code, dates and licence flags through the daily-price checks, and only the
         // normalized code from that snapshot is kept in the returned request.
-        JQuantsDailyRequest prices=JQuantsProtocol.Snapshot(new JQuantsDailyRequest(request.Code,request.From,request.Through,WelviTor.Data.PriceBasis.RawTradedPrices,request.AcceptResearchConventions,request.ConfirmLicensedUse,request.PriceTickSize,request.QuantityStep));
+        JQuantsDailyRequest prices=JQuantsProtocol.Snapshot(new JQuantsDailyRequest(request.Code,request.From,request.Through,WelviTor.Data.PriceBasis.Raw,request.AcceptResearchConventions,request.ConfirmLicensedUse,request.PriceTickSize,request.QuantityStep));
         // DayNumber difference is inclusive-exclusive, so 36_600 allows From plus 36_600 days,
         // about 100 years of calendar days including leap days.
         if(request.Through.DayNumber-request.From.DayNumber>36_600)throw JQuantsProtocol.Error("Limit","Choose a date range of at most 100 years.");
@@ -59,20 +59,20 @@ public static class JQuantsHistoryProtocol
     {
         // Everything other than minute bars and trade ticks, including both financial kinds,
         // imports as events.
-        WelviTor.Data.DataKind kind=request.Kind==JQuantsHistoryKind.MinuteBars?WelviTor.Data.DataKind.Bars:request.Kind==JQuantsHistoryKind.TradeTicks?WelviTor.Data.DataKind.Trades:WelviTor.Data.DataKind.Events;
+        WelviTor.Data.DataKind kind=request.Kind==JQuantsHistoryKind.MinuteBars?WelviTor.Data.DataKind.Bar:request.Kind==JQuantsHistoryKind.TradeTicks?WelviTor.Data.DataKind.Trade:WelviTor.Data.DataKind.Information;
         // Column names map to themselves with ordinal comparison, so CSV headers must match case
         // exactly.
-        Dictionary<string,string> names=(kind==WelviTor.Data.DataKind.Bars?new[]{"timestamp","open","high","low","close","volume"}:kind==WelviTor.Data.DataKind.Trades?new[]{"timestamp","price","volume"}:new[]{"timestamp","provider","eventId","category","headline","sourceUrl","publishedUtc","snapshotFetchedUtc","timingBasis","metricsJson"}).ToDictionary(x=>x,x=>x,StringComparer.Ordinal);
+        Dictionary<string,string> names=(kind==WelviTor.Data.DataKind.Bar?new[]{"timestamp","open","high","low","close","volume"}:kind==WelviTor.Data.DataKind.Trade?new[]{"timestamp","price","volume"}:new[]{"timestamp","provider","eventId","category","headline","sourceUrl","publishedUtc","snapshotFetchedUtc","timingBasis","metricsJson"}).ToDictionary(x=>x,x=>x,StringComparer.Ordinal);
         // Bar interval is 600_000_000 ticks, i.e. 60 seconds; trade archives get a 54 GiB expanded
         // limit against 12 GiB for other kinds.
-        return new(archive,WelviTor.Data.DataFormat.Zip,new("J-Quants "+request.Code+" "+request.Kind,"jq_"+request.Kind.ToString().ToLowerInvariant()+"_"+request.Code,"JQuantsV2",kind,new(request.Code,"JPY",kind==WelviTor.Data.DataKind.Trades?WelviTor.Engine.ExecutionFeedMode.Trades:WelviTor.Engine.ExecutionFeedMode.Bars,request.PriceTickSize,request.QuantityStep),kind==WelviTor.Data.DataKind.Events?WelviTor.Data.PriceBasis.Informational:WelviTor.Data.PriceBasis.RawTradedPrices),new(names,',',new(WelviTor.Data.TimestampMode.FixedUtcOffset,null,null),kind==WelviTor.Data.DataKind.Bars?WelviTor.Data.BarStamp.Start:null,kind==WelviTor.Data.DataKind.Bars?600_000_000L:null),"data.csv",new((request.Kind==JQuantsHistoryKind.TradeTicks?54L:12L)*1024L*1024*1024,MaximumCsvBytes,17_179_869_184L,MaximumSelectedRows,1_048_576,128));
+        return new(archive,WelviTor.Data.DataFormat.ZipCsv,new("J-Quants "+request.Code+" "+request.Kind,"jq_"+request.Kind.ToString().ToLowerInvariant()+"_"+request.Code,"JQuantsV2",kind,new(request.Code,"JPY",kind==WelviTor.Data.DataKind.Trade?WelviTor.Engine.ExecutionFeedMode.Trade:WelviTor.Engine.ExecutionFeedMode.BarOpen,request.PriceTickSize,request.QuantityStep),kind==WelviTor.Data.DataKind.Information?WelviTor.Data.PriceBasis.Unspecified:WelviTor.Data.PriceBasis.Raw),new(names,',',new(WelviTor.Data.TimestampMode.ExplicitOffset,null,null),kind==WelviTor.Data.DataKind.Bar?WelviTor.Data.BarStamp.Open:null,kind==WelviTor.Data.DataKind.Bar?600_000_000L:null),"data.csv",new((request.Kind==JQuantsHistoryKind.TradeTicks?54L:12L)*1024L*1024*1024,MaximumCsvBytes,17_179_869_184L,MaximumSelectedRows,1_048_576,128));
     }
 }
 public sealed record JQuantsHistoryReceipt(
  int SchemaVersion,string Provider,string NormalizationVersion,DateTimeOffset FetchedUtc,JQuantsHistoryRequest Request,
  string TimingConvention,string Coverage,JQuantsCaptureFile[] Files,long SourceRows,long ImportedRows,long ExcludedRows,
  SortedDictionary<string,string> MetricLabels,string CsvSha256,long CsvBytes);
-public sealed record JQuantsHistoryResult(WelviTor.Data.DatasetManifest Dataset,JQuantsHistoryReceipt Receipt)
+public sealed record JQuantsHistoryResult(WelviTor.Data.DatasetManifest? Dataset,JQuantsHistoryReceipt Receipt)
 {
     /// <summary>
     /// Dataset may be null when the capture produced a receipt but nothing importable.
