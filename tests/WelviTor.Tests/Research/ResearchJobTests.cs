@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using WelviTor.Engine;
 using WelviTor.Research;
 using WelviTor.StrategyHost;
@@ -8,39 +7,17 @@ namespace WelviTor.Tests.Research;
 /// <summary>Grid, genetic and walk-forward jobs through WorkerResearchExecutor, a compiled strategy and the real worker.</summary>
 public sealed class ResearchJobTests
 {
-    private const string Source = """
-        using WelviTor.Engine;
-        using WelviTor.Strategies;
-        public sealed class Buy : ResearchStrategy
-        {
-            [Parameter(DefaultValue = 1)] public int Qty { get; set; } = 1;
-            [Parameter(DefaultValue = 0)] public int Skip { get; set; }
-            private int seen;
-            public override void OnTrade(ReplayContext context, Trade trade)
-            {
-                if (seen++ == Skip) context.SubmitOrder("AAA", OrderSide.Buy, Qty);
-            }
-        }
-        """;
     private static readonly DateTimeOffset Day = new(2024, 1, 1, 0, 0, 0, TimeSpan.Zero);
-    private static readonly string Dotnet = Path.GetFullPath(Path.Combine(RuntimeEnvironment.GetRuntimeDirectory(), "../../.."));
-    private static readonly string Worker = Path.Combine(AppContext.BaseDirectory, "WelviTor.StrategyWorker.dll");
     private static readonly Lazy<Task<(CompiledStrategy Artifact, string Root, StreamFile Trades)>> Prepared = new(PrepareAsync);
 
     private static async Task<(CompiledStrategy, string, StreamFile)> PrepareAsync()
     {
         string root = Directory.CreateTempSubdirectory("welvitor-research-").FullName;
-        string sdk = Directory.GetDirectories(Path.Combine(Dotnet, "sdk"))
-            .Where(path => File.Exists(Path.Combine(path, "Roslyn/bincore/csc.dll"))).Max()!;
-        string references = Directory.GetDirectories(Path.Combine(Dotnet, "packs/Microsoft.NETCore.App.Ref"), "10.*").Max() + "/ref/net10.0";
-        var compiled = await new StrategyCompiler(new CompilerToolchain(Path.Combine(Dotnet, "dotnet"),
-                Path.Combine(sdk, "Roslyn/bincore/csc.dll"), references, Path.GetFileName(sdk)), Worker)
-            .CompileAsync(Source, "Buy.cs", root, TimeSpan.FromMinutes(5));
-        Assert.True(compiled.Artifact is not null, compiled.Status + string.Join("\n", compiled.Diagnostics.Select(d => d.Message)));
+        var artifact = await InstalledSdk.CompileAsync(InstalledSdk.Buy, "Buy.cs");
         // One trade an hour for four days, each a unit dearer than the last.
         string path = Path.Combine(root, "trades.ndjson");
         string sha = EventFiles.Write(path, Enumerable.Range(0, 96).Select(i => new Trade(Day.AddHours(i), "AAA", i, 100m + i, 10m)));
-        return (compiled.Artifact!, root, new StreamFile("trades", path, sha));
+        return (artifact, root, new StreamFile("trades", path, sha));
     }
 
     private static async Task<(SearchRequest Request, WorkerResearchExecutor Executor, string Work)> Setup(SearchOptions options)
@@ -50,7 +27,7 @@ public sealed class ResearchJobTests
             [new ParameterDomain("Qty", ["1", "2", "3"]), new ParameterDomain("Skip", ["0", "5"])],
             new ReplayConfig("USD", 100_000m, [new InstrumentConfig("AAA", "USD", ExecutionFeedMode.Trade, Accounting: InstrumentAccounting.CashEquity)],
                 0m, MarginModel.ResearchLedger, LiquidityModel.Unbounded), [trades], options);
-        return (request, new WorkerResearchExecutor(new WorkerClient(Path.Combine(Dotnet, "dotnet"), Worker, Path.Combine(root, "workers"))),
+        return (request, new WorkerResearchExecutor(new WorkerClient(InstalledSdk.Dotnet, InstalledSdk.Worker, Path.Combine(root, "workers"))),
             Path.Combine(root, "work"));
     }
 

@@ -26,33 +26,18 @@ public sealed class StrategyHostJobTests
         }
         """;
     private static readonly DateTimeOffset Day = new(2024, 1, 2, 0, 0, 0, TimeSpan.Zero);
-    private static readonly string Worker = Path.Combine(AppContext.BaseDirectory, "WelviTor.StrategyWorker.dll");
+    private static readonly string Worker = InstalledSdk.Worker;
     private static readonly Lazy<Task<(StrategyCompiler Compiler, CompiledStrategy Artifact, string Root)>> Compiled = new(async () =>
     {
         var root = Directory.CreateTempSubdirectory("welvitor-host-").FullName;
-        var compiler = new StrategyCompiler(InstalledToolchain(), Worker);
+        var compiler = new StrategyCompiler(InstalledSdk.Toolchain(), Worker);
         var result = await compiler.CompileAsync(Source, "Buyer.cs", root, TimeSpan.FromMinutes(5));
         Assert.True(result.Status == "succeeded", result.Status + string.Join("\n", result.Diagnostics.Select(d => d.Message)));
         return (compiler, result.Artifact!, root);
     });
 
-    /// <summary>The dotnet on PATH, its newest SDK with a csc.dll, and its newest net10.0 reference pack.</summary>
-    private static CompilerToolchain InstalledToolchain()
-    {
-        var dotnet = (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator)
-            .Select(directory => new FileInfo(Path.Combine(directory, OperatingSystem.IsWindows() ? "dotnet.exe" : "dotnet")))
-            .First(file => file.Exists);
-        var path = dotnet.ResolveLinkTarget(returnFinalTarget: true)?.FullName ?? dotnet.FullName;
-        var home = Path.GetDirectoryName(path)!;
-        var sdk = Directory.GetDirectories(Path.Combine(home, "sdk")).Where(v => File.Exists(Path.Combine(v, "Roslyn/bincore/csc.dll")))
-            .OrderBy(v => Version.TryParse(Path.GetFileName(v).Split('-')[0], out var version) ? version : new Version()).Last();
-        var pack = Directory.GetDirectories(Path.Combine(home, "packs/Microsoft.NETCore.App.Ref"), "10.*")
-            .Select(v => Path.Combine(v, "ref/net10.0")).Where(Directory.Exists).Max()!;
-        return new CompilerToolchain(path, Path.Combine(sdk, "Roslyn/bincore/csc.dll"), pack, Path.GetFileName(sdk));
-    }
-
     private static WorkerClient Client(string root, PreparedDataCache? cache = null) =>
-        new(InstalledToolchain().DotnetPath, Worker, Path.Combine(root, "workers"), cache);
+        new(InstalledSdk.Toolchain().DotnetPath, Worker, Path.Combine(root, "workers"), cache);
 
     private static ReplayJob Job(string root, string mode)
     {

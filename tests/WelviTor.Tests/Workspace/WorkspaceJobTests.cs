@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Runtime.InteropServices;
 using WelviTor.Data;
 using WelviTor.Engine;
 using WelviTor.Research;
@@ -11,38 +10,14 @@ namespace WelviTor.Tests.Workspace;
 /// <summary>Workflows through WorkspaceService over catalog datasets, a compiled strategy and the real worker.</summary>
 public sealed class WorkspaceJobTests
 {
-    private const string Source = """
-        using WelviTor.Engine;
-        using WelviTor.Strategies;
-        public sealed class Buy : ResearchStrategy
-        {
-            [Parameter(DefaultValue = 1)] public int Qty { get; set; } = 1;
-            [Parameter(DefaultValue = 0)] public int Skip { get; set; }
-            private int seen;
-            public override void OnTrade(ReplayContext context, Trade trade)
-            {
-                if (seen++ == Skip) context.SubmitOrder("AAA", OrderSide.Buy, Qty);
-            }
-        }
-        """;
     private static readonly DateTimeOffset Day = new(2024, 1, 1, 0, 0, 0, TimeSpan.Zero);
-    private static readonly string Dotnet = Path.GetFullPath(Path.Combine(RuntimeEnvironment.GetRuntimeDirectory(), "../../.."));
-    private static readonly string Worker = Path.Combine(AppContext.BaseDirectory, "WelviTor.StrategyWorker.dll");
-    private static readonly Lazy<Task<CompiledStrategy>> Compiled = new(async () =>
-    {
-        string sdk = Directory.GetDirectories(Path.Combine(Dotnet, "sdk")).Where(path => File.Exists(Path.Combine(path, "Roslyn/bincore/csc.dll"))).Max()!;
-        string references = Directory.GetDirectories(Path.Combine(Dotnet, "packs/Microsoft.NETCore.App.Ref"), "10.*").Max() + "/ref/net10.0";
-        var compiled = await new StrategyCompiler(new CompilerToolchain(Path.Combine(Dotnet, "dotnet"), Path.Combine(sdk, "Roslyn/bincore/csc.dll"), references,
-            Path.GetFileName(sdk)), Worker).CompileAsync(Source, "Buy.cs", Directory.CreateTempSubdirectory("welvitor-workspace-compile-").FullName, TimeSpan.FromMinutes(5));
-        Assert.True(compiled.Artifact is not null, compiled.Status + string.Join("\n", compiled.Diagnostics.Select(d => d.Message)));
-        return compiled.Artifact!;
-    });
+    private static readonly Lazy<Task<CompiledStrategy>> Compiled = new(() => InstalledSdk.CompileAsync(InstalledSdk.Buy, "Buy.cs"));
 
     /// <summary>A workspace whose catalog holds two files of hourly AAA trades, two days each, a unit dearer each hour.</summary>
     private static async Task<(WorkspaceService Service, string Root, string[] Ids)> WorkspaceAsync()
     {
         string root = Directory.CreateTempSubdirectory("welvitor-workspace-").FullName;
-        var service = new WorkspaceService(root, new WorkerResearchExecutor(new WorkerClient(Path.Combine(Dotnet, "dotnet"), Worker, Path.Combine(root, "workers"))));
+        var service = new WorkspaceService(root, new WorkerResearchExecutor(new WorkerClient(InstalledSdk.Dotnet, InstalledSdk.Worker, Path.Combine(root, "workers"))));
         var ids = new string[2];
         for (int part = 0; part < 2; part++)
         {
