@@ -1,4 +1,3 @@
-using WelviTor.Strategy;
 using WelviTor.StrategyHost;
 
 namespace WelviTor.Execution;

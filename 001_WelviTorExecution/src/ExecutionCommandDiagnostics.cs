@@ -248,7 +248,7 @@ public static partial class ExecutionCommandDiagnostics
     internal static bool IsConfirmedFinalNoOp(ExecutionIntent value) =>
         value is
         {
-            Kind: ExecutionCommandKind.Modify or ExecutionCommandKind.Cancel,
+            Kind: ExecutionCommandKind.Replace or ExecutionCommandKind.Cancel,
             Status: ExecutionIntentStatus.Rejected,
             ErrorCode: "NotSent",
             CommandDiagnostic:

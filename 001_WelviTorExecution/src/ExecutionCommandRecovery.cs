@@ -106,6 +106,7 @@ public enum ExecutionMarketMode
     Trades,
 }
 
+/// <summary>Identifies the account or position quantity that caused a proposed order to exceed a guard limit.</summary>
 public enum ExecutionRiskField
 {
     MaximumOpenOrders,

@@ -57,4 +57,13 @@ public sealed record ExecutionIntent(
     public string? StrategyInstanceId { get; init; }
 
     public string? StrategyActivationId { get; init; }
+
+    /// <summary>Cancellation of the caller that sends this intent; never persisted.</summary>
+    [JsonIgnore]
+    public CancellationToken Token { get; init; }
+
+    /// <summary>The settled status of an intent whose outcome can no longer change; null while open.</summary>
+    [JsonIgnore]
+    public ExecutionIntentStatus? TerminalKind => Status is ExecutionIntentStatus.Rejected or ExecutionIntentStatus.Reconciled
+        or ExecutionIntentStatus.OperatorResolved or ExecutionIntentStatus.StateRecovered ? Status : null;
 }

@@ -57,9 +57,9 @@ internal static class ExecutionIntentResolutionRules
         // Only a submit request that was Unknown can be settled, and only as not accepted by the
         // broker with both confirmations set; a broker order id is tolerated only when it is a
         // local IBKR identity and the original request is retained.
-        if (resolution.Kind != ExecutionIntentResolutionKind.NotAcceptedByBroker ||
+        if (resolution.Kind != ExecutionIntentResolutionKind.OperatorConfirmedNotAccepted ||
             intent.Status != ExecutionIntentStatus.OperatorResolved ||
-            intent.Kind != ExecutionIntentKind.Submit ||
+            intent.Kind != ExecutionCommandKind.Submit ||
             (intent.BrokerOrderId is not null &&
              (!ExecutionRecoveryReview.IsLocalIbkrIdentity(intent, connection) ||
               resolution.OriginalIntent is null)) ||

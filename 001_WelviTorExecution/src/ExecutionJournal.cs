@@ -23,10 +23,11 @@ internal sealed class ExecutionJournal : IDisposable
         var ownershipPath = Path.Combine(directory, "session.lock");
         ExecutionProtocol.SafePath(path);
         ExecutionProtocol.SafePath(ownershipPath);
-        // FileShare.None holds the workspace for this session; the low word 0x20 or 0x21 is the
-        // sharing or lock violation a second session gets.
+        // FileShare.None holds the workspace for this session; on Windows the low word 0x20 or 0x21
+        // is the sharing or lock violation a second session gets, elsewhere the lock's EWOULDBLOCK
+        // (11 on Linux, 35 on macOS).
         try { ownership = new FileStream(ownershipPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
-        catch (IOException exception) when ((exception.HResult & 0xFFFF) is 0x20 or 0x21) { throw new ExecutionJournalInUseException(); }
+        catch (IOException exception) when (OperatingSystem.IsWindows() ? (exception.HResult & 0xFFFF) is 0x20 or 0x21 : exception.HResult is 11 or 35) { throw new ExecutionJournalInUseException(); }
         try
         {
             Data = File.Exists(path) ? Read() : new(1, null, []);

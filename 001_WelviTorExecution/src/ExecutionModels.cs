@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using WelviTor.Strategy;
 
 namespace WelviTor.Execution;
 
@@ -65,7 +64,7 @@ public sealed record ExecutionSnapshot(
 }
 
 /// <summary>Expected failure reported to the UI without losing non-terminal order state.</summary>
-public sealed class ExecutionException(string code, string message) : InvalidOperationException(message)
+public sealed class ExecutionException(string code, string message, Exception? innerException = null) : InvalidOperationException(message, innerException)
 {
     /// <summary>Stable machine-readable code.</summary>
     public string Code { get; } = code;
@@ -83,5 +82,5 @@ public sealed class ExecutionException(string code, string message) : InvalidOpe
     public ExecutionRiskViolation? RiskViolation { get; init; }
 
     /// <summary>Redacted precise broker or service command outcome when one was confirmed.</summary>
-    public ExecutionCommandDiagnostic? CommandDiagnostic { get; init; }
+    public ExecutionCommandDiagnostic? CommandDiagnostic { get; set; }
 }

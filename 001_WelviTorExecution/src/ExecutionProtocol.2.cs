@@ -4,9 +4,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Net.WebSockets;
 using System.Text.Json;
-using WelviTor.Broker.Ibkr;
-using WelviTor.Engine.Execution;
-using WelviTor.Market;
 
 namespace WelviTor.Execution;
 
@@ -62,7 +59,7 @@ public static class ExecutionReadinessScope
         // symbols of the current action are added to them.
         var strategy = snapshot.StrategyInstances
             .Where(strategy =>
-                strategy.State == ExecutionCommandState.Accepted &&
+                strategy.State == ExecutionStrategyInstanceState.Running &&
                 strategy.ScheduleStatus is null)
             .SelectMany(strategy => strategy.Symbols)
             .Concat(prospectiveSymbols);
@@ -74,8 +71,7 @@ public static class ExecutionReadinessScope
             .Concat(snapshot.Broker?.Orders.Select(order => order.Symbol) ?? [])
             .Concat(snapshot.Intents
                 .Where(intent =>
-                    intent.Status is ExecutionIntentStatus.Submitted
-                        or ExecutionIntentStatus.Accepted
+                    intent.Status is ExecutionIntentStatus.Acknowledged
                         or ExecutionIntentStatus.Unknown)
                 .Select(intent => intent.Order.Symbol));
         return RequiredSymbols(snapshot.Connection, strategy, exposure);

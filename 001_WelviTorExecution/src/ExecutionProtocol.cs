@@ -78,13 +78,13 @@ public static class ExecutionProtocol {
         return scope.OrderBy(s=>s,StringComparer.Ordinal).ToArray();}
     /// <summary>
     /// FX spot IOC orders always use the base tick. Otherwise an order-specific tick wins, then the
-    /// first band whose upper bound is at or above the price, then the base tick. Example: bands
+    /// first band that contains the price (its upper bound is inclusive unless marked exclusive), then the base tick. Example: bands
     /// (1, 0.0001) and (10, 0.01) give 0.01 for a price of 5, and a price of 12 falls back to
     /// PriceTickSize.
     /// </summary>
-    internal static decimal PriceTick(ExecutionInstrument instrument,decimal price,TimeInForce duration,bool stop)
-        => instrument.AssetType=="FxSpot" && duration==TimeInForce.ImmediateOrCancel ? instrument.PriceTickSize
-            : (stop ? instrument.StopPriceTickSize : instrument.LimitPriceTickSize) ?? instrument.PriceTickBands?.FirstOrDefault(b=>price<=b.HighPrice)?.TickSize ?? instrument.PriceTickSize;
+    internal static decimal PriceTick(ExecutionInstrument instrument,decimal price,TimeInForce duration=TimeInForce.Day,bool stop=false)
+        => instrument.AssetType=="FxSpot" && duration==TimeInForce.Ioc ? instrument.PriceTickSize
+            : (stop ? instrument.StopPriceTickSize : instrument.LimitPriceTickSize) ?? instrument.PriceTickBands?.FirstOrDefault(b=>b.Contains(price))?.TickSize ?? instrument.PriceTickSize;
     /// <summary>
     /// Accepts exactly three ASCII letters A to Z and does not check the code against a currency
     /// list.
@@ -98,13 +98,13 @@ public static class ExecutionProtocol {
     internal static void Order(ExecutionOrder order,ExecutionConnection connection,bool allowMissingTerminalPrices=false){
         // SingleOrDefault throws if a symbol is mapped twice. Connection validation prevents this
         // by rejecting duplicate symbols.
-        var instrument=connection.Instruments.SingleOrDefault(i=>i.Symbol==order.Symbol)??throw Error("Risk","The order symbol is not mapped.");if(!Enum.IsDefined(order.Side)||!Enum.IsDefined(order.Type)||!Enum.IsDefined(order.TimeInForce))throw Error("UnsupportedOrder","Undefined order type or duration.");if(order.TimeInForce==TimeInForce.GoodTillDate)throw Error("UnsupportedOrder","Explicit good-till-date convenience orders are not supported by this live adapter contract. No command was queued. Omit the convenience expiry or use a verified broker duration mapping.");
+        var instrument=connection.Instruments.SingleOrDefault(i=>i.Symbol==order.Symbol)??throw Error("Risk","The order symbol is not mapped.");if(!Enum.IsDefined(order.Side)||!Enum.IsDefined(order.Type)||!Enum.IsDefined(order.TimeInForce))throw Error("UnsupportedOrder","Undefined order type or duration.");if(order.TimeInForce==TimeInForce.Gtd)throw Error("UnsupportedOrder","Explicit good-till-date convenience orders are not supported by this live adapter contract. No command was queued. Omit the convenience expiry or use a verified broker duration mapping.");
         bool price=order.Type is OrderType.Limit or OrderType.StopLimit,stop=order.Type is OrderType.Stop or OrderType.StopLimit;
         // Prices must be exact multiples of their tick, and no rounding is applied. For example,
         // 10.005 with a 0.01 tick is rejected. allowMissingTerminalPrices only lets a required
         // price be absent, never an unexpected one be present.
         if(order.Quantity<=0)throw Error("Risk",ExecutionQuantityRules.Issue(instrument,order.Quantity)!);if(!price&&order.LimitPrice.HasValue||price&&!order.LimitPrice.HasValue&&!allowMissingTerminalPrices||!stop&&order.StopPrice.HasValue||stop&&!order.StopPrice.HasValue&&!allowMissingTerminalPrices||order.LimitPrice is decimal value&&(value<=0||value%PriceTick(instrument,value,order.TimeInForce,false)!=0)||order.StopPrice is decimal exact&&(exact<=0||exact%PriceTick(instrument,exact,order.TimeInForce,true)!=0))throw Error("Risk","Order price is invalid, missing, unexpected or off step. This live execution release supports positive-price contracts only.");
-        if((order.TimeInForce is not TimeInForce.Day&&order.ExpiresAt.HasValue)||(order.TimeInForce==TimeInForce.ImmediateOrCancel&&stop))throw Error("UnsupportedOrder","Only Day accepts explicit expiry, and stop orders cannot use IOC.");
+        if((order.TimeInForce is not TimeInForce.Day&&order.ExpiresAt.HasValue)||(order.TimeInForce==TimeInForce.Ioc&&stop))throw Error("UnsupportedOrder","Only Day accepts explicit expiry, and stop orders cannot use IOC.");
         // Expiry must be UTC, have whole minutes (600000000 ticks) and have an exchange zone.
         // Times that are ambiguous or skipped in that zone are rejected so the local wall time
         // stays unique.
@@ -152,6 +152,7 @@ public static class ExecutionQuantityRules {
     /// </summary>
     private static string Number(decimal value)=>value.ToString("0.############################",CultureInfo.InvariantCulture);
 }
+#if EXECUTION_LEGACY_MODELS // older copies; the built ones stand in ExecutionInstrumentDiscovery.cs, LiveMarket*.cs and ExecutionModels.cs
 public static class ExecutionInstrumentCapabilities {
     /// <summary>
     /// Lightspeed mappings are limited to stocks, and IBKR also accepts FX spot, dated futures and
@@ -170,3 +171,4 @@ public sealed record LiveMarketSnapshot{public bool Connected;public long Commit
 /// message.
 /// </summary>
 public sealed class ExecutionException(string code,string message):Exception(message){public string Code{get;}=code;}
+#endif

@@ -9,7 +9,7 @@ public static class ExecutionRecoveryReview
     /// got one that is only the local client-and-order pair for this connection.
     /// </summary>
     public static bool CanReview(ExecutionIntent intent, ExecutionConnection connection)
-        => intent.Kind == ExecutionRequestKind.Submit
+        => intent.Kind == ExecutionCommandKind.Submit
             && intent.Status == ExecutionIntentStatus.Unknown
             && intent.Resolution is null
             && (intent.BrokerOrderId is null || IsLocalIbkrIdentity(intent, connection));
@@ -26,7 +26,7 @@ public static class ExecutionRecoveryReview
                 + "The original request and its recorded status remain in the audit record.";
         if (intent.Status != ExecutionIntentStatus.Unknown)
             return "Only an Unknown submission can be reviewed for non-acceptance.";
-        if (intent.Kind != ExecutionRequestKind.Submit)
+        if (intent.Kind != ExecutionCommandKind.Submit)
             return
                 $"Manual non-acceptance review is unavailable for "
                 + $"{intent.Kind} requests on existing orders. Studio needs the broker's "

@@ -1,16 +1,5 @@
 namespace WelviTor.Execution;
 
-/// <summary>Identifies the account or position quantity that caused a proposed order to exceed a guard limit.</summary>
-public enum ExecutionRiskField
-{
-    /// <summary>
-    /// Values are explicit so the numeric codes stay stable if members are reordered or persisted.
-    /// </summary>
-    OpenOrders = 0,
-    OrdersPerSecond = 1,
-    PositionQuantity = 2
-}
-
 /// <summary>Describes a deterministic, read-only projection of position exposure for one instrument.</summary>
 public sealed record ExecutionPositionExposure(
     string Symbol,

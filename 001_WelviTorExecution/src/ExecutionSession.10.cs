@@ -8,7 +8,7 @@ namespace WelviTor.Execution;
 
 public sealed partial class ExecutionSession : IAsyncDisposable
 {
-    public async Task UpdateStrategyCodeAsync(string id, StrategyDefinition copy, StrategyCodeUpdate update, string expectedSourceKey, string expectedActivationId, CancellationToken cancellationToken)
+    private async Task UpdateStrategyCodeAsync(string id, ExecutionStrategyInstanceDefinition copy, StrategyUpdate update, string expectedSourceKey, string expectedActivationId, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
         RequireArmed();
@@ -58,7 +58,7 @@ public sealed partial class ExecutionSession : IAsyncDisposable
         return await Send(Prepare(new ExecutionCommand(idempotencyKey, ExecutionCommandKind.Cancel, FromBroker(current), brokerOrderId)), cancellationToken).ConfigureAwait(false);
     }
 
-    async Task<BrokerSnapshot> ReconcileAsync(CancellationToken token)
+    async Task<BrokerSnapshot> GetCompleteSnapshotAsync(CancellationToken token)
     {
         HashSet<long> ownedTerminalRequests = OwnedTerminalEvidenceRequests();
         IExecutionScopedReconciliation? scoped = broker as IExecutionScopedReconciliation;

@@ -54,7 +54,7 @@ public sealed partial class ExecutionSession : IAsyncDisposable
             if (lifecycleFills.Count >= MaximumLifecycleIdentities)
                 throw LifecycleError("The activation reached its observed execution identity bound.");
             lifecycleFills.Add(fill.FillId, fill);
-            QueueLifecycle(new StrategyFill(new StrategyEventStamp(StrategyEventSource.BrokerLifecycle, observedUtc, fill.TimestampUtc, null, intent.LocalOrderId, fill.BrokerOrderId, fill.FillId), fill.Symbol, fill.Side, fill.Quantity, fill.Price, fill.Commission, null, null));
+            QueueLifecycle(new StrategyFill(new StrategyEventStamp(StrategyEventSource.BrokerReconciliation, observedUtc, fill.TimestampUtc, null, intent.LocalOrderId, fill.BrokerOrderId, fill.FillId), fill.Symbol, fill.Side, fill.Quantity, fill.Price, fill.Commission, null, null));
         }
         // Open orders take precedence: history rows are kept only for broker ids absent from the
         // open list, and the sort by id makes event order independent of snapshot order.
@@ -88,7 +88,7 @@ public sealed partial class ExecutionSession : IAsyncDisposable
                 if (current == StrategyOrderUpdateKind.PartiallyFilled && (order.FilledQuantity is not { } partialQuantity || partialQuantity <= 0 || partialQuantity >= order.Quantity)
                     || current == StrategyOrderUpdateKind.Filled && order.FilledQuantity is { } filledQuantity && filledQuantity != order.Quantity)
                     throw ExecutionProtocol.Error("LifecycleConflict", "An observed order status contradicts its cumulative fill quantity.");
-                var priorTerminal = previousKind is StrategyOrderUpdateKind.Canceled or StrategyOrderUpdateKind.Rejected or StrategyOrderUpdateKind.Expired or StrategyOrderUpdateKind.Filled;
+                var priorTerminal = previousKind is StrategyOrderUpdateKind.Cancelled or StrategyOrderUpdateKind.Rejected or StrategyOrderUpdateKind.Expired or StrategyOrderUpdateKind.Filled;
                 if (priorTerminal)
                 {
                     // Once terminal, an order emits nothing more, and a snapshot reporting another
@@ -100,12 +100,12 @@ public sealed partial class ExecutionSession : IAsyncDisposable
                 // Any broker-side change to an open order is reported as OpenStateObserved; an
                 // unchanged Working state, or a PartiallyFilled state with the same fill, emits no
                 // event.
-                if (previous is not null && FromBroker(previous) != FromBroker(order) && current is StrategyOrderUpdateKind.Working or StrategyOrderUpdateKind.PartiallyFilled)
-                    current = StrategyOrderUpdateKind.OpenStateObserved;
-                else if (current == previousKind && (current == StrategyOrderUpdateKind.Working || current == StrategyOrderUpdateKind.PartiallyFilled && previous!.FilledQuantity == order.FilledQuantity))
+                if (previous is not null && FromBroker(previous) != FromBroker(order) && current is StrategyOrderUpdateKind.Accepted or StrategyOrderUpdateKind.PartiallyFilled)
+                    current = StrategyOrderUpdateKind.Acknowledged;
+                else if (current == previousKind && (current == StrategyOrderUpdateKind.Accepted || current == StrategyOrderUpdateKind.PartiallyFilled && previous!.FilledQuantity == order.FilledQuantity))
                     continue;
                 if (current is not null)
-                    QueueLifecycle(new StrategyOrderUpdate(new StrategyEventStamp(StrategyEventSource.BrokerLifecycle, observedUtc, LocalEventUtc: null, LocalSequence: null, LocalOrderId: intent.LocalOrderId, BrokerOrderId: order.BrokerOrderId, BrokerFillId: null), current.Value, order.Symbol, order.Side, order.Type, order.Quantity, order.FilledQuantity, order.LimitPrice, order.StopPrice, order.TimeInForce, order.ExpiresAt, null, "Observed broker state; individual execution history may be incomplete."));
+                    QueueLifecycle(new StrategyOrderUpdate(new StrategyEventStamp(StrategyEventSource.BrokerReconciliation, observedUtc, OccurredAt: null, EventOrdinal: null, LocalOrderId: intent.LocalOrderId, BrokerOrderId: order.BrokerOrderId, BrokerFillId: null), current.Value, order.Symbol, order.Side, order.Type, order.Quantity, order.FilledQuantity, order.LimitPrice, order.StopPrice, order.TimeInForce, order.ExpiresAt, null, "Observed broker state; individual execution history may be incomplete."));
             }
         }
 
@@ -124,7 +124,7 @@ public sealed partial class ExecutionSession : IAsyncDisposable
                 continue;
             // Going from 5 to -3 is a Reversed update; going from 5 to 2 is a Changed update.
             var kind = oldQuantity == decimal.Zero ? StrategyPositionUpdateKind.Opened : newQuantity == decimal.Zero ? StrategyPositionUpdateKind.Closed : Math.Sign(oldQuantity) != Math.Sign(newQuantity) ? StrategyPositionUpdateKind.Reversed : StrategyPositionUpdateKind.Changed;
-            QueueLifecycle(new StrategyPositionUpdate(new StrategyEventStamp(StrategyEventSource.BrokerLifecycle, observedUtc, LocalEventUtc: null, LocalSequence: null, LocalOrderId: null, BrokerOrderId: null, BrokerFillId: null), kind, symbol, oldQuantity, newQuantity, previous?.AveragePrice, observed?.AveragePrice, StrategyPositionCause.ExternalOrObserved));
+            QueueLifecycle(new StrategyPositionUpdate(new StrategyEventStamp(StrategyEventSource.BrokerReconciliation, observedUtc, OccurredAt: null, EventOrdinal: null, LocalOrderId: null, BrokerOrderId: null, BrokerFillId: null), kind, symbol, oldQuantity, newQuantity, previous?.AveragePrice, observed?.AveragePrice, StrategyPositionCause.AccountReconciliation));
         }
         // The stored positions are replaced, not merged, so a symbol dropped by the broker is
         // Closed once and then forgotten.

@@ -68,7 +68,7 @@ public sealed partial class ExecutionSession : IAsyncDisposable
                 // An invalidated instrument pauses the affected strategies until
                 // a new valid observation arrives; the record is not delivered.
                 foreach (StrategySlot slot in RunningSlots().Where(slot =>
-                    slot.Strategy is IPriceReactiveStrategy && slot.WaitingForQuotes is null))
+                    slot.Strategy is IReplayStrategy && slot.WaitingForQuotes is null))
                     PauseForQuotes(slot, missing + ": quote or trading status unavailable.");
                 continue;
             }
@@ -162,7 +162,7 @@ public sealed partial class ExecutionSession : IAsyncDisposable
                     // Provider nanosecond stamps are divided by 100 to get .NET ticks. For
                     // example, 1,500 ns becomes 15 ticks. The checked cast throws rather than
                     // wrapping on values beyond the long range.
-                    if (marketFeed.Mode == ExecutionMarketMode.Level1) await DeliverEvent(new WelviTor.Engine.Quote(quote.ObservedUtc, quote.Source.Symbol, checked(ordinal + 1), quote.Bid, quote.Ask, quote.BidSize, quote.AskSize) { ReceivedUtc = quote.ReceivedUtc, ProviderEventUtc = System.DateTimeOffset.UnixEpoch.AddTicks(checked((long)(quote.EventNanoseconds / 100))), ProviderReceivedUtc = System.DateTimeOffset.UnixEpoch.AddTicks(checked((long)(quote.ReceiveNanoseconds / 100))), ProviderSentUtc = System.DateTimeOffset.UnixEpoch.AddTicks(checked((long)(quote.SendNanoseconds / 100))) }, token).ConfigureAwait(false);
+                    if (marketFeed.Mode == ExecutionMarketMode.Quotes) await DeliverEvent(new WelviTor.Engine.Quote(quote.ObservedUtc, quote.Source.Symbol, checked(ordinal + 1), quote.Bid, quote.Ask, quote.BidSize, quote.AskSize) { ReceivedUtc = quote.ReceivedUtc, ProviderEventUtc = System.DateTimeOffset.UnixEpoch.AddTicks(checked((long)(quote.EventNanoseconds / 100))), ProviderReceivedUtc = System.DateTimeOffset.UnixEpoch.AddTicks(checked((long)(quote.ReceiveNanoseconds / 100))), ProviderSentUtc = System.DateTimeOffset.UnixEpoch.AddTicks(checked((long)(quote.SendNanoseconds / 100))) }, token).ConfigureAwait(false);
                     else await DeliverCurrent(new BrokerQuote(quote.Source.Symbol, quote.Bid, quote.Ask, quote.ObservedUtc, false, true), token).ConfigureAwait(false);
                 }
             }
@@ -256,7 +256,7 @@ public sealed partial class ExecutionSession : IAsyncDisposable
             // NotSent and RateLimit are kept only when the diagnostic proves that no request went
             // out. These are the codes that make the intent reusable above; every other rejection
             // becomes BrokerRejected.
-            ExecutionIntent updated = intent with { BrokerOrderId = result.BrokerOrderId ?? intent.BrokerOrderId, Status = result.Unknown ? ExecutionIntentStatus.Unknown : result.Accepted ? ExecutionIntentStatus.Accepted : ExecutionIntentStatus.Rejected, ErrorCode = result.Unknown ? "Unknown" : result.Accepted ? null : result.ErrorCode == "NotSent" && result.CommandDiagnostic?.Stage == ExecutionCommandFailureStage.BeforeRequest ? "NotSent" : result.ErrorCode == "RateLimit" && ExecutionCommandDiagnostics.IsSaxoRateLimitRejection(result.CommandDiagnostic) ? "RateLimit" : "BrokerRejected", CommandDiagnostic = ExecutionCommandDiagnostics.Safe(result.CommandDiagnostic, connection.Provider), Timing = result.Timing };
+            ExecutionIntent updated = intent with { BrokerOrderId = result.BrokerOrderId ?? intent.BrokerOrderId, Status = result.Unknown ? ExecutionIntentStatus.Unknown : result.Accepted ? ExecutionIntentStatus.Acknowledged : ExecutionIntentStatus.Rejected, ErrorCode = result.Unknown ? "Unknown" : result.Accepted ? null : result.ErrorCode == "NotSent" && result.CommandDiagnostic?.Stage == ExecutionCommandFailureStage.BeforeRequest ? "NotSent" : result.ErrorCode == "RateLimit" && ExecutionCommandDiagnostics.IsSaxoRateLimitRejection(result.CommandDiagnostic) ? "RateLimit" : "BrokerRejected", CommandDiagnostic = ExecutionCommandDiagnostics.Safe(result.CommandDiagnostic, connection.Provider), Timing = result.Timing };
             PersistIntent(updated);
             // A rejected request is not a working order. Only the strategy
             // that made this decision is stopped or paused.

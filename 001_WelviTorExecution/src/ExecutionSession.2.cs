@@ -9,7 +9,7 @@ public sealed partial class ExecutionSession : IAsyncDisposable
 {
     private async Task Refresh(CancellationToken token, bool notifyStrategies = true, Action? onReadCompleted = null, BrokerSnapshot? confirmedOrderSnapshot = null)
     {
-        BrokerSnapshot complete = await broker.GetCompleteSnapshotAsync(token);
+        BrokerSnapshot complete = await GetCompleteSnapshotAsync(token);
         // The confirmed order snapshot, when given, replaces only the order set used for fill
         // differences, display fills and invoker reconciliation; positions, validation and the
         // stored observation always come from the complete read.
@@ -19,34 +19,33 @@ public sealed partial class ExecutionSession : IAsyncDisposable
         onReadCompleted?.Invoke();
         ValidateSnapshot(complete);
         // A different account behind the same connection is an error, not a refresh.
-        if (!connection!.Equals(complete.Account)) throw ExecutionProtocol.Error("Account", "The broker account changed while connected.");
-        SignalStrategy[] invokerChanges = QueueFills(
-            FillLifecycle.QueueDifferences(observed?.Orders ?? [], validated.Orders),
-            observed?.Positions,
-            complete.Positions);
-        MapDisplayFills(validated);
-        // The previous observation must be read by QueueFills before it is replaced here.
+        if (complete.Account.AccountKey != connection!.AccountKey) throw ExecutionProtocol.Error("Account", "The broker account changed while connected.");
+        displayFills = displayFillArchive.Observe(connection, validated);
         observed = complete;
-        // The reconciliation time only moves when the snapshot is complete and shows open orders,
-        // or shows any orders while a runtime exists.
-        if (observed.Complete && (observed.OpenOrderCount > 0 ||
-            (runtime is not null && observed.Orders.Length > 0)))
+        // A validated complete read is what makes the broker's observations usable again.
+        brokerObservationsHealthy = true;
+        SettleIntents(validated);
+        // The reconciliation time only moves when the snapshot is complete.
+        if (observed.Complete)
             reconciledAt = clock.GetTimestamp();
-        RefreshStrategyEvidenceAfterRead();
-        UpdateLiveMarketRecord();
+        // Each completed read is new account evidence for strategies waiting on a reconciliation.
+        accountReconciliationSequence++;
         // Published once before strategies run so handlers see the new account state, then again
-        // after invokers are reconciled.
+        // after their lifecycle views are folded.
         Publish();
-        if (notifyStrategies)
-            foreach (SignalStrategy strategy in invokerChanges)
-                await RunStrategy(strategy,
-                    strategy.Context is WelviTor.Engine.ReplayContext replay
-                        ? replay.HandleOrderUpdateAsync
-                        : null,
-                    token,
-                    EventLogKind.Warning);
-        await ReconcileStrategyInvokersAsync(validated, token);
-        RefreshStrategyReadinessAfterInvokers();
+        if (notifyStrategies && state == ExecutionState.Armed)
+        {
+            var owner = currentSlot;
+            try
+            {
+                foreach (var slot in RunningSlots().Where(s => s.Lifecycle is not null))
+                {
+                    currentSlot = slot;
+                    await RefreshLifecycleAsync(validated, token).ConfigureAwait(false);
+                }
+            }
+            finally { currentSlot = owner; }
+        }
         Publish();
     }
 
@@ -307,7 +306,7 @@ public sealed partial class ExecutionSession : IAsyncDisposable
     private void FreshForObservation()
     {
         FreshAccount();
-        ValidateLiveReady([], realtimeRequired: true);
+        ValidateLiveReady([], scheduledObservation: true);
     }
 
     private void FreshAccount()
@@ -316,8 +315,8 @@ public sealed partial class ExecutionSession : IAsyncDisposable
         // reconciliation is too old, or the capture time is in the future or too old.
         if (observed is null || (risk is null && !directTrading ||
             clock.GetElapsedTime(reconciledAt).TotalMilliseconds > MaximumReconcileAgeMilliseconds ||
-            (clock.GetUtcNow() - observed.CapturedUtc).TotalMilliseconds is < 0 or
-                > MaximumReconcileAgeMilliseconds))
+            (clock.GetUtcNow() - observed.CapturedUtc).TotalMilliseconds is var age && (age < 0 ||
+                age > MaximumReconcileAgeMilliseconds)))
             throw ExecutionProtocol.Error("Stale",
                 $"Broker reconciliation is stale. {(observed is null ? "No complete broker account snapshot is available." : risk is null && !directTrading ? "No account risk limits are armed." : string.Create(CultureInfo.InvariantCulture, $"Snapshot captured: {observed.CapturedUtc:O}; checked: {clock.GetUtcNow():O}; snapshot age: {(clock.GetUtcNow() - observed.CapturedUtc).TotalMilliseconds:F0} ms; time since full reconciliation: {clock.GetElapsedTime(reconciledAt).TotalMilliseconds:F0} ms; account-age limit: {MaximumReconcileAgeMilliseconds} ms."))} This is broker account freshness, not market quote freshness. Reconcile the account; no uncertain request is resent.");
     }

@@ -87,9 +87,9 @@ public sealed partial class ExecutionSession : IAsyncDisposable
                         InvokeStrategy(() => aware?.BindContext(context), nameof(IStrategyContextAware.BindContext));
                         switch (notification)
                         {
-                            case StrategyOrderUpdate update: InvokeStrategy(() => participant.OnOrderUpdate(update), nameof(IStrategyLifecycle.OnOrderUpdate)); break;
-                            case StrategyFill fill: InvokeStrategy(() => participant.OnFill(fill), nameof(IStrategyLifecycle.OnFill)); break;
-                            case StrategyPositionUpdate update: InvokeStrategy(() => participant.OnPositionChanged(update), nameof(IStrategyLifecycle.OnPositionChanged)); break;
+                            case StrategyOrderUpdate update: InvokeStrategy(() => participant.OnOrderUpdate(context, update), nameof(IStrategyLifecycle.OnOrderUpdate)); break;
+                            case StrategyFill fill: InvokeStrategy(() => participant.OnFill(context, fill), nameof(IStrategyLifecycle.OnFill)); break;
+                            case StrategyPositionUpdate update: InvokeStrategy(() => participant.OnPositionChanged(context, update), nameof(IStrategyLifecycle.OnPositionChanged)); break;
                             default: throw ExecutionProtocol.Error("Lifecycle", "An unsupported lifecycle notification was queued.");
                         }
                     }
@@ -119,7 +119,7 @@ public sealed partial class ExecutionSession : IAsyncDisposable
                 // An acknowledgement or rejection goes back to the strategy only for commands it
                 // placed through the lifecycle interface.
                 if (lifecycle is not null && lifecycleCommands.TryGetValue(intent.LocalOrderId, out var id))
-                    QueueLifecycle(CommandNotification(result, id, StrategyEventSource.ExecutionLifecycle, result.Status == ExecutionIntentStatus.Rejected ? StrategyOrderUpdateKind.Rejected : StrategyOrderUpdateKind.Acknowledged));
+                    QueueLifecycle(CommandNotification(result, id, StrategyEventSource.LocalIntent, result.Status == ExecutionIntentStatus.Rejected ? StrategyOrderUpdateKind.Rejected : StrategyOrderUpdateKind.Acknowledged));
                 // This check runs after the notification is queued, so the strategy still learns
                 // the command's outcome when a deferred market failure ends the drain.
                 ThrowDeferredMarketFailure();

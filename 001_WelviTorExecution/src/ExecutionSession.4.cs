@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 using WelviTor.Engine;
 using WelviTor.Research;
 using WelviTor.StrategyHost;
-using StrategyDefinition = WelviTor.Engine.StrategyDefinition;
+using StrategyDefinition = WelviTor.Execution.ExecutionStrategyInstanceDefinition;
 namespace WelviTor.Execution;
 
 /// <summary>Deterministic session state, including replay of external-looking order and event records.</summary>
@@ -181,7 +181,7 @@ public sealed partial class ExecutionSession : IAsyncDisposable
             // Only one change per order may be in flight. A pending cancel blocks everything. A
             // pending replace blocks further replaces but still allows a cancel.
             if (IntentIndex.Pending.Concat(queued).Any(i => i.BrokerOrderId == command.BrokerOrderId &&
-                (i.Kind == ExecutionCommandKind.Cancel || (command.Kind != ExecutionCommandKind.Cancel && i.Kind == ExecutionCommandKind.Replace)) && i.Status is ExecutionIntentStatus.Recorded or ExecutionIntentStatus.Submitting or ExecutionIntentStatus.Unknown))
+                (i.Kind == ExecutionCommandKind.Cancel || (command.Kind != ExecutionCommandKind.Cancel && i.Kind == ExecutionCommandKind.Replace)) && i.Status is ExecutionIntentStatus.Prepared or ExecutionIntentStatus.Unknown))
                 throw ExecutionProtocol.Error("Unresolved", "Reconcile the previous change before changing this order again.");
         }
         // Cancellation is left out of this cap, so exposure can always be reduced.
@@ -189,7 +189,7 @@ public sealed partial class ExecutionSession : IAsyncDisposable
             throw ExecutionProtocol.Error("OutstandingRequests", "The unresolved execution request limit has been reached. Reconcile outstanding requests before adding or replacing orders. Cancellation remains available.");
         // The order is copied so that later changes by the caller don't reach the recorded intent.
         return new(nextId = checked(nextId + 1), command.IdempotencyKey, command.Kind, command.Order with { },
-            command.BrokerOrderId, ExecutionIntentStatus.Recorded, null, clock.GetUtcNow().ToUniversalTime())
+            command.BrokerOrderId, ExecutionIntentStatus.Prepared, null, clock.GetUtcNow().ToUniversalTime())
         { IsManual = command.IsManual, PositionClose = command.PositionClose,
             StrategyInstanceId = callbackThread == 0 ? null : currentSlot.Id,
             StrategyActivationId = callbackThread == 0 ? null : currentSlot.ActivationId,
@@ -247,8 +247,8 @@ public sealed partial class ExecutionSession : IAsyncDisposable
     }
     private List<ExecutionOrder> ReservedOrders(ExecutionCommand? incoming = null)
     {
-        var unresolved = IntentIndex.Pending.Concat(queued).Where(i => i.Status is ExecutionIntentStatus.Submitting or ExecutionIntentStatus.SubmittedUncertain or ExecutionIntentStatus.Unknown ||
-            (i.Status == ExecutionIntentStatus.Broker && i.BrokerAdoptionRequired && i.BrokerOrderId is not null)).ToArray();
+        var unresolved = IntentIndex.Pending.Concat(queued).Where(i => i.Status is ExecutionIntentStatus.Prepared or ExecutionIntentStatus.Unknown ||
+            false).ToArray();
         // If a pending order change has no broker order left to match, the exposure it would add
         // can't be bounded, so every risk check fails until terminal reconciliation.
         if (unresolved.Any(u => u.Kind != ExecutionCommandKind.Cancel && !observed.Orders.Any(o => o.BrokerOrderId == u.BrokerOrderId)))
@@ -266,8 +266,8 @@ public sealed partial class ExecutionSession : IAsyncDisposable
             // A successor order ID represents the unknown/manual portion; do not count the original twice.
             foreach (var u in unresolved.Where(u => u.BrokerOrderId == order.BrokerOrderId && ReferenceEquals(u, unresolved.LastOrDefault(x => x.BrokerOrderId == order.BrokerOrderId) ??
                     (incoming is null || incoming.Kind != ExecutionCommandKind.Replace || incoming.BrokerOrderId != order.BrokerOrderId ? u : null))))
-                remaining = Combine(remaining, Reserve(u.Order, ref filled));
-            if (incoming?.Kind == ExecutionCommandKind.Replace && incoming.BrokerOrderId == order.BrokerOrderId) remaining = Combine(remaining, Reserve(incoming.Order, ref filled));
+                remaining = Widen(remaining, Reserve(u.Order, ref filled));
+            if (incoming?.Kind == ExecutionCommandKind.Replace && incoming.BrokerOrderId == order.BrokerOrderId) remaining = Widen(remaining, Reserve(incoming.Order, ref filled));
             reserved.Add(remaining);
         }
         // An unresolved change whose broker order is missing is reserved in full. Non-cancel
@@ -306,7 +306,7 @@ public sealed partial class ExecutionSession : IAsyncDisposable
         bool absoluteViolation = maximum > limits.MaximumAbsolutePosition || minimum < -limits.MaximumAbsolutePosition;
         if (!shortViolation && !absoluteViolation) return;
         // Prefer the explicit account-regime cause if both fixed limits are breached; details expose every input.
-        var field = shortViolation ? ExecutionRiskField.AllowShortPositions : ExecutionRiskField.MaximumAbsolutePosition;
+        var field = shortViolation ? ExecutionRiskField.AllowShort : ExecutionRiskField.MaximumAbsolutePosition;
         var exposure = new ExecutionPositionExposure(symbol, position, buys, sells, minimum, maximum, limits.MaximumAbsolutePosition, limits.AllowShort);
         var cause = shortViolation ? "Allow short positions is off; reserved sell orders could create a short position." :
             "Absolute position limit exceeded by the worst-case reserved order exposure.";

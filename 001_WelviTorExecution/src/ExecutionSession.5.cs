@@ -92,9 +92,9 @@ public sealed partial class ExecutionSession : IAsyncDisposable
                             QueueLifecycle(CommandNotification(
                                 answer,
                                 context,
-                                StrategyEventSource.LocalSimulation,
+                                StrategyEventSource.LocalIntent,
                                 answer.Status == ExecutionIntentStatus.Rejected
-                                    ? StrategyOrderUpdateKind.SubmitRejected
+                                    ? StrategyOrderUpdateKind.Rejected
                                     : StrategyOrderUpdateKind.Acknowledged));
                         }
 
@@ -183,13 +183,7 @@ public sealed partial class ExecutionSession : IAsyncDisposable
         }
 
         var positions = observed.Positions
-            .Select(position => new PositionSnapshot(
-                position.Symbol,
-                position.Quantity,
-                position.AverageCost,
-                position.MarketPrice,
-                position.MarketValue,
-                position.UnrealizedPnl))
+            .Select(Research)
             .ToArray();
 
         return new PortfolioSnapshot(
@@ -748,9 +742,9 @@ public sealed partial class ExecutionSession : IAsyncDisposable
                             q => q.Source.Symbol == pair.Key);
                         return now is null ||
                                (then is not null &&
-                                (now.Timestamp > then.Timestamp ||
-                                 now.PublisherTimestamp >
-                                 then.PublisherTimestamp ||
+                                (now.ReceivedUtc > then.ReceivedUtc ||
+                                 now.ObservedUtc >
+                                 then.ObservedUtc ||
                                  now.Bid != then.Bid ||
                                  now.Ask != then.Ask ||
                                  now.BidSize != then.BidSize ||

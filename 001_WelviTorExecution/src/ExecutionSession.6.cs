@@ -34,7 +34,7 @@ public sealed partial class ExecutionSession : IAsyncDisposable
         };
         journal.Save(journal.Data with { Intents = journal.Data.Intents.Concat([rejected]).ToArray() });
         if (notifyLifecycle && lifecycle is not null && lifecycleCommands.TryGetValue(intent.LocalOrderId, out var lifecycleHandle))
-            QueueLifecycle(CommandNotification(rejected, lifecycleHandle, StrategyEventSource.CommandSubmission, StrategyOrderUpdateKind.Rejected));
+            QueueLifecycle(CommandNotification(rejected, lifecycleHandle, StrategyEventSource.LocalIntent, StrategyOrderUpdateKind.Rejected));
     }
 
     private void RejectUnsentQuoteCommands()
@@ -219,7 +219,7 @@ public sealed partial class ExecutionSession : IAsyncDisposable
                                 foreach (var slot in RunningSlots())
                                 {
                                     currentSlot = slot;
-                                    await ObserveLifecycle(observed, CancellationToken.None);
+                                    await RefreshLifecycleAsync(observed, CancellationToken.None);
                                 }
                             await DeliverObservedMarket(CancellationToken.None);
                         }
@@ -265,7 +265,7 @@ public sealed partial class ExecutionSession : IAsyncDisposable
                     foreach (var operation in resume)
                         if (!operation.Starting && feedRecoveries.TryGetValue(operation.Definition.Id, out var current) && ReferenceEquals(operation, current)) operation.Claimed = false;
                     return Task.CompletedTask;
-                });
+                }, CancellationToken.None);
         }
     }
 
@@ -390,7 +390,7 @@ public sealed partial class ExecutionSession : IAsyncDisposable
                 s.SellCapacityReconcileAfter >= accountReconciliationSequence
                 || s.QuoteWaitReconcileAfter >= accountReconciliationSequence)
             && clock.GetElapsedTime(reconciledAt).TotalMilliseconds < BackgroundAccountReadIntervalMilliseconds
-            && !IntentIndex.Pending.Any(i => i.Status is ExecutionIntentStatus.Submitted or ExecutionIntentStatus.Unknown))
+            && !IntentIndex.Pending.Any(i => i.Status is ExecutionIntentStatus.Acknowledged or ExecutionIntentStatus.Unknown))
         {
             return false;
         }
@@ -430,7 +430,7 @@ public sealed partial class ExecutionSession : IAsyncDisposable
                 // slot is restored afterwards.
                 deferMarketCommands = true;
                 if (state == ExecutionState.Armed && liveMarketSource?.Snapshot.LastOrdinal > liveMarketCursor)
-                    await PollLiveMarket(CancellationToken.None, MaximumCooperativeMarketRecords);
+                    await PumpMarketEventsAsync(MaximumCooperativeMarketRecords, CancellationToken.None);
             }
             catch (Exception ex)
             {
@@ -464,7 +464,7 @@ public sealed partial class ExecutionSession : IAsyncDisposable
             {
                 deferMarketCommands = true;
                 if (liveMarketSource?.Snapshot.LastOrdinal > liveMarketCursor)
-                    await PollLiveMarket(CancellationToken.None, MaximumCooperativeMarketRecords);
+                    await PumpMarketEventsAsync(MaximumCooperativeMarketRecords, CancellationToken.None);
             }
             catch (Exception ex)
             {

@@ -95,7 +95,7 @@ public sealed partial class ExecutionSession : IAsyncDisposable
         // SingleOrDefault throws if the observed image holds two positions for one symbol.
         var symbol = command.Order.Symbol; var held = observed.Positions.SingleOrDefault(p => p.Symbol == symbol)?.Quantity ?? 0m;
         var target = command.Kind == ExecutionCommandKind.Replace
-            ? observed.Orders.SingleOrDefault(o => o.BrokerOrderId == command.TargetBrokerOrderId)
+            ? observed.Orders.SingleOrDefault(o => o.BrokerOrderId == command.BrokerOrderId)
             : null;
         var unsent = IntentIndex.Pending.Concat(queued).Where(intent => intent.Order.Symbol == symbol
             && IsUnfilledSellOpen(intent)).ToArray();
@@ -104,14 +104,14 @@ public sealed partial class ExecutionSession : IAsyncDisposable
         // what has filled, never below zero. For example, an order for 100 with 30 filled and an
         // unsent replace for 150 reserves 150 − 30 = 120. Cover-short orders and the order being
         // replaced are left out.
-        foreach (var order in observed.Orders.Where(order => order.Symbol == symbol && !order.IsTerminal
-            && IsSellOpenKind(order.Kind) && order.Instruction != OrderInstruction.CoverShort
-            && order.BrokerOrderId != command.TargetBrokerOrderId))
+        foreach (var order in observed.Orders.Where(order => order.Symbol == symbol
+            && order.Side == OrderSide.Sell && !order.IsShortSale
+            && order.BrokerOrderId != command.BrokerOrderId))
             reserved += Math.Max(0, unsent.Where(intent => intent.BrokerOrderId == order.BrokerOrderId)
                 .Select(intent => intent.Order.Quantity).Append(order.Quantity).Max() - (order.FilledQuantity ?? 0));
         // Every other unsent sell-open intent for the symbol also counts in full; only the
         // command's own local order is left out.
-        reserved += unsent.Where(intent => intent.LocalOrderId != command.Order.LocalOrderId).Sum(intent => intent.Order.Quantity);
+        reserved += unsent.Where(intent => intent.IdempotencyKey != command.IdempotencyKey).Sum(intent => intent.Order.Quantity);
         // A replace keeps the short-sale flag of its target order. A new order may short only when
         // nothing is held and nothing is reserved, margin short selling is enabled, and either
         // direct trading or the risk policy allows shorts.
@@ -131,7 +131,7 @@ public sealed partial class ExecutionSession : IAsyncDisposable
             var intent = queued.First(OwnedByCurrentInstance); queued.Remove(intent);
             var cancel = await Send(intent, token).ConfigureAwait(false);
             if (lifecycle is not null && lifecycleCommands.TryGetValue(intent.LocalOrderId, out var command))
-                QueueLifecycle(CommandNotification(cancel, command, StrategyEventSource.Adapter,
+                QueueLifecycle(CommandNotification(cancel, command, StrategyEventSource.BrokerResponse,
                     cancel.Status == ExecutionIntentStatus.Rejected ? StrategyOrderUpdateKind.Rejected : StrategyOrderUpdateKind.Acknowledged));
             ThrowDeferredMarketFailure();
             // The drain stops as soon as a send or its outcome leaves the session not armed.
@@ -171,7 +171,7 @@ public sealed partial class ExecutionSession : IAsyncDisposable
             queued.RemoveAll(intent => OwnedByCurrentInstance(intent) && intent.Kind != ExecutionCommandKind.Cancel);
             foreach (var intent in retired)
                 if (lifecycle is not null && lifecycleCommands.TryGetValue(intent.LocalOrderId, out var command))
-                    QueueLifecycle(CommandNotification(intent, command, StrategyEventSource.Engine, StrategyOrderUpdateKind.Rejected));
+                    QueueLifecycle(CommandNotification(intent, command, StrategyEventSource.Replay, StrategyOrderUpdateKind.Rejected));
         }
         finally { currentSlot = previous; }
     }
@@ -182,7 +182,7 @@ public sealed partial class ExecutionSession : IAsyncDisposable
         && !HasStopCleanupFailure && directTrading && risk is null && state == ExecutionState.Armed;
     private bool CanConfigureInstrumentsCore => CanAppendRunningInstruments || connection is not null
         && !HasRunningStrategies && !HasStopCleanupFailure && risk is null
-        && (!trustedCode && (state is ExecutionState.Connected or ExecutionState.Disarmed
+        && (!trustedCode && (state is ExecutionState.Connected or ExecutionState.Reconciled
             || state == ExecutionState.Faulted && recoverableBrokerQuoteFault)
         || directTrading && state == ExecutionState.Armed);
     private StrategySlot[] RunningSlots() => strategySlots.Values.Where(s => s.Runtime is not null).ToArray();
@@ -193,6 +193,14 @@ public sealed partial class ExecutionSession : IAsyncDisposable
     public Task StartStrategyInstanceAsync(ExecutionStrategyInstanceDefinition selected, CancellationToken cancellationToken = default) => StartStrategyInstanceCoreAsync(selected, null, cancellationToken);
     private async Task StartStrategyInstanceCoreAsync(ExecutionStrategyInstanceDefinition selected, StrategyUpdate? update, CancellationToken cancellationToken, FeedRecovery? recovery = null)
     {
+        // The instance start of the session generation that this build uses (ExecutionSession.9.cs).
+        await Locked(() =>
+        {
+            if (recovery is not null) feedRecoveries[selected.Id] = recovery;
+            return StartStrategyAsync(selected, cancellationToken);
+        }, cancellationToken, releaseOwnership: false).ConfigureAwait(false);
+        await WarmIndicators(selected.Id, cancellationToken).ConfigureAwait(false);
+#if EXECUTION_HOST_GENERATION // an older start path written against another host model
         StrategySlot? warmingSlot = null; StrategyActivation? activation = null;
         IndicatorHistoryRequest[] requests = [];
         await Locked(async () =>
@@ -203,7 +211,7 @@ public sealed partial class ExecutionSession : IAsyncDisposable
             if (strategyUpdates.Count != 0) throw StrategyProtocol.Rejected("Strategy instance update is already in progress");
             ExecutionProtocol.Text(selected.Id, 64);
             if (connection?.Provider != BrokerProvider.Lightspeed && broker is not PaperExecutionBroker
-                && state is ExecutionState.Created or ExecutionState.Connected or ExecutionState.Disarmed
+                && state is ExecutionState.Created or ExecutionState.Connected or ExecutionState.Reconciled
                 && observed is not null)
             {
                 var foreign = journal.Data.Intents.Select(i => i.Order.Symbol).Concat(observed.Orders.Select(o => o.Order.Symbol))
@@ -280,6 +288,7 @@ public sealed partial class ExecutionSession : IAsyncDisposable
         // A10.1.4: chart-scope history runs outside the session lock and before LIVE.
         if (warmingSlot is not null && requests.Length is not 0)
             await WarmIndicators(warmingSlot, activation!, requests, cancellationToken).ConfigureAwait(false);
+#endif
     }
     public Task StopStrategyInstanceAsync(string instanceId, CancellationToken cancellationToken = default) => Locked(() =>
     {
@@ -317,6 +326,9 @@ public sealed partial class ExecutionSession : IAsyncDisposable
         ArgumentNullException.ThrowIfNull(quoteSymbols);
         return ConfigureInstrumentSelectionAsync(instruments, quoteSymbols, cancellationToken);
     }
+    private Task ConfigureInstrumentSelectionAsync(ExecutionInstrument[] instruments, string[]? quoteSymbols, CancellationToken cancellationToken)
+        => Locked(() => ApplyInstrumentConfigurationAsync(instruments, quoteSymbols, cancellationToken), cancellationToken);
+#if EXECUTION_HOST_GENERATION // an older configuration path written against another host model
     private Task ConfigureInstrumentSelectionAsync(ExecutionInstrument[] instruments, string[]? quoteSymbols, CancellationToken cancellationToken) => Locked(async () =>
     {
         if (!CanConfigureInstrumentsCore || broker is not IExecutionInstrumentSelectionConfiguration configurable)
@@ -331,6 +343,7 @@ public sealed partial class ExecutionSession : IAsyncDisposable
                 if (slot.Definition is not null && slot.State is ExecutionStrategyInstanceState.Armed or ExecutionStrategyInstanceState.AwaitingTreasuries)
                     OnStartupValidationFailure(slot, null);
     }, cancellationToken, releaseOwnership: false);
+#endif
     private void StopCore(bool normalCompletion = true)
     {
         // Every running slot is stopped even if one fails. The first failure is rethrown with its

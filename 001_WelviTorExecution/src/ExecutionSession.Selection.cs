@@ -85,12 +85,12 @@ public sealed partial class ExecutionSession
                 if(current.Status=="Stopped"&&InstanceHasUnresolvedOrders(selected.InstanceId))throw ExecutionProtocol.Error("StrategyOrdersPending","Automatic resume is paused while broker orders remain unresolved. Select Stop to confirm cleanup, or choose a different action.");
                 // Only a running instance with an identical definition is a no-op. A stopped
                 // instance with the same definition is still restarted.
-                if(ExecutionProtocol.Same(current.Definition,copy)&&current.Status=="Running"){unchanged=true;return Task.CompletedTask;}
+                if(Same(current.Definition,copy)&&current.Status=="Running"){unchanged=true;return Task.CompletedTask;}
                 // Registering the update here makes the slot stop and clean up. The restart below
                 // waits for that cleanup.
                 StoreStrategyDefinition(copy);AllocateStrategySlot(copy);demandedStrategyUpdates[copy.InstanceId]=update;
                 strategyUpdates[copy.InstanceId]=update;
-                journal.Event("Control","Strategy instance update requested","Selected instance automatically stops after its slot marker, cancels only confirmed owned orders, and restarts only after cleanup; account and other instances remain untouched."); return Task.CompletedTask;},cancellationToken).ConfigureAwait(false);
+                lock(strategyLogGate){strategyLog.Enqueue(new(++strategyLogSequence,clock.GetUtcNow(),copy.Id,copy.Name,current.ActivationId,"control","Strategy instance update requested. Selected instance automatically stops after its slot marker, cancels only confirmed owned orders, and restarts only after cleanup; account and other instances remain untouched."));while(strategyLog.Count>MaximumStrategyLogEntries)strategyLog.Dequeue();} return Task.CompletedTask;},cancellationToken).ConfigureAwait(false);
             if(!unchanged)
             {
                 var timer=System.Diagnostics.Stopwatch.StartNew();
@@ -128,9 +128,9 @@ public sealed partial class ExecutionSession
     /// with the expected activation and source.
     /// </summary>
     private void DemandStrategyUpdate(string id,StrategyUpdate update){if(state!=ExecutionState.Armed||!strategyUpdates.TryGetValue(id,out var active)||!ReferenceEquals(active,update)||!strategySlots.TryGetValue(id,out var slot)||slot.ActivationId!=update.ActivationId||slot.Definition?.Source.Key!=update.SourceKey)throw ExecutionProtocol.Error("StrategyUpdate","Automatic resume was cancelled because the instance or account state changed. The old request is never resent.");}
-    public SaxoMarketDataSession? SaxoMarketDataSession=>Snapshot.State==ExecutionState.Idle?null:broker is SaxoOpenApiBroker saxo?saxo.MarketDataSession:null;
+    public SaxoMarketDataSession? SaxoMarketDataSession=>Snapshot.State==ExecutionState.Disconnected?null:broker is SaxoOpenApiBroker saxo?saxo.MarketDataSession:null;
     public Task RequestSaxoRealtimeSessionAsync(CancellationToken token=default)
-        =>Snapshot.State==ExecutionState.Idle||broker is not SaxoOpenApiBroker saxo
+        =>Snapshot.State==ExecutionState.Disconnected||broker is not SaxoOpenApiBroker saxo
             ?throw ExecutionProtocol.Error("State","Connect a Saxo account before requesting its real-time session.")
             :saxo.RequestRealtimeSessionAsync(token);
     private sealed record FormingBar(long Bucket,decimal Open,decimal High,decimal Low,decimal Close);
@@ -170,7 +170,7 @@ public sealed partial class ExecutionSession
         private readonly ExecutionSession owner;
         public Backend(ExecutionSession owner)=>this.owner=owner;
         public StrategyRunMode RunMode{get{owner.Access(false);return owner.connection!.Environment switch{
-            BrokerEnvironment.Simulation=>StrategyRunMode.DemoTrading,BrokerEnvironment.Live=>StrategyRunMode.LiveTrading,_=>(StrategyRunMode)(-1)};}}
+            BrokerEnvironment.Simulation=>StrategyRunMode.Paper,BrokerEnvironment.Live=>StrategyRunMode.Live,_=>(StrategyRunMode)(-1)};}}
         public MarketHistoryRecorder MarketHistory{get{owner.Access(false);return owner.currentSlot.MarketHistory!;}}
         public LiveAccountSnapshot LiveAccount{get{owner.Access(false);var a=owner.observed.Account;return new(a.Currency,a.CashIsKnown?a.Cash:null,a.Equity,a.BuyingPower,a.RealizedPnl,a.Commission,a.UnrealizedPnl,Array.AsReadOnly(owner.observed.Positions.Select(p=>new LivePositionSnapshot(p.Symbol,p.Quantity,p.AveragePrice,p.Mark,p.MarketValue,p.RealizedPnl,p.Commission,p.UnrealizedPnl){Currency=p.Currency,MarketValueCurrency=p.MarketValueCurrency,NotionalExposureInAccountCurrency=p.NotionalExposureInAccountCurrency}).ToArray()),owner.observed.CapturedUtc);}}
         /// <summary>
@@ -204,7 +204,7 @@ public sealed partial class ExecutionSession
             decimal unsupervisedSell=owner.observed.Orders.Where(o=>o.Symbol==symbol&&o.Side==OrderSide.Sell&&!o.IsShortSale&&!ownIds.Contains(o.BrokerOrderId)).Sum(o=>o.Quantity-(o.FilledQuantity??0m));
             // Adds other parties' submits that are not yet visible at the broker, so quantity in
             // flight is not counted as free.
-            unsupervisedSell+=owner.IntentIndex.Pending.Where(i=>i.Order.Symbol==symbol&&i.Order.Side==OrderSide.Sell&&!owner.OwnedByCurrentInstance(i)&&i.Kind==ExecutionCommandKind.Submit&&i.Status is ExecutionIntentStatus.Queued or ExecutionIntentStatus.Sending or ExecutionIntentStatus.Unknown&&(i.BrokerOrderId==null||!owner.observed.Orders.Any(o=>o.BrokerOrderId==i.BrokerOrderId))).Sum(i=>i.Order.Quantity);
+            unsupervisedSell+=owner.IntentIndex.Pending.Where(i=>i.Order.Symbol==symbol&&i.Order.Side==OrderSide.Sell&&!owner.OwnedByCurrentInstance(i)&&i.Kind==ExecutionCommandKind.Submit&&i.Status is ExecutionIntentStatus.Prepared or ExecutionIntentStatus.Unknown&&(i.BrokerOrderId==null||!owner.observed.Orders.Any(o=>o.BrokerOrderId==i.BrokerOrderId))).Sum(i=>i.Order.Quantity);
             // Example: holding 100, with a 30-lot foreign sell that has 10 filled and an unsent
             // 50-lot submit, leaves 100 - 20 - 50 = 30. The result never goes below zero.
             return Math.Max(0m,held-unsupervisedSell);

@@ -222,6 +222,23 @@ public sealed partial class ExecutionSession : IAsyncDisposable
 
     public bool SupportsPositionIdClose => broker is IExecutionPositionCloseBroker;
 
+    public bool SupportsHistoricalBars => broker is IExecutionHistoricalBars;
+
+    /// <summary>
+    /// Chart history goes straight to the connected broker's own history gate, so loading bars
+    /// never waits behind trading operations.
+    /// </summary>
+    public Task<BrokerHistoricalBars> GetHistoricalBarsAsync(BrokerHistoricalBarsRequest request,
+        CancellationToken cancellationToken = default)
+    {
+        if (broker is not IExecutionHistoricalBars history)
+            throw ExecutionProtocol.Error("HistoryUnavailable", "This broker adapter does not supply historical bars.");
+        lock (snapshotGate)
+            if (snapshot.State == ExecutionState.Disconnected)
+                throw ExecutionProtocol.Error("HistoryState", "Connect the broker account before loading history.");
+        return history.GetHistoricalBarsAsync(request, cancellationToken);
+    }
+
     public Task ConnectAsync(ExecutionConnection selected, string credential,
         CancellationToken cancellationToken = default) => Locked(async () =>
     {
@@ -312,7 +329,7 @@ public sealed partial class ExecutionSession : IAsyncDisposable
         directTrading = false;
         trustedCode = false;
         scopedReadiness = false;
-        await DiscoverAccountInstruments(cancellationToken).ConfigureAwait(false);
+        await ConfigureAccountInstrumentsAsync(cancellationToken).ConfigureAwait(false);
         await Refresh(cancellationToken).ConfigureAwait(false);
         // The state becomes Reconciled only after discovery and refresh both succeed. A failure
         // leaves the earlier state in place and goes through the fault path in Locked.
@@ -369,7 +386,7 @@ public sealed partial class ExecutionSession : IAsyncDisposable
                 || !risk.AllowShort && position.Quantity < 0)
                 throw ExecutionProtocol.Error("Risk", "The current broker position exceeds the selected limits.");
         if (observed.Orders.Length > risk.MaximumOpenOrders)
-            throw OpenOrderLimit(observed.Orders.Length);
+            throw OpenOrderLimit(observed.Orders.Length, false);
         CheckAccountRisk();
         // Start at the newest feed entry rather than replaying stale history.
         if (liveMarketSource is not null)
@@ -386,7 +403,7 @@ public sealed partial class ExecutionSession : IAsyncDisposable
     public Task StartStrategyAsync(ExecutionStrategySource selected,
         CancellationToken cancellationToken = default) =>
         StartStrategyInstanceAsync(new(
-            StrategyInstanceId: "legacy",
+            Id: "legacy",
             selected.LogicalName,
             selected,
             AppliedQuoteSymbols(),
@@ -411,7 +428,7 @@ public sealed partial class ExecutionSession : IAsyncDisposable
 
         return PollBackgroundAsync(
             cancellationToken,
-            skipUnchangedPublication: false);
+            allowCachedAccount: false);
     }
 
     /// <summary>Delivers the observed market to running strategies while armed.</summary>
@@ -425,7 +442,7 @@ public sealed partial class ExecutionSession : IAsyncDisposable
         FreshForObservation();
         CheckAccountRisk();
         if (liveMarketSource is not null)
-            await PollLiveMarket(token).ConfigureAwait(false);
+            await PumpMarketEventsAsync(int.MaxValue, token).ConfigureAwait(false);
         else
             foreach (var quote in observed!.Quotes
                 .Where(q => MarketDeliverySymbols().Contains(q.Symbol))
@@ -534,7 +551,7 @@ public sealed partial class ExecutionSession : IAsyncDisposable
         await Locked(async () =>
         {
             var intent = await Send(
-                Prepare(new(idempotencyKey, ExecutionCommandKind.Cancel, null, brokerOrderId)),
+                Prepare(new(idempotencyKey, ExecutionCommandKind.Cancel, FromBroker(KnownOrder(brokerOrderId)), brokerOrderId)),
                 CancellationToken.None, reviewed, connectionIdentity).ConfigureAwait(false);
             result = intent;
         }, cancellationToken).ConfigureAwait(false);
@@ -557,7 +574,7 @@ public sealed partial class ExecutionSession : IAsyncDisposable
     /// once. The disposed check comes before the wait, so a session that is already disposed fails
     /// at once rather than queueing.
     /// </summary>
-    private async Task Locked(Func<Task> action, CancellationToken token, bool faultOnError = true)
+    private async Task Locked(Func<Task> action, CancellationToken token, bool faultOnError = true, bool releaseOwnership = true)
     {
         ObjectDisposedException.ThrowIf(disposed, this);
         await gate.WaitAsync(token).ConfigureAwait(false);
@@ -565,6 +582,9 @@ public sealed partial class ExecutionSession : IAsyncDisposable
         // operation can never steer publication or the fault choice for this one.
         skipUnchangedBackgroundPublication = false;
         pendingBrokerQuoteFailure = null;
+        // Unless the operation takes ownership of a strategy slot, the slot it selects is handed
+        // back when it ends.
+        var owner = currentSlot;
         try
         {
             token.ThrowIfCancellationRequested();
@@ -602,6 +622,7 @@ public sealed partial class ExecutionSession : IAsyncDisposable
             // the gate, and Notify runs after Release, so Changed handlers can call back into the
             // session without deadlocking on the gate.
             var publish = !skipUnchangedBackgroundPublication;
+            if (releaseOwnership && (ReferenceEquals(owner, idleSlot) || strategySlots.ContainsValue(owner))) currentSlot = owner;
             cooperativeMarketPolling = false;
             deferredMarketFailure = null;
             pendingBrokerQuoteFailure = null;

@@ -285,7 +285,7 @@ public sealed partial class IbkrClientPortalBroker : IExecutionBroker, IExecutio
             var path = $"iserver/account/{Uri.EscapeDataString(selected.AccountKey)}/orders";
             var verb = HttpMethod.Post;
             object? body = null;
-            if (command.Kind == ExecutionCommandKind.New)
+            if (command.Kind == ExecutionCommandKind.Submit)
             {
                 if (command.BrokerOrderId is not null)
                     throw ExecutionProtocol.Error("InvalidRequest", "A new order cannot specify a broker order ID.");
@@ -410,8 +410,8 @@ public sealed partial class IbkrClientPortalBroker : IExecutionBroker, IExecutio
         ticket["tif"] = order.TimeInForce switch
         {
             TimeInForce.Day => "DAY",
-            TimeInForce.GoodTillCanceled => "GTC",
-            TimeInForce.ImmediateOrCancel => "IOC",
+            TimeInForce.Gtc => "GTC",
+            TimeInForce.Ioc => "IOC",
             _ => throw ExecutionProtocol.Error("UnsupportedOrder", "Unsupported duration.")
         };
         // Orders are always limited to regular trading hours.
@@ -947,9 +947,9 @@ public sealed partial class IbkrClientPortalBroker : IExecutionBroker, IExecutio
             snapshot = new(balance, positions.ToArray(),
                 orders.Where(o => !Terminal(o.Status)).ToArray(),
                 fills.Values.OrderBy(f => f.TimestampUtc).ThenBy(f => f.FillId, StringComparer.Ordinal).ToArray(),
-                quotes.ToArray(), clock.GetUtcNow(), QuotesComplete: true,
-                OrdersAreCompleteSnapshot: false,
-                HistorySource: "IBKR:rolling-seven-days")
+                quotes.ToArray(), clock.GetUtcNow(), Complete: true,
+                FillsComplete: false,
+                Cursor: "IBKR:rolling-seven-days")
             { OrderHistory = orders.Where(o => Terminal(o.Status)).ToArray() };
         }, cancellationToken).ConfigureAwait(false);
         return snapshot;
@@ -977,8 +977,8 @@ public sealed partial class IbkrClientPortalBroker : IExecutionBroker, IExecutio
         var duration = RequiredText(row, "timeInForce") switch
         {
             "DAY" => TimeInForce.Day,
-            "GTC" => TimeInForce.GoodTillCanceled,
-            "IOC" => TimeInForce.ImmediateOrCancel,
+            "GTC" => TimeInForce.Gtc,
+            "IOC" => TimeInForce.Ioc,
             _ => throw Invalid("An order uses an unsupported duration.")
         };
         var size = RequiredNumber(row, "totalSize");
@@ -1017,7 +1017,7 @@ public sealed partial class IbkrClientPortalBroker : IExecutionBroker, IExecutio
         // prices off the tick grid still fail.
         ExecutionProtocol.Order(new ExecutionOrder(result.Symbol, result.Side, result.Quantity,
             result.Type, result.LimitPrice, result.StopPrice, result.TimeInForce, null), selected,
-            requireSupported: false);
+            allowMissingTerminalPrices: false);
         return result;
     }
 

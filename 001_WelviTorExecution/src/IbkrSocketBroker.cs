@@ -868,7 +868,7 @@ public sealed partial class IbkrSocketBroker :
         // FX defaults to Bid bars because it has no traded prices. Everything else defaults to
         // Trades.
         var basis = request.PriceBasis ?? (instrument.AssetType == "FxSpot" ?
-            BrokerHistoricalPriceBasis.Bid : BrokerHistoricalPriceBasis.Trades);
+            BrokerHistoricalPriceBasis.Bid : BrokerHistoricalPriceBasis.LastTraded);
         if (instrument.AssetType == "FxSpot" && basis != BrokerHistoricalPriceBasis.Bid)
             throw new ExecutionException("HistoryRequest",
                 "IBKR FX history uses Bid bars. Last-traded bars are unavailable for FX Spot.");
@@ -1528,8 +1528,8 @@ public sealed partial class IbkrSocketBroker :
         switch (tifText)
         {
             case "DAY": timeInForce = TimeInForce.Day; break;
-            case "GTC": timeInForce = TimeInForce.GoodTillCancelled; break;
-            case "IOC": timeInForce = TimeInForce.ImmediateOrCancel; break;
+            case "GTC": timeInForce = TimeInForce.Gtc; break;
+            case "IOC": timeInForce = TimeInForce.Ioc; break;
             default: throw Invalid("Unsupported pending order duration in the account.");
         }
         var key = OrderKey(Int(order, "ClientId"), native.Id);

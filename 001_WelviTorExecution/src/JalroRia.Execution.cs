@@ -82,4 +82,8 @@ public sealed record ExecutionStrategyInstanceDefinition(
     ExecutionStrategySource Source,
     string[] Symbols,
     ExecutionMarketFeed Feed
-);
+)
+{
+    [JsonIgnore]
+    public string InstanceId => Id;
+}

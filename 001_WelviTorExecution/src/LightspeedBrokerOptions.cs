@@ -14,7 +14,7 @@ namespace WelviTor.Execution
         {
            // Bounds: timeout 50 to 120000 ms, message 256 bytes to 4 MiB, channel 1 to 4096; route
            // at most 32 characters.
-           if(Endpoint==null||!Endpoint.IsAbsoluteUri||Endpoint.Scheme!="wss"||Endpoint.UserInfo.Length!=0||Endpoint.Query.Length!=0||Endpoint.Fragment.Length!=0||Endpoint.AbsolutePath!="/"||Endpoint!=(environment==BrokerEnvironment.Paper?PaperEndpoint:LiveEndpoint))throw ExecutionProtocol.Error("LightspeedEndpoint","Select the documented Lightspeed endpoint for the chosen environment.");ExecutionProtocol.Text(Route,32);if(TimeoutMilliseconds is<50 or>120000||MaximumMessageBytes is<256 or>4194304||ChannelCapacity is<1 or>4096)throw ExecutionProtocol.Error("LightspeedOptions","Lightspeed transport bounds are invalid.");
+           if(Endpoint==null||!Endpoint.IsAbsoluteUri||Endpoint.Scheme!="wss"||Endpoint.UserInfo.Length!=0||Endpoint.Query.Length!=0||Endpoint.Fragment.Length!=0||Endpoint.AbsolutePath!="/"||Endpoint!=(environment==BrokerEnvironment.Simulation?PaperEndpoint:LiveEndpoint))throw ExecutionProtocol.Error("LightspeedEndpoint","Select the documented Lightspeed endpoint for the chosen environment.");ExecutionProtocol.Text(Route,32);if(TimeoutMilliseconds is<50 or>120000||MaximumMessageBytes is<256 or>4194304||ChannelCapacity is<1 or>4096)throw ExecutionProtocol.Error("LightspeedOptions","Lightspeed transport bounds are invalid.");
         }
     }
 }

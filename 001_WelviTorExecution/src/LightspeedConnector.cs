@@ -302,8 +302,8 @@ static class LightspeedProtocol
         var duration = Text(value, "TimeInForce") switch
         {
             "DAY" => WelviTor.Engine.TimeInForce.Day,
-            "GOOD_TILL_CANCEL" => WelviTor.Engine.TimeInForce.GTC,
-            "IMMEDIATE_OR_CANCEL" => WelviTor.Engine.TimeInForce.IOC,
+            "GOOD_TILL_CANCEL" => WelviTor.Engine.TimeInForce.Gtc,
+            "IMMEDIATE_OR_CANCEL" => WelviTor.Engine.TimeInForce.Ioc,
             _ => throw Error("LightspeedUnsupportedDuration")
         };
         var side = Side(value);
@@ -514,8 +514,8 @@ static class LightspeedProtocol
         payload["TimeInForce"] = order.TimeInForce switch
         {
             WelviTor.Engine.TimeInForce.Day => "DAY",
-            WelviTor.Engine.TimeInForce.GTC => "GOOD_TILL_CANCEL",
-            WelviTor.Engine.TimeInForce.IOC => "IMMEDIATE_OR_CANCEL",
+            WelviTor.Engine.TimeInForce.Gtc => "GOOD_TILL_CANCEL",
+            WelviTor.Engine.TimeInForce.Ioc => "IMMEDIATE_OR_CANCEL",
             _ => throw Error("LightspeedUnsupportedDuration")
         };
         if (order.LimitPrice is { } limit)

@@ -989,7 +989,7 @@ public sealed class LightspeedExecutionBroker(LightspeedBrokerOptions options, F
                     ExecutionCommandDiagnostic detail = faultDiagnostic ??
                         LightspeedCommandDiagnostics.Create(
                             reason,
-                            sent ? ExecutionCommandFailureStage.Response : ExecutionCommandFailureStage.RequestTransport,
+                            sent ? ExecutionCommandFailureStage.Response : ExecutionCommandFailureStage.Request,
                             reason is "LightspeedAcknowledgementTimeout" or "LightspeedSendTimeout"
                                 ? options.TimeoutMilliseconds : null);
                     pending.Completion.TrySetResult(Unknown(pending, detail));
@@ -1438,8 +1438,8 @@ public sealed class LightspeedExecutionBroker(LightspeedBrokerOptions options, F
                     CommandDiagnostic = new ExecutionCommandDiagnostic(
                         Provider,
                         ExecutionCommandFailureStage.Response,
-                        ExecutionCommandFailureReason.BrokerReject,
-                        ResponseErrorCode: code is > 0 and <= 999_999 ? code : null)
+                        ExecutionCommandFailureReason.BrokerRejected,
+                        BrokerApiErrorCode: code is > 0 and <= 999_999 ? code : null)
                     {
                         ResponseMessageType = type
                     }

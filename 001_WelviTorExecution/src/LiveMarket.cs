@@ -3,7 +3,18 @@ using WelviTor.Engine;
 namespace WelviTor.Execution;
 
 /// <summary>Authority from which level-1 market observations were obtained.</summary>
-public enum LiveMarketSourceKind { Databento, ConnectedBroker }
+public enum LiveMarketSourceKind
+{
+    Databento,
+    ConnectedBroker,
+    /// <summary>No live source is selected; prices come from manually entered bars.</summary>
+    ManualOhlc,
+    /// <summary>A locally simulated source for trying a setup without a provider.</summary>
+    Simulator,
+    /// <summary>Observations replayed from an imported CSV file.</summary>
+    Csv,
+    None,
+}
 
 /// <summary>Immutable view of one stream. The trader never points at partially updated arrays.</summary>
 public sealed record LiveMarketSnapshot(
@@ -25,7 +36,7 @@ public static class LiveMarketReadiness
 {
     /// <summary>EQUS.MINI cannot deliver trading_status. Connector-reported halts still fail closed.</summary>
     public static bool AllowsUnknownTradingStatus(ExecutionConnection? connection, LiveMarketSnapshot feed)
-        => connection is { Provider: BrokerProvider.Lightspeed, Environment: TradingEnvironment.Dry }
+        => connection is { Provider: BrokerProvider.Lightspeed, Environment: BrokerEnvironment.Simulation }
             && feed.Kind == LiveMarketSourceKind.Databento && feed.Dataset == "EQUS.MINI" && feed.Schema == "mbp-1"
             && feed.Subscription is { Dataset: "EQUS.MINI", SubscribeTradingStatus: false };
 

@@ -45,12 +45,12 @@ public sealed record LiveMarketTrade(
     bool? IsTrading = null);
 
 /// <summary>
-/// Both a quote and a trade are always present; the symbol fields stay null unless set.
+/// A record carries a quote, a trade or both; the symbol fields stay null unless set.
 /// </summary>
 public sealed record LiveMarketRecord(
     long Ordinal,
-    LiveMarketQuote Quote,
-    LiveMarketTrade Trade,
+    LiveMarketQuote? Quote,
+    LiveMarketTrade? Trade = null,
     string? InvalidatedSymbol = null)
 {
     public string? SkippedObservationSymbol { get; init; }

@@ -4,8 +4,6 @@ using System.Collections.Concurrent;
 using System.Runtime;
 using System.Threading.Channels;
 using WelviTor.Engine;
-using WelviTor.Engine.History;
-using WelviTor.Engine.Ibkr;
 using WelviTor.Strategies;
 
 public sealed record LiveMarketHistoryGap(

@@ -8,11 +8,7 @@ public enum LiveMarketState
     Disconnected,
     Connecting,
     Streaming,
+    /// <summary>Connected, but the latest observations are not current enough to trade on.</summary>
+    Stale,
     Faulted,
-}
-
-public enum LiveMarketSourceKind
-{
-    ConnectedBroker,
-    Databento,
 }

@@ -251,9 +251,9 @@ public sealed partial class SaxoOpenApiBroker :
                 .ToArray(),
             quotes.ToArray(),
             clock.GetUtcNow().ToUniversalTime(),
-            HistoryComplete: true,
-            OrderHistoryComplete: false,
-            HistoryStartUtc: scopedHistoryStart.ToString("O", CultureInfo.InvariantCulture)) {
+            Complete: true,
+            FillsComplete: false,
+            Cursor: scopedHistoryStart.ToString("O", CultureInfo.InvariantCulture)) {
             OrderHistory = finalHistory.ToArray()
         };
         } catch (ExecutionException error) {
@@ -270,7 +270,7 @@ public sealed partial class SaxoOpenApiBroker :
         // Every duration other than Day maps directly; anything except good-till-cancel is sent as
         // immediate-or-cancel.
         if (order.TimeInForce != TimeInForce.Day) return new() {
-            ["DurationType"] = order.TimeInForce == TimeInForce.GoodTillCancel
+            ["DurationType"] = order.TimeInForce == TimeInForce.Gtc
                 ? "GoodTillCancel"
                 : "ImmediateOrCancel"
         };
@@ -309,8 +309,8 @@ public sealed partial class SaxoOpenApiBroker :
         var duration = row.GetProperty("Duration");
         var durationType = S(duration, "DurationType");
         var time = durationType switch {
-            "GoodTillCancel" => TimeInForce.GoodTillCancel,
-            "ImmediateOrCancel" => TimeInForce.ImmediateOrCancel,
+            "GoodTillCancel" => TimeInForce.Gtc,
+            "ImmediateOrCancel" => TimeInForce.Ioc,
             "DayOrder" or "GoodTillDate" => TimeInForce.Day,
             _ => throw ExecutionProtocol.Error("UnsupportedOrder", "A broker order duration cannot be represented safely.")
         };

@@ -120,23 +120,23 @@ public sealed partial class SaxoOpenApiBroker : IExecutionCommandPreflight, IExe
         {
             var failure = exception switch
             {
-                OperationCanceledException => ExecutionCommandFailureReason.TimedOut,
+                OperationCanceledException => ExecutionCommandFailureReason.Timeout,
                 HttpRequestException => ExecutionCommandFailureReason.Transport,
                 _ when exception is not ExecutionException && caller.IsCancellationRequested => ExecutionCommandFailureReason.Cancelled,
                 _ when exception is not ExecutionException => ExecutionCommandFailureReason.InvalidResponse,
-                _ => ExecutionCommandFailureReason.Unknown
+                _ => ExecutionCommandFailureReason.UnexpectedFailure
             };
             // An ExecutionException keeps its own code and message. Only the diagnostic gains the
             // stage and HTTP status.
             var code = exception is ExecutionException known ? known.Code : failure switch
             {
                 ExecutionCommandFailureReason.Cancelled => "Cancelled",
-                ExecutionCommandFailureReason.TimedOut => "Timeout",
+                ExecutionCommandFailureReason.Timeout => "Timeout",
                 ExecutionCommandFailureReason.Transport => "Transport",
                 ExecutionCommandFailureReason.InvalidResponse => "Response",
                 _ => "Unknown"
             };
-            return new ExecutionException(code, exception is ExecutionException described ? described.Message : "The broker request did not complete.", exception) { CommandDiagnostic = new(Provider, failureStage, failure, httpStatusCode: status) };
+            return new ExecutionException(code, exception is ExecutionException described ? described.Message : "The broker request did not complete.", exception) { CommandDiagnostic = new(Provider, failureStage, failure, HttpStatusCode: status) };
         }
         var requestConnection = Connected();
         // The account id is captured before any await, because DisconnectAsync can clear the field
@@ -156,7 +156,7 @@ public sealed partial class SaxoOpenApiBroker : IExecutionCommandPreflight, IExe
         // TimedOut only when the queue deadline alone fired, not the caller or the connection
         // lifetime.
         try { await currentPacer!.WaitAsync(service, trade, queued.Token).ConfigureAwait(false); queued.Token.ThrowIfCancellationRequested(); }
-    catch (OperationCanceledException) when (trade) { throw new ExecutionException("NotSent", "The command left the local pacing queue without being sent to Saxo.") { CommandDiagnostic = new(Provider, ExecutionCommandFailureStage.BeforeRequest, queueDeadline.IsCancellationRequested && !caller.IsCancellationRequested && !lifetime.IsCancellationRequested ? ExecutionCommandFailureReason.TimedOut : ExecutionCommandFailureReason.Cancelled) }; }
+    catch (OperationCanceledException) when (trade) { throw new ExecutionException("NotSent", "The command left the local pacing queue without being sent to Saxo.") { CommandDiagnostic = new(Provider, ExecutionCommandFailureStage.BeforeRequest, queueDeadline.IsCancellationRequested && !caller.IsCancellationRequested && !lifetime.IsCancellationRequested ? ExecutionCommandFailureReason.Timeout : ExecutionCommandFailureReason.Cancelled) }; }
         catch (OperationCanceledException) when (queueDeadline.IsCancellationRequested && !caller.IsCancellationRequested && !lifetime.IsCancellationRequested) { throw ExecutionProtocol.Error("RateLimit", "Saxo requests are cooling down. Studio will refresh observations after the rate-limit reset."); }
 
         using var deadline = new CancellationTokenSource(RequestTimeout, clock);
@@ -274,7 +274,7 @@ public sealed partial class SaxoOpenApiBroker : IExecutionCommandPreflight, IExe
     }
 
     public LiveMarketSnapshot DisplayMarketData => displayFeed.Matches(connection)
-        ? displayFeed.Snapshot with { State = displayFailed || connection is null ? LiveMarketState.Stale : LiveMarketState.Connected, Diagnostic = displayDiagnostic + " " + marketDataSession!.Description + " " + displayLastInterruption }
+        ? displayFeed.Snapshot with { State = displayFailed || connection is null ? LiveMarketState.Stale : LiveMarketState.Streaming, Diagnostic = displayDiagnostic + " " + marketDataSession!.Description + " " + displayLastInterruption }
         : LiveMarketSnapshot.DisconnectedBroker;
     public LiveMarketRecord[] ReadDisplayAfter(long ordinal) => displayFeed.ReadAfter(ordinal);
     public async Task RefreshDisplayAsync(string[] symbols, CancellationToken token = default)
@@ -318,7 +318,7 @@ public sealed partial class SaxoOpenApiBroker : IExecutionCommandPreflight, IExe
         var capturedLifetime = connectionLifetime!.Token;
         // History always uses the fixed gateway root for the account's environment, not the root
         // field.
-        var capturedRoot = new Uri(selected.Environment == SaxoEnvironment.Simulation ? "https://gateway.saxobank.com/sim/openapi/" : "https://gateway.saxobank.com/openapi/");
+        var capturedRoot = new Uri(selected.Environment == BrokerEnvironment.Simulation ? "https://gateway.saxobank.com/sim/openapi/" : "https://gateway.saxobank.com/openapi/");
         using var deadline = new CancellationTokenSource(RequestTimeout, clock);
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, capturedLifetime, deadline.Token);
         var acquired = false;

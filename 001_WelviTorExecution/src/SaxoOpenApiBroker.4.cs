@@ -189,7 +189,7 @@ public sealed partial class SaxoOpenApiBroker : IExecutionCommandPreflight, IExe
         if (request.PriceBasis is { } requestedBasis &&
             requestedBasis != (bidBasis
                 ? BrokerHistoricalPriceBasis.Bid
-                : BrokerHistoricalPriceBasis.Trade))
+                : BrokerHistoricalPriceBasis.LastTraded))
         {
             throw ExecutionProtocol.Error("HistoryBasis",
                 "Saxo chart history does not match this indicator's price source.");
@@ -254,7 +254,7 @@ public sealed partial class SaxoOpenApiBroker : IExecutionCommandPreflight, IExe
         }
 
         return new BrokerHistoricalBars(request.Symbol, request.Period,
-            bidBasis ? BrokerHistoricalPriceBasis.Bid : BrokerHistoricalPriceBasis.Trade,
+            bidBasis ? BrokerHistoricalPriceBasis.Bid : BrokerHistoricalPriceBasis.LastTraded,
             ordered, capturedUtc, delayedByMinutes, sourceRevision);
     }
 
@@ -290,7 +290,7 @@ public sealed partial class SaxoOpenApiBroker : IExecutionCommandPreflight, IExe
     private static ExecutionDiscoveryContext DiscoveryContext(ExecutionConnection value)
         => new(value.Provider, value.Environment, value.AccountKey, value.ClientKey, value.Currency);
 
-    private async Task<(Dictionary<string, JsonElement>, Dictionary<string, ConversionPair>)>
+    private async Task<(Dictionary<string, JsonElement> Descriptions, Dictionary<string, ConversionPair> Pairs)>
         VerifyMappedInstruments(ExecutionConnection selected, CancellationToken token)
     {
         var details = new Dictionary<string, JsonElement>(StringComparer.Ordinal);
@@ -504,8 +504,8 @@ public sealed partial class SaxoOpenApiBroker : IExecutionCommandPreflight, IExe
                 order.TimeInForce switch
                 {
                     TimeInForce.Day => "DayOrder",
-                    TimeInForce.GoodTillCanceled => "GoodTillCancel",
-                    TimeInForce.ImmediateOrCancel => "ImmediateOrCancel",
+                    TimeInForce.Gtc => "GoodTillCancel",
+                    TimeInForce.Ioc => "ImmediateOrCancel",
                     _ => "Unsupported"
                 };
             // Zero or several settings entries for the order type produce an empty list, which
@@ -545,7 +545,7 @@ public sealed partial class SaxoOpenApiBroker : IExecutionCommandPreflight, IExe
     {
         // The audit endpoint is OrderId-scoped, so the number of lookups is bounded.
         foreach (ExecutionReconciliationRequest request in requests
-            .Where(r => r.Kind is ExecutionCommandKind.Submit or ExecutionCommandKind.Modify &&
+            .Where(r => r.Kind is ExecutionCommandKind.Submit or ExecutionCommandKind.Replace &&
                 r.BrokerOrderId is not null)
             .GroupBy(r => r.BrokerOrderId!)
             .Select(g => g.Last()).Take(32))

@@ -24,7 +24,7 @@ public sealed partial class SaxoOpenApiBroker : IExecutionCommandPreflight, IExe
     public async Task ValidatePositionCloseAsync(BrokerPositionClose position, ExecutionOrder order, CancellationToken token = default)
     {
         var selected = Connected(); position.Validate(ExecutionCommandKind.Submit, order, Provider, requireExecutionExactness: true);
-        var basisResponse = await Json(HttpMethod.Get, $"port/v1/positions/{E(position.PositionId)}?AccountKey={E(selected.AccountKey)}&ClientKey={E(selected.ClientKey)}&FieldGroups=PositionBase", null, token, doNotCache: false).ConfigureAwait(false);
+        var basisResponse = await Json(HttpMethod.Get, $"port/v1/positions/{E(position.PositionId)}?AccountKey={E(selected.AccountKey)}&ClientKey={E(selected.ClientKey)}&FieldGroups=PositionBase", null, token).ConfigureAwait(false);
         var basis = R(basisResponse, "PositionBase");
         PositionHistoryAccount(basis, selected, accountId!);
         // Re-reads the position and compares it field by field with the reviewed copy; any drift,
@@ -39,7 +39,7 @@ public sealed partial class SaxoOpenApiBroker : IExecutionCommandPreflight, IExe
         // array, blocks the close.
         if (basis.TryGetProperty("RelatedOpenOrders", out var related) && related.ValueKind is not JsonValueKind.Null && related.ValueKind is not JsonValueKind.Array || related.ValueKind == JsonValueKind.Array && related.GetArrayLength() != 0)
             throw ExecutionProtocol.Error("PositionAction", "This Saxo position has related working orders. Review and cancel those orders explicitly before closing this position ID.");
-        var client = await Json(HttpMethod.Get, $"port/v1/clients/{E(selected.ClientKey)}", null, token, doNotCache: false).ConfigureAwait(false);
+        var client = await Json(HttpMethod.Get, $"port/v1/clients/{E(selected.ClientKey)}", null, token).ConfigureAwait(false);
         var profile = S(client, "PositionNettingProfile"); var forced = basis.TryGetProperty("IsForceOpen", out var forceOpen) && forceOpen.ValueKind == JsonValueKind.True;
         // FifoEndOfDay always permits an exact position-ID close; FifoRealTime and AverageRealTime
         // permit it only for a position opened with IsForceOpen. The connection is checked again
@@ -66,7 +66,7 @@ public sealed partial class SaxoOpenApiBroker : IExecutionCommandPreflight, IExe
             JsonElement[] closedRows;
             try
             {
-                closedRows = await Collection("port/v1/closedpositions?" + identity + "&FieldGroups=ClosedPosition&$top=1000", operation.Token, doNotCache: false).ConfigureAwait(false);
+                closedRows = await Collection("port/v1/closedpositions?" + identity + "&FieldGroups=ClosedPosition&$top=1000", operation.Token).ConfigureAwait(false);
             }
             catch (ExecutionException error) when (error.Code == "Http" || error.Code == "Response" && error.Message.Contains("HTTP 204", StringComparison.Ordinal))
             {
@@ -74,7 +74,7 @@ public sealed partial class SaxoOpenApiBroker : IExecutionCommandPreflight, IExe
                 closedUnavailable = "Closed-position history is unavailable. Open-position entry times are loaded separately. " + error.Message;
             }
             stage = "position entry dates";
-            var openRows = await Collection("port/v1/positions?" + identity + "&FieldGroups=PositionBase&$top=1000", operation.Token, doNotCache: false).ConfigureAwait(false);
+            var openRows = await Collection("port/v1/positions?" + identity + "&FieldGroups=PositionBase&$top=1000", operation.Token).ConfigureAwait(false);
             operation.Token.ThrowIfCancellationRequested();
             // Both reads must belong to the connection and account captured at the start; results
             // from a reconnect in between are discarded.
@@ -167,7 +167,7 @@ public sealed partial class SaxoOpenApiBroker : IExecutionCommandPreflight, IExe
     private async Task<BrokerQuote[]> CollectRequiredQuotes(ExecutionConnection selected, ExecutionInstrument[] instruments, CancellationToken token)
     {
         // Resolve the small number of backing pairs before concurrent Info-Price requests; no account, selection or connection field changes.
-        var currencies = instruments.Where(i => i.Currency != selected.Currency).GroupBy(i => i.Currency, StringComparer.Ordinal).Select(g => g.First()).ToArray();
+        var currencies = instruments.Where(i => (i.Currency ?? selected.Currency) != selected.Currency).GroupBy(i => i.Currency, StringComparer.Ordinal).Select(g => g.First()).ToArray();
         // Pairs are resolved one after another before the concurrent batch, so conversionPairs is
         // never written while quote tasks run; an unresolved currency is simply absent and later
         // yields a null rate.
@@ -205,8 +205,8 @@ public sealed partial class SaxoOpenApiBroker : IExecutionCommandPreflight, IExe
         // Each distinct foreign currency gets exactly one conversion task, shared by every
         // instrument in that currency and awaited inside each quote task.
         var conversions = currencies.ToDictionary(i => i.Currency, i => Guarded(i.Currency, () => Conversion(i, batch.Token)), StringComparer.Ordinal);
-        var quotes = instruments.Select(i => Guarded(i.Symbol, async () => await Quote(Instrument(i), i.Currency, token).ConfigureAwait(false)
-            with { ConversionRate = conversions.TryGetValue(i.Currency, out var pair) ? (await pair.ConfigureAwait(false)).Rate : null }
+        var quotes = instruments.Select(i => Guarded(i.Symbol, async () => await Quote(i, batch.Token).ConfigureAwait(false)
+            with { CurrencyToAccountRate = i.Currency is not null && conversions.TryGetValue(i.Currency, out var pair) ? (await pair.ConfigureAwait(false)).Rate : null }
         )).ToArray();
         try
         {

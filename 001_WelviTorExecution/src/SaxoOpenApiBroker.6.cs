@@ -61,7 +61,7 @@ public sealed partial class SaxoOpenApiBroker : IExecutionCommandPreflight, IExe
                 try
                 {
                     var version = Interlocked.Read(ref sessionEvidenceVersion);
-                    var current = await Json(HttpMethod.Get, "root/v1/sessions/capabilities", token: token).ConfigureAwait(false);
+                    var current = await Json(HttpMethod.Get, "root/v1/sessions/capabilities", null, token).ConfigureAwait(false);
                     ReadSessionCapabilities(JsonNode.Parse(current.GetRawText()), version);
                 }
                 catch (OperationCanceledException) when (token.IsCancellationRequested) { throw; }
@@ -84,13 +84,11 @@ public sealed partial class SaxoOpenApiBroker : IExecutionCommandPreflight, IExe
             if (!ReferenceEquals(selected, connection)) throw ExecutionProtocol.Error("State", "The Saxo connection changed.");
             // Already at the requested level, so no PATCH is sent.
             if (marketDataSession.TradeLevel == "FullTradingAndChat") return;
-            // retrySafe is false because a repeated PATCH cannot be assumed harmless, and a
-            // timeout is not verified; beforeSend rechecks the connection just before the request
-            // leaves.
+            // beforeDispatch rechecks the connection just before the request leaves.
             var result = await ReadJson(HttpMethod.Patch, "root/v1/sessions/capabilities", JsonSerializer.SerializeToElement(new
             {
                 TradeLevel = "FullTradingAndChat"
-            }), token, retrySafe: false, verifyRequestOnTimeout: false, beforeSend: () =>
+            }), token, beforeDispatch: () =>
             {
                 if (!ReferenceEquals(selected, connection)) throw ExecutionProtocol.Error("State", "The Saxo connection changed.");
             }).ConfigureAwait(false);
@@ -106,7 +104,7 @@ public sealed partial class SaxoOpenApiBroker : IExecutionCommandPreflight, IExe
             // than the request; the version is taken first for the same ordering reason as on
             // subscribe.
             var version = Interlocked.Read(ref sessionEvidenceVersion);
-            var current = await Json(HttpMethod.Get, "root/v1/sessions/capabilities", token: token).ConfigureAwait(false);
+            var current = await Json(HttpMethod.Get, "root/v1/sessions/capabilities", null, token).ConfigureAwait(false);
             if (ReferenceEquals(selected, connection))
                 ReadSessionCapabilities(JsonNode.Parse(current.GetRawText()), version);
         }
@@ -269,7 +267,7 @@ public sealed partial class SaxoOpenApiBroker : IExecutionCommandPreflight, IExe
                 try
                 {
                     if (ReferenceEquals(selected, connection))
-                        await Json(HttpMethod.Delete, "root/v1/sessions/events/subscriptions/" + context + "/Session", token: cleanupDeadline.Token).ConfigureAwait(false);
+                        await Json(HttpMethod.Delete, "root/v1/sessions/events/subscriptions/" + context + "/Session", null, cleanupDeadline.Token).ConfigureAwait(false);
                 }
                 catch { /* expires server-side */ }
                 foreach (var subscription in subscriptions.Values)
@@ -281,7 +279,7 @@ public sealed partial class SaxoOpenApiBroker : IExecutionCommandPreflight, IExe
                         if (!ReferenceEquals(selected, connection)) break;
                         if (subscription.Deleted) continue;
                         if (cleanupDeadline.IsCancellationRequested) break;
-                        await Json(HttpMethod.Delete, "trade/v1/infoprices/subscriptions/" + context + "/" + subscription.Reference, token: cleanupDeadline.Token).ConfigureAwait(false);
+                        await Json(HttpMethod.Delete, "trade/v1/infoprices/subscriptions/" + context + "/" + subscription.Reference, null, cleanupDeadline.Token).ConfigureAwait(false);
                     }
                     catch { /* server idle expiry remains the backstop */ }
                 }
@@ -385,8 +383,7 @@ public sealed partial class SaxoOpenApiBroker : IExecutionCommandPreflight, IExe
                                         permanentlyDisabled.Add(sub.Instrument.Symbol);
                                         // Confirm cleanup without allowing revoked/missing rights to loop reconnects.
                                         _ = await Json(HttpMethod.Delete,
-                                            "trade/v1/infoprices/subscriptions/" + context + "/" + sub.Reference,
-                                            token: token).ConfigureAwait(false);
+                                            "trade/v1/infoprices/subscriptions/" + context + "/" + sub.Reference, null, token).ConfigureAwait(false);
                                         sub.Deleted = true;
                                         // When every subscription has been disabled, a Forbidden
                                         // error stops reconnection entirely.

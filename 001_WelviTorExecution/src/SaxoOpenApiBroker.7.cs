@@ -44,7 +44,7 @@ public sealed partial class SaxoOpenApiBroker : IExecutionCommandPreflight, IExe
     /// <summary>
     /// A partly filled or zero-quantity final row never qualifies, and neither does a market order.
     /// </summary>
-    private static bool MissingFinalPrice(BrokerOrder order)=>order.Status=="FinalFill"&&order.Quantity>0&&order.FilledQuantity==order.Quantity&&((order.Type is OrderType.Limit or OrderType.StopLimit&&order.LimitPrice==0)||(order.Type is OrderType.StopMarket or OrderType.StopLimit&&order.StopPrice==0));
+    private static bool MissingFinalPrice(BrokerOrder order)=>order.Status=="FinalFill"&&order.Quantity>0&&order.FilledQuantity==order.Quantity&&((order.Type is OrderType.Limit or OrderType.StopLimit&&order.LimitPrice==0)||(order.Type is OrderType.Stop or OrderType.StopLimit&&order.StopPrice==0));
     private static bool SameInstruction(BrokerOrder left,BrokerOrder right)=>left.BrokerOrderId==right.BrokerOrderId&&left.Symbol==right.Symbol&&left.Side==right.Side&&left.Type==right.Type&&left.Quantity==right.Quantity&&left.TimeInForce==right.TimeInForce&&left.ExpiresAt==right.ExpiresAt;
     /// <summary>
     /// A price of zero on the final row means missing and is filled from the proof. A nonzero price
@@ -63,7 +63,7 @@ public sealed partial class SaxoOpenApiBroker : IExecutionCommandPreflight, IExe
     // A proof must come from a placed, changed or partly filled instruction no later than the
     // earliest final fill, and must carry a positive price for each price the order type needs. A
     // later change can therefore never supply the price of an earlier fill.
-    var eligible=candidates.Where(x=>x.Order.Status is "Placed" or "Changed" or "Fill"&&x.Time<=finals.Min(f=>f.Time)&&(x.Order.Type is not (OrderType.Limit or OrderType.StopLimit)||x.Order.LimitPrice>0)&&(x.Order.Type is not (OrderType.StopMarket or OrderType.StopLimit)||x.Order.StopPrice>0)).ToArray();
+    var eligible=candidates.Where(x=>x.Order.Status is "Placed" or "Changed" or "Fill"&&x.Time<=finals.Min(f=>f.Time)&&(x.Order.Type is not (OrderType.Limit or OrderType.StopLimit)||x.Order.LimitPrice>0)&&(x.Order.Type is not (OrderType.Stop or OrderType.StopLimit)||x.Order.StopPrice>0)).ToArray();
     if(eligible.Length==0){
     // An empty result is cached with no order, so these rows are not queried again. The cache is
     // wiped once it reaches 10,000 entries to bound its size.
@@ -87,7 +87,7 @@ public sealed partial class SaxoOpenApiBroker : IExecutionCommandPreflight, IExe
     /// A reject with a known reason is still reported as an unknown outcome with success false,
     /// since the order's state at the broker is not confirmed.
     /// </summary>
-    private BrokerCommandResult KnownBrokerReject(BrokerCommand command,SaxoJsonResponse received,ExecutionCommandFailureReason reason,string? code=null)=>new(false,command.BrokerOrderId,"BrokerOutcomeUnknown",true){CommandDiagnostic=new ExecutionCommandDiagnostic(Provider,ExecutionCommandFailureStage.Response,reason,received.StatusCode,code)};
+    private BrokerCommandResult KnownBrokerReject(ExecutionCommand command,SaxoJsonResponse received,ExecutionCommandFailureReason reason,string? code=null)=>new(false,command.BrokerOrderId,"BrokerOutcomeUnknown",true){CommandDiagnostic=new ExecutionCommandDiagnostic(Provider,ExecutionCommandFailureStage.Response,reason,received.StatusCode,code)};
     internal static bool IsPresent(JsonElement value,string name)=>value.TryGetProperty(name,out var field)&&field.ValueKind!=JsonValueKind.Null;
     internal static bool HasNonEmptyList(JsonElement value)=>value.TryGetProperty("Orders",out var orders)&&orders.ValueKind!=JsonValueKind.Null&&(orders.ValueKind!=JsonValueKind.Array||orders.GetArrayLength()!=0);
     internal static BrokerOrder WithoutWireOnlyFields(BrokerOrder order)=>order with{ClientReference=null,SubmittedUtc=null};

@@ -102,7 +102,7 @@ public sealed partial class SaxoOpenApiBroker : IExecutionCommandPreflight, IExe
             // The broker message is attached only to rejections. Pending results keep the code
             // alone.
             return new BrokerCommandResult(false, pending ? id ?? command.BrokerOrderId : command.BrokerOrderId, pending ? "BrokerOutcomeUnknown" : "BrokerRejected", pending)
-            { CommandDiagnostic = new ExecutionCommandDiagnostic(Provider, ExecutionCommandFailureStage.Response, pending ? ExecutionCommandFailureReason.Pending : ExecutionCommandFailureReason.BrokerRejected, received.StatusCode, safeCode, Message: pending ? null : SafeSaxoCommandMessage(R(response, "ErrorInfo"), received.DiagnosticSecrets ?? [])) };
+            { CommandDiagnostic = new ExecutionCommandDiagnostic(Provider, ExecutionCommandFailureStage.Response, pending ? ExecutionCommandFailureReason.Pending : ExecutionCommandFailureReason.BrokerRejected, received.StatusCode, safeCode, BrokerRejectionReason: pending ? null : SafeSaxoCommandMessage(R(response, "ErrorInfo"), received.DiagnosticSecrets ?? [])) };
         }
         if (received.StatusCode == 202)
         {
@@ -114,7 +114,7 @@ public sealed partial class SaxoOpenApiBroker : IExecutionCommandPreflight, IExe
         }
         // Success is taken only from 200 or 201. Any other status without an error body stays
         // unknown, with 404 distinguished as NotFound.
-        if (received.StatusCode is not (200 or 201)) return Result(received.StatusCode == 404 ? ExecutionCommandFailureReason.NotFound : ExecutionCommandFailureReason.HttpError);
+        if (received.StatusCode is not (200 or 201)) return Result(received.StatusCode == 404 ? ExecutionCommandFailureReason.Http : ExecutionCommandFailureReason.Http);
         string orderId = S(response, "OrderId");
         if (command.Kind != ExecutionCommandKind.Submit && orderId != command.BrokerOrderId) return Result(ExecutionCommandFailureReason.ConflictingResponse);
         return new BrokerCommandResult(true, orderId, null, false);
@@ -183,7 +183,7 @@ public sealed partial class SaxoOpenApiBroker : IExecutionCommandPreflight, IExe
     private Task? displayTask;
     private ExecutionConnection? displayConnection;
 
-    private readonly Dictionary<string, System.ValueTuple<ExecutionConnection, string, BrokerOrder>> terminalPriceProofs = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, (ExecutionConnection Connection, string Evidence, BrokerOrder? Order)> terminalPriceProofs = new(StringComparer.Ordinal);
 
     public SaxoOpenApiBroker(HttpMessageHandler? handler = null, TimeProvider? clock = null, TimeProvider? requestClock = null, SaxoOAuthSession? oauthSession = null, bool allowMissingCurrencyQuotes = false, bool includeCurrencyConversion = true, ISaxoQuoteStreamFactory? quoteStreamFactory = null)
     {

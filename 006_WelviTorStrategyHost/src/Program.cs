@@ -13,4 +13,8 @@ public sealed record WorkerOutcome(
     bool OutputTruncated,
     double ElapsedMilliseconds,
     int? ProcessId,
-    bool ProcessExited);
+    bool ProcessExited)
+{
+    /// <summary>Host diagnostics of the run; HOST0002 holds the worker process's termination error.</summary>
+    public IReadOnlyList<CompilerDiagnostic>? Diagnostics { get; init; }
+}

@@ -296,7 +296,8 @@ public sealed partial class WorkerClient
                 diagnostics = AppendError(diagnostics, outcome.TerminationError, ref diagnosticsTruncated);
             resultOutcome = new WorkerOutcome(
                 status, response, outcome.StandardOutput, diagnostics, diagnosticsTruncated,
-                elapsed.Elapsed.TotalMilliseconds, outcome.ProcessId, outcome.ProcessExited);
+                elapsed.Elapsed.TotalMilliseconds, outcome.ProcessId, outcome.ProcessExited)
+            { Diagnostics = outcome.TerminationError is null ? null : [new CompilerDiagnostic("HOST0002", "error", outcome.TerminationError, null, null, null)] };
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {

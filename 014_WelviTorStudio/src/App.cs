@@ -121,13 +121,13 @@ public sealed class JpxInstrumentReferences
         bool rawConfirmed = false)
     {
         var selection = selected.Where(x => x.Metadata.Instrument.Symbol == instrument.Symbol).ToArray();
-        // Any failed precondition returns null, meaning no tick table applies. Raw prices count
-        // only when the caller confirms them. Every selected dataset for the symbol must meet the
+        // Any failed precondition returns null, meaning no tick table applies. Unspecified prices
+        // count as raw only when the caller confirms them. Every selected dataset for the symbol must meet the
         // rule, and an empty selection also yields null.
-        if (instrument.Currency != "JPY" || instrument.Accounting != InstrumentAccounting.Linear
-            || instrument.ContractMultiplier != 1m || instrument.ExecutionFeedMode == ExecutionFeedMode.Unavailable
-            || selection.Length == 0 || selection.Any(x => x.Metadata.PriceBasis != PriceBasis.Unadjusted
-                && (!rawConfirmed || x.Metadata.PriceBasis != PriceBasis.Raw))
+        if (instrument.Currency != "JPY" || instrument.Accounting != InstrumentAccounting.CashEquity
+            || instrument.ContractMultiplier != 1m
+            || selection.Length == 0 || selection.Any(x => x.Metadata.PriceBasis != PriceBasis.Raw
+                && (!rawConfirmed || x.Metadata.PriceBasis != PriceBasis.Unspecified))
             || InstrumentObservationEstimates.ExchangeZone(selection) != "Asia/Tokyo") return null;
         // A non-empty embedded schedule on the instrument takes precedence over the workspace
         // file. It is validated on each call.

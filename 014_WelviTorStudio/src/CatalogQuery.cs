@@ -81,7 +81,7 @@ public static class CatalogQuery
     {
         TimestampMode.ExplicitOffset => "ExplicitOffset",
         TimestampMode.Utc => "UTC",
-        TimestampMode.ExchangeZone => rule.ZoneId!,
+        TimestampMode.TimeZone => rule.ZoneId!,
         TimestampMode.FixedOffset => FixedOffset(rule.OffsetMinutes!.Value),
         _ => throw new InvalidDataException("A catalog manifest must declare its timestamp convention.")
     };
@@ -172,7 +172,7 @@ public static class CatalogSeries
     /// and blocks consolidation of its group.
     /// </summary>
     private static bool Eligible(CatalogRow row) => !row.IsSample && row.Kind is
-        DataKind.Ticks or DataKind.Quotes or DataKind.Trades &&
+        DataKind.Quote or DataKind.Trade &&
         row.LastUtc - row.FirstUtc <= TimeSpan.FromDays(1);
 }
 
@@ -228,7 +228,7 @@ public sealed class CatalogViewIndex
                 cancellationToken.ThrowIfCancellationRequested();
                 // Only tick, quote and trade data is passed on, matching the kinds that Eligible
                 // can merge.
-                if (dataset.Metadata.Kind is DataKind.Ticks or DataKind.Quotes or DataKind.Trades)
+                if (dataset.Metadata.Kind is DataKind.Quote or DataKind.Trade)
                     yield return dataset;
             }
         }

@@ -15,7 +15,7 @@ public static class InstrumentObservationEstimates
     /// Per data kind, keeps only the earliest and latest dataset by first event time, ties broken
     /// by id; DistinctBy collapses them when a kind has a single dataset.
     /// </summary>
-    public static DatasetManifest[] SampleInputs(IEnumerable<DatasetManifest>datasets,string symbol)=>datasets.Where(x=>x.Metadata.Instrument.Symbol==symbol&&x.Metadata.Kind is DataKind.Trade or DataKind.Tick).GroupBy(x=>x.Metadata.Kind).SelectMany(g=>{var ordered=g.OrderBy(x=>x.Events.FirstUtc).ThenBy(x=>x.DatasetId,StringComparer.Ordinal).ToArray();return new[]{ordered[0],ordered[^1]}.DistinctBy(x=>x.DatasetId);}).ToArray();
+    public static DatasetManifest[] SampleInputs(IEnumerable<DatasetManifest>datasets,string symbol)=>datasets.Where(x=>x.Metadata.Instrument.Symbol==symbol&&x.Metadata.Kind is DataKind.Trade or DataKind.Quote).GroupBy(x=>x.Metadata.Kind).SelectMany(g=>{var ordered=g.OrderBy(x=>x.Events.FirstUtc).ThenBy(x=>x.DatasetId,StringComparer.Ordinal).ToArray();return new[]{ordered[0],ordered[^1]}.DistinctBy(x=>x.DatasetId);}).ToArray();
     public static string? ExchangeZone(IEnumerable<DatasetManifest> datasets)
     {
         var materialized=datasets.ToArray();
@@ -26,17 +26,17 @@ public static class InstrumentObservationEstimates
         // TSE/XTKS-labelled JPY linear sources are stored as local JST wall-clock.
         // Keep this source-specific; unlabeled generic UTC CSV timestamps remain explicit.
         return materialized.Length != 0 &&
-            materialized.All(x => x.Metadata.Instrument.Currency == "JPY" && x.Metadata.Instrument.Accounting == InstrumentAccounting.Linear &&
-                x.Metadata.Instrument.ContractMultiplier == 1m && x.Metadata.Kind is DataKind.Trade or DataKind.Tick or DataKind.Bar &&
+            materialized.All(x => x.Metadata.Instrument.Currency == "JPY" && x.Metadata.Instrument.Accounting == InstrumentAccounting.CashEquity &&
+                x.Metadata.Instrument.ContractMultiplier == 1m && x.Metadata.Kind is DataKind.Trade or DataKind.Quote or DataKind.Bar &&
                 System.Text.RegularExpressions.Regex.IsMatch(x.Source.FileName, @"(?:^|[/\\_. -])(?:TSE|XTKS)(?:[/\\_. -]|$)", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant))
             ? "Asia/Tokyo" : null;
     }
     public static string? SourceZoneEstimate(IEnumerable<DatasetManifest>datasets)
     {
-        var timed=datasets.Where(x=>x.Metadata.Kind is DataKind.Trade or DataKind.Tick or DataKind.Bar).ToArray();
+        var timed=datasets.Where(x=>x.Metadata.Kind is DataKind.Trade or DataKind.Quote or DataKind.Bar).ToArray();
         // Only applies when no dataset carries an exchange zone and every timed dataset stores
         // local timestamps with a named zone.
-        if(timed.Length==0||timed.Any(x=>x.Metadata.Instrument.ExchangeTimeZoneId!=null)||timed.Any(x=>x.Layout.Time is not {Mode:TimestampMode.Local,ZoneId:not null}))return null;
+        if(timed.Length==0||timed.Any(x=>x.Metadata.Instrument.ExchangeTimeZoneId!=null)||timed.Any(x=>x.Layout.Time is not {Mode:TimestampMode.TimeZone,ZoneId:not null}))return null;
         var zones=timed.Select(x=>WelviTor.Engine.ExchangeTimeZones.Normalize(x.Layout.Time.ZoneId!)).Distinct(StringComparer.Ordinal).ToArray();
         // A single UTC-like zone is not reported, since it says nothing about the exchange's local
         // clock.
@@ -49,9 +49,9 @@ public static class InstrumentObservationEstimates
         if(materialized.Select(x=>x.Manifest.Metadata.Instrument.Symbol).Distinct(StringComparer.Ordinal).Count()>1)
             throw new ArgumentException("Instrument samples must have the same symbol.");
         var prices=new List<decimal>();var sizes=new List<decimal>();
-        // Tick rows feed bid and ask prices and sizes; trade rows feed price and volume.
+        // Quote rows feed bid and ask prices and sizes; trade rows feed price and volume.
         // Non-positive or unparsable fields are skipped by Add.
-        foreach(var dataset in materialized){if(dataset.Manifest.Metadata.Kind is not(DataKind.Trade or DataKind.Tick)||dataset.Manifest.Metadata.PriceBasis is not(PriceBasis.Trade or PriceBasis.Midpoint))continue;foreach(var row in dataset.Records){var rowSymbol=row.Fields.GetValueOrDefault("symbol");if(rowSymbol!=null&&rowSymbol!=dataset.Manifest.Metadata.Instrument.Symbol)throw new InvalidDataException("Sample symbol differs from its instrument metadata.");if(dataset.Manifest.Metadata.Kind==DataKind.Tick){Add("bid",prices,row);Add("ask",prices,row);Add("bidSize",sizes,row);Add("askSize",sizes,row);}else{Add("price",prices,row);Add("volume",sizes,row);}}}
+        foreach(var dataset in materialized){if(dataset.Manifest.Metadata.Kind is not(DataKind.Trade or DataKind.Quote)||dataset.Manifest.Metadata.PriceBasis is not(PriceBasis.Raw or PriceBasis.Unspecified))continue;foreach(var row in dataset.Records){var rowSymbol=row.Fields.GetValueOrDefault("symbol");if(rowSymbol!=null&&rowSymbol!=dataset.Manifest.Metadata.Instrument.Symbol)throw new InvalidDataException("Sample symbol differs from its instrument metadata.");if(dataset.Manifest.Metadata.Kind==DataKind.Quote){Add("bid",prices,row);Add("ask",prices,row);Add("bidSize",sizes,row);Add("askSize",sizes,row);}else{Add("price",prices,row);Add("volume",sizes,row);}}}
         return new(Grid(prices,3),Grid(sizes,2),prices.Count,sizes.Count,ExchangeZone(materialized.Select(x=>x.Manifest)));
     }
 

@@ -33,7 +33,3 @@ public sealed record BundledStrategyPreparation(
     /// </summary>
     public int ParallelWorkers { get; init; } = 1;
 }
-
-public sealed record WorkflowExecutionFeedGroup(
-    string Symbol,
-    InstrumentConfig[] AvailableInstruments);

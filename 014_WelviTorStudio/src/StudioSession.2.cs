@@ -95,11 +95,12 @@ public sealed partial class StudioSession
         IExecutionBroker broker, TimeProvider? clock = null,
         Action<ExecutionConnection>? authorizeOrderSubmission = null,
         string? journalScopeId = null,
-        bool automaticallyRecoverFeedGaps = false)
+        bool storageAvailable = false)
         => new(ExecutionJournalRoot(journalScopeId), broker,
             clock, authorizeOrderSubmission)
         {
-            AutomaticallyRecoverFeedGaps = automaticallyRecoverFeedGaps,
+            // Feed gaps are recovered automatically only where the session's storage is available.
+            AutomaticallyRecoverFeedGaps = storageAvailable,
             AutomaticallyWaitForFreshQuotes = true
         };
     public ExecutionJournalRecovery GetExecutionJournalRecovery(
@@ -372,9 +373,11 @@ public sealed partial class StudioSession
             Protocol.HashBytes(Encoding.UTF8.GetBytes(artifact.SourceSha256 + "\n" + type)),
             source, name, type,
             artifact with { Toolchain = artifact.Toolchain with { } },
-            new Dictionary<string, string>(StringComparer.Ordinal));
-        snapshot.ParameterSchema = schema.Select(x => x with { }).ToArray();
-        snapshot.ValidatedUtc = validatedUtc;
+            new Dictionary<string, string>(StringComparer.Ordinal))
+        {
+            ParameterSchema = schema.Select(x => x with { }).ToArray(),
+            ValidatedUtc = validatedUtc
+        };
         return snapshot;
     }
     static void ValidateSavedIdentity(SavedExecutionSnapshot saved, string expectedKey)
@@ -553,9 +556,9 @@ public sealed partial class StudioSession
         => ChangeDatasetsAsync(datasetIds, "Delete", cancellationToken);
     public Task<WelviTor.Data.DatasetLifecycleResult> UnloadPermanentlyAsync(
         string[] datasetIds, CancellationToken token = default,
-        string[]? additionalProtectedIds = null)
+        string[]? protectedIds = null)
         => ChangeDatasetsAsync(datasetIds, "Unload permanently", token,
-            additionalProtectedIds is null ? null : additionalProtectedIds.ToArray());
+            protectedIds is null ? null : protectedIds.ToArray());
     Task<WelviTor.Data.DatasetLifecycleResult> ChangeDatasetsAsync(
         string[] datasetIds, string action, CancellationToken cancellationToken,
         string[]? additionalProtectedIds = null)
@@ -929,6 +932,13 @@ public sealed partial class StudioSession
     {
         try
         {
+            // A policy that names no identity has nothing to retire (the catalog refuses empty
+            // policies); the samples are still protected.
+            if (SamplePack.OriginalRetirementPolicy().Definitions.Length == 0)
+            {
+                await EnsureSamplesProtectedAsync(token, loadedDatasets).ConfigureAwait(false);
+                return new([]);
+            }
             var retirement = await RetireOriginalSamplesCoreAsync(token, loadedDatasets)
                 .ConfigureAwait(false);
             // Nothing is reported when the samples were already retired; otherwise each retired

@@ -230,9 +230,9 @@ namespace WelviTor.Studio
                                 }
                                 foreach (var prepared in requests)
                                 {
-                                    // Invalid rows are skipped for every kind except Gamma. Gamma
+                                    // Invalid rows are skipped for every kind except JpxAuction. JpxAuction
                                     // imports stop on the first invalid row instead.
-                                    var request = prepared with { Layout = prepared.Layout with { SkipInvalidRows = prepared.Metadata.Kind != DataKind.Gamma } };
+                                    var request = prepared with { Layout = prepared.Layout with { SkipInvalidRows = prepared.Metadata.Kind != DataKind.JpxAuction } };
                                     progress?.Report(new(path, "Importing", request.Metadata.Instrument.Symbol + " · " + schema, datasets.ToArray()));
                                     datasets.Add(await Catalog.ImportAsync(request, token, dropped.Add,
                                         detail => progress?.Report(new(path, "Waiting for catalogue", detail, datasets.ToArray()))).ConfigureAwait(false));

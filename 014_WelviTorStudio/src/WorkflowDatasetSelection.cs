@@ -54,9 +54,9 @@ public static class WorkflowDatasetSelection
                 result[group.Symbol] = chosen;
             else if (kinds.Length == 1)
                 result[group.Symbol] = kinds[0];
-            else if (kinds.Length == 2 && kinds.Contains(ExecutionFeedMode.Trades) &&
-                kinds.Contains(ExecutionFeedMode.TopOfBook))
-                result[group.Symbol] = ExecutionFeedMode.TopOfBook;
+            else if (kinds.Length == 2 && kinds.Contains(ExecutionFeedMode.Trade) &&
+                kinds.Contains(ExecutionFeedMode.Quote))
+                result[group.Symbol] = ExecutionFeedMode.Quote;
         }
         return result;
     }
@@ -72,8 +72,8 @@ public static class WorkflowDatasetSelection
             throw new InvalidOperationException("Select up to 256 datasets per run. Use folders or search to choose a smaller period.");
         if (selected.Select(item => item.DatasetId).Distinct(StringComparer.Ordinal).Count() != selected.Length)
             throw new InvalidOperationException("A dataset cannot be chosen twice.");
-        // Session data is accepted here even though the message names only Trade, Quote and Bar.
-        var market = selected.Where(item => item.Metadata.Kind is DataKind.Trade or DataKind.Quote or DataKind.Bar or DataKind.Session).ToArray();
+        // JPX auction data is accepted here even though the message names only Trade, Quote and Bar.
+        var market = selected.Where(item => item.Metadata.Kind is DataKind.Trade or DataKind.Quote or DataKind.Bar or DataKind.JpxAuction).ToArray();
         if (market.Length == 0)
             throw new InvalidOperationException("Choose at least one Trade, Quote or Bar dataset; ancillary data alone cannot execute orders.");
         // Symbols are sorted ordinally so that panel order, and the order of thrown conflicts, do
@@ -86,7 +86,7 @@ public static class WorkflowDatasetSelection
                 var instrument = group.First().Metadata.Instrument;
                 // Merged settings are read from every non-corporate-action file of the symbol,
                 // including ancillary kinds that are not in the market group.
-                var sameSymbol = selected.Where(x => x.Metadata.Instrument.Symbol == group.Key && x.Metadata.Kind != DataKind.CorporateAction).ToArray();
+                var sameSymbol = selected.Where(x => x.Metadata.Instrument.Symbol == group.Key && x.Metadata.Kind is not (DataKind.StockSplit or DataKind.DividendEntitlement or DataKind.DividendPayment)).ToArray();
                 // Missing metadata remains nullable, but explicit settings must not fork on its calendar date.
                 decimal? EffectiveMetadata(Func<InstrumentConfig, decimal?> get, string name)
                 {
@@ -102,7 +102,7 @@ public static class WorkflowDatasetSelection
                 var priceBasis = group.First().Metadata.PriceBasis;
                 // FX pips are independent of the numeric tick: a five-decimal quote has pip 0.0001 and tick 0.00001.
                 var pipValues = selected.Where(item => item.Metadata.Instrument.Symbol == group.Key &&
-                    item.Metadata.Kind != DataKind.CorporateAction).Select(item => item.Metadata.Instrument.PipSize).
+                    item.Metadata.Kind is not (DataKind.StockSplit or DataKind.DividendEntitlement or DataKind.DividendPayment)).Select(item => item.Metadata.Instrument.PipSize).
                     Where(value => value is not null).Distinct().ToArray();
                 if (pipValues.Length > 1)
                     throw new InvalidOperationException($"Dataset pip sizes conflict for {group.Key}.");
@@ -110,7 +110,7 @@ public static class WorkflowDatasetSelection
                 // Zones are normalized before they are compared, so two spellings that normalize
                 // to the same id do not count as a conflict.
                 var zones = selected.Where(item => item.Metadata.Instrument.Symbol == group.Key &&
-                    item.Metadata.Kind != DataKind.CorporateAction)
+                    item.Metadata.Kind is not (DataKind.StockSplit or DataKind.DividendEntitlement or DataKind.DividendPayment))
                     .Select(item => item.Metadata.Instrument.ExchangeTimeZoneId)
                     .Where(value => value is not null).Select(value => ExchangeTimeZones.Normalize(value)!).Distinct(StringComparer.Ordinal).ToArray();
                 if (zones.Length > 1)
@@ -130,7 +130,7 @@ public static class WorkflowDatasetSelection
                 var tickSchedule = tickSchedules.FirstOrDefault();
                 if (group.Any(item => item.Metadata.PriceBasis != priceBasis))
                     throw new InvalidOperationException($"Market datasets for {group.Key} must use the same price basis; raw, adjusted and unspecified prices cannot be mixed.");
-                foreach (var item in selected.Where(x => x.Metadata.Instrument.Symbol == group.Key && x.Metadata.Kind != DataKind.CorporateAction))
+                foreach (var item in selected.Where(x => x.Metadata.Instrument.Symbol == group.Key && x.Metadata.Kind is not (DataKind.StockSplit or DataKind.DividendEntitlement or DataKind.DividendPayment)))
                 {
                     var metadata = item.Metadata.Instrument;
                     // These fields are compared by plain equality against the first market file,
@@ -146,10 +146,10 @@ public static class WorkflowDatasetSelection
                 {
                     var executionMode = item.Metadata.Kind switch
                     {
-                        DataKind.Trade => ExecutionFeedMode.Trades,
-                        DataKind.Quote => ExecutionFeedMode.TopOfBook,
-                        DataKind.Bar => ExecutionFeedMode.Bars,
-                        DataKind.Session => ExecutionFeedMode.Session,
+                        DataKind.Trade => ExecutionFeedMode.Trade,
+                        DataKind.Quote => ExecutionFeedMode.Quote,
+                        DataKind.Bar => ExecutionFeedMode.BarOpen,
+                        DataKind.JpxAuction => ExecutionFeedMode.JpxAuction,
                         _ => throw new InvalidOperationException("Unsupported market data kind.")
                     };
                     // The feed recorded in the file's metadata must agree with the feed derived

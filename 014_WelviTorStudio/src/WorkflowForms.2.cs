@@ -72,7 +72,7 @@ public static class WorkflowForms
         // text always means the same instant.
         if (!text.EndsWith('Z') && !text.EndsWith("+00:00", StringComparison.Ordinal))
             throw new FormatException("Enter an explicit UTC timestamp ending in Z or +00:00, for example 2026-01-02T00:00:00Z.");
-        return DataProtocol.Timestamp(text, new TimestampRule(TimestampMode.EndTime));
+        return DataProtocol.Timestamp(text, new TimestampRule(TimestampMode.ExplicitOffset));
     }
 
     public static string[] ParseCandidates(string text)

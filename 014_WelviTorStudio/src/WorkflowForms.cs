@@ -31,7 +31,7 @@ public static class ResearchFoldPlanner
 {
     public static ResearchFoldSuggestion Suggest(IEnumerable<DatasetManifest> datasets, TimeWindow? range = null)
     {
-        var market = datasets.Where(x => x.Metadata.Kind is DataKind.AdjustedBars or DataKind.MarketBar or DataKind.TradeBar or DataKind.QuoteBar).ToArray();
+        var market = datasets.Where(x => x.Metadata.Kind is DataKind.Bar or DataKind.Trade or DataKind.Quote).ToArray();
         if (market.Length == 0) return new([], "Choose market data to suggest research folds.");
         var groups = market.GroupBy(x => x.Metadata.Instrument.Symbol).ToArray();
         // LastUtc at MaxValue would overflow when CoveredPeriods adds one tick to form an
@@ -59,7 +59,7 @@ public static class ResearchFoldPlanner
             .OrderBy(static x => x.Events.FirstUtc).ToArray();
         // Daily mode holds only when every chosen dataset is one adjusted bar, so each dataset
         // start is one session date.
-        var isDaily = source.All(static x => x.Metadata.Kind == DataKind.AdjustedBars && x.Events.Rows == 1);
+        var isDaily = source.All(static x => x.Metadata.Kind == DataKind.Bar && x.Events.Rows == 1);
         var daily = isDaily
             ? source.Select(static x => x.Events.FirstUtc).Where(x => coverage.Any(p => x >= p.Start && x < p.End)).Distinct().Order().ToArray()
             : Array.Empty<DateTimeOffset>();

@@ -13,7 +13,7 @@ public sealed record WorkflowFormSettings(
     WorkflowOperation Operation,string Currency,decimal InitialCash,decimal CommissionPerFill,
     WelviTor.Engine.LiquidityModel Liquidity,
     Dictionary<string,string> Parameters,ParameterDomain[] Domains,SearchOptions Search,FoldPlan[] Folds,TimeWindow? Window=null,int ValidationShortlist=2,int TimeoutMilliseconds=-1,long? FxMaximumAgeTicks=null,WelviTor.Engine.MarketRulesConfiguration? MarketRules=null,
-    WelviTor.Engine.MarginModel MarginModel=WelviTor.Engine.MarginModel.CashOnly);
+    WelviTor.Engine.MarginModel MarginModel=WelviTor.Engine.MarginModel.ResearchLedger);
 
 public sealed record ParameterRangeSuggestion(string Minimum,string Maximum,string Step,string Reason);
 public sealed record DatasetParameterSuggestion(string Value,string Reason);
@@ -53,7 +53,7 @@ public static class WorkflowParameterSuggestions
 
     static ParameterRangeSuggestion? Align(StrategyParameter p,decimal current,decimal min,decimal max,decimal desiredStep,decimal? quantityStep,string reason)
     {
-        decimal declaredStep=p.Step is null?p.Kind==ParameterKind.Integer?1:0m:Parse(p.Step);
+        decimal declaredStep=p.Step is null?p.Kind==ParameterKind.Int32?1:0m:Parse(p.Step);
         var lowerValue=p.Minimum is null?0m:Parse(p.Minimum);
         decimal[] values=[current,min,max,desiredStep,declaredStep,lowerValue,quantityStep??0];
         // Common decimal scale of every input, so each value becomes an exact integer count of

@@ -1,0 +1,55 @@
+using WelviTor.Engine;
+using WelviTor.Execution;
+using WelviTor.StrategyHost;
+
+namespace WelviTor.Tests.Execution;
+
+public sealed class ExecutionStrategyTests
+{
+    private const string Source = """
+        using WelviTor.Engine;
+        using WelviTor.Strategies;
+        public sealed class QuoteBuyer : ResearchStrategy
+        {
+            private bool sent;
+            public override void OnQuote(ReplayContext context, Quote quote)
+            {
+                if (sent) return;
+                sent = true;
+                context.SubmitOrder("AAPL", OrderSide.Buy, 2, OrderType.Limit, quote.Bid, null, TimeInForce.Day);
+            }
+        }
+        """;
+
+    [Fact]
+    public async Task CompiledStrategyTradesOnLiveQuotesAndItsStopCancelsItsOrder()
+    {
+        var compiled = await new StrategyCompiler(InstalledSdk.Toolchain())
+            .CompileAsync(Source, "QuoteBuyer.cs", Directory.CreateTempSubdirectory("execution-compile-").FullName, TimeSpan.FromMinutes(5));
+        var artifact = compiled.Artifact ?? throw new InvalidOperationException(compiled.Status + string.Join("\n", compiled.Diagnostics.Select(d => d.Message)));
+        var strategy = new ExecutionStrategySource("qb", Source, artifact.LogicalName, "QuoteBuyer", artifact, []);
+        var noon = new DateTimeOffset(2026, 12, 14, 12, 0, 0, TimeSpan.Zero);
+        var clock = new TestClock(noon);
+        var gateway = new IbkrGateway(clock);
+        var root = Directory.CreateTempSubdirectory("execution-").FullName;
+        try
+        {
+            await using var session = new ExecutionSession(root, gateway.Broker(clock.Faster(100)), clock);
+            await session.ConnectAsync(IbkrGateway.Connection, "");
+            await session.ReconcileAsync();
+            await session.ArmAsync(new(1000, 1_000_000, 100, 5, 60), false, true);
+            await session.StartStrategyInstanceAsync(new("s1", "Quote buyer", strategy, ["AAPL"], new(ExecutionMarketMode.Quotes)));
+            Assert.Equal(ExecutionStrategyInstanceState.Running, session.Snapshot.StrategyInstances.Single().State);
+            clock.Now = noon.AddSeconds(1);
+            await session.PollAsync();
+            var order = Assert.Single(gateway.Orders.Values);
+            Assert.Equal(("BUY", 2m, 100.00m), ((string)order["side"]!, (decimal)order["totalSize"]!, (decimal)order["price"]!));
+            var intent = session.Snapshot.Intents.Single();
+            Assert.Equal(("s1", false), (intent.StrategyInstanceId, intent.IsManual));
+            await session.StopStrategyInstanceAsync("s1");
+            Assert.Equal("Cancelled", (string)order["status"]!);
+            Assert.Equal(ExecutionStrategyInstanceState.Stopped, session.Snapshot.StrategyInstances.Single().State);
+        }
+        finally { Directory.Delete(root, true); }
+    }
+}
