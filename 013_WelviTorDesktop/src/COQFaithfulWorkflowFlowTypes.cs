@@ -50,7 +50,7 @@ public static class WorkflowDateInput
         // Only trade, quote and bar datasets describe market coverage; other kinds are ignored
         // when filling blank bounds.
         var market = datasets
-            .Where(x => x.Metadata.Kind is DataKind.Trade or DataKind.Quote or DataKind.Bars)
+            .Where(x => x.Metadata.Kind is DataKind.Trade or DataKind.Quote or DataKind.Bar)
             .ToArray();
         // Coverage is consulted only when one boundary is blank; two entered bounds need no market
         // data.

@@ -13,9 +13,9 @@ internal sealed class ChartIntervalLabelConverter : IValueConverter
     /// </summary>
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture) => value is ChartInterval interval ? interval switch
     {
-        ChartInterval.Native => "Native", ChartInterval.Minute => "1 minute", ChartInterval.Minutes5 => "5 minutes",
-        ChartInterval.Minutes15 => "15 minutes", ChartInterval.Hour => "1 hour", ChartInterval.Daily => "Daily",
-        ChartInterval.Weekly => "Weekly", ChartInterval.Monthly => "Monthly", _ => value?.ToString() ?? "",
+        ChartInterval.Native => "Native", ChartInterval.Minute1 => "1 minute", ChartInterval.Minute5 => "5 minutes",
+        ChartInterval.Minute15 => "15 minutes", ChartInterval.Hour1 => "1 hour", ChartInterval.Day1 => "Daily",
+        ChartInterval.Week1 => "Weekly", ChartInterval.Month1 => "Monthly", _ => value?.ToString() ?? "",
     } : value?.ToString() ?? "";
     /// <summary>
     /// Labels are display-only, so converting back is not supported.

@@ -8,6 +8,7 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using WelviTor.Studio;
 using static WelviTor.Studio.StudioComponents;
+using Path = System.Windows.Shapes.Path;
 
 namespace WelviTor.Desktop;
 

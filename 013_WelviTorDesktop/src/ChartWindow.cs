@@ -61,7 +61,7 @@ public sealed class ChartWindow : Window
         // Bollinger and MACD each produce three series and every other kind one; the series list
         // is assumed to follow the indicator order, e.g. [SMA, MACD, EMA] puts the EMA's series at
         // offset 4.
-        static int Count(IndicatorSpec spec) => spec.Kind is IndicatorKind.BollingerBand or IndicatorKind.MACD ? 3 : 1;
+        static int Count(IndicatorSpec spec) => spec.Kind is IndicatorKind.Bollinger or IndicatorKind.Macd ? 3 : 1;
         var first = _indicators.Take(index).Sum(Count);
         var targets = loaded.Series.Skip(first).Take(Count(_indicators[index])).SelectMany(series =>
             series.Id.EndsWith(":histogram", StringComparison.Ordinal)
@@ -137,7 +137,7 @@ public sealed class ChartWindow : Window
             {
                 FromUtcEditor.Clear();
                 ThroughUtcEditor.Clear();
-                TimeframeSelector.SelectedItem = ChartInterval.NativeTrades;
+                TimeframeSelector.SelectedItem = ChartInterval.Native;
                 UpdateTimeframeAvailability();
             }
             finally
@@ -213,7 +213,7 @@ public sealed class ChartWindow : Window
         DatasetSelector.DisplayMemberPath = nameof(DatasetChoice.Label);
         Add(selectors, Field("Dataset", DatasetSelector), 0);
         TimeframeSelector.ItemsSource = Enum.GetValues<ChartInterval>();
-        TimeframeSelector.SelectedItem = ChartInterval.NativeTrades;
+        TimeframeSelector.SelectedItem = ChartInterval.Native;
         var intervalTemplate = new FrameworkElementFactory(typeof(TextBlock));
         intervalTemplate.SetBinding(TextBlock.TextProperty, new Binding { Converter = new ChartIntervalLabelConverter() });
         TimeframeSelector.ItemTemplate = new() { VisualTree = intervalTemplate };
@@ -251,7 +251,7 @@ public sealed class ChartWindow : Window
 
         var indicatorBar = new WrapPanel { Margin = new(0, 0, 0, 5) };
         IndicatorSelector.ItemsSource = Enum.GetValues<IndicatorKind>();
-        IndicatorSelector.SelectedItem = IndicatorKind.SimpleMovingAverage;
+        IndicatorSelector.SelectedItem = IndicatorKind.Sma;
         CalendarSelector.ItemsSource = new[] { "UTC", "Asia/Tokyo", "America/New_York", "Europe/London" };
         CalendarSelector.SelectedItem = "UTC";
         CalendarSelector.ToolTip = "Calendar for weekly and monthly boundaries (Monday weeks). Display timezone is set separately in Settings. Intraday and daily aggregation retain UTC boundaries.";
@@ -273,9 +273,9 @@ public sealed class ChartWindow : Window
         void ShowIndicatorFields()
         {
             var kind = IndicatorSelector.SelectedItem is IndicatorKind value ? value : default;
-            period.Visibility = kind == IndicatorKind.MACD ? Visibility.Collapsed : Visibility.Visible;
-            fast.Visibility = slow.Visibility = signal.Visibility = kind == IndicatorKind.MACD ? Visibility.Visible : Visibility.Collapsed;
-            deviations.Visibility = kind == IndicatorKind.BollingerBand ? Visibility.Visible : Visibility.Collapsed;
+            period.Visibility = kind == IndicatorKind.Macd ? Visibility.Collapsed : Visibility.Visible;
+            fast.Visibility = slow.Visibility = signal.Visibility = kind == IndicatorKind.Macd ? Visibility.Visible : Visibility.Collapsed;
+            deviations.Visibility = kind == IndicatorKind.Bollinger ? Visibility.Visible : Visibility.Collapsed;
         }
         IndicatorSelector.SelectionChanged += (_, _) => ShowIndicatorFields();
         ShowIndicatorFields();
@@ -445,7 +445,7 @@ public sealed class ChartWindow : Window
     /// independent of the current culture.
     /// </summary>
     private static DatasetManifest[] ChartableCatalog(IEnumerable<DatasetManifest> datasets) =>
-        datasets.Where(dataset => dataset.Metadata.Kind is DataKind.Trade or DataKind.Quote or DataKind.OHLCV)
+        datasets.Where(dataset => dataset.Metadata.Kind is DataKind.Trade or DataKind.Quote or DataKind.Bar)
             .OrderBy(dataset => dataset.Metadata.DisplayName, StringComparer.Ordinal).ToArray();
 
     /// <summary>Selects a catalog dataset by identifier after the window has been loaded.</summary>
@@ -553,10 +553,10 @@ public sealed class ChartWindow : Window
             // Native OHLCV bar length is learned from the widest observed candle, e.g. one-minute
             // bars give 00:01:00; CanSelectInterval then uses it to reject timeframes finer than
             // the source.
-            if (result.Dataset.Metadata.Kind == DataKind.OHLCV && result.EffectiveInterval == ChartInterval.NativeTrades && result.Candles.Length > 0)
+            if (result.Dataset.Metadata.Kind == DataKind.Bar && result.EffectiveInterval == ChartInterval.Native && result.Candles.Length > 0)
                 _nativeBarSpans[result.Dataset.DatasetId] = result.Candles.Select(candle => candle.CloseUtc - candle.OpenUtc).Max();
             UpdateTimeframeAvailability();
-            var clipping = result.Dataset.Metadata.Kind == DataKind.OHLCV
+            var clipping = result.Dataset.Metadata.Kind == DataKind.Bar
                 ? "Complete source bars must fit within the range."
                 : "The range filters source ticks; edge candles can contain part of a UTC bucket.";
             _source.Text = result.PriceConvention + " · " + (ChartCalendar.IsCalendar(result.EffectiveInterval)
@@ -643,9 +643,9 @@ public sealed class ChartWindow : Window
         }
 
         var kind = (IndicatorKind)IndicatorSelector.SelectedItem!;
-        if (kind == IndicatorKind.MACD)
+        if (kind == IndicatorKind.Macd)
             return new(kind, 20, Period(FastPeriodEditor), Period(SlowPeriodEditor), Period(SignalPeriodEditor), 2);
-        var deviations = kind == IndicatorKind.BollingerBand
+        var deviations = kind == IndicatorKind.Bollinger
             ? double.Parse(DeviationsEditor.Text, System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.InvariantCulture)
             : 2;
         return new(kind, Period(IndicatorPeriodEditor), 12, 26, 9, deviations);
@@ -659,8 +659,8 @@ public sealed class ChartWindow : Window
             // The index is copied into a local so each remove and colour button targets its own
             // position rather than the loop variable.
             var position = index; var indicator = _indicators[index];
-            var label = indicator.Kind == IndicatorKind.MACD ? $"MACD {indicator.FastPeriod}/{indicator.SlowPeriod}/{indicator.SignalPeriod}"
-                : indicator.Kind == IndicatorKind.BollingerBand ? $"Bollinger {indicator.Period} · {indicator.Deviations:G}σ" : $"{indicator.Kind.ToString().ToUpperInvariant()} {indicator.Period}";
+            var label = indicator.Kind == IndicatorKind.Macd ? $"MACD {indicator.FastPeriod}/{indicator.SlowPeriod}/{indicator.SignalPeriod}"
+                : indicator.Kind == IndicatorKind.Bollinger ? $"Bollinger {indicator.Period} · {indicator.Deviations:G}σ" : $"{indicator.Kind.ToString().ToUpperInvariant()} {indicator.Period}";
             var tag = AsyncButton(label + "   ×", "ChartRemoveIndicator" + index.ToString(System.Globalization.CultureInfo.InvariantCulture),
                 () => RemoveIndicatorAsync(position));
             tag.FontSize = 11; tag.Padding = new(10, 4, 10, 4); tag.Margin = new(0, 0, 7, 5);

@@ -202,7 +202,7 @@ public sealed class DatabentoBatchWindow : Window
                     }
                     status.Text = $"{items.Count(x => x.IsFinished)} / {paths.Length} files completed · {Path.GetFileName(item.Path)} · {item.Status}";
                 }),
-                cancellation.Token, importDefaults: ImportDefaults);
+                cancellation.Token, csvDefaults: ImportDefaults);
             Result = result;
             // The selection is captured before Clear, which drops it; it is restored by path, else
             // the first file with dropped rows, else the first row.

@@ -39,9 +39,9 @@ public sealed class DatasetMetadataWindow : Window, IOwnedDataOperationDialog
         name.Text = m.Metadata.DisplayName.Length <= 246 ? m.Metadata.DisplayName + " (revised)" : m.Metadata.DisplayName[..246] + " (revised)";
         // Currency is editable only for bars, quotes and trades; other kinds show the declared
         // value read-only.
-        currency.Text = m.Metadata.Instrument.Currency; currency.IsEnabled = m.Metadata.Kind is DataKind.Bars or DataKind.Quotes or DataKind.Trades;
+        currency.Text = m.Metadata.Instrument.Currency; currency.IsEnabled = m.Metadata.Kind is DataKind.Bar or DataKind.Quote or DataKind.Trade;
         symbol.Text = m.Metadata.Instrument.Symbol; vendor.Text = m.Metadata.Vendor;
-        mode.ItemsSource = new[] { new TimeChoice(TimestampMode.SourceOffset, "Source includes UTC offsets"), new TimeChoice(TimestampMode.UtcWallTime, "Source wall time is UTC"), new TimeChoice(TimestampMode.Zone, "Named source timezone"), new TimeChoice(TimestampMode.FixedOffset, "Fixed source UTC offset") };
+        mode.ItemsSource = new[] { new TimeChoice(TimestampMode.ExplicitOffset, "Source includes UTC offsets"), new TimeChoice(TimestampMode.Utc, "Source wall time is UTC"), new TimeChoice(TimestampMode.TimeZone, "Named source timezone"), new TimeChoice(TimestampMode.FixedOffset, "Fixed source UTC offset") };
         // A missing zone defaults to "Asia/Tokyo" and a missing offset to 0, so switching mode
         // always shows a starting value.
         mode.SelectedValue = t.Mode; zone.Text = t.ZoneId ?? "Asia/Tokyo"; offset.Text = (t.OffsetMinutes ?? 0).ToString(System.Globalization.CultureInfo.InvariantCulture);
@@ -108,8 +108,8 @@ public sealed class DatasetMetadataWindow : Window, IOwnedDataOperationDialog
         // Time interpretation is fixed when the source carries its own UTC offsets or uses Unix
         // epoch text, because those values already identify exact instants. Zone and offset are
         // enabled only for their matching mode, and nothing is editable during an operation.
-        bool locked = time.Mode == TimestampMode.SourceOffset || time.TextFormat is TimestampTextFormat.UnixSeconds or TimestampTextFormat.UnixMilliseconds or TimestampTextFormat.UnixMicroseconds or TimestampTextFormat.UnixNanoseconds;
-        mode.IsEnabled = !locked && !active; zone.IsEnabled = !locked && !active && mode.SelectedValue is TimestampMode.Zone; offset.IsEnabled = !locked && !active && mode.SelectedValue is TimestampMode.FixedOffset;
+        bool locked = time.Mode == TimestampMode.ExplicitOffset || time.TextFormat is TimestampTextFormat.UnixSeconds or TimestampTextFormat.UnixMilliseconds or TimestampTextFormat.UnixMicroseconds or TimestampTextFormat.UnixNanoseconds;
+        mode.IsEnabled = !locked && !active; zone.IsEnabled = !locked && !active && mode.SelectedValue is TimestampMode.TimeZone; offset.IsEnabled = !locked && !active && mode.SelectedValue is TimestampMode.FixedOffset;
     }
     private DatasetMetadataEdit Current()
     {
@@ -128,7 +128,7 @@ public sealed class DatasetMetadataWindow : Window, IOwnedDataOperationDialog
         // Copies the original time layout and replaces only mode, zone and offset. The zone is
         // kept only in Zone mode and the offset only in FixedOffset mode, so stale values from
         // other modes are not saved.
-        var time = original.Manifest.Layout.Time with { Mode = modeValue, ZoneId = modeValue == TimestampMode.Zone ? SourceTimeZones.Normalize(zone.Text) : null, OffsetMinutes = fixedOffset };
+        var time = original.Manifest.Layout.Time with { Mode = modeValue, ZoneId = modeValue == TimestampMode.TimeZone ? SourceTimeZones.Normalize(zone.Text) : null, OffsetMinutes = fixedOffset };
         // Carries the original manifest hash, which ties the edit to the exact manifest version
         // shown. Text is trimmed and the currency is upper-cased, so "usd " and "USD" produce the
         // same edit and fingerprint.

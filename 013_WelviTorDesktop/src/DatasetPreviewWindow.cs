@@ -124,8 +124,8 @@ public sealed class DatasetPreviewWindow : Window
         var manifest = data.Manifest;
         string source = manifest.Layout.Time.Mode switch
         {
-            TimestampMode.Offset => $"UTC offset {manifest.Layout.Time.OffsetMinutes} minutes",
-            TimestampMode.NamedZone => manifest.Layout.Time.ZoneId!,
+            TimestampMode.FixedOffset => $"UTC offset {manifest.Layout.Time.OffsetMinutes} minutes",
+            TimestampMode.TimeZone => manifest.Layout.Time.ZoneId!,
             TimestampMode.Utc => "UTC",
             _ => "explicit offsets in source"
         };

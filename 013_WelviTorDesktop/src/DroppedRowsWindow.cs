@@ -13,6 +13,37 @@ public sealed class DroppedRowsWindow:Window
  private int offset;
  private readonly TextBox contents;
  public DataGrid RowsGrid{get;}
+ /// <summary>
+ /// Lists the rows the import dropped, with each row's reason and decoded values; the first page
+ /// loads when the window opens.
+ /// </summary>
+ public DroppedRowsWindow(ImportDropReport[] reports,StudioThemeMode theme,string sourceLabel)
+ {
+  this.reports=reports??throw new ArgumentNullException(nameof(reports));
+  Title="Dropped rows · "+System.IO.Path.GetFileName(sourceLabel)+" — WelviTorer Studio";
+  Width=Math.Min(980,SystemParameters.WorkArea.Width);Height=Math.Min(640,SystemParameters.WorkArea.Height);
+  WindowStartupLocation=WindowStartupLocation.CenterOwner;
+  StudioTheme.Install(this,theme);
+  IntegrationControls.Identify(this,"DroppedRows");
+  status=new TextBlock{TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,8,0,8)};
+  previous=new Button{Content="Previous 200",Margin=new Thickness(0,0,8,0)};
+  next=new Button{Content="Next 200"};
+  contents=new TextBox{IsReadOnly=true,AcceptsReturn=true,TextWrapping=TextWrapping.Wrap,Height=150,VerticalScrollBarVisibility=ScrollBarVisibility.Auto};
+  RowsGrid=new DataGrid{IsReadOnly=true,AutoGenerateColumns=false,SelectionMode=DataGridSelectionMode.Single};
+  foreach(var (header,path) in new[]{("File",nameof(DroppedRowView.SourceFile)),("Symbol",nameof(DroppedRowView.Symbol)),("Row",nameof(DroppedRowView.Row)),("Reason",nameof(DroppedRowView.Reason))})
+   RowsGrid.Columns.Add(new DataGridTextColumn{Header=header,Binding=new System.Windows.Data.Binding(path),Width=new DataGridLength(1,DataGridLengthUnitType.Star)});
+  RowsGrid.SelectionChanged+=(_,_)=>contents.Text=(RowsGrid.SelectedItem as DroppedRowView)?.Contents??"";
+  previous.Click+=(_,_)=>{offset=Math.Max(0,offset-200);LoadTask=LoadAsync();};
+  next.Click+=(_,_)=>{offset+=200;LoadTask=LoadAsync();};
+  var buttons=new StackPanel{Orientation=Orientation.Horizontal};buttons.Children.Add(previous);buttons.Children.Add(next);
+  var root=new DockPanel{Margin=new Thickness(16)};
+  DockPanel.SetDock(buttons,Dock.Top);root.Children.Add(buttons);
+  var statusPanel=ErrorPresentation.Wrap(status,"DroppedRowsStatus");DockPanel.SetDock(statusPanel,Dock.Top);root.Children.Add(statusPanel);
+  DockPanel.SetDock(contents,Dock.Bottom);root.Children.Add(contents);
+  root.Children.Add(RowsGrid);
+  Content=root;
+  LoadTask=LoadAsync();
+ }
  public Task LoadTask{get;private set;}
  private async Task LoadAsync()
  {

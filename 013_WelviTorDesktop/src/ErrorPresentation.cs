@@ -32,6 +32,12 @@ public static class ErrorPresentation
     public static void ShowMessage(TextBlock target, string diagnostic, string recovery, ErrorContext context,
         string? operation = null) =>
         ShowReport(target, ErrorRecovery.Create(operation ?? context + " needs attention", context.ToString(), diagnostic, recovery));
+    /// <summary>One line for a status field: the operation and the sanitized diagnostic.</summary>
+    public static string Summarize(Exception error, ErrorContext context, string? operation = null)
+    {
+        var report = ErrorRecovery.Describe(error, context, operation);
+        return report.Operation + ": " + report.Diagnostic;
+    }
     public static ErrorReport? GetReport(TextBlock target) => States.TryGetValue(target, out var state) ? state.Report : null;
     public static void ShowReport(TextBlock target, ErrorReport report)
     {

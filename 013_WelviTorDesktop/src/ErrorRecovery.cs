@@ -99,12 +99,12 @@ public static class ErrorRecovery
 
     private static string TimestampRecovery(TimestampInputProblem problem) => problem switch
     {
-        TimestampInputProblem.DateOrderRequired => "Choose DayMonthYear or MonthDayYear using the source's documented date order, then preview again. Ambiguous dates are not guessed from the Windows locale.",
-        TimestampInputProblem.OffsetRequired => "Use ExplicitOffset for values containing Z or a signed offset. For offset-free values, choose the actual source timezone or fixed offset before previewing again.",
-        TimestampInputProblem.AmbiguousLocalTime => "Check the source timezone and the reported wall time. For an ambiguous daylight-saving time, supply an explicit UTC offset; for a nonexistent wall time, correct the source value.",
-        TimestampInputProblem.DateOnlyFrequencyRequired => "For daily/weekly bars, enable date-only timestamps and specify their Open/Close stamp and native interval. Tick data needs a timestamp with a time of day.",
-        TimestampInputProblem.SubTickPrecision => "Supply timestamps exactly representable at 100-nanosecond resolution. Remove only redundant trailing zeros; do not silently round event times.",
-        TimestampInputProblem.EpochUnitRequired => "Choose the source's documented Unix epoch unit and Utc mode. Confirm whether its values are seconds, milliseconds, microseconds or nanoseconds.",
+        TimestampInputProblem.DateOrder => "Choose DayMonthYear or MonthDayYear using the source's documented date order, then preview again. Ambiguous dates are not guessed from the Windows locale.",
+        TimestampInputProblem.Offset => "Use ExplicitOffset for values containing Z or a signed offset. For offset-free values, choose the actual source timezone or fixed offset before previewing again.",
+        TimestampInputProblem.TimeZone => "Check the source timezone and the reported wall time. For an ambiguous daylight-saving time, supply an explicit UTC offset; for a nonexistent wall time, correct the source value.",
+        TimestampInputProblem.DateOnly => "For daily/weekly bars, enable date-only timestamps and specify their Open/Close stamp and native interval. Tick data needs a timestamp with a time of day.",
+        TimestampInputProblem.Precision => "Supply timestamps exactly representable at 100-nanosecond resolution. Remove only redundant trailing zeros; do not silently round event times.",
+        TimestampInputProblem.EpochUnit => "Choose the source's documented Unix epoch unit and Utc mode. Confirm whether its values are seconds, milliseconds, microseconds or nanoseconds.",
         _ => "Select the timestamp format and mapped date/time columns that match the file. Preview representative rows; use an explicit day/month order when needed."
     };
 
@@ -151,11 +151,11 @@ public static class ErrorRecovery
         if (code == "OutstandingRequests") return "Reconcile outstanding requests before placing or replacing orders. Completed Journal history does not count toward this limit. Cancellation remains available; stop the strategy and check each cancellation in Orders and Journal.";
         if (code == "RateLimit")
             return "The broker request allowance has been reached. Studio respects the reset delay before later requests. Review Journal for the command outcome; no order is retried automatically. After reconciliation, review the strategy and restart it explicitly.";
-        if (code == "Risk" && error?.RiskViolation?.Field == ExecutionRiskField.OutstandingOrders)
+        if (code == "Risk" && error?.RiskViolation?.Field == ExecutionRiskField.MaximumOpenOrders)
             return "Open Risk and review the highlighted Open orders cap and the reported broker/reserved order counts. A ladder can request several limit orders in one callback; queued and unresolved submissions also count. Review the strategy's Levels and inventory settings alongside the intended account cap. A protective cap can remain in place; it is never raised automatically. Check Orders for earlier requests, correct the setup while stopped and disarmed, then reconcile before explicitly arming and starting again.";
-        if (code == "Risk" && error?.RiskViolation?.Field == ExecutionRiskField.Short)
+        if (code == "Risk" && error?.RiskViolation?.Field == ExecutionRiskField.AllowShort)
             return "Open Risk and review the highlighted Allow short positions setting. The reported sell reservations could make the position negative even if buy orders are also pending. Raising Order quantity limit does not permit short positions. Review the intended strategy behavior and absolute position cap, then reconcile and explicitly arm and start again.";
-        if (code == "Risk" && error?.RiskViolation?.Field == ExecutionRiskField.Projected)
+        if (code == "Risk" && error?.RiskViolation?.Field == ExecutionRiskField.MaximumAbsolutePosition)
             return "Open Risk and review the highlighted Absolute position limit against the reported projected position range. Current positions and remaining buy/sell reservations count; opposite sides do not offset because either can fill first. Order quantity limit applies to each order separately. Review the intended setup, reconcile and explicitly arm and start again.";
         if (code == "Risk" && Has(diagnostic, "Order quantity", "minimum trade size", "quantity increment"))
             return "Open this strategy’s Parameters and review its quantity or sizing code against the reported instrument minimum and increment. If a bundled example’s parameter range cannot accept the required size, choose its Current bundled example version and review the reset parameters and instruments. Correct the setup while the strategy is stopped, review Orders for earlier requests, then reconcile and explicitly start again. No quantity is increased automatically.";

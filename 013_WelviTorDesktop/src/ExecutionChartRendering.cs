@@ -15,3 +15,19 @@ public sealed record ChartSeriesColorTarget(
 public sealed record ChartSeriesColorKey(
     string SeriesId,
     bool NegativeHistogram = false);
+
+/// <summary>
+/// Window-wide rendering settings for the chart and grid surfaces: device-pixel snapping and
+/// display-mode text, so thin chart lines and small numbers stay sharp.
+/// </summary>
+public static class ExecutionChartRendering
+{
+    public static void Install(Window window)
+    {
+        ArgumentNullException.ThrowIfNull(window);
+        window.UseLayoutRounding = true;
+        window.SnapsToDevicePixels = true;
+        System.Windows.Media.TextOptions.SetTextFormattingMode(window, System.Windows.Media.TextFormattingMode.Display);
+        System.Windows.Media.RenderOptions.SetClearTypeHint(window, System.Windows.Media.ClearTypeHint.Enabled);
+    }
+}

@@ -17,7 +17,7 @@ public static class ExecutionDisplayInstrument
         if (catalogueInstrument is not null) return Matches(feed, source, catalogueInstrument) ? catalogueInstrument : null;
 
         bool isUsNasdaqStock =
-            feed.Kind is LiveMarketSourceKind.DatabentoEquities &&
+            feed.Kind is LiveMarketSourceKind.Databento &&
             feed.Schema == "mbp-1" &&
             source.Currency == "USD" &&
             feed.Dataset is "EQUS.MINI" or "XNAS.ITCH" or "XNAS.BASIC" or "IEXG.TOPS" or "XNYS.PILLAR";

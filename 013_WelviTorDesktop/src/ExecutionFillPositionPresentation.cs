@@ -12,7 +12,7 @@ namespace WelviTor.Desktop;
 /// </summary>
 internal static class ExecutionFillPositionPresentation
 {
-    public static ExecutionPositionLegRow[]? Project(BrokerSnapshot snapshot, BrokerPosition net, BrokerProvider provider = BrokerProvider.Alpaca)
+    public static ExecutionPositionLegRow[]? Project(BrokerSnapshot snapshot, BrokerPosition net, BrokerProvider provider)
     {
         // Above this many fills the projection is skipped rather than attempted.
         if (snapshot.Fills.Length > 10_000) return null;
@@ -30,7 +30,7 @@ internal static class ExecutionFillPositionPresentation
 
             // Only Alpaca fill IDs carry a `.N` revision suffix; every other provider's ID is taken
             // whole, so each of its fills is its own group at revision 0.
-            (string BaseId, int Revision) Key(BrokerFill fill) => provider == BrokerProvider.Alpaca
+            (string BaseId, int Revision) Key(BrokerFill fill) => provider.ToString() == "Alpaca"
                 ? Revision(fill.FillId)
                 : (fill.FillId, 0);
 

@@ -145,7 +145,7 @@ public sealed class ExecutionInstanceInstrumentsWindow : Window
         CatalogueGrid.Height = 220;
         CatalogueGrid.RowHeight = 33;
         CatalogueGrid.ColumnHeaderHeight = 36;
-        if (OriginContext.Provider == BrokerProvider.LightspeedTrade)
+        if (OriginContext.Provider == BrokerProvider.Lightspeed)
             panel.Children.Add(Text("Automatic US stock order grid: 0.01 USD at or above 1 USD; 0.0001 USD below 1 USD. Source: US equity pricing rules, not a Lightspeed contract lookup. Symbol.TickSize reads the base tick; Symbol.NormalizePrice applies price bands. Explicit special grids in older catalogues are retained.", 11));
         panel.Children.Add(Text("Mouse: click one contract to stage it; double-click a contract to select only it and save. Keyboard: highlight a row, then press Space or choose Use only selected contract, followed by Save or Apply. Arrow keys only move the highlight.", 11));
         panel.Children.Add(Text("Applying changed instruments or quote selections requires reconciliation again before trading. Existing positions, orders and retained execution journal entries can prevent removing a catalogue contract; they do not prevent keeping it here unused.", 11));
@@ -387,7 +387,7 @@ public sealed class ExecutionInstanceInstrumentsWindow : Window
     }
     internal void StageResolvedInstrument(ExecutionDiscoveryContext context, ExecutionInstrument instrument)
     {
-        workspace.EnsureExecutionInstanceInstrumentOrigin(this, allowUnchanged: true);
+        workspace.EnsureExecutionInstanceInstrumentOrigin(this, permitFinder: true);
         // A resolver may return the canonical price policy. Apply the same spacing
         // validation and normalization as the manual catalogue editor before staging.
         instrument = LightspeedStockPriceRules.RestoreCatalogue(context.Provider, context.Currency, [instrument])[0];
@@ -510,9 +510,9 @@ public sealed class ExecutionInstanceInstrumentsWindow : Window
         var editable = !busy && workspace.CanEditInstanceInstrumentSelection(this);
         var catalogueEditable = editable && workspace.CanEditInstanceInstrumentCatalogue(this);
         var catalogueApply = workspace.InstanceInstrumentCatalogueNeedsApply(this);
-        ReconcileButton.Visibility = workspace.CurrentExecutionSnapshot?.State == ExecutionState.NeedsReconciliation ? Visibility.Visible : Visibility.Collapsed; ReconcileButton.IsEnabled = !busy && workspace.CanReconcileInstanceInstrumentCatalogue();
+        ReconcileButton.Visibility = workspace.CurrentExecutionSnapshot?.State == ExecutionState.Connected ? Visibility.Visible : Visibility.Collapsed; ReconcileButton.IsEnabled = !busy && workspace.CanReconcileInstanceInstrumentCatalogue();
         ReconcileButton.ToolTip = "Account reconciliation finishes the in-memory repair. Saving or Applying instruments is separate and always asks for confirmation.";
-        FindButton.Content = OriginContext.Provider == BrokerProvider.LightspeedTrade ? "Add stock instrument" : "Find instrument";
+        FindButton.Content = OriginContext.Provider == BrokerProvider.Lightspeed ? "Add stock instrument" : "Find instrument";
         FindButton.IsEnabled = catalogueEditable; FindButton.ToolTip = catalogueEditable ? "Find another contract for this account." : workspace.ExecutionInstrumentCatalogueLockReason;
         // Enabled only when using the highlighted contract would actually change the selection.
         UseSelectedInstrumentButton.IsEnabled = editable && CatalogueGrid.SelectedItem is ExecutionInstrument selectedInstrument && ((selectedSymbols.Count != 1) || !selectedSymbols.Contains(selectedInstrument.Symbol));

@@ -24,7 +24,7 @@ internal static class ExecutionIntentPresentation
             string scope = recovery.Evidence.ScopeSymbol is { } symbol
                 ? $"Recovery was checked for {symbol}; unrelated strategies may continue running. "
                 : "";
-            string basis = recovery.Basis == ExecutionStateRecoveryBasis.SubmissionAcknowledged
+            string basis = recovery.Basis == ExecutionStateRecoveryBasis.AcknowledgedSubmission
                 ? "The broker acknowledged the submission; its historical final outcome is not inferred. "
                 : "";
             string openOrder = recovery.Evidence.OrderPresent
@@ -33,7 +33,7 @@ internal static class ExecutionIntentPresentation
             return $"Current broker state recovered automatically; the trading hold is released. Original request outcome remains {recovery.OriginalIntent.Status}. Two consistent reads followed a completed reconnect order snapshot. {scope}{basis}{openOrder}No request was resent and no strategy was restarted.{(intent.CommandDiagnostic is null ? "" : " Original request: " + ExecutionCommandDiagnostics.Describe(intent.CommandDiagnostic))}";
         }
 
-        if (intent.Resolution is { Kind: ExecutionIntentResolutionKind.BrokerRejectionConfirmed })
+        if (intent.Resolution is { Kind: ExecutionIntentResolutionKind.OperatorConfirmedNotAccepted })
         {
             return $"Operator recorded independent broker confirmation of non-acceptance. Original Unknown evidence is retained; this is not a broker rejection or fill.{(intent.CommandDiagnostic is null ? "" : " Original command diagnostic: " + ExecutionCommandDiagnostics.Describe(intent.CommandDiagnostic))}";
         }
@@ -47,7 +47,7 @@ internal static class ExecutionIntentPresentation
 
         // Only the OrderTerminal error code marks this case; other cancellations fall through to
         // the generic branches below.
-        if (intent.Status == ExecutionIntentStatus.Cancelled
+        if (intent.Status == ExecutionIntentStatus.Reconciled
             && intent.ErrorCode == nameof(ExecutionCommandErrorCode.OrderTerminal))
         {
             return
@@ -77,7 +77,7 @@ internal static class ExecutionIntentPresentation
 
         return intent.Status switch
         {
-            ExecutionIntentStatus.Submitted =>
+            ExecutionIntentStatus.Acknowledged =>
                 "The request was acknowledged, but its order state has not yet been reconciled. Studio checks broker confirmation automatically; the request is not resent.",
             ExecutionIntentStatus.Prepared =>
                 "Prepared local request; broker confirmation is required before another submission.",

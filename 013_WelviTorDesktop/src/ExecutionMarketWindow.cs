@@ -294,7 +294,7 @@ public sealed class ExecutionMarketWindow : Window
         historyGap = gap;
         var sessionIdentity = $"{value.Kind}|{value.Dataset}|{value.SessionId}";
         var feedSymbols = value.Subscription?.Symbols.Select(x => x.Symbol)
-            ?? (value.Kind != LiveMarketSourceKind.Saxo ? [] :
+            ?? (value.Kind != LiveMarketSourceKind.ConnectedBroker ? [] :
                 (snapshot?.RequiredQuoteSymbols ?? [])
                 .Concat(snapshot?.AppliedQuoteSymbols ?? [])
                 .Concat(snapshot?.Connection is { } connection ? ExecutionProtocol.AppliedQuoteSymbols(connection) : []));
@@ -365,7 +365,7 @@ public sealed class ExecutionMarketWindow : Window
         var quote = observed is not null && observed.Source.SessionId == feed.SessionId &&
                     observed.Bid > 0m &&
                     observed.Ask >= observed.Bid && observed.ObservedUtc <= now && observed.ReceivedUtc <= now ? observed : null;
-        var isLive = feed.State == LiveMarketState.Connected;
+        var isLive = feed.State == LiveMarketState.Streaming;
         var sourceName = feed.Kind == LiveMarketSourceKind.Databento
             ? $"Databento · {feed.Dataset} · {feed.Schema}"
             : "Connected broker feed";
@@ -395,7 +395,7 @@ public sealed class ExecutionMarketWindow : Window
                 ? quotesForSymbol.Length > 1
                     ? $"{sourceName} · multiple quotes supplied for this symbol; waiting for one authoritative quote."
                     : observed is null
-                    ? feed.Kind == LiveMarketSourceKind.Saxo
+                    ? feed.Kind == LiveMarketSourceKind.ConnectedBroker
                         ? "No broker quote supplied for this symbol. Review the applied instruments and price access, or select an independent feed in Data."
                         : $"{sourceName} · waiting for an authoritative quote for this symbol."
                     : $"{sourceName} · {currency} · {owner.FormatDisplayTime(observed.ObservedUtc)} · {freshness.Text}"
@@ -405,12 +405,12 @@ public sealed class ExecutionMarketWindow : Window
             : feed.Schema == "broker-display"
                 ? "Quotes refresh independently of account reads. Source age retains broker time (Saxo LastUpdated) or the older IBKR bid/ask update. Quote received measures local receipt; it does not refresh account evidence."
                 : "Source age uses the broker's original price timestamp (Saxo LastUpdated). Account refreshed measures the completed account capture; a recent capture does not make an old source price fresh.")} Quote age alone does not block trading: an illiquid symbol may retain the same price. Delayed-data warnings remain. UTC interval boundaries are independent of display timezone.";
-        if (feed.Kind == LiveMarketSourceKind.Saxo && owner.SaxoMarketDataSession is { } saxoSession)
+        if (feed.Kind == LiveMarketSourceKind.ConnectedBroker && owner.SaxoMarketDataSession is { } saxoSession)
             status.Text += "\n" + saxoSession.Description;
         if (feed.State == LiveMarketState.Stale && !string.IsNullOrWhiteSpace(feed.Diagnostic))
             status.ToolTip = $"{status.ToolTip}\n{feed.Diagnostic}";
         if (historyGap is not null) status.Text += "\n" + historyGap;
-        if (isLive && snapshot?.State == ExecutionState.Reconciling) status.Text += "\nTrading is paused; market observations remain available.";
+        if (isLive && snapshot?.State == ExecutionState.Connected) status.Text += "\nTrading is paused; market observations remain available.";
         var levelIdentity = selectionIdentity + "|" + symbol;
         var pendingOrders = ExecutionPendingOrderMarkers.Project(snapshot, symbol, now);
         if (dom)
@@ -550,8 +550,8 @@ public sealed class ExecutionMarketWindow : Window
         }
         // Disconnecting cancels a running backfill. The attempted flag stays unless the load was
         // cut short.
-        if (feed.State != LiveMarketState.Connected) CancelDatabentoHistory();
-        if (load && mapping is not null && feed.State == LiveMarketState.Connected && !databentoHistoryAttempted)
+        if (feed.State != LiveMarketState.Streaming) CancelDatabentoHistory();
+        if (load && mapping is not null && feed.State == LiveMarketState.Streaming && !databentoHistoryAttempted)
         {
             databentoHistoryAttempted = true;
             databentoHistoryCancellation = new CancellationTokenSource();
@@ -662,7 +662,7 @@ public sealed class ExecutionMarketWindow : Window
     /// <summary>
     /// BidAskTicks has no broker period and throws. Callers pass Minute1 for the tick view.
     /// </summary>
-    private static BrokerChartPeriod HistoryPeriod(ExecutionChartTimeframe timeframe) => timeframe switch
+    internal static BrokerChartPeriod HistoryPeriod(ExecutionChartTimeframe timeframe) => timeframe switch
     {
         ExecutionChartTimeframe.Minute1 => BrokerChartPeriod.Minute1,
         ExecutionChartTimeframe.Minute5 => BrokerChartPeriod.Minute5,
@@ -684,8 +684,8 @@ public sealed class ExecutionMarketWindow : Window
         ExecutionSnapshot? sessionSnapshot = session?.Snapshot;
         // Checked in order: a connected account matching the history session, then a mapped
         // symbol, then adapter support. The first failing check sets the message.
-        var unavailable = connection is null || snapshot?.State == ExecutionState.NotConnected ||
-                          sessionSnapshot?.Connection is null || sessionSnapshot.State == ExecutionState.NotConnected ||
+        var unavailable = connection is null || snapshot?.State == ExecutionState.Disconnected ||
+                          sessionSnapshot?.Connection is null || sessionSnapshot.State == ExecutionState.Disconnected ||
                           !ExecutionConnectionIdentity.SameAccount(connection, sessionSnapshot.Connection)
             ? "Connect this broker account to load historical bars."
             : symbol is null || connection.Instruments.All(i => i.Symbol != symbol)
@@ -850,7 +850,7 @@ public sealed class ExecutionMarketWindow : Window
         var state = session.Snapshot;
         // The session's current account fingerprint must still produce the same identity, so a
         // reconnect to another account during the read discards the result.
-        return state?.Connection is not null && state.State != ExecutionState.NotConnected &&
+        return state?.Connection is not null && state.State != ExecutionState.Disconnected &&
                $"{ExecutionConnectionIdentity.Fingerprint(state.Connection)}|{request.Symbol}|{request.Period}"
                == identity;
     }
@@ -875,7 +875,7 @@ public sealed class ExecutionMarketWindow : Window
         // A menu opens only for a positive price, a visible window, and a connected snapshot not
         // yet reconciling. Exactly one instrument must match the selected symbol.
         if (price <= 0m || !IsVisible || selected is null ||
-            owner.CurrentExecutionSnapshot is not { State: > ExecutionState.NotConnected and < ExecutionState.Reconciling,
+            owner.CurrentExecutionSnapshot is not { State: ExecutionState.Reconciled or ExecutionState.Armed,
                 Connection: { } connection } ||
             connection.Instruments.Count(instrument => instrument.Symbol == selected) != 1) return false;
         // Captures the order context and selection now, so the click can later confirm that
@@ -910,7 +910,7 @@ public sealed class ExecutionMarketWindow : Window
 
     private bool PriceOrderOriginIsCurrent(PriceOrderOrigin captured) => IsVisible &&
         owner.IsExecutionManualOrderContextCurrent(captured.Context) &&
-        owner.CurrentExecutionSnapshot?.State is > ExecutionState.NotConnected and < ExecutionState.Reconciling &&
+        owner.CurrentExecutionSnapshot?.State is ExecutionState.Reconciled or ExecutionState.Armed &&
         ReferenceEquals(owner.OwnerWindow.SelectedExecutionWorkspace, captured.SelectedWorkspace) &&
         SymbolSelector.SelectedItem as string == captured.Symbol &&
         selectionIdentity == captured.FeedIdentity &&
@@ -968,7 +968,8 @@ public sealed class ExecutionMarketWindow : Window
             // Workspace, symbol, feed session and timeframe must be unchanged since the gesture
             // began.
             if (!PendingOrderOriginIsCurrent(captured)) throw new ExecutionException("PendingOrder", "The account, order or selected market changed. Select its current marker again.");
-            owner.ValidateExecutionPendingOrderContext(captured.Context);
+            owner.ValidateExecutionPendingOrderContext(captured.Context, requireAmend: gesture.Kind == ExecutionPendingOrderGestureKind.Modify,
+                allowCancellation: gesture.Kind == ExecutionPendingOrderGestureKind.Cancel);
             if (gesture.Kind == ExecutionPendingOrderGestureKind.Cancel)
                 owner.RequestExecutionPendingOrderCancellation([captured.Context]);
             else if (rawPrice is > 0m)
@@ -1003,7 +1004,7 @@ public sealed class ExecutionMarketWindow : Window
                     CancelPendingOrderActions();
                     break;
                 }
-                owner.ValidateExecutionPendingOrderContext(captured.Context);
+                owner.ValidateExecutionPendingOrderContext(captured.Context, requireAmend: false, allowCancellation: true);
             }
             catch (Exception)
             {

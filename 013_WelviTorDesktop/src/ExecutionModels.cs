@@ -6,7 +6,7 @@ namespace WelviTor.Desktop;
 /// <summary>
 /// Side is "Flat" only when quantity is exactly zero; positive is "Long", negative "Short".
 /// </summary>
-public sealed record ExecutionPositionRow(BrokerPosition Source,DateTimeOffset? LastFillTimeUtc)
+public sealed record ExecutionPositionRow(BrokerPosition Source,DateTimeOffset? LastFillTimeUtc=null)
 {
  public DateTimeOffset? EntryTimeUtc{get;init;}
  public string Symbol=>Source.Symbol;
@@ -45,7 +45,7 @@ public static class ExecutionProfileScope
   provider is BrokerProvider.Saxo&&environment!=BrokerEnvironment.Live?"https://gateway.saxobank.com/sim/openapi/":
   provider is BrokerProvider.Saxo?"https://gateway.saxobank.com/openapi/":
   Uri.TryCreate(endpoint.Trim(),UriKind.Absolute,out var uri)&&uri.UserInfo.Length==0&&uri.Query.Length==0&&uri.Fragment.Length==0&&
-   ((provider==BrokerProvider.Interactive&&uri.Scheme=="tcp"&&uri.IsLoopback&&uri.Port is>0 and<65_536&&uri.AbsolutePath=="/")||
+   ((provider==BrokerProvider.InteractiveBrokers&&uri.Scheme=="tcp"&&uri.IsLoopback&&uri.Port is>0 and<65_536&&uri.AbsolutePath=="/")||
     uri.Scheme==(provider==BrokerProvider.Lightspeed?"wss":"https"))?uri.AbsoluteUri:
     throw new ArgumentException("Enter an HTTPS gateway or WSS broker endpoint without embedded credentials, query or fragment.");
  /// <summary>
@@ -78,9 +78,9 @@ if(profile.Endpoint is null||profile.ClientKey is null||profile.Currency is null
   }
   if(profile.InstrumentsJson.Length>262_144||profile.Credential.Length>16*1024||profile.Credential.Any(char.IsControl))
    throw new ArgumentException("The profile exceeds the supported size.");
-  if(profile.Provider==BrokerProvider.Interactive&&profile.Credential.Length!=0)throw new ArgumentException("IBKR credentials belong to the external gateway.");
+  if(profile.Provider==BrokerProvider.InteractiveBrokers&&profile.Credential.Length!=0)throw new ArgumentException("IBKR credentials belong to the external gateway.");
   // Non-Interactive profiles without sign-in settings need a non-blank credential.
-  if(profile.Provider!=BrokerProvider.Interactive&&pkce is null&&string.IsNullOrWhiteSpace(profile.Credential))throw new ArgumentException("Enter an API key or access token before saving this profile.");
+  if(profile.Provider!=BrokerProvider.InteractiveBrokers&&pkce is null&&string.IsNullOrWhiteSpace(profile.Credential))throw new ArgumentException("Enter an API key or access token before saving this profile.");
   // Parsing throws on malformed JSON, so Save rejects it; the document is disposed on exit.
   using var document=System.Text.Json.JsonDocument.Parse(profile.InstrumentsJson);
   if(document.RootElement.ValueKind!=System.Text.Json.JsonValueKind.Array)throw new ArgumentException("Instrument mappings must be a JSON array.");

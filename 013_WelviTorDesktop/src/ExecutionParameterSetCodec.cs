@@ -55,7 +55,7 @@ public static class ExecutionParameterSetCodec
         // Configuring with an empty dictionary makes the strategy base class process the schema
         // before it is hashed, so a schema it would refuse throws here instead of producing a
         // fingerprint.
-        _ = new SchemaValidator(source.ParameterSchema).ConfigureParameters(
+        new SchemaValidator(source.ParameterSchema).ConfigureParameters(
             new Dictionary<string, string>(StringComparer.Ordinal));
         // Parameters are sorted by ordinal name so that reordering the schema keeps the same
         // fingerprint. The hash is SHA-256, so the hex string is always 64 characters, which
@@ -256,7 +256,7 @@ public static class ExecutionParameterSetCodec
             source.ParameterSchema.Any(value => !values.ContainsKey(value.Name)))
             throw new ArgumentException(
                 "The parameter set must contain every current parameter exactly once. Missing or unknown parameters cannot be applied.");
-        _ = new SchemaValidator(source.ParameterSchema)
+        new SchemaValidator(source.ParameterSchema)
             .ConfigureParameters(values);
     }
 

@@ -281,7 +281,7 @@ public sealed class ExecutionParametersWindow:Window
             var name=feedback.Key;
             // Only issues aimed at a parameter are shown under that field; other issues appear
             // only in the summary text.
-            var messages=review.FieldIssues.Where(x=>x.Target==ExecutionQuantityIssueTarget.Parameter&&x.Name==name)
+            var messages=review.FieldIssues.Where(x=>x.Target==ExecutionQuantityFieldTarget.Parameter&&x.Name==name)
                 .Select(x=>x.Message).Distinct(StringComparer.Ordinal);
             // Several review issues for one parameter are joined one per line, with duplicates
             // removed; an empty string clears the earlier message for that field.

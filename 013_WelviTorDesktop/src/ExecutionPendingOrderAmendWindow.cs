@@ -173,7 +173,7 @@ internal sealed class ExecutionPendingOrderAmendWindow : Window
             owner.ValidateExecutionPendingOrderContext(context, true, false);
             SubmitButton.IsEnabled = true;
             status.Text = (editOrder ? "Confirm to request these order changes from the broker." : "Confirm to request this price change from the broker.")
-                + owner.ManualStrategyNotice(new(context.Order.Symbol));
+                + owner.ManualStrategyNotice([context.Order.Symbol]);
         }
         catch (Exception error) { SubmitButton.IsEnabled = false; status.Text = ErrorRecovery.Sanitize(error.Message); }
     }

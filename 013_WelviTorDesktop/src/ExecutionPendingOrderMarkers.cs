@@ -10,7 +10,7 @@ public static class ExecutionPendingOrderMarkers
         // Returns no markers unless the broker snapshot is complete, belongs to the connected
         // account and the symbol is one of its instruments.
         if (string.IsNullOrWhiteSpace(symbol) || snapshot?.Connection is not { } connection
-            || snapshot.State == ExecutionState.Unavailable
+            || snapshot.State == ExecutionState.Disconnected
             || snapshot.Broker is not { Complete: true } broker
             || broker.Account.AccountKey != connection.AccountKey
             || !connection.Instruments.Any(x => x.Symbol == symbol))
@@ -21,7 +21,7 @@ public static class ExecutionPendingOrderMarkers
         // Data counts as stale when a refresh is pending, the capture time is later than now, or
         // the capture is older than the risk limit. That limit defaults to 30000 ms when no risk
         // settings exist.
-        var stale = snapshot.State == ExecutionState.SnapshotRefreshRequired || broker.CapturedUtc > now
+        var stale = snapshot.State == ExecutionState.Connected || broker.CapturedUtc > now
             || (now - broker.CapturedUtc).TotalMilliseconds > maximumAge;
         var result = new List<ExecutionPendingOrderMarker>();
         foreach (var group in broker.Orders.Where(x => x.Symbol == symbol).GroupBy(x => x.BrokerOrderId, StringComparer.Ordinal))
@@ -38,8 +38,8 @@ public static class ExecutionPendingOrderMarkers
             // Remaining quantity stays null when the filled quantity is unknown, rather than
             // assuming zero.
             var remaining = order.FilledQuantity is { } filled ? order.Quantity - filled : (decimal?)null;
-            var intents = snapshot.Intents.Where(i => i.Kind == ExecutionCommandKind.PlaceOrder
-                && i.Status is ExecutionIntentStatus.Reconciled or ExecutionIntentStatus.Accepted
+            var intents = snapshot.Intents.Where(i => i.Kind == ExecutionCommandKind.Submit
+                && i.Status is ExecutionIntentStatus.Reconciled or ExecutionIntentStatus.Acknowledged
                 && i.Order.Symbol == symbol
                 && (i.BrokerOrderId == order.BrokerOrderId || (!string.IsNullOrWhiteSpace(order.ClientReference) && i.IdempotencyKey == order.ClientReference))).ToArray();
             // The origin is only attributed when exactly one placed intent matches the order. Zero

@@ -28,6 +28,71 @@ internal sealed class ExecutionPositionActionWindow : Window
 
     public Button CancelButton { get; }
 
+    /// <summary>
+    /// Reviews closing or re-targeting positions of one tab: the rows (or broker legs) to act on,
+    /// the order type, and a preview of the generated orders. Submit returns the reviewed plans.
+    /// </summary>
+    public ExecutionPositionActionWindow(ExecutionWorkspace owner, ExecutionPositionActionMode mode, ExecutionPositionRow[] positions,
+        ExecutionPositionLegRow? slice = null, ExecutionPositionLegRow[]? slices = null)
+    {
+        this.owner = owner ?? throw new ArgumentNullException(nameof(owner));
+        this.mode = mode;
+        this.positions = positions ?? throw new ArgumentNullException(nameof(positions));
+        this.slice = slice;
+        this.slices = slices;
+        this.instruments = (owner.CurrentExecutionSnapshot?.Connection?.Instruments ?? [])
+            .GroupBy(instrument => instrument.Symbol, StringComparer.Ordinal)
+            .ToDictionary(group => group.Key, group => group.First(), StringComparer.Ordinal);
+        this.status = Text("", 12);
+        this.preview = new DataGrid { AutoGenerateColumns = true, IsReadOnly = true, MinHeight = 120, Margin = new Thickness(0, 8, 0, 8) };
+        this.TargetQuantityEditor = new TextBox { Text = positions.Length == 1 ? positions[0].Quantity.ToString(CultureInfo.InvariantCulture) : "0" };
+        this.OrderTypeSelector = new ComboBox { ItemsSource = new[] { OrderType.Market, OrderType.Limit }, SelectedItem = OrderType.Market };
+        this.LimitPriceEditor = new TextBox();
+        this.SubmitButton = new Button { Content = "Submit reviewed orders", IsDefault = true, Margin = new Thickness(0, 0, 8, 0) };
+        this.CancelButton = new Button { Content = "Cancel", IsCancel = true };
+        this.Owner = owner.OwnerWindow;
+        this.Title = TitleText(mode) + " — WelviTorer Studio";
+        this.Width = Math.Min(720, SystemParameters.WorkArea.Width);
+        this.SizeToContent = SizeToContent.Height;
+        this.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        StudioTheme.Install(this, owner.CurrentTheme);
+        IntegrationControls.Identify(this, "ExecutionPositionAction");
+        IntegrationControls.Identify(this.TargetQuantityEditor, "ExecutionPositionTarget");
+        IntegrationControls.Identify(this.OrderTypeSelector, "ExecutionPositionOrderType");
+        IntegrationControls.Identify(this.LimitPriceEditor, "ExecutionPositionLimitPrice");
+        IntegrationControls.Identify(this.SubmitButton, "ExecutionPositionSubmit");
+        StackPanel body = new() { Margin = new Thickness(20) };
+        body.Children.Add(Text(TitleText(mode), 20, FontWeights.SemiBold));
+        body.Children.Add(Text(Description(mode), 12));
+        WrapPanel fields = new();
+        if (mode is ExecutionPositionActionMode.Modify or ExecutionPositionActionMode.ModifySelected)
+        {
+            fields.Children.Add(Field("Target net quantity (signed)", this.TargetQuantityEditor));
+            fields.Children.Add(Field("Order type", this.OrderTypeSelector));
+            fields.Children.Add(Field("Limit price", this.LimitPriceEditor));
+        }
+        body.Children.Add(fields);
+        body.Children.Add(this.preview);
+        body.Children.Add(this.status);
+        StackPanel buttons = new() { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
+        buttons.Children.Add(this.SubmitButton);
+        buttons.Children.Add(this.CancelButton);
+        body.Children.Add(buttons);
+        this.Content = body;
+        this.TargetQuantityEditor.TextChanged += (_, _) => this.Refresh();
+        this.LimitPriceEditor.TextChanged += (_, _) => this.Refresh();
+        this.OrderTypeSelector.SelectionChanged += (_, _) =>
+        {
+            this.LimitPriceEditor.IsEnabled = this.OrderTypeSelector.SelectedItem is OrderType.Limit;
+            this.Refresh();
+        };
+        this.LimitPriceEditor.IsEnabled = false;
+        this.SubmitButton.Click += (_, _) => this.Apply();
+        owner.ThemeChanged += this.ThemeChanged;
+        this.Closed += (_, _) => owner.ThemeChanged -= this.ThemeChanged;
+        this.Refresh();
+    }
+
     public PositionAdjustmentPlan[]? Result { get; private set; }
 
     public Dictionary<string, BrokerOrder[]>? ClosingOrders { get; private set; }
@@ -176,7 +241,7 @@ internal sealed class ExecutionPositionActionWindow : Window
                 // read relies on readiness requiring a snapshot.
                 bool hasActiveOrder = this.owner.CurrentExecutionSnapshot!.Intents.Any(
                         i => this.positions.Any(p => p.Symbol == i.Order.Symbol)
-                                && i.Status is ExecutionIntentStatus.Submitting or ExecutionIntentStatus.Submitted);
+                                && i.Status is ExecutionIntentStatus.Prepared or ExecutionIntentStatus.Acknowledged);
                 if (hasActiveOrder)
                     this.status.Text += "\nAn order update is in progress. Submit waits for confirmation and"
                         + " rechecks the position; the strategy does not need to be stopped.";

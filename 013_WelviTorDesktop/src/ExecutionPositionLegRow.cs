@@ -43,7 +43,7 @@ public sealed record ExecutionPositionLegRow(string Id,
             // Any doubt about the quote keeps the row as it came in, so a broker-mark estimate
             // from Project survives instead of being cleared. Quotes dated after now are refused
             // as well as ones older than the age limit on either timestamp.
-            if (feed?.State is not LiveMarketState.Connected
+            if (feed?.State is not LiveMarketState.Streaming
                 || quote is null
                 || instrument is null
                 || row.OpenPrice is not > decimal.Zero
@@ -126,7 +126,7 @@ public sealed record ExecutionPositionLegRow(string Id,
             if (exact)
                 rows.AddRange(entries.Select(p => new ExecutionPositionLegRow(p.Id, p.Symbol, p.Quantity,
                     p.EntryTimeUtc, p.OpenPrice, "Broker position leg")));
-            else if ((provider is BrokerProvider.InteractiveBrokers or BrokerProvider.Alpaca)
+            else if ((provider is BrokerProvider.InteractiveBrokers || provider?.ToString() == "Alpaca")
                      && ExecutionFillPositionPresentation.Project(snapshot, net, provider.Value) is { } derived)
             {
                 rows.AddRange(derived);
@@ -138,7 +138,7 @@ public sealed record ExecutionPositionLegRow(string Id,
         // Dated rows come first, oldest first; undated rows go last.
         var dated = rows.Select(row => WithPnl(row, snapshot, instruments, provider))
             .OrderBy(p => !p.EntryTimeUtc.HasValue).ThenBy(p => p.EntryTimeUtc);
-        if (provider == BrokerProvider.Alpaca)
+        if (provider?.ToString() == "Alpaca")
         {
             // For Alpaca, ties keep the order fills arrived in, using the first index of each fill
             // id. Rows without a matching "fill:" id sort last.

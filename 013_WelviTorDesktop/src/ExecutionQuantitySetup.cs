@@ -56,7 +56,7 @@ public static class ExecutionQuantitySetup
         Binding? binding=source is null?null:Identities.GetValue(source,x=>new Identity(Bundled.FirstOrDefault(y=>y.Source==x.SourceText&&y.Type==x.StrategyType).Binding)).Binding;string? firstBlocker=null;
         if(source is not null&&binding is not null)
         {
-        if(source.ParameterSchema.FirstOrDefault(x=>x.Name==binding.Parameter&&x.Kind is ParameterKind.Integer or ParameterKind.Decimal) is {} definitionB&&values.TryGetValue(binding.Parameter,out string? raw))
+        if(source.ParameterSchema.FirstOrDefault(x=>x.Name==binding.Parameter&&x.Kind is ParameterKind.Int32 or ParameterKind.Decimal) is {} definitionB&&values.TryGetValue(binding.Parameter,out string? raw))
         {
             lines.Add($"{binding.Parameter} = {raw} · {binding.Purpose}. {Declaration(definitionB)}");
             // Only symbol parameters that are also among the selected symbols are checked. Unset
@@ -118,7 +118,7 @@ public static class ExecutionQuantitySetup
                     issues.Add(new(ExecutionQuantityFieldTarget.AccountLimit,"MaximumOpenOrders",text,true));lines.Add(text);
                 }
             }
-            if(source.ParameterSchema.Any(x=>x.Name=="MaximumInventory"&&x.Kind is ParameterKind.Integer or ParameterKind.Decimal)&&Number(inventoryB,out decimal inventoryCap)&&inventoryCap>0&&values.TryGetValue(binding.Parameter,out string? orderRaw)&&Number(orderRaw,out decimal orderQuantity)&&orderQuantity>0)
+            if(source.ParameterSchema.Any(x=>x.Name=="MaximumInventory"&&x.Kind is ParameterKind.Int32 or ParameterKind.Decimal)&&Number(inventoryB,out decimal inventoryCap)&&inventoryCap>0&&values.TryGetValue(binding.Parameter,out string? orderRaw)&&Number(orderRaw,out decimal orderQuantity)&&orderQuantity>0)
             {foreach(string symbol in binding.SymbolParameters.Select(values.GetValueOrDefault).OfType<string>().Where(symbols.Contains).Distinct(StringComparer.Ordinal)){var matches=context.Instruments.Where(x=>x.Symbol==symbol).ToArray();if(matches.Length==1&&matches[0] is {} instrument&&instrument.QuantityStep>0&&instrument.MinimumQuantity is {} minimum&&minimum>0&&inventoryCap<minimum){
                 string text=$"Needs review: MaximumInventory {inventoryB} can clip the ladder's opening order below {symbol}'s broker minimum {Format(minimum)} {ExecutionQuantityRules.Unit(instrument)} when opening from flat, even if QuantityPerLevel is large enough. Review both parameters and the intended inventory; existing exposure and cancellations may differ.";issues.Add(new(ExecutionQuantityFieldTarget.Parameter,"MaximumInventory",text,true));lines.Add(text);}}}
         }
@@ -139,14 +139,14 @@ public static class ExecutionQuantitySetup
         var snapshot=context.Snapshot;
         // Any state other than Prepared or Armed, an incomplete broker or fill capture, or a
         // symbol whose quotes are not applied means a new entry cannot be proven.
-        if(snapshot?.State is not(ExecutionState.Prepared or ExecutionState.Armed)||snapshot.Broker is not({Complete:true,FillsComplete:true} broker)||snapshot.Connection is null||!snapshot.AppliedQuoteSymbols.Contains(instrument.Symbol,StringComparer.Ordinal))return false;
+        if(snapshot?.State is not(ExecutionState.Reconciled or ExecutionState.Armed)||snapshot.Broker is not({Complete:true,FillsComplete:true} broker)||snapshot.Connection is null||!snapshot.AppliedQuoteSymbols.Contains(instrument.Symbol,StringComparer.Ordinal))return false;
         var latest=snapshot.Connection.Instruments.Where(x=>x.Symbol==instrument.Symbol).ToArray();
         // The instrument being reviewed must match the connection's current contract for that
         // symbol field by field. Otherwise the sizing rules the advice rests on may be stale.
         if(latest.Length!=1||latest[0].BrokerInstrumentId!=instrument.BrokerInstrumentId||latest[0].AssetType!=instrument.AssetType||latest[0].QuantityStep!=instrument.QuantityStep||latest[0].MinimumQuantity!=instrument.MinimumQuantity)return false;
         return !broker.Positions.Any(x=>x.Symbol==instrument.Symbol&&x.Quantity!=0)
             &&!broker.Orders.Any(x=>x.Symbol==instrument.Symbol)
-            &&!snapshot.Intents.Any(x=>x.Order.Symbol==instrument.Symbol&&x.Status is ExecutionIntentStatus.Draft or ExecutionIntentStatus.Submitting or ExecutionIntentStatus.Submitted);
+            &&!snapshot.Intents.Any(x=>x.Order.Symbol==instrument.Symbol&&x.Status is ExecutionIntentStatus.Prepared or ExecutionIntentStatus.Prepared or ExecutionIntentStatus.Acknowledged);
     }
     private static string Declaration(StrategyParameter definition)=>$"Strategy bounds: min {definition.Minimum??"not declared"}; max {definition.Maximum??"not declared"}; step {definition.Step??"not declared"}.";
     // Use the same numeric parser as the strategy's declared integer/decimal

@@ -514,7 +514,7 @@ public sealed class ExecutionQuoteCanvas : FrameworkElement
                             candleGeometry.Add(new(index, body, wickTop, wickBottom, bar.InProgress));
                         }
                     }
-                    finally { foreach (var context in contexts) context.Dispose(); }
+                    finally { foreach (var context in contexts) context.Close(); }
                     // Partial candles are drawn with a dashed outline and no fill.
                     for (int kind = 0; kind < geometries.Length; kind++) { geometries[kind].Freeze(); history.DrawGeometry(kind >= 2 ? null : kind == 0 ? RisingCandle : FallingCandle, CandlePens[kind], geometries[kind]); }
                     drawnCandles = candleGeometry.ToArray();
@@ -556,7 +556,7 @@ public sealed class ExecutionQuoteCanvas : FrameworkElement
             catch (OverflowException) { }
         return value.ToString("G6", CultureInfo.InvariantCulture);
     }
-    string CompactIndicator(ChartSeries series, double value) => series.Kind switch { IndicatorKind.Ma or IndicatorKind.Ema or IndicatorKind.Bollinger or IndicatorKind.Atr => CompactPrice(value), IndicatorKind.Rsi => value.ToString("0.00", CultureInfo.InvariantCulture), _ => value.ToString("G6", CultureInfo.InvariantCulture) };
+    string CompactIndicator(ChartSeries series, double value) => series.Kind switch { IndicatorKind.Sma or IndicatorKind.Ema or IndicatorKind.Bollinger or IndicatorKind.Atr => CompactPrice(value), IndicatorKind.Rsi => value.ToString("0.00", CultureInfo.InvariantCulture), _ => value.ToString("G6", CultureInfo.InvariantCulture) };
     WpfRect DrawHoverCard(System.Windows.Media.DrawingContext dc, WpfRect plot, int index, Point pointer, bool ticks, double? crosshair)
     {
         var lines = new List<string> { time(times[index]) };
@@ -777,7 +777,7 @@ public sealed class ExecutionQuoteCanvas : FrameworkElement
         // Label each pane with its selected indicators.
         foreach (var pane in panes)
         {
-            var specs = indicatorSpecifications.Where(spec => spec.Kind is IndicatorKind.Ma or IndicatorKind.Ema or IndicatorKind.Bollinger && pane.Name == "price"
+            var specs = indicatorSpecifications.Where(spec => spec.Kind is IndicatorKind.Sma or IndicatorKind.Ema or IndicatorKind.Bollinger && pane.Name == "price"
                 || spec.Kind is IndicatorKind.Rsi && pane.Name == "rsi"
                 || spec.Kind is IndicatorKind.Macd && pane.Name == "macd"
                 || spec.Kind is IndicatorKind.Atr && pane.Name == "atr").ToArray();
@@ -801,7 +801,7 @@ public sealed class ExecutionQuoteCanvas : FrameworkElement
     static double IndicatorY(double value, ChartPaneGeometry pane) => pane.Bounds.Top + pane.Bounds.Height * (pane.Maximum - value) / (pane.Maximum - pane.Minimum);
     Brush IndicatorBrush(ChartSeries series) => series.Kind switch
     {
-        IndicatorKind.Ma => System.Windows.Media.Brushes.Goldenrod,
+        IndicatorKind.Sma => System.Windows.Media.Brushes.Goldenrod,
         IndicatorKind.Ema => System.Windows.Media.Brushes.DodgerBlue,
         IndicatorKind.Bollinger => series.Id.EndsWith(":middle", StringComparison.Ordinal) ? System.Windows.Media.Brushes.MediumPurple : System.Windows.Media.Brushes.Orchid,
         IndicatorKind.Rsi => System.Windows.Media.Brushes.DeepSkyBlue,

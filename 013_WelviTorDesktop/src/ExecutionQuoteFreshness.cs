@@ -19,7 +19,7 @@ public static class ExecutionQuoteFreshnessPresentation
 {
     /// <summary>Broker heartbeats alone prove the session is fresh, not that a stale source price may enable preview.</summary>
     public static int? EffectiveMaximumAge(ExecutionSnapshot? snapshot, string reviewedValue) =>
-        snapshot is not null && snapshot.State == ExecutionState.Ready
+        snapshot is not null && snapshot.State == ExecutionState.Armed
             ? snapshot.Risk?.MaximumMarketAgeMilliseconds ?? 60000
             : int.TryParse(reviewedValue, NumberStyles.None, CultureInfo.InvariantCulture, out var parsed) &&
               parsed is >= 1 and <= 60000
@@ -33,7 +33,7 @@ public static class ExecutionQuoteFreshnessPresentation
         DateTimeOffset now,
         int? maximumAgeMilliseconds)
     {
-        if (feed.State != LiveMarketState.Live)
+        if (feed.State != LiveMarketState.Streaming)
             return new ExecutionQuoteFreshness(false, false, "Feed " + feed.State, "");
         if (quote is null)
             return new ExecutionQuoteFreshness(false, false, "Waiting for one authoritative quote", "");
@@ -96,7 +96,7 @@ public static class ExecutionQuoteFreshnessPresentation
     /// <summary>Compact, layout-stable feed transparency; full symbols/reasons belong in the text it already owns.</summary>
     public static string FeedSummary(LiveMarketSnapshot feed, DateTimeOffset now, int? maximumAgeMilliseconds)
     {
-        if (feed.State != LiveMarketState.Live || feed.Quotes.Length == 0)
+        if (feed.State != LiveMarketState.Streaming || feed.Quotes.Length == 0)
             return "";
         var rows = FeedRows(feed, now, maximumAgeMilliseconds);
         var current = rows.Count(row => row.Freshness.IsUsable);
@@ -111,7 +111,7 @@ public static class ExecutionQuoteFreshnessPresentation
     /// <summary>Full feed quality detail for always-visible tooltips; worst issues are sorted first.</summary>
     public static string FeedDetails(LiveMarketSnapshot feed, DateTimeOffset now, int? maximumAgeMilliseconds)
     {
-        if (feed.State != LiveMarketState.Live || feed.Quotes.Length == 0)
+        if (feed.State != LiveMarketState.Streaming || feed.Quotes.Length == 0)
             return "";
         var rows = FeedRows(feed, now, maximumAgeMilliseconds);
         var issues = rows.Where(row => !row.Freshness.IsUsable).ToArray();

@@ -47,8 +47,8 @@ public sealed class ExecutionQuoteHistory
         switch (snapshot.State)
         {
             // Disabled keeps the existing history; any state other than Running clears it.
-            case LiveMarketState.Disabled: return;
-            case LiveMarketState.Running: break;
+            case LiveMarketState.Disconnected: return;
+            case LiveMarketState.Streaming: break;
             default: if (feedValues.Count > 0) { feedValues.Clear(); feedRevisions.Clear(); feedRevision++; } return;
         }
         foreach (var record in records)
@@ -76,7 +76,7 @@ public sealed class ExecutionQuoteHistory
             // Only seeded quotes are deduplicated against the last entry; for quote feeds, equal
             // time, prices and sizes count as the same quote.
             if (deduplicate && list.Count > 0 && (list[^1] == quote || (
-                snapshot.Kind == LiveMarketSourceKind.Quote &&
+                snapshot.Kind == LiveMarketSourceKind.ConnectedBroker &&
                 quote.ObservedUtc == list[^1].ObservedUtc && quote.Bid == list[^1].Bid &&
                 quote.Ask == list[^1].Ask && quote.BidSize == list[^1].BidSize &&
                 quote.AskSize == list[^1].AskSize))) return;
@@ -90,7 +90,7 @@ public sealed class ExecutionQuoteHistory
     {
         var connection = snapshot?.Connection;
         // A disabled or disconnected session keeps the existing history instead of clearing it.
-        if (connection is null || snapshot!.State is ExecutionState.Disabled or ExecutionState.Disconnected) return;
+        if (connection is null || snapshot!.State is ExecutionState.Disconnected or ExecutionState.Disconnected) return;
         // History is connection scoped. A changed connection cannot adopt the
         // previous account's quotes.
         var canonicalIdentity = ExecutionConnectionIdentity.CanonicalJson(connection);

@@ -94,7 +94,7 @@ internal sealed class ExecutionRiskDefaults
         IEnumerable<string> symbols;
         // While the snapshot is loading, the staged local set is used, because the connection's
         // instrument list may not be final yet.
-        if (snapshot is { State: not ExecutionState.Loading, Connection: { } connection })
+        if (snapshot is { State: not ExecutionState.Disconnected, Connection: { } connection })
         {
             catalogue = connection.Instruments;
             symbols = snapshot.AppliedQuoteSymbols.Concat(snapshot.RequiredQuoteSymbols)
@@ -103,8 +103,8 @@ internal sealed class ExecutionRiskDefaults
                 .Concat(snapshot.Broker?.Orders.Select(order => order.Symbol) ??
                     Array.Empty<string>())
                 .Concat(snapshot.Intents
-                    .Where(intent => intent.Status is ExecutionIntentStatus.Pending or
-                        ExecutionIntentStatus.Validated or ExecutionIntentStatus.Submitted or ExecutionIntentStatus.Filled)
+                    .Where(intent => intent.Status is ExecutionIntentStatus.Prepared or
+                        ExecutionIntentStatus.Prepared or ExecutionIntentStatus.Acknowledged or ExecutionIntentStatus.Reconciled)
                     .Select(intent => intent.Order.Symbol));
         }
         else

@@ -97,7 +97,7 @@ public static class ExecutionRiskFieldReview
             var message = (violation.Field == ExecutionRiskField.AllowShort
                     ? "Last risk check: Allow short positions was off."
                     : "Last risk check: Absolute position limit was exceeded.")
-                + FormattableString.Invariant(
+                + string.Create(System.Globalization.CultureInfo.InvariantCulture,
                     $" {exposure.Symbol}: current {exposure.CurrentPosition}; reserved buys {exposure.ReservedBuys}; " +
                     $"reserved sells {exposure.ReservedSells}; projected range {exposure.MinimumPosition} to " +
                     $"{exposure.MaximumPosition}; absolute cap {exposure.AbsolutePositionLimit}; " +

@@ -43,7 +43,7 @@ public sealed class ExecutionTradeHistory
         var next = $"{feed.Kind}|{feed.SessionId}|{feed.Dataset}";
         if (identity != next)
         { Reset(); identity = next; started = now; }
-        if (feed.Kind != LiveMarketSourceKind.Databento || feed.State != LiveMarketState.Live)
+        if (feed.Kind != LiveMarketSourceKind.Databento || feed.State != LiveMarketState.Streaming)
             return;
 
         // A chart minute can cross one reader batch with most trades arriving
@@ -83,18 +83,18 @@ public sealed class ExecutionTradeHistory
                 symbols.Add(trade.Source.Symbol, buckets = new());
             // A full history drops trades older than its oldest bucket, so a late trade cannot
             // evict newer minutes.
-            if (buckets.Count >= CapacityPerSymbol && bucket.Start < buckets.First().Key) continue;
-            var start = bucket.Start < started;
+            if (buckets.Count >= CapacityPerSymbol && bucket.OpenUtc < buckets.First().Key) continue;
+            var start = bucket.OpenUtc < started;
             // Minutes that began before observation started are partial, and a symbol whose record
             // was skipped marks its next bucket partial once.
             var partial = start | incompleteNext.Remove(trade.Source.Symbol);
-            if (!buckets.TryGetValue(bucket.Start, out var minute))
-                buckets[bucket.Start] = new(new(bucket.Start, bucket.End, trade.Price,
+            if (!buckets.TryGetValue(bucket.OpenUtc, out var minute))
+                buckets[bucket.OpenUtc] = new(new(bucket.OpenUtc, bucket.EndUtc, trade.Price,
                     trade.Price, trade.Price, trade.Price, partial, trade.Size), trade.EventNanoseconds, trade.EventNanoseconds);
             else
             {
                 var b = minute.Bar;
-                buckets[bucket.Start] = new(b with
+                buckets[bucket.OpenUtc] = new(b with
                 {
                     IsPartial = b.IsPartial || partial,
                     // Max/min make chart values independent of batch grouping.
@@ -134,12 +134,12 @@ public sealed class ExecutionTradeHistory
         var bars = (buckets?.Values.Select(m => m.Bar) ?? [])
             .GroupBy(b => ExecutionQuoteBars.Bucket(b.OpenUtc, timeframe))
             .Select(g => new BrokerHistoricalBar(
-                g.Key.Start, g.Key.End, g.First().Open, g.Max(b => b.High),
+                g.Key.OpenUtc, g.Key.EndUtc, g.First().Open, g.Max(b => b.High),
                 g.Min(b => b.Low), g.Last().Close,
-                g.Key.End > now || g.Key.Start < earliest || g.Any(b => b.IsPartial),
+                g.Key.EndUtc > now || g.Key.OpenUtc < earliest || g.Any(b => b.IsPartial),
                 g.Sum(b => b.Volume))).ToArray();
         // The stream ordinal serves as the epoch, so consumers can tell the data moved on.
-        return new(symbol, timeframe, BrokerHistoricalPriceBasis.Last, bars, now, symbolEpoch: 0, streamEpoch: ordinal)
+        return new(symbol, ExecutionMarketWindow.HistoryPeriod(timeframe), BrokerHistoricalPriceBasis.LastTraded, bars, now, SourceRevision: ordinal)
             { SourceDescription = "Captured Databento trades · current feed session · UTC intervals" };
     }
 }

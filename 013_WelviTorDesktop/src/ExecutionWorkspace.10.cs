@@ -37,7 +37,7 @@ public sealed partial class ExecutionWorkspace : UserControl
         SubmitExecutionOrderButton = ExecutionButton("Submit this order", "ExecutionSubmitOrder", async () =>
         {
             var order = ReadExecutionOrderForm();
-            await EnsureDirectTradingAsync([order.Symbol], confirmManualSubmission: true);
+            await EnsureDirectTradingAsync([order.Symbol], acknowledgeTrustedCode: true);
             // A fresh key is generated per click, so each submission is a distinct request.
             await RequireExecution().SubmitManualAsync(order, Guid.NewGuid().ToString("N"));
         });
@@ -60,7 +60,7 @@ public sealed partial class ExecutionWorkspace : UserControl
             var context = _executionOrderMenuContexts[0];
             // An order with no limit price is treated as a stop order. The price passed is the
             // limit, else the stop, else 1.
-            OpenExecutionPendingOrderAmendReview(context, context.Order.LimitPrice is null ? "Stop" : "Limit", context.Order.LimitPrice ?? context.Order.StopPrice ?? 1m, alreadyConfirmed: true);
+            OpenExecutionPendingOrderAmendReview(context, context.Order.LimitPrice is null ? "Stop" : "Limit", context.Order.LimitPrice ?? context.Order.StopPrice ?? 1m, editOrder: true);
         };
         var menu = new ContextMenu();
         menu.Items.Add(ModifySelectedExecutionOrderMenuItem);
@@ -129,7 +129,7 @@ public sealed partial class ExecutionWorkspace : UserControl
         // Cancel requires the broker snapshot to be complete, no busy or closed state, and every
         // selected row to still be pending.
         var canCancel = !_executionBusy && !_liveFeedBusy && !IsInstrumentFinderOpen && !_executionClosed && !HasExecutionConnectionCleanupFailure &&
-            PresentationSnapshot is { State: not ExecutionState.Closed, Broker.Complete: true } && selected.Length > 0 &&
+            PresentationSnapshot is { State: not ExecutionState.Disconnected, Broker.Complete: true } && selected.Length > 0 &&
             selected.All(ExecutionPendingOrderRules.IsPending);
         var header = selected.Length > 1 ? $"Cancel selected pending orders ({selected.Length})" : "Cancel selected pending order";
         CancelExecutionOrderButton.Content = header; CancelSelectedExecutionOrdersMenuItem.Header = header;
@@ -138,11 +138,11 @@ public sealed partial class ExecutionWorkspace : UserControl
         {
             // Modify additionally needs exactly one row and is unavailable while live trading is
             // disabled, though cancel stays allowed.
-            ModifySelectedExecutionOrderMenuItem.IsEnabled = canCancel && selected.Length == 1 && PresentationSnapshot is not { State: ExecutionState.LiveDisabled };
+            ModifySelectedExecutionOrderMenuItem.IsEnabled = canCancel && selected.Length == 1 && PresentationSnapshot is not { State: ExecutionState.Reconciled };
             ModifySelectedExecutionOrderMenuItem.ToolTip = selected.Length > 1 ? "Select one order to modify its price or total quantity." : null;
         }
         var status = ExecutionPendingOrderActionStatusText;
-        if (PresentationSnapshot is { State: ExecutionState.LiveDisabled } && string.IsNullOrWhiteSpace(status))
+        if (PresentationSnapshot is { State: ExecutionState.Reconciled } && string.IsNullOrWhiteSpace(status))
             status = "Trading is paused. You can cancel these last-confirmed order IDs; the broker may report that an order has already filled or ended.";
         ExecutionPendingOrderActionStatus.Text = status; ExecutionPendingOrderActionStatus.Visibility = string.IsNullOrWhiteSpace(status) ? Visibility.Collapsed : Visibility.Visible;
     }
@@ -156,11 +156,11 @@ public sealed partial class ExecutionWorkspace : UserControl
             // A broker order is matched first by broker order ID, then by client reference against
             // intents that have no broker ID yet. Recorded and superseded intents don't count.
             // SingleOrDefault throws if two live submit intents share a key.
-            var intent = byOrder[order.BrokerOrderId].SingleOrDefault(value => value.Kind == ExecutionCommandKind.Submit && value.Status is not (ExecutionIntentStatus.Recorded or ExecutionIntentStatus.Superseded))
-                ?? byReference[order.ClientReference].SingleOrDefault(value => value.Kind == ExecutionCommandKind.Submit && value.Status is not (ExecutionIntentStatus.Recorded or ExecutionIntentStatus.Superseded));
+            var intent = byOrder[order.BrokerOrderId].SingleOrDefault(value => value.Kind == ExecutionCommandKind.Submit && value.Status is not (ExecutionIntentStatus.Prepared or ExecutionIntentStatus.Reconciled))
+                ?? byReference[order.ClientReference].SingleOrDefault(value => value.Kind == ExecutionCommandKind.Submit && value.Status is not (ExecutionIntentStatus.Prepared or ExecutionIntentStatus.Reconciled));
             // The broker's submitted time is kept only when the matching submit intent is
             // committed; otherwise the time is cleared so the column stays blank.
-            return order with { SubmittedUtc = intent?.Status == ExecutionIntentStatus.Committed ? order.SubmittedUtc : null };
+            return order with { SubmittedUtc = intent?.Status == ExecutionIntentStatus.Acknowledged ? order.SubmittedUtc : null };
         }).ToArray();
     }
     private static DateTimeOffset? ExactLocalSubmissionTime(BrokerOrder order,
@@ -169,7 +169,7 @@ public sealed partial class ExecutionWorkspace : UserControl
         // A local record counts only when the symbol and side agree and either the broker ID
         // matches or, with no broker ID, the client reference and the whole order terms match.
         var matches = intents.Where(intent => intent.Kind == ExecutionCommandKind.Submit
-            && intent.Status is not (ExecutionIntentStatus.Recorded or ExecutionIntentStatus.Superseded)
+            && intent.Status is not (ExecutionIntentStatus.Prepared or ExecutionIntentStatus.Reconciled)
             && intent.Order.Symbol == order.Symbol && intent.Order.Side == order.Side
             && (intent.BrokerOrderId == order.BrokerOrderId
                 || (intent.BrokerOrderId is null && intent.IdempotencyKey == order.ClientReference
@@ -220,21 +220,21 @@ public sealed partial class ExecutionWorkspace : UserControl
     private bool CanPollExecution()
     {
         if (_executionBusy || _liveFeedBusy || _executionClosed || _execution is null) return false;
-        var snapshot = _execution.Snapshot; if (snapshot.State == ExecutionState.Closed) return false;
+        var snapshot = _execution.Snapshot; if (snapshot.State == ExecutionState.Disconnected) return false;
         // Recovery or unresolved requests take priority over quote polling, except that unresolved
         // requests are not recovered while live trading is disabled.
-        if (snapshot.State == ExecutionState.RecoveryRequired || (snapshot.State != ExecutionState.LiveDisabled && HasUnresolvedExecutionRequests(snapshot)))
+        if (snapshot.State == ExecutionState.Faulted || (snapshot.State != ExecutionState.Reconciled && HasUnresolvedExecutionRequests(snapshot)))
             return CanRecoverExecution(snapshot);
         if (snapshot.RequiredQuoteSymbols.Length == 0) return false;
         // Without a running strategy, polling pauses while editing windows or the instrument
         // finder are open.
-        return snapshot.State == ExecutionState.LiveDisabled || snapshot.StrategyRunning || (!IsInstrumentFinderOpen && !_executionNameEditing && CurrentInstanceInstrumentsWindow is null && CurrentExecutionStrategyPicker is null && CurrentExecutionParametersWindow is null);
+        return snapshot.State == ExecutionState.Reconciled || snapshot.StrategyRunning || (!IsInstrumentFinderOpen && !_executionNameEditing && CurrentInstanceInstrumentsWindow is null && CurrentExecutionStrategyPicker is null && CurrentExecutionParametersWindow is null);
     }
     private async Task RunExecutionPollAsync()
     {
         using var cancellation = new CancellationTokenSource(); _executionPollCancellation = cancellation;
         try { var snapshot = RequireExecution().Snapshot;
-            if (snapshot.State == ExecutionState.RecoveryRequired || (snapshot.State != ExecutionState.LiveDisabled && HasUnresolvedExecutionRequests(snapshot)))
+            if (snapshot.State == ExecutionState.Faulted || (snapshot.State != ExecutionState.Reconciled && HasUnresolvedExecutionRequests(snapshot)))
             { await RecoverExecutionObservationsAsync(HasUnresolvedExecutionRequests(snapshot)); } else { await PollExecutionCoreAsync(cancellation.Token); _executionRecoveryReadDiagnostic = null; } }
         catch (OperationCanceledException) when (cancellation.IsCancellationRequested || _executionBusy || _executionClosed) { }
         catch (Exception error) when (ExecutionRecoveryPolicy.IsTransientRead(error)) { _executionRecoveryReadDiagnostic = "Broker refresh is temporarily unavailable; Studio will check again."; }

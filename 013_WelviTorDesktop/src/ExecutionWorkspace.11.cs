@@ -37,7 +37,7 @@ public sealed partial class ExecutionWorkspace : UserControl
 		{
 			var intent = selected ?? ExecutionUnresolvedRequest(snapshot);
 			ExecutionRecoveryReviewButton.IsEnabled = !_executionBusy && !_liveFeedBusy && !_executionClosed && snapshot is not null &&
-				snapshot.State == ExecutionState.Stopped && !snapshot.StrategyRunning && snapshot.Broker is { Complete: true } && intent is not null &&
+				snapshot.State == ExecutionState.Reconciled && !snapshot.StrategyRunning && snapshot.Broker is { Complete: true } && intent is not null &&
 				ExecutionRecoveryReview.CanReview(intent, snapshot.Connection);
 			ExecutionRecoveryReviewButton.ToolTip = clearance ?? "Select an Unknown submission, stop its strategies and reconcile the original account, then record independent broker confirmation. The original journal record is preserved.";
 		}
@@ -56,7 +56,7 @@ public sealed partial class ExecutionWorkspace : UserControl
 				(recoveryText.Length == 0 ? "" : "\n" + recoveryText);
 			return;
 		}
-		if (selected is not null && selected.Status is ExecutionIntentStatus.Unknown or ExecutionIntentStatus.Submitted or ExecutionIntentStatus.Acknowledged)
+		if (selected is not null && selected.Status is ExecutionIntentStatus.Unknown or ExecutionIntentStatus.Acknowledged or ExecutionIntentStatus.Acknowledged)
 		{
 			ExecutionReconciliationStatus.Text = (snapshot is null ? "" : ExecutionUnresolvedRequestGuidance(snapshot, selected) + " ") + ExecutionIntentPresentation.Description(selected) +
 				(clearance is null ? "" : "\n" + clearance) +
@@ -74,7 +74,7 @@ public sealed partial class ExecutionWorkspace : UserControl
 		get
 		{
 			var snapshot = PresentationSnapshot;
-			return !_executionClosed && _executionRecoveryPaused is null && snapshot?.Connection is not null && snapshot.State != ExecutionState.Initializing &&
+			return !_executionClosed && _executionRecoveryPaused is null && snapshot?.Connection is not null && snapshot.State != ExecutionState.Disconnected &&
 				(HasUnresolvedExecutionRequests(snapshot) || _faultObservationRecoveryActive);
 		}
 	}
@@ -88,12 +88,12 @@ public sealed partial class ExecutionWorkspace : UserControl
 				return "Recovering feed history · confirming strategy-owned order cleanup and fresh quotes before automatic restart. Stop cancels recovery; no uncertain request is resent.";
 			if (!HasUnresolvedExecutionRequests(snapshot))
 				return "All recorded requests have a known outcome. Strategies and orders run only when you explicitly start or submit them.";
-			if (snapshot?.State == ExecutionState.Initializing && snapshot.Connection is null)
+			if (snapshot?.State == ExecutionState.Disconnected && snapshot.Connection is null)
 				return "Connect this account to resume automatic broker confirmation. Uncertain requests are retained in this journal.";
 			if (_executionRecoveryReadDiagnostic is not null) return _executionRecoveryReadDiagnostic;
 			// The Ready check comes before the pause and in-flight checks, so a ready account
 			// always shows this message.
-			if (snapshot!.State == ExecutionState.Ready)
+			if (snapshot!.State == ExecutionState.Armed)
 				return "The account is ready. Outstanding requests are being checked; order reservations and required trading holds remain in effect. No order is resent.";
 			if (_executionRecoveryPaused is not null)
 				return "Automatic broker confirmation is paused: " + _executionRecoveryPaused + " Correct the account access or evidence error, then Reconcile account in Connection.";
@@ -110,7 +110,7 @@ public sealed partial class ExecutionWorkspace : UserControl
 	{
 		// With no usable connection, all recovery and fault-observation state is discarded and
 		// in-flight reads are cancelled. A later connection then starts from a clean back-off.
-		if (_executionClosed || snapshot?.Connection is null || snapshot.State == ExecutionState.Initializing)
+		if (_executionClosed || snapshot?.Connection is null || snapshot.State == ExecutionState.Disconnected)
 		{
 			CancelExecutionRecovery();
 			_executionRecoveryKey = null;
@@ -123,7 +123,7 @@ public sealed partial class ExecutionWorkspace : UserControl
 			return;
 		}
 		// While Ready the timer always runs, and no recovery bookkeeping is touched here.
-		if (snapshot.State == ExecutionState.Ready) { _executionTimer.Start(); return; }
+		if (snapshot.State == ExecutionState.Armed) { _executionTimer.Start(); return; }
 		if (HasUnresolvedExecutionRequests(snapshot))
 		{
 			// The key identifies the account connection plus the sorted set of request ids still
@@ -135,7 +135,7 @@ public sealed partial class ExecutionWorkspace : UserControl
 			if (_executionRecoveryKey != key) { _executionRecoveryKey = key; _executionRecoveryAttempts = 0; _executionRecoveryPaused = null; _nextExecutionRecoveryUtc = (_executionClock ?? TimeProvider.System).GetUtcNow().AddSeconds(5); }
 			// A pause is lifted only once the account is Stopped with no outstanding error code,
 			// i.e. after the operator has reconciled.
-			if (_executionRecoveryPaused is not null && snapshot.State == ExecutionState.Stopped && LastExecutionErrorCode is null) _executionRecoveryPaused = null;
+			if (_executionRecoveryPaused is not null && snapshot.State == ExecutionState.Reconciled && LastExecutionErrorCode is null) _executionRecoveryPaused = null;
 			// Polling stays stopped while paused or while connection cleanup has failed. This
 			// keeps the timer from checking the broker in a state the operator must resolve first.
 			if (_executionRecoveryPaused is null && !HasExecutionConnectionCleanupFailure) _executionTimer.Start(); else _executionTimer.Stop();
@@ -149,10 +149,10 @@ public sealed partial class ExecutionWorkspace : UserControl
 				// Fault observation starts only for market-data failure or the listed
 				// transport-type error codes, and only on the transition into it. The first retry
 				// comes after 2 s for a feed failure and 5 s otherwise.
-				if (!_faultObservationRecoveryActive && (snapshot.MarketData.State == LiveMarketState.Failed || LastExecutionErrorCode is "RateLimit" or "Timeout" or "Transport" or "Http" or "MarketDataUnavailable"))
+				if (!_faultObservationRecoveryActive && (snapshot.MarketData.State == LiveMarketState.Faulted || LastExecutionErrorCode is "RateLimit" or "Timeout" or "Transport" or "Http" or "MarketDataUnavailable"))
 				{
 					_faultObservationRecoveryActive = true;
-					_nextFaultObservationUtc = (_executionClock ?? TimeProvider.System).GetUtcNow().AddSeconds(snapshot.MarketData.State == LiveMarketState.Failed ? 2 : 5);
+					_nextFaultObservationUtc = (_executionClock ?? TimeProvider.System).GetUtcNow().AddSeconds(snapshot.MarketData.State == LiveMarketState.Faulted ? 2 : 5);
 				}
 				if (_faultObservationRecoveryActive && _executionRecoveryPaused is null && !HasExecutionConnectionCleanupFailure) _executionTimer.Start(); else _executionTimer.Stop();
 			}
@@ -170,7 +170,7 @@ public sealed partial class ExecutionWorkspace : UserControl
 	{
 		// No automatic recovery runs while Ready, while a strategy is running, or after a
 		// connection cleanup failure.
-		if (snapshot.State == ExecutionState.Ready || snapshot.StrategyRunning || HasExecutionConnectionCleanupFailure) return false;
+		if (snapshot.State == ExecutionState.Armed || snapshot.StrategyRunning || HasExecutionConnectionCleanupFailure) return false;
 		var now = (_executionClock ?? TimeProvider.System).GetUtcNow();
 		// Uncertain requests take priority and use their own schedule. Fault observation is
 		// considered only when nothing is uncertain.
@@ -263,14 +263,14 @@ public sealed partial class ExecutionWorkspace : UserControl
 		{
 			var snapshot = _presentationSnapshot;
 			var busy = _executionBusy || _liveFeedBusy || IsInstrumentFinderOpen;
-			var running = snapshot?.State == ExecutionState.Ready;
+			var running = snapshot?.State == ExecutionState.Armed;
 			var live = snapshot?.Connection?.Environment == BrokerEnvironment.Live;
 			// Arming needs a stopped engine with applied quotes, ready market data, no pending
 			// instrument edits and the trusted-code acknowledgement. Live accounts also need live
 			// authorization and the live acknowledgement.
-			ArmExecutionButton.IsEnabled = !busy && snapshot?.State == ExecutionState.Stopped && snapshot.AppliedQuoteSymbols.Length > 0 && ExecutionMarketReady && !HasPendingExecutionInstrumentChanges &&
+			ArmExecutionButton.IsEnabled = !busy && snapshot?.State == ExecutionState.Reconciled && snapshot.AppliedQuoteSymbols.Length > 0 && ExecutionMarketReady && !HasPendingExecutionInstrumentChanges &&
 				ExecutionTrustedCodeAcknowledgement.IsChecked == true && (!live || OwnerWindow.HasLiveExecutionAuthorization && ExecutionLiveAcknowledgement.IsChecked == true);
-			UpdateExecutionStartReadiness(busy, running, snapshot);
+			UpdateDirectStartReadiness(busy, snapshot);
 			RefreshLiveFeedPresentation();
 			if (CurrentExecutionPage == ExecutionWorkspacePage.Account) RefreshPositionQuoteMarks();
 			if (CurrentExecutionPage == ExecutionWorkspacePage.Journal) UpdateExecutionReconciliationControls();
@@ -358,11 +358,11 @@ public sealed partial class ExecutionWorkspace : UserControl
 			_executionClientField.Visibility = _executionCredentialField.Visibility = Visibility.Collapsed;
 			_executionBrokerHelp.Text = "Saxo OpenAPI: sign in with PKCE and choose your account. Studio retrieves the account keys and currency. Choose Connect below; Studio reconciles the account automatically. Sign-in does not start strategies or submit orders.";
 		}
-		ExecutionCurrencyEditor.IsReadOnly = UsesSaxoSignIn || SelectedExecutionBroker == BrokerProvider.Ibkr;
+		ExecutionCurrencyEditor.IsReadOnly = UsesSaxoSignIn || SelectedExecutionBroker == BrokerProvider.InteractiveBrokers;
 		var currencyPending = UsesSaxoSignIn && SaxoSignIn.Account is null;
 		ExecutionCurrencyEditor.Visibility = currencyPending ? Visibility.Collapsed : Visibility.Visible;
 		_saxoCurrencyHint.Visibility = currencyPending ? Visibility.Visible : Visibility.Collapsed;
-		ExecutionCurrencyEditor.ToolTip = UsesSaxoSignIn ? "Currency reported by Saxo for the selected account." : SelectedExecutionBroker == BrokerProvider.Ibkr ? "Detected automatically from the selected IBKR account when you connect." : null;
+		ExecutionCurrencyEditor.ToolTip = UsesSaxoSignIn ? "Currency reported by Saxo for the selected account." : SelectedExecutionBroker == BrokerProvider.InteractiveBrokers ? "Detected automatically from the selected IBKR account when you connect." : null;
 	}
 	private void RestoreSaxoAuthentication(ExecutionProfile profile)
 	{

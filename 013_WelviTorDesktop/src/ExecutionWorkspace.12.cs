@@ -58,7 +58,7 @@ public sealed partial class ExecutionWorkspace : UserControl
             {
                 Endpoint = ExecutionProfileScope.NormalizeEndpoint(
                     SelectedExecutionBroker,
-                    ExecutionEnvironmentSelector.SelectedItem is BrokerEnvironment environment ? environment : BrokerEnvironment.Sandbox,
+                    ExecutionEnvironmentSelector.SelectedItem is BrokerEnvironment environment ? environment : BrokerEnvironment.Simulation,
                     ExecutionEndpointEditor.Text)
             };
         }
@@ -153,7 +153,7 @@ public sealed partial class ExecutionWorkspace : UserControl
         ExecutionInstrumentsEditor.Text = "[]";
         _executionInstances.Clear();
         _selectedExecutionInstance = null;
-        AddExecutionStrategyInstance(cloneSelected: false);
+        AddExecutionStrategyInstance(duplicateSelected: false);
         ExecutionTrustedCodeAcknowledgement.IsChecked = false;
         ExecutionLiveAcknowledgement.IsChecked = false;
     }

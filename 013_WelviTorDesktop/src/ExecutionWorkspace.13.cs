@@ -15,12 +15,12 @@ public sealed partial class ExecutionWorkspace : UserControl
     {
         var root = new StackPanel();
         root.Children.Add(Label("Strategies on this account", 18, FontWeights.SemiBold));
-        root.Children.Add(Label("Click a name to rename it. Use the Strategy, Instruments and Parameters cells to configure each instance. Other running strategies keep running.", 12, Foreground: Muted));
+        root.Children.Add(Label("Click a name to rename it. Use the Strategy, Instruments and Parameters cells to configure each instance. Other running strategies keep running.", 12, brush: Muted));
         BuildExecutionStrategyTable();
         ExecutionStrategyInstancesGrid.Height = 225;
         ExecutionStrategyInstancesGrid.SelectionMode = DataGridSelectionMode.Single;
         root.Children.Add(ExecutionStrategyInstancesGrid);
-        root.Children.Add(Label("Needs setup: choose code, instruments and valid parameters. Not started: setup is complete; the strategy has not run. Connecting and applying instruments reconcile the account automatically. Start this strategy when ready.", 11, Foreground: Muted));
+        root.Children.Add(Label("Needs setup: choose code, instruments and valid parameters. Not started: setup is complete; the strategy has not run. Connecting and applying instruments reconcile the account automatically. Start this strategy when ready.", 11, brush: Muted));
         var commands = new WrapPanel { Margin = new Thickness(0, 9, 0, 14) };
         AddExecutionStrategyButton = Button("Add strategy", "ExecutionAddStrategy", () => AddExecutionStrategyInstance());
         DuplicateExecutionStrategyButton = Button("Duplicate selected", "ExecutionDuplicateStrategy", () => AddExecutionStrategyInstance(true));
@@ -48,7 +48,7 @@ public sealed partial class ExecutionWorkspace : UserControl
         controls.Children.Add(Field("Bar interval · seconds", ExecutionBarIntervalEditor, 170));
         var feedSettings = new StackPanel();
         feedSettings.Children.Add(controls);
-        feedSettings.Children.Add(Label("Quotes supplies bid/ask observations. Trades requires genuine provider trade events. QuoteMidpointBars builds midpoint OHLC with unavailable trade volume (0); intervals close on a later quote and missing intervals are not invented.", 11, Foreground: Muted));
+        feedSettings.Children.Add(Label("Quotes supplies bid/ask observations. Trades requires genuine provider trade events. QuoteMidpointBars builds midpoint OHLC with unavailable trade volume (0); intervals close on a later quote and missing intervals are not invented.", 11, brush: Muted));
         _executionInstanceEditor.Children.Add(new Expander { Header = "Event feed settings", Content = feedSettings, Margin = new Thickness(0, 0, 0, 12) });
         IntegrationControls.Identify(_executionInstanceHint, "ExecutionStrategyInstanceHint");
         _executionInstanceHintPanel = ErrorPresentation.Wrap(_executionInstanceHint, "ExecutionStrategyInstanceHint");
@@ -126,21 +126,9 @@ public sealed partial class ExecutionWorkspace : UserControl
         // The instance, session and peer selections are read before the action runs
         // asynchronously, so later selection changes do not affect what is removed.
         var draft = _selectedExecutionInstance; var session = _execution; var originalSelections = ExecutionPeerInstrumentSelections("");
-        return ExecutionTask = RunExecutionActionAsync(async () =>
-        {
-            if (session is not null && draft is not null)
-            {
-                // Removal is refused while an instrument refresh is pending. The error is shown on
-                // the instance, and nothing is removed.
-                if (!await session.PendingInstrumentRefreshesAsync(CancellationToken.None)) { draft.InstrumentSelectionError = "Finish the current account reconciliation before removing a strategy instance."; PresentationSnapshot = session.Snapshot(); return; }
-                // The remaining instances are reconciled without the removed one's instruments
-                // before the instance itself is removed from the session.
-                var peers = originalSelections.Where(x => x.Key != draft.Id).ToArray();
-                await ReconcileLiveExecutionInstrumentsIdempotentAsync(session, peers);
-                if (draft.Id is { } instanceId) await session.RemoveStrategyInstanceAsync(instanceId, draft.Account);
-            }
-            _executionInstances.Remove(draft!); _selectedExecutionInstance = null; RefreshExecutionInstanceRows(); SelectExecutionStrategyInstance(_executionInstances[0].Id); PersistExecutionSetup();
-        }, false);
+        // Removal itself (checks, quote-scope change, feed restart and reconciliation) is in
+        // RemoveExecutionInstanceSetupAsync; it refuses when the captured state has changed.
+        return ExecutionTask = RunExecutionActionAsync(() => RemoveExecutionInstanceSetupAsync(draft, session, originalSelections), false);
     }
     /// <summary>
     /// Recovering a feed counts as running for edit locking.
@@ -213,14 +201,14 @@ public sealed partial class ExecutionWorkspace : UserControl
         try
         {
             _executionParameterFields.Children.Clear(); _executionParameterInputs.Clear();
-            if (source is null) { _executionParameterFields.Children.Add(Label("Choose a validated strategy to see its parameters.", 11, Foreground: Muted)); return; }
+            if (source is null) { _executionParameterFields.Children.Add(Label("Choose a validated strategy to see its parameters.", 11, brush: Muted)); return; }
             Dictionary<string, string> supplied;
             try { supplied = JsonSerializer.Deserialize<Dictionary<string, string>>(ExecutionParametersEditor.Text, Json) ?? new(StringComparer.Ordinal); }
             catch (JsonException) { supplied = new(StringComparer.Ordinal); }
             var schema = source.ParameterSchema;
             // The "no parameters" note appears only when the schema is empty and the JSON supplies
             // no values.
-            if (schema.Length == 0 && supplied.Count == 0) { _executionParameterFields.Children.Add(Label("This strategy declares no parameters.", 11, Foreground: Muted)); return; }
+            if (schema.Length == 0 && supplied.Count == 0) { _executionParameterFields.Children.Add(Label("This strategy declares no parameters.", 11, brush: Muted)); return; }
             foreach (var definition in schema)
             {
                 // A parameter missing from the JSON shows its schema default.
@@ -238,7 +226,7 @@ public sealed partial class ExecutionWorkspace : UserControl
                 _executionParameterInputs.Add(definition.Name, editor);
                 var field = Field((definition.Group is { Length: > 0 } ? definition.Group + " · " : "") + (definition.DisplayName ?? definition.Name) + " · " + definition.Kind, editor, 240);
                 field.Margin = new Thickness(0, 0, 12, 10);
-                field.Children.Add(Label("Default " + definition.DefaultValue + (definition.Minimum is null ? "" : $" · Min {definition.Minimum}") + (definition.Maximum is null ? "" : $" · Max {definition.Maximum}") + (definition.Step is null ? "" : $" · Step {definition.Step}"), 10, Foreground: Muted));
+                field.Children.Add(Label("Default " + definition.DefaultValue + (definition.Minimum is null ? "" : $" · Min {definition.Minimum}") + (definition.Maximum is null ? "" : $" · Max {definition.Maximum}") + (definition.Step is null ? "" : $" · Step {definition.Step}"), 10, brush: Muted));
                 _executionParameterFields.Children.Add(field);
             }
         }

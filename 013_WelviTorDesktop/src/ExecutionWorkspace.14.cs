@@ -32,7 +32,7 @@ public sealed partial class ExecutionWorkspace : UserControl
         // instance's chosen instruments; the editor is marked invalid before throwing so the user
         // sees which field failed.
         if (_selectedExecutionInstance is { } selected &&
-            source.ParameterSchema.Any(parameter => parameter.Name == "Symbol" && parameter.Kind == ParameterKind.Symbol) &&
+            source.ParameterSchema.Any(parameter => parameter.Name == "Symbol" && parameter.Kind == ParameterKind.Text) &&
             values.TryGetValue("Symbol", out var strategySymbol) &&
             !selected.Symbols.Contains(strategySymbol))
         {
@@ -61,7 +61,7 @@ public sealed partial class ExecutionWorkspace : UserControl
         // it, so the validation in ReadExecutionParameterValues passes.
         if (requested.Count == 1 &&
             SelectedExecutionSource() is { } changed &&
-            changed.ParameterSchema.SingleOrDefault(parameter => parameter.Name == "Symbol" && parameter.Kind == ParameterKind.Symbol) is not null &&
+            changed.ParameterSchema.SingleOrDefault(parameter => parameter.Name == "Symbol" && parameter.Kind == ParameterKind.Text) is not null &&
             _executionParameterInputs.GetValueOrDefault("Symbol") is TextBox symbolInput &&
             !requested.Contains(symbolInput.Text))
             symbolInput.Text = requested.Single();
@@ -145,7 +145,7 @@ public sealed partial class ExecutionWorkspace : UserControl
             // kept, so the restart message always names the earliest unconfirmed intent.
             if (ExecutionRecoveryPolicy.NeedsConfirmation(intent.Status) && (blockingIntent is null || intent.LocalOrderId < blockingIntent.LocalOrderId))
                 blockingIntent = intent;
-            if (!openStrategyOrder && intent.Kind == ExecutionCommandKind.New && snapshot.Broker is { } broker)
+            if (!openStrategyOrder && intent.Kind == ExecutionCommandKind.Submit && snapshot.Broker is { } broker)
                 foreach (var order in broker.Orders)
                     if (intent.BrokerOrderId == order.BrokerOrderId || intent.IdempotencyKey == order.ClientReference)
                     {
@@ -171,7 +171,7 @@ public sealed partial class ExecutionWorkspace : UserControl
         var selected = ExecutionStrategySelector.Items.OfType<ExecutionStrategyChoice>()
             .SingleOrDefault(choice => choice.Key == draft.SourceKey &&
                 _executionStrategies.Any(source => source.Key == choice.Key));
-        if (ExecutionStrategySelector.SelectedItem == selected) return;
+        if (Equals(ExecutionStrategySelector.SelectedItem, selected)) return;
         _updatingExecutionStrategies = true;
         // The flag brackets the assignment so the selector's change handler treats it as
         // programmatic; finally clears it even if selection throws.
@@ -252,11 +252,11 @@ public sealed partial class ExecutionWorkspace : UserControl
         // Stop stays available during feed recovery so automatic restart can be cancelled;
         // otherwise it needs the instance not already stopping and either running or holding
         // pending orders outside engine start-up.
-        StopExecutionStrategyButton.IsEnabled = !busy && (recovering || ((snapshot?.StrategyInstances.FirstOrDefault(s => s.Id == _selectedExecutionInstance?.Id)?.IsStopping != true && (selectedRunning || (selectedPendingIssue is not null && snapshot?.State != ExecutionState.Starting)))));
+        StopExecutionStrategyButton.IsEnabled = !busy && (recovering || ((snapshot?.StrategyInstances.FirstOrDefault(s => s.Id == _selectedExecutionInstance?.Id)?.IsStopping != true && (selectedRunning || (selectedPendingIssue is not null && snapshot?.State != ExecutionState.Connected)))));
         StopExecutionStrategyButton.ToolTip = selectedRunning || selectedPendingIssue is not null
             ? "Stop callbacks and cancel this strategy's pending orders. Manual orders, other strategies' orders and positions remain unchanged. Unconfirmed cancellations block restart."
             : "This strategy is already stopped. Broker positions and pending orders remain in the account.";
-        ExecutionStrategyRecoveryButton.Visibility = snapshot?.State == ExecutionState.FailClosed ? Visibility.Visible : Visibility.Collapsed;
+        ExecutionStrategyRecoveryButton.Visibility = snapshot?.State == ExecutionState.Faulted ? Visibility.Visible : Visibility.Collapsed;
         // Recovery follows the reconcile button's availability and is shown only in the
         // fail-closed state.
         ExecutionStrategyRecoveryButton.IsEnabled = !busy && ReconcileExecutionButton.IsEnabled;
@@ -267,7 +267,7 @@ public sealed partial class ExecutionWorkspace : UserControl
                 "Strategy instance needs attention",
                 selectedSnapshot.ErrorCode ?? "Execution",
                 instanceError,
-                snapshot?.State == ExecutionState.FailClosed
+                snapshot?.State == ExecutionState.Faulted
                     ? "This strategy has stopped. Review positions and orders, then use Reconcile account below. Review its setup and explicitly restart after reconciliation succeeds."
                     : "Review this instance's source, parameters and pending orders before explicitly restarting."));
         }
@@ -283,7 +283,7 @@ public sealed partial class ExecutionWorkspace : UserControl
             ? "Apply these instruments to the account before starting: " + string.Join(", ", unappliedSymbols)
             : conflicts.Length > 0 ? "These instruments already belong to another running instance: " + string.Join(", ", conflicts) + ". Choose different instruments or stop that instance first."
             : "Review this instance's parameters and symbols, acknowledge its source, then Start this strategy.";
-        UpdateExecutionStartReadiness(busy, armed, snapshot);
+        UpdateDirectStartReadiness(busy, snapshot);
     }
     public ComboBox ExecutionManualSymbolSelector => _manualOrderSymbol;
     public ComboBox ExecutionManualSideSelector => _manualOrderSide;

@@ -27,7 +27,7 @@ public sealed partial class ExecutionWorkspace : UserControl
         _manualOrderSide.SelectedItem = OrderSide.Buy;
         _manualOrderType.ItemsSource = Enum.GetValues<OrderType>();
         _manualOrderType.SelectedItem = OrderType.Market;
-        _manualOrderTimeInForce.ItemsSource = new[] { TimeInForce.Day, TimeInForce.GoodUntilCanceled, TimeInForce.ExtendedSession };
+        _manualOrderTimeInForce.ItemsSource = new[] { TimeInForce.Day, TimeInForce.Gtc };
         _manualOrderTimeInForce.SelectedItem = TimeInForce.Day;
         var fields = new WrapPanel();
         foreach (var (label, control, automationKey) in new (string Label, Control Control, string Key)[]{
@@ -41,10 +41,10 @@ public sealed partial class ExecutionWorkspace : UserControl
             var field = Field(label, control);field.Margin = new(0,0,12,12);fields.Children.Add(field);
         }
         panel.Children.Add(fields);
-        _manualOrderType.SelectionChanged += (_,_) => UpdateExecutionOrderFieldState();
+        _manualOrderType.SelectionChanged += (_,_) => UpdateExecutionOrderFields();
         _manualOrderSymbol.SelectionChanged += (_,_) => UpdateManualExecutionVolumeDefault();
-        _manualOrderTimeInForce.SelectionChanged += (_,_) => UpdateExecutionOrderFieldState();
-        UpdateExecutionOrderFieldState();
+        _manualOrderTimeInForce.SelectionChanged += (_,_) => UpdateExecutionOrderFields();
+        UpdateExecutionOrderFields();
         return panel;
     }
     // Converts editable controls into one typed order without sending it.
@@ -101,7 +101,7 @@ public sealed partial class ExecutionWorkspace : UserControl
                     // Quotes are cleared only when the setup is reset, the account is not idle, it
                     // currently quotes one of this row's instruments, and no strategy is running,
                     // updating, stopping or recovering a feed.
-                    if (connection is not null && snapshot!.State != ExecutionState.Idle &&
+                    if (connection is not null && snapshot!.State != ExecutionState.Disconnected &&
                         HasAppliedStrategyInstruments(connection, origin.Symbols) && CanRetireReselectedStrategyQuotes) {
                         // The empty array leaves this row's own symbols out, so quoteOnly is the
                         // quote set the other rows still need once this row's instruments are
@@ -115,7 +115,7 @@ public sealed partial class ExecutionWorkspace : UserControl
                             // The account must come back Verified, still be the same connection
                             // and quote exactly quoteOnly; any other outcome stops the reselection
                             // before the draft is touched.
-                            if (changed.State != ExecutionState.Verified || changed.Connection is null ||
+                            if (changed.State != ExecutionState.Reconciled || changed.Connection is null ||
                                 !ExecutionConnectionIdentity.Equivalent(connection, changed.Connection) ||
                                 !ExecutionConnectionIdentity.SameQuoteScope(changed.Connection, connection with { QuoteSymbols = quoteOnly }))
                                 throw new ArgumentException("The account did not confirm the cleared instrument selection. Review the account before reselecting this strategy.");
@@ -202,7 +202,7 @@ public sealed partial class ExecutionWorkspace : UserControl
             var connection = snapshot?.Connection;
             // Staged instrument changes would be applied along with the retired quotes, so a reset
             // is refused while the applied quotes differ from what the other rows have selected.
-            if (connection is not null && snapshot!.State != ExecutionState.Idle && HasAppliedStrategyInstruments(connection, origin.Symbols)
+            if (connection is not null && snapshot!.State != ExecutionState.Disconnected && HasAppliedStrategyInstruments(connection, origin.Symbols)
                 && CanRetireReselectedStrategyQuotes && HasPendingExecutionInstrumentChanges
                 && !ExecutionProtocol.AppliedQuoteSymbols(connection).SequenceEqual(SelectedExecutionQuoteSymbols(origin.Draft.Id, Array.Empty<string>()), StringComparer.Ordinal))
                 throw new ArgumentException("Apply the pending instrument changes before reselecting this strategy. This choice will not apply another strategy's staged selections.");

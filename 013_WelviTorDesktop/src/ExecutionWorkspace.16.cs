@@ -248,7 +248,7 @@ public sealed partial class ExecutionWorkspace : UserControl
             // Called only for its validation; a bad parameter set throws, and the catch turns that
             // into a message.
             ExecutionParameterSetCodec.Create(source, draft.ParameterSetName, values);
-            if (source.ParameterSchema.Any(parameter => parameter.Name == "Symbol" && parameter.Kind == ParameterKind.Instrument))
+            if (source.ParameterSchema.Any(parameter => parameter.Name == "Symbol" && parameter.Kind == ParameterKind.Text))
             {
                 // A missing Symbol value reads as "(missing)" in the message. The
                 // correction-button hint is offered only when exactly one instrument is selected,
@@ -258,7 +258,7 @@ public sealed partial class ExecutionWorkspace : UserControl
             }
             // Only event-push mode needs a bar interval. It must parse as an int of at least 1, so
             // "0", "1.5" and blank are all rejected.
-            if (draft.Mode == ExecutionMarketMode.EventPush && (!int.TryParse(draft.BarSeconds, out int interval) || interval < 1)) return "Open Event feed settings and enter a positive whole-number bar interval.";
+            if (draft.Mode == ExecutionMarketMode.Quotes && (!int.TryParse(draft.BarSeconds, out int interval) || interval < 1)) return "Open Event feed settings and enter a positive whole-number bar interval.";
             return null;
         }
         catch (Exception exception) when (exception is ArgumentException or JsonException or InvalidOperationException) { return "Open Parameters and correct the setup: " + exception.Message; }
@@ -268,7 +268,7 @@ public sealed partial class ExecutionWorkspace : UserControl
     {
         // False for running rows, for rows without exactly one symbol, and for strategies with no
         // instrument-typed Symbol parameter. Invalid JSON also gives false rather than throwing.
-        if (draft is null || draft.Symbols.Count != 1 || IsExecutionInstanceRunning(draft.Id) || !_executionStrategies.Any(x => x.Key == draft.SourceKey && x.ParameterSchema.Any(p => p.Name == "Symbol" && p.Kind == ParameterKind.Instrument))) return false;
+        if (draft is null || draft.Symbols.Count != 1 || IsExecutionInstanceRunning(draft.Id) || !_executionStrategies.Any(x => x.Key == draft.SourceKey && x.ParameterSchema.Any(p => p.Name == "Symbol" && p.Kind == ParameterKind.Text))) return false;
         try { Dictionary<string, string>? values = JsonSerializer.Deserialize<Dictionary<string, string>>(draft.ParametersJson, Json); return values is not null && (!values.TryGetValue("Symbol", out string? symbol) || symbol != draft.Symbols.Single()); }
         catch (JsonException) { return false; }
     }
@@ -291,7 +291,7 @@ public sealed partial class ExecutionWorkspace : UserControl
         // Applied instruments only count for the same session object, a non-idle state, a
         // connection that still matches the setup account, and quote symbols that cover every
         // symbol in the draft.
-        if (!ReferenceEquals(draft.AppliedInstrumentSession, _execution) || draft.AppliedInstrumentIdentity is null || draft.Symbols.Count == 0 || _execution?.Snapshot is not { State: not ExecutionState.Idle } snapshot || snapshot.Connection is not { } connection || !MatchesExecutionSetupAccount(connection) || !draft.Symbols.IsSubsetOf(snapshot.AppliedQuoteSymbols)) return false;
+        if (!ReferenceEquals(draft.AppliedInstrumentSession, _execution) || draft.AppliedInstrumentIdentity is null || draft.Symbols.Count == 0 || _execution?.Snapshot is not { State: not ExecutionState.Disconnected } snapshot || snapshot.Connection is not { } connection || !MatchesExecutionSetupAccount(connection) || !draft.Symbols.IsSubsetOf(snapshot.AppliedQuoteSymbols)) return false;
         try
         {
             ExecutionInstrument[] current = ReadExecutionInstrumentRows().Where(x => draft.Symbols.Contains(x.Symbol)).ToArray();

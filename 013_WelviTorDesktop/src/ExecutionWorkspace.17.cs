@@ -3,6 +3,8 @@ using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Globalization;
+using System.Threading;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Runtime.CompilerServices;
@@ -66,19 +68,19 @@ public sealed partial class ExecutionWorkspace : UserControl
         // Pending control edits are written into the selected draft first, so the fingerprint
         // reflects what the user sees.
         CaptureExecutionInstance();
-        var entries = new StrategyLibraryStore(_session.Options.WorkspaceRoot).List(recursive: true).Entries;
         var sources = _session.GetExecutionStrategies();
-        return _executionInstances.Where(d => d.AutomaticUpdates).Select(d =>
+        return _executionInstances.Where(d => d.AutomaticUpdates && d.SourceKey is not null).Select(d =>
         {
-            var entry = entries.FirstOrDefault(e => e.Path.Equals(d.Draft.SourcePath, StringComparison.OrdinalIgnoreCase));
-            if (entry is null || !entry.DisplayName.Equals(validatedName, StringComparison.OrdinalIgnoreCase)) return null;
-            var source = sources.FirstOrDefault(s => s.Key.Equals(entry.Path, StringComparison.OrdinalIgnoreCase)
+            // The draft's current validated source must carry the validated logical name; the
+            // strategy type is captured so a validation of another type in the same file is not
+            // applied to this instance.
+            var source = sources.FirstOrDefault(s => s.Key.Equals(d.SourceKey, StringComparison.Ordinal)
                                                      && s.LogicalName.Equals(validatedName, StringComparison.OrdinalIgnoreCase));
             if (source is null) return null;
             // ActivationId and State are captured with the target, so a restart or a state change
             // during validation makes AutomaticUpdateStillMatches fail.
             var live = _execution?.Snapshot.StrategyInstances.FirstOrDefault(s => s.Id == d.Id);
-            return new AutomaticUpdateTarget(d, AutomaticUpdateFingerprint(d), source.Key, source.StrategyType, live?.ActivationId, live?.State);
+            return new AutomaticUpdateTarget(this, d, AutomaticUpdateFingerprint(d), _execution!, live?.ActivationId, live?.State, source.StrategyType, source.Key);
         }).OfType<AutomaticUpdateTarget>().ToArray();
     }
     /// <summary>
@@ -123,19 +125,55 @@ public sealed partial class ExecutionWorkspace : UserControl
             // can all change before the action starts.
             if (!AutomaticUpdateStillMatches(target) || source.StrategyType != target.StrategyType)
                 throw new ExecutionException("Strategy update", "The instance, selected strategy type or automatic-update preference changed. Validate again.");
-            var parameters = source.ParametersJson ?? "{}";
-            // Only a running instance goes through pause, apply and resume; the result is
-            // "cancelled" when that path returns false, which the cancel button can cause.
-            if (target.State == ExecutionStrategyInstanceState.Running)
-                outcome = await PauseAndApplyStrategyUpdateAsync(target.ActivationId, source, parameters, LoadDraftTrusted(draft), true, draft.Name) ? "applied" : "cancelled";
-            else
+            // The saved values are carried over to the new source's schema; values the new
+            // schema does not declare are dropped.
+            var parameters = UpdatedStrategyParameters(source, draft.ParametersJson);
+            if (target.State == ExecutionStrategyInstanceState.Running && target.ActivationId is not null)
             {
-                await _execution!.ApplyStrategySourceChangeAsync(target.ActivationId!, source, parameters, LoadDraftTrusted(draft), true, default);
-                outcome = "applied";
+                // A running instance is stopped at its slot marker, its owned orders are cleaned up
+                // and it restarts on the new source; the session refuses when the activation or
+                // the source changed since capture.
+                var values = JsonSerializer.Deserialize<Dictionary<string, string>>(parameters, Json) ?? new();
+                var feed = new ExecutionMarketFeed(draft.Mode, int.Parse(draft.BarSeconds, CultureInfo.InvariantCulture));
+                // The cancel button ("Cancel update · keep stopped") and turning automatic updates
+                // off for this draft cancel the wait for cleanup; the instance then stays stopped
+                // and the draft keeps its previous source.
+                using var cancellation = new CancellationTokenSource();
+                _strategyUpdateCancellation = cancellation; _strategyUpdateDraft = draft;
+                draft.UpdateStatus = "Updating: stopping at the slot marker and cancelling this instance's own orders…";
+                UpdateAutomaticUpdatesPresentation();
+                try
+                {
+                    await _execution!.UpdateStrategyInstanceAsync(
+                        new ExecutionStrategyInstanceDefinition(draft.Id, draft.Name, source with { Parameters = values }, draft.Symbols.ToArray(), feed),
+                        target.SourceKey, target.ActivationId, cancellation.Token);
+                }
+                catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
+                {
+                    outcome = "cancelled";
+                    draft.UpdateStatus = "Update cancelled: the instance stays stopped. Review its orders, then start it when ready.";
+                    return;
+                }
+                catch (Exception exception)
+                {
+                    // The action's own error handling shows the failure; the instance row keeps it.
+                    draft.UpdateStatus = "Update failed: " + exception.Message;
+                    throw;
+                }
+                finally
+                {
+                    _strategyUpdateCancellation = null; _strategyUpdateDraft = null;
+                    UpdateAutomaticUpdatesPresentation();
+                }
+                draft.UpdateStatus = "Updated to the validated " + source.LogicalName + " and resumed.";
             }
+            else draft.UpdateStatus = "Setup updated to the validated " + source.LogicalName + "; it runs at the next start.";
+            // A stopped instance only has its setup updated; it uses the new source at its next
+            // start. Trust is kept only when the parameters are unchanged.
+            outcome = "applied";
             // The draft is updated only after the broker-side apply returns; an exception leaves
             // the draft untouched and the outcome stays "failed".
-            CommitAutomaticStrategyUpdate(draft, source, parameters, LoadDraftTrusted(draft));
+            CommitAutomaticStrategyUpdate(draft, source, parameters, draft.Trusted && parameters == draft.ParametersJson);
         }, false);
         await ExecutionTask;
         if (!entered) draft.UpdateStatus = "Update skipped: this account is busy. Validate again when its current operation finishes.";
@@ -184,7 +222,7 @@ public sealed partial class ExecutionWorkspace : UserControl
         {
             // Skipped while SyncIbkrEndpoint is writing the selector, otherwise parsing the
             // endpoint would overwrite the endpoint again.
-            if (_updatingIbkrSocketConfiguration || SelectedExecutionBroker != BrokerProvider.Ibkr) return;
+            if (_updatingIbkrSocketConfiguration || SelectedExecutionBroker != BrokerProvider.InteractiveBrokers) return;
             var live = ExecutionEnvironmentSelector.SelectedItem is BrokerEnvironment environment && environment == BrokerEnvironment.Live;
             ExecutionEndpointEditor.Text = UsesIbkrSocket ? "tcp://127.0.0.1:" + (live ? "4001" : "4002") + "/"
                 : "https://localhost:5000/v1/api/";
@@ -197,7 +235,7 @@ public sealed partial class ExecutionWorkspace : UserControl
         {
             // Port text outside 1 to 65535 or with a sign, spaces or separators is ignored, which
             // leaves the endpoint unchanged while the user is still typing.
-            if (_updatingIbkrSocketConfiguration || SelectedExecutionBroker != BrokerProvider.Ibkr
+            if (_updatingIbkrSocketConfiguration || SelectedExecutionBroker != BrokerProvider.InteractiveBrokers
                 || !int.TryParse(IbkrPortEditor.Text, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var port)
                 || port is < 1 or > 65535) return;
             if (Uri.TryCreate(ExecutionEndpointEditor.Text, UriKind.Absolute, out var endpoint))
@@ -206,7 +244,7 @@ public sealed partial class ExecutionWorkspace : UserControl
     }
     private void SyncIbkrEndpoint()
     {
-        if (_updatingIbkrSocketConfiguration || SelectedExecutionBroker != BrokerProvider.Ibkr || !Uri.TryCreate(ExecutionEndpointEditor.Text, UriKind.Absolute, out var endpoint)) return;
+        if (_updatingIbkrSocketConfiguration || SelectedExecutionBroker != BrokerProvider.InteractiveBrokers || !Uri.TryCreate(ExecutionEndpointEditor.Text, UriKind.Absolute, out var endpoint)) return;
         // The flag stops the selector and port handlers from writing the endpoint back while it is
         // parsed into them.
         _updatingIbkrSocketConfiguration = true;
@@ -222,7 +260,7 @@ public sealed partial class ExecutionWorkspace : UserControl
     {
         // Controls built elsewhere may not exist yet; nothing is shown until they do.
         if (_ibkrSocketConfiguration is null || _executionClientField is null) return;
-        var ibkr = SelectedExecutionBroker == BrokerProvider.Ibkr;
+        var ibkr = SelectedExecutionBroker == BrokerProvider.InteractiveBrokers;
         _ibkrSocketConfiguration.Visibility = ibkr ? Visibility.Visible : Visibility.Collapsed;
         if (!ibkr) return;
         _executionCertificateField.Visibility = UsesIbkrSocket ? Visibility.Collapsed : Visibility.Visible;
@@ -231,7 +269,7 @@ public sealed partial class ExecutionWorkspace : UserControl
         SetExecutionFieldLabel(_executionEndpointField, ExecutionEndpointEditor,
             UsesIbkrSocket ? "Local gateway endpoint · socket API" : "Local gateway endpoint · HTTPS Web API",
             UsesIbkrSocket ? "Local TCP endpoint. Match the configured IB Gateway/TWS port." : "Client Portal HTTPS endpoint; this is a different protocol from the TWS socket API.");
-        UpdateExecutionFieldLabels(BrokerProvider.Ibkr);
+        UpdateExecutionFieldLabels(BrokerProvider.InteractiveBrokers);
         _executionBrokerHelp.Text = UsesIbkrSocket ? IbkrSocketHelp
             : "Account currency is detected when you connect. IBKR Client Portal Gateway: start the gateway and complete browser sign-in. Use its HTTPS Web API port, usually 5000. This connection is separate from the IB Gateway/TWS socket API. Certificate verification remains enabled. Studio does not collect your IBKR password.";
     }
@@ -246,7 +284,8 @@ public sealed partial class ExecutionWorkspace : UserControl
         if (!int.TryParse(ExecutionClientKeyEditor.Text, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var client) || client < 1)
             throw new ExecutionException("IbkrSocketOptions", "Enter a positive, unused IBKR API client ID, for example 71.");
         var options = new IbkrSocketOptions(endpoint.Host, port, client, (BrokerEnvironment)ExecutionEnvironmentSelector.SelectedItem!, ExecutionAccountKeyEditor.Text.Trim());
-        options.Validate();
+        // The remaining checks (loopback host, account id, deadline) run in the IbkrSocketBroker
+        // constructor, which every caller of this method reaches before connecting.
         return options;
     }
 
@@ -258,7 +297,7 @@ public sealed partial class ExecutionWorkspace : UserControl
     /// While connected, the connected broker decides; otherwise the broker selected in the form
     /// does. Lightspeed is the only broker without its own market data.
     /// </summary>
-    public bool SupportsConnectedBrokerFeed => (_execution?.ConnectionStatus.Broker ?? SelectedExecutionBroker) != BrokerProvider.Lightspeed;
+    public bool SupportsConnectedBrokerFeed => (_execution?.ConnectionStatus.Provider ?? SelectedExecutionBroker) != BrokerProvider.Lightspeed;
     /// <summary>
     /// An explicitly selected source wins, then broker data if the broker supplies it, and
     /// otherwise a disconnected snapshot, so the result is never null.
@@ -267,8 +306,8 @@ public sealed partial class ExecutionWorkspace : UserControl
         ?? (SupportsConnectedBrokerFeed ? _execution?.DisplayMarketData : null)
         ?? LiveMarketSnapshot.DisconnectedBroker;
     public bool IsLiveFeedBusy => _liveFeedBusy;
-    public bool IsBrokerLiveFeedSelected => _selectedMarketSource is null && _selectedLiveMarketKind == LiveMarketSourceKind.Broker;
-    public bool IsBrokerLiveFeedPaused => _selectedMarketSource is PausedLiveMarketFeed && _selectedLiveMarketKind == LiveMarketSourceKind.Broker;
+    public bool IsBrokerLiveFeedSelected => _selectedMarketSource is null && _selectedLiveMarketKind == LiveMarketSourceKind.ConnectedBroker;
+    public bool IsBrokerLiveFeedPaused => _selectedMarketSource is PausedLiveMarketFeed && _selectedLiveMarketKind == LiveMarketSourceKind.ConnectedBroker;
     /// <summary>
     /// An error report is produced only when the broker feed is selected and both the execution and
     /// its market data are faulted.
@@ -288,7 +327,7 @@ public sealed partial class ExecutionWorkspace : UserControl
             var snapshot = PresentationSnapshot;
             // The open market-data case is tested before the general faulted case; swapping them
             // would hide the trading-paused text.
-            if (snapshot is { State: ExecutionState.Faulted, MarketData.State: LiveMarketState.Open })
+            if (snapshot is { State: ExecutionState.Faulted, MarketData.State: LiveMarketState.Streaming })
                 return "Trading is paused after an execution error. Broker observations remain available; review the Journal for order recovery and reconcile in Connection before restarting.";
             if (snapshot is { State: ExecutionState.Faulted })
             {
@@ -316,21 +355,21 @@ public sealed partial class ExecutionWorkspace : UserControl
         await RequireExecution().RequestSaxoRealtimeSessionAsync();
         RefreshLiveFeedPresentation();
     }
-    public bool HasConnectedExecutionBroker => _execution?.ConnectionStatus.Broker is { } broker
+    public bool HasConnectedExecutionBroker => _execution?.ConnectionStatus.Provider is { } broker
                                                && _execution.ConnectionStatus.State != ExecutionState.Disconnected;
-    public bool HasConnectedLiveDataFeed => CurrentLiveMarketSnapshot.State is LiveMarketState.Connected or LiveMarketState.Open;
+    public bool HasConnectedLiveDataFeed => CurrentLiveMarketSnapshot.State is LiveMarketState.Streaming or LiveMarketState.Streaming;
     /// <summary>
     /// The feed cannot change while an operation, connection or validation is in progress, or while
     /// direct trading or a strategy is running.
     /// </summary>
     public bool CanChangeLiveMarketSource => !_executionBusy && !_executionClosed && !_liveFeedClosed
-        && PresentationSnapshot?.State is not (ExecutionState.Connecting or ExecutionState.Validating)
+        && PresentationSnapshot?.State is not (ExecutionState.Connected or ExecutionState.Connected)
         && PresentationSnapshot?.DirectTrading is not true && PresentationSnapshot?.StrategyRunning is not true;
     public string LiveDataFeedStatusText
     {
         get
         {
-            if (!SupportsConnectedBrokerFeed && _selectedLiveMarketKind == LiveMarketSourceKind.Broker)
+            if (!SupportsConnectedBrokerFeed && _selectedLiveMarketKind == LiveMarketSourceKind.ConnectedBroker)
                 return "Market data unavailable from Lightspeed Connect API · Select an external market-data source in Data.";
             var snapshot = CurrentLiveMarketSnapshot;
             var source = snapshot.Kind == LiveMarketSourceKind.Databento
@@ -341,7 +380,7 @@ public sealed partial class ExecutionWorkspace : UserControl
                 ? $" · last received {FormatDisplayTime(observed, "yyyy-MM-dd HH:mm:ss zzz")}" : "";
             // Only the first 8 characters of the session ID are shown; shorter IDs are left out.
             var session = snapshot.SessionId.Length >= 8 ? $" · session {snapshot.SessionId[..8]}" : "";
-            var count = snapshot.State == LiveMarketState.Open
+            var count = snapshot.State == LiveMarketState.Streaming
                 ? $" · {snapshot.Quotes.Length} quoted symbols"
                   + (snapshot.Quotes.Any(q => q.IsTrading is null)
                       ? (LiveMarketReadiness.AllowsUnknownTradingStatus(
@@ -351,7 +390,7 @@ public sealed partial class ExecutionWorkspace : UserControl
                       : "")
                 : "";
             var readiness = IsBrokerLiveFeedSelected && !_liveFeedBusy
-                ? PresentationSnapshot is { State: ExecutionState.Faulted } && snapshot.State == LiveMarketState.Open
+                ? PresentationSnapshot is { State: ExecutionState.Faulted } && snapshot.State == LiveMarketState.Streaming
                     ? " · Trading paused; order recovery is shown in Journal."
                   : PresentationSnapshot is { State: ExecutionState.Faulted }
                     ? " · Reconciliation failed; review the broker error, then Reconcile account. Reselecting the feed will not resolve it."
@@ -367,7 +406,7 @@ public sealed partial class ExecutionWorkspace : UserControl
             var quoteFreshness = ExecutionQuoteFreshnessText;
             return source + " · " + state + readiness + received + session + trace + (quoteFreshness.Length == 0 ? "" : $"{Environment.NewLine}{quoteFreshness}") +
                 (snapshot.State != LiveMarketState.Faulted ? "" :
-                    snapshot.Kind == LiveMarketSourceKind.Broker
+                    snapshot.Kind == LiveMarketSourceKind.ConnectedBroker
                     ? " · Last broker read failed; prices are not current."
                     : " · " + (snapshot.Diagnostic ?? "Feed stopped. Reconnect explicitly after checking access and network.")) +
                 (_feedHistoryGap is null ? "" : $" · {_feedHistoryGap}");

@@ -100,8 +100,8 @@ public sealed partial class ExecutionWorkspace : UserControl
             // A broker read error is shown unless the broker display feed itself is still
             // streaming.
             if(BrokerLiveFeedError is not null&&!(feed.Schema=="broker-display"&&feed.State==LiveMarketState.Streaming))
-            _liveFeedStatus.Text="Connected broker feed · Read unavailable. Last observations are stale. "+(AutomaticExecutionReadPending?"Studio is retrying broker reads with backoff.":"See the account error above for recovery details.");else if(feed.State==LiveMarketState.Unavailable&&feed.Schema=="broker-display")_liveFeedStatus.Text="Display quotes unavailable · retrying independently. Review Connection for account and order status.";
-            else if(feed.State==LiveMarketState.Unavailable||_feedHistoryGap is not null)ErrorPresentation.ShowMessage(_liveFeedStatus,LiveDataFeedStatusText,"Stop all running strategies. Check feed access and network, reconnect explicitly, and confirm fresh continuous observations before restarting.",ErrorContext.MarketData,feed.State==LiveMarketState.Unavailable?"Live data feed stopped":"Live data history has a gap");
+            _liveFeedStatus.Text="Connected broker feed · Read unavailable. Last observations are stale. "+(AutomaticExecutionReadPending?"Studio is retrying broker reads with backoff.":"See the account error above for recovery details.");else if(feed.State==LiveMarketState.Disconnected&&feed.Schema=="broker-display")_liveFeedStatus.Text="Display quotes unavailable · retrying independently. Review Connection for account and order status.";
+            else if(feed.State==LiveMarketState.Disconnected||_feedHistoryGap is not null)ErrorPresentation.ShowMessage(_liveFeedStatus,LiveDataFeedStatusText,"Stop all running strategies. Check feed access and network, reconnect explicitly, and confirm fresh continuous observations before restarting.",ErrorContext.MarketData,feed.State==LiveMarketState.Disconnected?"Live data feed stopped":"Live data history has a gap");
             // The window list is copied because UpdateFeed may open or close windows during the
             // loop.
             foreach(var window in _executionMarketWindows.ToArray())window.UpdateFeed(feed,(_executionClock??TimeProvider.System).GetUtcNow(),_feedHistoryGap);
@@ -171,11 +171,11 @@ public sealed partial class ExecutionWorkspace : UserControl
     /// <summary>
     /// Only live environments block authorization changes, and only while busy or connecting.
     /// </summary>
-    internal bool BlocksLiveAuthorizationChange=>_execution?.Snapshot.Connection?.Environment==BrokerEnvironment.Live||ConnectingAccount?.Environment==BrokerEnvironment.Live?_executionBusy||_execution?.Snapshot.State==ExecutionState.Connecting:false;
+    internal bool BlocksLiveAuthorizationChange=>_execution?.Snapshot.Connection?.Environment==BrokerEnvironment.Live||ConnectingAccount?.Environment==BrokerEnvironment.Live?_executionBusy||_execution?.Snapshot.State==ExecutionState.Connected:false;
     internal void RefreshLiveExecutionAuthorization()=>UpdateExecutionPresentation();
-    public bool SaxoRealtimeOnConnect=>SelectedExecutionBroker==BrokerProvider.SaxoOpenApi&&CurrentExecutionScope() is {} scope&&_saxoRealtimeChoices.GetValueOrDefault(scope);
-    private void RestoreSaxoRealtimePreference(ExecutionProfile profile){if(profile.Provider==BrokerProvider.SaxoOpenApi)_saxoRealtimeChoices[profile.ScopeId]=profile.SaxoRealtimeOnConnect;}
-    public void RememberSaxoRealtimeSession(bool enabled){if(!HasConnectedExecutionBroker||SelectedExecutionBroker!=BrokerProvider.SaxoOpenApi||CurrentExecutionScope() is not {} scope)throw new InvalidOperationException("Connect the Saxo account before changing its real-time preference.");
+    public bool SaxoRealtimeOnConnect=>SelectedExecutionBroker==BrokerProvider.Saxo&&CurrentExecutionScope() is {} scope&&_saxoRealtimeChoices.GetValueOrDefault(scope);
+    private void RestoreSaxoRealtimePreference(ExecutionProfile profile){if(profile.Provider==BrokerProvider.Saxo)_saxoRealtimeChoices[profile.ScopeId]=profile.SaxoRealtimeOnConnect;}
+    public void RememberSaxoRealtimeSession(bool enabled){if(!HasConnectedExecutionBroker||SelectedExecutionBroker!=BrokerProvider.Saxo||CurrentExecutionScope() is not {} scope)throw new InvalidOperationException("Connect the Saxo account before changing its real-time preference.");
         // The stored profile is updated only if one exists; the in-memory choice is always
         // updated.
         var profile=_executionProfileStore!.Load(scope);if(profile is not null)_executionProfileStore.Save(profile with{SaxoRealtimeOnConnect=enabled});_saxoRealtimeChoices[scope]=enabled;PersistExecutionSetup();OwnerWindow.SaveExecutionWorkspaceLayout();RefreshLiveFeedPresentation();
@@ -204,7 +204,7 @@ public sealed partial class ExecutionWorkspace : UserControl
         var type=_manualOrderType.SelectedItem is OrderType value?value:OrderType.Market;
         _manualOrderLimit.IsEnabled=type is OrderType.Limit or OrderType.StopLimit;
         _manualOrderStop.IsEnabled=type is OrderType.Stop or OrderType.StopLimit;
-        _manualOrderExpiry.IsEnabled=(_manualOrderTimeInForce.SelectedItem as TimeInForce?)==TimeInForce.GoodTillDate;
+        _manualOrderExpiry.IsEnabled=(_manualOrderTimeInForce.SelectedItem as TimeInForce?)==TimeInForce.Gtd;
     }
     private void ApplyAutomaticUpdatesChoice()
     {

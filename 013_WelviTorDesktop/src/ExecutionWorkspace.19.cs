@@ -3,7 +3,6 @@ using WelviTor.Charting;
 using WelviTor.Data;
 using WelviTor.Engine;
 using WelviTor.Execution;
-using WelviTor.Activation.Bootstrap;
 using WelviTor.Strategies;
 using WelviTor.StrategyHost;
 using WelviTor.Studio;
@@ -164,8 +163,7 @@ public sealed partial class ExecutionWorkspace : UserControl
     /// the result can be checked against what the draft held at that moment.
     /// </summary>
     private sealed record StrategyPopupOrigin(StrategyInstanceDraft Draft, string SourceKey, string Parameters, string[] Symbols, string Account, ExecutionSession Session);
-    internal sealed partial record AutomaticUpdateTarget(ExecutionWorkspace Workspace, StrategyInstanceDraft Draft, string Fingerprint, ExecutionSession Session, string ActivationId, ExecutionStrategyInstanceState? State, string StrategyType, string SourceKey);
-    internal sealed partial record PositionSliceBatchItem(PositionAdjustmentPlan Plan, PositionSliceReview[] Reviews);
+    internal sealed partial record AutomaticUpdateTarget(ExecutionWorkspace Workspace, StrategyInstanceDraft Draft, string Fingerprint, ExecutionSession Session, string? ActivationId, ExecutionStrategyInstanceState? State, string StrategyType, string SourceKey);
     /// <summary>
     /// QuantityStep and the optional MinimumQuantity are the broker's volume constraints for this
     /// instrument; a null minimum means none is applied from this context.

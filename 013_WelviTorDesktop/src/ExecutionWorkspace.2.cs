@@ -27,7 +27,7 @@ provider=SelectedExecutionBroker;var
 environment=ExecutionEnvironmentSelector.SelectedItem is
 BrokerEnvironment selected
 ?selected
-:BrokerEnvironment.Paper;
+:BrokerEnvironment.Simulation;
 if(provider!=_configuredBroker
 ||_configuredEnvironment!=environment)
 {
@@ -42,7 +42,7 @@ if(provider!=_configuredBroker
 // throws.
 _settingExecutionCurrencyDefault=true;
 try{
-ExecutionCurrencyEditor.Text=provider==BrokerProvider.SaxoOpenApi?"EUR":"USD";
+ExecutionCurrencyEditor.Text=provider==BrokerProvider.Saxo?"EUR":"USD";
 }finally{
 _settingExecutionCurrencyDefault=false;
 }
@@ -52,7 +52,7 @@ _settingExecutionCurrencyDefault=false;
 ExecutionCredentialEditor.Clear();
 ExecutionTrustedCodeAcknowledgement.IsChecked=false;
 ExecutionLiveAcknowledgement.IsChecked=false;
-if(provider==BrokerProvider.IbkrClientPortal)
+if(provider==BrokerProvider.InteractiveBrokers)
 {
 // The socket endpoint is rebuilt only when staying on IBKR; arriving from another provider resets
 // to the Client Portal gateway defaults instead.
@@ -73,7 +73,7 @@ ExecutionEndpointEditor.Text="https://localhost:5000/v1/api/";
 ExecutionClientKeyEditor.Text="ClientPortalGateway";
 }
 }
-else if(provider==BrokerProvider.LightspeedExchange)
+else if(provider==BrokerProvider.Lightspeed)
 {
 ExecutionEndpointEditor.Text=environment==BrokerEnvironment.Live?"wss://gateway.connecttrade.com:37382":"wss://onboarding.connecttrade.com:28052";
 // The IBKR gateway client key is a placeholder that must not leak into another provider's client
@@ -98,20 +98,20 @@ if(!_loadingExecutionProfile)
 environment==BrokerEnvironment.Live?0:1;
 }
 }
-((UIElement)_executionEndpointField).Visibility=provider==BrokerProvider.SaxoOpenApi?Visibility.Collapsed:Visibility.Visible;
+((UIElement)_executionEndpointField).Visibility=provider==BrokerProvider.Saxo?Visibility.Collapsed:Visibility.Visible;
 // Keep adapter-owned provider fields out of view until needed.
-((UIElement)_executionCertificateField).Visibility=provider==BrokerProvider.IbkrClientPortal?Visibility.Visible:Visibility.Collapsed;
-((UIElement)_executionRouteField).Visibility=provider==BrokerProvider.LightspeedExchange?Visibility.Visible:Visibility.Collapsed;((UIElement)ExecutionLightspeedMarginShortSelling).Visibility=((UIElement)_executionRouteField).Visibility;
-((UIElement)_executionClientField).Visibility=provider==BrokerProvider.IbkrClientPortal?Visibility.Collapsed:Visibility.Visible;
-((UIElement)_executionCredentialField).Visibility=provider==BrokerProvider.IbkrClientPortal?Visibility.Collapsed:Visibility.Visible;
-UpdateExecutionFieldLabels(provider);RefreshIbkrSocketConfiguration();if(_saxoHelp!=null){((UIElement)_saxoHelp).Visibility=provider==BrokerProvider.SaxoOpenApi?Visibility.Visible:Visibility.Collapsed;}
-_executionBrokerHelp.Text=provider==BrokerProvider.IbkrClientPortal
+((UIElement)_executionCertificateField).Visibility=provider==BrokerProvider.InteractiveBrokers?Visibility.Visible:Visibility.Collapsed;
+((UIElement)_executionRouteField).Visibility=provider==BrokerProvider.Lightspeed?Visibility.Visible:Visibility.Collapsed;((UIElement)ExecutionLightspeedMarginShortSelling).Visibility=((UIElement)_executionRouteField).Visibility;
+((UIElement)_executionClientField).Visibility=provider==BrokerProvider.InteractiveBrokers?Visibility.Collapsed:Visibility.Visible;
+((UIElement)_executionCredentialField).Visibility=provider==BrokerProvider.InteractiveBrokers?Visibility.Collapsed:Visibility.Visible;
+UpdateExecutionFieldLabels(provider);RefreshIbkrSocketConfiguration();if(_saxoHelp!=null){((UIElement)_saxoHelp).Visibility=provider==BrokerProvider.Saxo?Visibility.Visible:Visibility.Collapsed;}
+_executionBrokerHelp.Text=provider==BrokerProvider.InteractiveBrokers
 ?"IBKR Client Portal Gateway is required: start it separately and complete browser sign-in before Connect. TWS and IBKR Desktop do not provide this Web API endpoint. Select the exact paper/live account. The gateway must use HTTPS on loopback with a trusted certificate or the exact optional certificate SHA256 pin; TLS validation is never disabled. No IBKR password or token is collected. Instrument IDs are explicit IBKR conids. Broker warnings remain pending for separate review; Studio never auto-confirms them."
-:provider==BrokerProvider.LightspeedExchange
+:provider==BrokerProvider.Lightspeed
 ?"Lightspeed Connect: use the broker-issued WSS endpoint, ClientID, account and API key for the selected environment. The key is masked; saved profiles use Windows current-user protection. Normal TLS validation is required. Explicit symbol mappings and routing apply. This execution adapter supplies no quotes. Choose Data for an independent external source with explicit symbol mappings and confirmed trading status before starting a strategy. Historical downloads remain a separate workflow."
 :"Saxo OpenAPI: enter the account key, client key and access token for the selected environment, then connect this account. Choose Strategy to find and apply stocks, CFDs, FX Spot pairs or futures contracts and configure strategy instances. Search and connection do not submit orders. The token is masked; saved profiles use Windows current-user protection.";
 // Replaces the Client Portal help text chosen above when the socket transport is in use.
-if(provider==BrokerProvider.IbkrClientPortal&&UsesIbkrSocket)
+if(provider==BrokerProvider.InteractiveBrokers&&UsesIbkrSocket)
 _executionBrokerHelp.Text=IbkrSocketHelp;UpdateSaxoAuthenticationVisibility();
 RefreshExecutionProviderAvailability();
 RefreshExecutionInstrumentControls();UpdateExecutionPresentation();
@@ -153,13 +153,13 @@ provider)
 environment=(BrokerEnvironment)ExecutionEnvironmentSelector.SelectedItem;
 // The port is validated for every IBKR connection, even when the Client Portal transport ignores
 // it.
-if(provider==BrokerProvider.IbkrClientPortal&&(!int.TryParse(IbkrPortEditor.Text,out
+if(provider==BrokerProvider.InteractiveBrokers&&(!int.TryParse(IbkrPortEditor.Text,out
 var port)||port is < 1 or > 65_535))throw new ExecutionException("IbkrSocketEndpoint","Enter a port from 1 to 65535.");
-return provider switch{BrokerProvider.SaxoOpenApi=>new
-SaxoOpenApiBroker(clock:_executionClock,authentication:UsesSaxoSignIn?SaxoSignIn.Session:null,validateOptionContracts:true),BrokerProvider.
-IbkrClientPortal=>UsesIbkrSocket?new IbkrSocketBroker(ReadIbkrSocketOptions(),
+return provider switch{BrokerProvider.Saxo=>new
+SaxoOpenApiBroker(clock:_executionClock,oauthSession:UsesSaxoSignIn?SaxoSignIn.Session:null),BrokerProvider.
+InteractiveBrokers=>UsesIbkrSocket?new IbkrSocketBroker(ReadIbkrSocketOptions(),
 clock:_executionClock):IbkrClientPortalBroker.Create(new
-IbkrGatewayOptions(new Uri(ExecutionEndpointEditor.Text.Trim(),UriKind.Absolute),environment,ExecutionAccountKeyEditor.Text.Trim(),string.IsNullOrWhiteSpace(ExecutionCertificatePinEditor.Text)?null:ExecutionCertificatePinEditor.Text.Trim()),_executionClock),BrokerProvider.LightspeedExchange=>new
+IbkrGatewayOptions(new Uri(ExecutionEndpointEditor.Text.Trim(),UriKind.Absolute),environment,ExecutionAccountKeyEditor.Text.Trim(),string.IsNullOrWhiteSpace(ExecutionCertificatePinEditor.Text)?null:ExecutionCertificatePinEditor.Text.Trim()),_executionClock),BrokerProvider.Lightspeed=>new
 LightspeedExecutionBroker(new LightspeedBrokerOptions(new
 Uri(ExecutionEndpointEditor.Text.Trim(),UriKind.Absolute),ExecutionRouteEditor.Text.Trim()),clock:_executionClock),_=>throw new ArgumentException("Select an implemented broker transport.")};}
 
@@ -171,7 +171,7 @@ ExecutionDiscoveryContext CurrentInstanceInstrumentContext()
 provider=SelectedExecutionBroker;
 var
 environment=ExecutionEnvironmentSelector.SelectedItem is
-BrokerEnvironment selected?selected:BrokerEnvironment.Paper;
+BrokerEnvironment selected?selected:BrokerEnvironment.Simulation;
 return new
 ExecutionDiscoveryContext(provider,environment,ExecutionAccountKeyEditor.Text.Trim(),ExecutionClientKeyEditor.Text.Trim(),ExecutionCurrencyEditor.Text.Trim());
 }
@@ -223,7 +223,7 @@ var
 actual=_execution?.Snapshot.Connection;
 // Once connected, the live connection's own settings must still match what the dialog was opened
 // with, regardless of what the editors now show.
-if(_execution?.Snapshot.State is { } state&&state!=ExecutionState.Idle&&actual!=null&&new
+if(_execution?.Snapshot.State is { } state&&state!=ExecutionState.Disconnected&&actual!=null&&new
 ExecutionDiscoveryContext(actual.Provider,actual.Environment,actual.AccountKey,actual.ClientKey,actual.Currency)!=dialog.OriginContext)throw new
 ExecutionException("InstrumentMapping","The displayed settings no longer match the connected account. Close this dialog and review the connection.");
 // When the caller has just applied a new catalogue or quote list, the expected connection is
@@ -253,7 +253,7 @@ dialog)
 var snapshot = _execution?.Snapshot;
 // Nothing needs applying while idle or disconnected, since there is no active connection to
 // update.
-if(snapshot is not { State: not ExecutionState.Idle } ||
+if(snapshot is not { State: not ExecutionState.Disconnected } ||
 snapshot.Connection is not { } active)return false;
 if(
 !ExecutionConnectionIdentity.Equivalent(active,active with{Instruments=dialog.Catalogue.ToArray()}))return
@@ -306,7 +306,7 @@ void CaptureExecutionRiskFieldFailure(Exception error)
 // Any earlier failure is discarded first, so a non-risk error clears a stale field highlight.
 _executionRiskFieldFailure=null;
 if(error is not ExecutionException { Code: "Risk", RiskViolation: { } violation }||_execution is not { } session)return;
-if(session.Snapshot is not { State: ExecutionState.Connected or ExecutionState.Running, Connection: { } connection })return;
+if(session.Snapshot is not { State: ExecutionState.Connected or ExecutionState.Armed, Connection: { } connection })return;
 var instanceId=violation.StrategyInstanceId;
 // A violation for another instance is ignored; violations without an instance apply to the
 // selection.
@@ -327,7 +327,7 @@ return null;
 }
 bool MatchesRiskFailureSetting(RiskFieldFailure failure)
 {
-if(failure.Violation.Field==ExecutionRiskField.ShortSelling)return ExecutionAllowShort.IsChecked!=true;
+if(failure.Violation.Field==WelviTor.Execution.ExecutionRiskField.AllowShort)return ExecutionAllowShort.IsChecked!=true;
 // A limit changed by the user, or text that does not parse, means the stored failure no longer
 // applies.
 return _executionRisk.TryGetValue(failure.Issue.Name,out var editor)&&decimal.TryParse(editor.Text,NumberStyles.AllowDecimalPoint,CultureInfo.InvariantCulture,out var limit)&&limit==failure.Violation.Limit;

@@ -31,7 +31,7 @@ public sealed partial class ExecutionWorkspace : UserControl
         /// earlier paused feed. Both collections are empty, and the next field is null with a count
         /// of zero.
         /// </summary>
-        public PausedLiveMarketFeed(LiveMarketSourceKind kind, string dataset, string schema, DatabentoLiveSubscription subscription) => Snapshot = new LiveMarketSnapshot(kind, LiveMarketState.Paused, Guid.NewGuid().ToString("N"), dataset, schema, subscription, [], [], null, 0, "Explicitly disconnected.");
+        public PausedLiveMarketFeed(LiveMarketSourceKind kind, string dataset, string schema, DatabentoLiveSubscription subscription) => Snapshot = new LiveMarketSnapshot(kind, LiveMarketState.Disconnected, Guid.NewGuid().ToString("N"), dataset, schema, subscription, [], [], null, 0, "Explicitly disconnected.");
         /// <summary>
         /// There is nothing to replay, so every ordinal, including negative ones, yields an empty
         /// array.

@@ -66,7 +66,7 @@ public sealed partial class ExecutionWorkspace : UserControl
         if (chosen.Count == 1)
         {
             var schema = _executionStrategies.FirstOrDefault(item => item.Key == selected.SourceKey)?.ParameterSchema;
-            var symbol = schema?.SingleOrDefault(item => item.Name == "Symbol" && item.Kind == ParameterKind.Symbol);
+            var symbol = schema?.SingleOrDefault(item => item.Name == "Symbol" && item.Kind == ParameterKind.Text);
             if (symbol is not null)
             {
                 var values = JsonSerializer.Deserialize<Dictionary<string, string>>(
@@ -83,15 +83,10 @@ public sealed partial class ExecutionWorkspace : UserControl
         var succeeded = false;
         ExecutionTask = RunExecutionActionAsync(async () =>
         {
-            await ApplyInstrumentsAsync(dialog.InstanceId, dialog.OriginalCatalogue, maps,
-                quoteSymbols, preserveRunning, catalogueChanged || applyAccount);
-            if (scopeChanged)
-            {
-                // Parameters are rewritten only when the symbol set differs from the draft's, so a
-                // corrected Symbol alone is not saved.
-                await ApplyStrategyParametersAsync(selected, parameterJson, false);
-            }
-            succeeded = true;
+            // Configures the account when needed, confirms it agreed, then saves the selection,
+            // parameters and trust state on the draft (ExecutionWorkspaceSetupSelection.cs).
+            succeeded = await ApplyExecutionInstanceInstrumentsAsync(dialog, selected, maps, quoteSymbols, chosen,
+                parameterJson, applyAccount, preserveRunning, scopeChanged, catalogueChanged);
         }, refresh: false);
         await ExecutionTask;
         return succeeded;
@@ -119,9 +114,7 @@ public sealed partial class ExecutionWorkspace : UserControl
         }
         // The copy gets the reference rates, so the limits read from the form are not changed in
         // place.
-        var armedLimits = limits with { };
-        armedLimits.ReferenceCurrencyRates = await ReferenceRatesForArmingAsync();
-        limits = armedLimits;
+        limits = limits with { ReferenceCurrencyRates = await ReferenceRatesForArmingAsync() };
         await session.ArmForInstrumentsAsync(
             limits,
             ExecutionLiveAcknowledgement.IsChecked == true,

@@ -206,7 +206,7 @@ public sealed partial class ExecutionWorkspace : UserControl
 
 			// A reconciliation block keeps its error code and report across the action and
 			// restores them if the block is still in place afterwards.
-			string? blockedErrorCode = _execution?.Snapshot.State == ExecutionState.BlockedByReconciliation
+			string? blockedErrorCode = _execution?.Snapshot.State == ExecutionState.Connected
 				? LastExecutionErrorCode
 				: null;
 			ErrorReport? blockedReport = blockedErrorCode is null ? null : ErrorPresentation.GetReport(_executionStatus);
@@ -216,7 +216,7 @@ public sealed partial class ExecutionWorkspace : UserControl
 			await action();
 
 			if (blockedErrorCode is not null &&
-				_execution?.Snapshot.State == ExecutionState.BlockedByReconciliation)
+				_execution?.Snapshot.State == ExecutionState.Connected)
 			{
 				LastExecutionErrorCode = blockedErrorCode;
 				if (blockedReport is not null)

@@ -5,6 +5,11 @@ using WelviTor.Execution;
 namespace WelviTor.Desktop;
 public sealed partial class ExecutionWorkspace
 {
+    private Task SubmitPositionPlansAsync(IReadOnlyList<PositionAdjustmentPlan> plans, ExecutionSession reviewedSession, string connectionIdentity,
+        PositionSliceReview? slice = null, ExecutionPositionLegRow? sliceRow = null, PositionSliceBatchItem[]? batch = null,
+        Dictionary<string, BrokerOrder[]>? closingOrders = null) =>
+        SubmitPositionPlansWithPersistedIdentityAsync(plans, slice, reviewedSession, connectionIdentity, sliceRow, closingOrders, batch);
+
     /// <summary>
     /// Sends reviewed close orders one plan at a time. It rechecks the session, connection, mapping
     /// and quantities first, and it stops the batch at the first timeout or failure.
@@ -18,6 +23,7 @@ public sealed partial class ExecutionWorkspace
         // reconnect or remap therefore fails here, before any broker call.
         if (!ReferenceEquals(execution, reviewedSession) || execution.Snapshot.Connection is not { } live || ExecutionConnectionIdentity.CanonicalJson(live) != connectionIdentity) throw new ExecutionException("PositionChanged", "The account or instrument mapping changed after review. Reopen the position action; no order was sent.");
         ValidateDirectTradingReadiness(plans.Select(plan => plan.Symbol), true);
+        ExecutionPositionRow BrokerRow(PositionAdjustmentPlan plan) => PositionRowForPlan(execution, plan, slice, batch);
         var refreshed = plans.Select(BrokerRow).ToArray();
         ValidatePositionActionRows(refreshed, false, plans.Any(plan => !closingOrders!.TryGetValue(plan.Symbol, out var orders) || orders.Length == 0));
         // Each plan must match its refreshed broker row exactly. A fill or manual trade since
@@ -35,26 +41,26 @@ public sealed partial class ExecutionWorkspace
                 // a replay of the reviewed one.
                 var id = Guid.NewGuid().ToString("N");
                 var intent = batch is not null
-                    ? await execution.SubmitPositionSlicesAsync(plan, batch.Single(x => x.EditableSlice.LegKey == PositionLegKey(BrokerRow(plan))).Reviews, connectionIdentity, id, closingOrders: closingOrders?.GetValueOrDefault(plan.Symbol), requireBrokerConfirmation: true)
+                    ? await execution.SubmitPositionSlicesAsync(plan, batch.Single(x => MatchesPlan(x, plan)).Reviews, connectionIdentity, id, closingOrders: closingOrders?.GetValueOrDefault(plan.Symbol))
                     : slice is null
-                        ? await execution.SubmitPositionAdjustmentAsync(plan, connectionIdentity, id, closingOrders: closingOrders?.GetValueOrDefault(plan.Symbol), requireBrokerConfirmation: true)
-                        : await execution.SubmitPositionSliceAsync(plan, slice!, connectionIdentity, id, closingOrders: closingOrders?.GetValueOrDefault(plan.Symbol), requireBrokerConfirmation: true);
+                        ? await execution.SubmitPositionAdjustmentAsync(plan, connectionIdentity, id, closingOrders: closingOrders?.GetValueOrDefault(plan.Symbol))
+                        : await execution.SubmitPositionSliceAsync(plan, slice!, connectionIdentity, id, closingOrders: closingOrders?.GetValueOrDefault(plan.Symbol));
                 // A timeout is an uncertain outcome, not a failure. The request is recorded as
                 // pending confirmation and the remaining plans are not sent, so no duplicate close
                 // can follow an order that may have reached the broker.
-                if (intent.Status == ExecutionIntentStatus.BrokerTimeout)
+                if (intent.Status == ExecutionIntentStatus.Unknown)
                 {
                     _pendingPositionConfirmation = (execution, intent.LocalOrderId);
                     ExecutionPositionActionStatus.Text = "Local request " + intent.LocalOrderId + " · " + plan.Symbol + ": waiting for broker confirmation. Studio checks automatically while connected; follow this request in Journal. Do not submit another close while confirmation is pending." + (submitted.Count > 0 ? " " + submitted.Count + " earlier orders in this batch were acknowledged." : "") + (plans.Count > 1 ? " The remaining position actions in this batch were not sent." : "");
                     return;
                 }
-                if (intent.Status != ExecutionIntentStatus.Submitted)
+                if (intent.Status != ExecutionIntentStatus.Acknowledged)
                 {
                     // This is true only when the diagnostic says the order never left the process.
                     // The message then invites review instead of reconciliation.
-                    var stage = intent.CommandDiagnostic?.Stage == ExecutionCommandFailureStage.BeforeTransmission;
+                    var stage = intent.CommandDiagnostic?.Stage == ExecutionCommandFailureStage.BeforeRequest;
                     throw new ExecutionException(
-                        intent.Status == ExecutionIntentStatus.BrokerTimeout ? "Unknown" : "BrokerRejected",
+                        intent.Status == ExecutionIntentStatus.Unknown ? "Unknown" : "BrokerRejected",
                         (stage ? "Studio did not send the " : "The broker did not acknowledge the ") + plan.Symbol + " position order (" + intent.Status + "). " + ExecutionCommandDiagnostics.Describe(intent.CommandDiagnostic) + (stage ? " Review the stated cause before preparing a new close." : " Stop and reconcile; do not retry an uncertain order.")) { CommandDiagnostic = intent.CommandDiagnostic };
                 }
                 submitted.Add(intent);

@@ -5,10 +5,6 @@ using OrderType = WelviTor.Engine.OrderType;
 
 namespace WelviTor.Desktop;
 
-internal sealed record ExecutionPendingOrderAmendReview(
-    ExecutionPendingOrderContext Context, string PriceRole,
-    ExecutionOrder Replacement, string RequestReference);
-
 /// <summary>
 /// Marker for one price level of a pending order. An order with both limit and stop yields two
 /// markers told apart by PriceRole.

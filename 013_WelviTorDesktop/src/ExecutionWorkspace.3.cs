@@ -149,7 +149,7 @@ public sealed partial class ExecutionWorkspace : UserControl
         Grid.SetRow(element, row);
         grid.Children.Add(element);
     }
-    private static StackPanel Field(string label, FrameworkElement control, double width) => new()
+    private static StackPanel Field(string label, FrameworkElement control, double width = 205) => new()
     {
         Width = width,
         Margin = new Thickness(0, 0, 12, 0),

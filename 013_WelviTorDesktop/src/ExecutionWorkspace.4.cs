@@ -6,19 +6,14 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Automation;
-using StudioLibrary = WelviTor.Workspace.StudioLibrary;
 using System.Text.Json;
 using WelviTor.Strategies;
-using WelviTor.Ui.Automation;
 using WelviTor.StrategyHost;
-using ParameterDefinition = WelviTor.Strategies.ParameterDefinition;
 using WelviTor.Data;
 using WelviTor.Execution;
 using WelviTor.Activation;
 using WelviTor.Distribution;
 using WelviTor.Studio;
-using WelviTor.Studio.Application;
-using StrategyType = WelviTor.StrategyHost.StrategyType;
 using WelviTor.Workspace;
 using System.Runtime.InteropServices;
 using System.Net.Sockets;
@@ -129,7 +124,7 @@ public sealed partial class ExecutionWorkspace : UserControl
         };
         ExecutionRiskReconcileButton = ExecutionButton("Reconcile account", "ExecutionRiskReconcile",
             ReconcileExecutionCoreAsync, false);
-        ArmExecutionButton = ExecutionButton("Arm account limits", "ExecutionArm", ArmExecutionCoreAsync, true);
+        ArmExecutionButton = ExecutionButton("Arm account limits", "ExecutionArm", ConfirmArmAsync, true);
         DisarmExecutionButton = ExecutionButton("Disarm account", "ExecutionDisarm", async () =>
             await RequireExecution().DisarmAsync(), false);
         actions.Children.Add(ExecutionRiskReconcileButton);
@@ -145,21 +140,21 @@ public sealed partial class ExecutionWorkspace : UserControl
     {
         Grid positions = Rows(GridLength.Auto, new GridLength(1, GridUnitType.Star), GridLength.Auto, GridLength.Auto, GridLength.Auto);
         At(positions, Label("Open positions", 17, FontWeights.SemiBold), 0);
-        Column(ExecutionPositionsGrid, "Entry time", nameof(PositionRowView.EntryTimeUtc));
+        Column(ExecutionPositionsGrid, "Entry time", nameof(ExecutionPositionRow.EntryTimeUtc));
         ExecutionPositionsGrid.Columns[0].Width = 220;
         ExecutionPositionsGrid.Columns[0].MinWidth = 210;
-        Column(ExecutionPositionsGrid, "Symbol", nameof(PositionRowView.Symbol));
-        Column(ExecutionPositionsGrid, "Side", nameof(PositionRowView.Side));
-        Column(ExecutionPositionsGrid, "Quantity", nameof(PositionRowView.Quantity));
-        Column(ExecutionPositionsGrid, "AveragePrice", nameof(PositionRowView.AveragePrice));
-        Column(ExecutionPositionsGrid, "Mark", nameof(PositionRowView.Mark));
-        Column(ExecutionPositionsGrid, "MarketValue", nameof(PositionRowView.MarketValue));
-        Column(ExecutionPositionsGrid, "PnL", nameof(PositionRowView.RoundedUnrealizedPnl));
+        Column(ExecutionPositionsGrid, "Symbol", nameof(ExecutionPositionRow.Symbol));
+        Column(ExecutionPositionsGrid, "Side", nameof(ExecutionPositionRow.Side));
+        Column(ExecutionPositionsGrid, "Quantity", nameof(ExecutionPositionRow.Quantity));
+        Column(ExecutionPositionsGrid, "AveragePrice", nameof(ExecutionPositionRow.AveragePrice));
+        Column(ExecutionPositionsGrid, "Mark", nameof(ExecutionPositionRow.Mark));
+        Column(ExecutionPositionsGrid, "MarketValue", nameof(ExecutionPositionRow.MarketValue));
+        Column(ExecutionPositionsGrid, "PnL", nameof(ExecutionPositionRow.RoundedUnrealizedPnl));
         // The PnL column is the last one added, so index ^1 selects it. It displays the rounded
         // value with two invariant-culture decimals but sorts on the unrounded value.
         DataGridTextColumn pnlColumn = (DataGridTextColumn)ExecutionPositionsGrid.Columns[^1];
-        pnlColumn.Binding = new Binding(nameof(PositionRowView.RoundedUnrealizedPnl)) { StringFormat = "F2", ConverterCulture = CultureInfo.InvariantCulture };
-        pnlColumn.SortMemberPath = nameof(PositionRowView.UnrealizedPnl);
+        pnlColumn.Binding = new Binding(nameof(ExecutionPositionRow.RoundedUnrealizedPnl)) { StringFormat = "F2", ConverterCulture = CultureInfo.InvariantCulture };
+        pnlColumn.SortMemberPath = nameof(ExecutionPositionRow.UnrealizedPnl);
         // NaN height lets the grid size from its star-sized row; MinHeight keeps at least 120
         // pixels visible.
         ExecutionPositionsGrid.Height = double.NaN;
@@ -181,16 +176,16 @@ public sealed partial class ExecutionWorkspace : UserControl
     {
         Grid intents = Rows(GridLength.Auto, new GridLength(1, GridUnitType.Star), GridLength.Auto);
         At(intents, Label("Local order intents and acknowledgements", 17, FontWeights.SemiBold), 0);
-        Column(ExecutionIntentsGrid, "Requested time", nameof(OrderIntentEvent.RecordedUtc));
+        Column(ExecutionIntentsGrid, "Requested time", nameof(ExecutionIntent.RecordedUtc));
         ExecutionIntentsGrid.Columns[0].Width = 240;
         ExecutionIntentsGrid.Columns[0].MinWidth = 220;
         // Sorting uses the raw UTC timestamp rather than the displayed text.
-        ExecutionIntentsGrid.Columns[0].SortMemberPath = nameof(OrderIntentEvent.RecordedUtc);
-        foreach (string column in new[] { nameof(OrderIntentEvent.LocalOrderId), nameof(OrderIntentEvent.Kind) })
+        ExecutionIntentsGrid.Columns[0].SortMemberPath = nameof(ExecutionIntent.RecordedUtc);
+        foreach (string column in new[] { nameof(ExecutionIntent.LocalOrderId), nameof(ExecutionIntent.Kind) })
             Column(ExecutionIntentsGrid, column, column);
         // Symbol is bound through the nested order request, as the path "Order.Symbol".
-        Column(ExecutionIntentsGrid, "Symbol", nameof(OrderIntentEvent.Order) + "." + nameof(ExecutionOrderRequest.Symbol));
-        foreach (string column in new[] { nameof(OrderIntentEvent.BrokerOrderId), nameof(OrderIntentEvent.Status), nameof(OrderIntentEvent.ErrorCode) })
+        Column(ExecutionIntentsGrid, "Symbol", nameof(ExecutionIntent.Order) + "." + nameof(ExecutionOrder.Symbol));
+        foreach (string column in new[] { nameof(ExecutionIntent.BrokerOrderId), nameof(ExecutionIntent.Status), nameof(ExecutionIntent.ErrorCode) })
             Column(ExecutionIntentsGrid, column, column);
         // Complete warnings are diagnostic, not table data. Keep them available without adding
         // another row and allowing them to displace the operational add-order/report controls.
@@ -317,7 +312,7 @@ public sealed partial class ExecutionWorkspace : UserControl
         ExecutionConnection connection = ReadValidatedExecutionConnection();
         // Non-IBKR providers have a known account currency up front, so their journal scope is
         // demanded before any reservation. IBKR waits for currency discovery.
-        if (connection.Provider != BrokerProvider.Ibkr) DemandExecutionSetupJournalScope(connection);
+        if (connection.Provider != BrokerProvider.InteractiveBrokers) DemandExecutionSetupJournalScope(connection);
         // IBKR is authenticated by an already-running/logged-in Client Gateway, not by an API key.
         string credential = ResolveExecutionCredential(ExecutionCredentialEditor.Password);
         // Reserve this tab's identity, but do not make it durable until its selected
@@ -330,11 +325,11 @@ public sealed partial class ExecutionWorkspace : UserControl
         {
         // IBKR authenticates through the running gateway, so any entered credential is rejected
         // rather than silently ignored.
-        if (connection.Provider == BrokerProvider.Ibkr && credential.Length != 0)
+        if (connection.Provider == BrokerProvider.InteractiveBrokers && credential.Length != 0)
             throw new ArgumentException("IBKR uses the external gateway session; leave the credential empty.");
         // Non-IBKR credentials must be non-blank, at most 16,384 characters and free of control
         // characters; anything else fails before an adapter is created or the account is reserved.
-        if (connection.Provider != BrokerProvider.Ibkr
+        if (connection.Provider != BrokerProvider.InteractiveBrokers
             && (string.IsNullOrWhiteSpace(credential) || credential.Length > 16_384 || credential.Any(char.IsControl)))
         {
             throw new ExecutionException("Credential", "Enter a valid access token or API key for the selected broker and environment.");
@@ -381,13 +376,13 @@ public sealed partial class ExecutionWorkspace : UserControl
                 finally { _loadingExecutionProfile = loading; }
                 ClearExecutionInputError(ExecutionCurrencyEditor);
             }
-            else if (connection.Provider == BrokerProvider.Ibkr)
+            else if (connection.Provider == BrokerProvider.InteractiveBrokers)
             {
                 connection = connection with { Currency = ExecutionCurrencyEditor.Text.Trim() };
             }
             // For IBKR the journal scope can only be demanded here, after the currency is final;
             // other providers demanded it before the reservation.
-            if (connection.Provider == BrokerProvider.Ibkr) DemandExecutionSetupJournalScope(connection);
+            if (connection.Provider == BrokerProvider.InteractiveBrokers) DemandExecutionSetupJournalScope(connection);
             _execution = _session.CreateExecutionSession(broker, _executionClock,
                 connectionToAuthorize => OwnerWindow.DemandOnlineExecutionAuthorization(connectionToAuthorize.Environment),
                 ActiveExecutionJournalScopeId, storageAvailable: true);

@@ -37,7 +37,7 @@ public sealed partial class ExecutionWorkspace : UserControl
             _executionHistoryCancellation?.Cancel();
             if (_executionHistoryTask is { IsCompleted: false } history)
             {
-                if (_execution?.Snapshot is { State: ExecutionState.Running } or { StrategyRunning: true })
+                if (_execution?.Snapshot is { State: ExecutionState.Armed } or { StrategyRunning: true })
                 {
                     await _execution.DisarmAsync();
                 }
@@ -104,7 +104,7 @@ public sealed partial class ExecutionWorkspace : UserControl
         var quantityBlocker = ReadExecutionQuantitySetup().BlockingIssue;
         if (quantityBlocker is not null) throw new ExecutionException(nameof(ExecutionErrorCode.StrategyQuantity), quantityBlocker);
         DemandExecutionFeature();
-        var mode = ExecutionMarketModeSelector.SelectedItem is ExecutionMarketMode selectedMode ? selectedMode : ExecutionMarketMode.Bars;
+        var mode = ExecutionMarketModeSelector.SelectedItem is ExecutionMarketMode selectedMode ? selectedMode : ExecutionMarketMode.QuoteMidpointBars;
         // The trust checkbox is read again here because the awaited authorization steps above run
         // after the first check.
         await EnsureDirectTradingAsync(draft.Symbols, ExecutionTrustedCodeAcknowledgement.IsChecked == true);
@@ -158,11 +158,11 @@ public sealed partial class ExecutionWorkspace : UserControl
             ExecutionDomButton.IsEnabled = !_executionClosed;
             ExecutionChartButton.IsEnabled = !_executionClosed;
             var snapshot = _presentationSnapshot;
-            var state = snapshot?.State ?? ExecutionState.NotConnected;
+            var state = snapshot?.State ?? ExecutionState.Disconnected;
             UpdateExecutionRecoveryPolling(snapshot);
             // A failed cleanup counts as still connected, so the connection form stays locked and
             // Disconnect stays available for a retry.
-            var disconnected = state == ExecutionState.NotConnected && !HasExecutionConnectionCleanupFailure;
+            var disconnected = state == ExecutionState.Disconnected && !HasExecutionConnectionCleanupFailure;
             var connectedSettled = state == ExecutionState.Connected;
             // Before connecting, Live is taken from the environment selector, so the live
             // acknowledgement and warnings appear before the first connect.
@@ -180,13 +180,13 @@ public sealed partial class ExecutionWorkspace : UserControl
             // instrument edits and trust. Live also needs authorization and the live
             // acknowledgement.
             ArmExecutionButton.IsEnabled = !idle && connectedSettled && snapshot?.AppliedQuoteSymbols.Length > 0 && ExecutionMarketReady && !HasPendingExecutionInstrumentChanges && ExecutionTrustedCodeAcknowledgement.IsChecked == true && (!live || liveAuthorized && ExecutionLiveAcknowledgement.IsChecked == true);
-            DisarmExecutionButton.IsEnabled = !idle && state == ExecutionState.Running;
-            UpdateExecutionStrategyInstancesPresentation(idle, state == ExecutionState.Running, snapshot);
-            foreach (var editor in _executionRisk.Values) editor.IsEnabled = !idle && state != ExecutionState.Running;
-            ExecutionAllowShort.IsEnabled = !idle && state != ExecutionState.Running;
+            DisarmExecutionButton.IsEnabled = !idle && state == ExecutionState.Armed;
+            UpdateExecutionStrategyInstancesPresentation(idle, state == ExecutionState.Armed, snapshot);
+            foreach (var editor in _executionRisk.Values) editor.IsEnabled = !idle && state != ExecutionState.Armed;
+            ExecutionAllowShort.IsEnabled = !idle && state != ExecutionState.Armed;
             ExecutionLightspeedMarginShortSelling.IsEnabled = !idle && disconnected;
             ExecutionLiveAcknowledgement.IsEnabled = !idle && snapshot?.StrategyRunning != true;
-            SubmitExecutionOrderButton.IsEnabled = !idle && state is ExecutionState.Connected or ExecutionState.Running && (!live || liveAuthorized && ExecutionLiveAcknowledgement.IsChecked == true);
+            SubmitExecutionOrderButton.IsEnabled = !idle && state is ExecutionState.Connected or ExecutionState.Armed && (!live || liveAuthorized && ExecutionLiveAcknowledgement.IsChecked == true);
             ExecutionLiveAcknowledgement.Visibility = live ? Visibility.Visible : Visibility.Collapsed;
             _executionLiveReason.Text = live && !liveAuthorized ? OwnerWindow.LiveExecutionAuthorizationHelp : live ? $"{(OwnerWindow.IsOwnerDevelopmentLiveEnabled ? "Owner/development Live mode · this session. " : "")}Live orders require your explicit acknowledgement and identified-account reconciliation." : "Simulation is selected. Start a strategy or submit a reviewed order after reconciliation.";
             if (!disconnected && !ExecutionMarketReady) _executionLiveReason.Text += "\nA complete fresh selected feed with confirmed trading status for the selected action and running strategies is required before trading. Choose Data to configure it; historical downloads do not satisfy this requirement.";
@@ -228,7 +228,7 @@ public sealed partial class ExecutionWorkspace : UserControl
             // Preserve the fault where this close attempt is observed, but allow a later explicit close request (or window teardown cleanup) to retry instead of replaying the same OperationCanceledException forever.
             _closeTask = null;
         }
-        return _closeTask ??= CloseWorkspaceCoreAsync();
+        return _closeTask ??= CloseAsync();
     }
 
     internal string? ActiveExecutionJournalScopeId { get; private set; }

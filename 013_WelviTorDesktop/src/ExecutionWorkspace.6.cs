@@ -133,12 +133,12 @@ public sealed partial class ExecutionWorkspace : UserControl
             currency, instruments)
         {
             QuoteSymbols = [],
-            LightspeedMarginShortSelling = SelectedExecutionBroker == BrokerProvider.LightspeedApi &&
+            LightspeedMarginShortSelling = SelectedExecutionBroker == BrokerProvider.Lightspeed &&
                 ExecutionLightspeedMarginShortSelling.IsChecked == true
         };
         // Grid instruments are merged only when no setup scope is recorded or it matches the
         // current scope, so rows staged for another scope never attach to this connection.
-        if (connection.Provider == BrokerProvider.LightspeedApi &&
+        if (connection.Provider == BrokerProvider.Lightspeed &&
             (_executionSetupScope is null || _executionSetupScope == CurrentExecutionScope()))
         {
             try
@@ -336,8 +336,9 @@ public sealed partial class ExecutionWorkspace : UserControl
             {
                 BrokerQuote? quote = snapshot.Broker?.Quotes.FirstOrDefault(quote =>
                     quote.Symbol.Equals(instrument.Symbol, StringComparison.Ordinal) &&
-                    quote.Currency.Equals(instrument.Currency, StringComparison.Ordinal) &&
-                    instrument.DirectionalQuoteValue(quote) is not null);
+                    // A broker quote is in its instrument's currency; only one carrying a
+                    // conversion to the account currency can give a rate.
+                    quote.CurrencyToAccountRate is not null);
                 decimal? brokerRate = ExecutionDailyCurrencyRates.BrokerRate(
                     quote, now, maximumQuoteAge);
                 decimal? dailyRate = usePublicFallback
@@ -372,7 +373,7 @@ public sealed partial class ExecutionWorkspace : UserControl
         ExecutionSnapshot? snapshot = CurrentExecutionSnapshot;
         // Every later check assumes a Ready or Armed state with a complete broker snapshot, so
         // this gate runs first.
-        if (snapshot?.State is not (ExecutionState.Ready or ExecutionState.Armed) || snapshot.Broker?.Complete != true)
+        if (snapshot?.State is not (ExecutionState.Armed or ExecutionState.Armed) || snapshot.Broker?.Complete != true)
         {
             return "Connect and Reconcile account in Connection before submitting or starting a strategy.";
         }

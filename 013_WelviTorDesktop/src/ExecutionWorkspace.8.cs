@@ -121,7 +121,7 @@ public sealed partial class ExecutionWorkspace : UserControl
             {
                 var owned = context.Provider is BrokerProvider.Saxo && _usesConfiguredExecutionBrokerFactory
                     ? (IAsyncDisposable)new SaxoInstrumentDiscovery(null, _executionClock)
-                    : (context.Provider is BrokerProvider.Ibkr && _usesConfiguredExecutionBrokerFactory && UsesIbkrSocket
+                    : (context.Provider is BrokerProvider.InteractiveBrokers && _usesConfiguredExecutionBrokerFactory && UsesIbkrSocket
                     ? new IbkrSocketBroker(ReadIbkrSocketOptions() with { ClientId = Interlocked.Increment(ref _ibkrDiscoveryClientId) }, clock: _executionClock)
                     : _executionBrokerFactory(context.Provider));
                 // Assigned before the type check, so an adapter without instrument search is still
@@ -372,7 +372,8 @@ public sealed partial class ExecutionWorkspace : UserControl
             if (session is null) return;
             // Reads at most 250 entries per call, so a large backlog is spread over several
             // updates.
-            session.ReadStrategyLog(_executionLogCursor, 250, out var entries, out var next);
+            var entries = session.ReadStrategyLog(_executionLogCursor).Take(250).ToArray();
+            var next = entries.Length > 0 ? entries[^1].Sequence : _executionLogCursor;
             foreach (var entry in entries)
             {
                 _executionLogEntries.Enqueue(entry);
@@ -498,7 +499,7 @@ public sealed partial class ExecutionWorkspace : UserControl
         var unresolved = ExecutionUnresolvedRequest(snapshot, context.Symbol, true);
         if (unresolved is not null)
             throw new ExecutionException("Unresolved", ExecutionUnresolvedRequestGuidance(snapshot, unresolved));
-        ValidateDirectTradingReadiness(context.Symbol, false);
+        ValidateDirectTradingReadiness([context.Symbol], false);
         var broker = snapshot.Broker ?? throw new ExecutionException("ManualOrder",
             "Reconcile the account before submitting.");
         if (!broker.Complete)
@@ -523,12 +524,12 @@ public sealed partial class ExecutionWorkspace : UserControl
             throw new ExecutionException("ManualOrder",
                 "The reviewed instrument changed. Reopen the order ticket.");
         DemandExecutionFeature();
-        await EnsureDirectTradingAsync(review.Order.Symbol, assumeGeneralSetupAccepted: true);
+        await EnsureDirectTradingAsync([review.Order.Symbol], acknowledgeTrustedCode: true);
         var intent = await review.Context.Session.SubmitManualAsync(review.Order,
             review.RequestReference);
         // Unknown is reported separately from a rejection, since the broker may still have
         // received the order.
-        if (intent.Status != ExecutionIntentStatus.Accepted)
+        if (intent.Status != ExecutionIntentStatus.Acknowledged)
         {
             ExecutionManualOrderStatusText = $"Local request {intent.LocalOrderId} · {intent.Status}. {ExecutionIntentPresentation.Description(intent)}";
             throw new ExecutionException(intent.Status == ExecutionIntentStatus.Unknown

@@ -70,7 +70,7 @@ public sealed partial class ExecutionWorkspace : UserControl
         StartMarketDisplayTimer();
         // The first update seeds the window's instrument selection. Later updates leave the user's
         // choice alone.
-        window.Update(PresentationSnapshot, (_executionClock as TimeProvider ?? TimeProvider.System).GetUtcNow(), initializeSelection: true);
+        window.Update(PresentationSnapshot, (_executionClock as TimeProvider ?? TimeProvider.System).GetUtcNow());
         RefreshLiveFeedPresentation();
         window.Show();
         return window;
@@ -156,8 +156,8 @@ public sealed partial class ExecutionWorkspace : UserControl
         // must still be anchored to a demonstrably current direct-trading account snapshot.
         if (connection is null
             || ExecutionConnectionIdentity.CanonicalJson(connection) != context.ConnectionIdentity
-            || snapshot.State is ExecutionState.Stopped
-            || (!allowCancellation && snapshot.State is ExecutionState.Halted))
+            || snapshot.State is ExecutionState.Reconciled
+            || (!allowCancellation && snapshot.State is ExecutionState.Faulted))
             throw new ExecutionException("PendingOrder", "The account or instrument mapping changed or needs reconciliation. Select the current order again.");
         var broker = snapshot.Broker;
         // With no broker snapshot the age is double.MaxValue. A negative age, where the capture
@@ -305,7 +305,7 @@ public sealed partial class ExecutionWorkspace : UserControl
         DemandExecutionFeature();
         // Direct trading must be confirmed live right before the replace is sent, after all local
         // checks have passed.
-        await EnsureDirectTradingAsync(review.Order.Symbol, live: true);
+        await EnsureDirectTradingAsync([review.Order.Symbol], acknowledgeTrustedCode: true);
         var submitted = await review.Context.Session.ReplaceReviewedAsync(
             review.Context.Order, review.Order, review.Context.ConnectionIdentity, review.RequestReference);
         RequireOrderChangeAcknowledged(submitted, "Order change");
@@ -317,7 +317,7 @@ public sealed partial class ExecutionWorkspace : UserControl
         var snapshot = CurrentExecutionSnapshot;
         // "== true" treats a missing snapshot as no active strategy targeting these symbols.
         bool targeted = snapshot?.StrategyInstances.Any(instance =>
-            instance.State is ExecutionStrategyInstanceState.Active
+            instance.State is ExecutionStrategyInstanceState.Running
             && instance.Symbols.Intersect(symbols, StringComparer.Ordinal).Any()) == true;
         return targeted
             ? " The strategy keeps running and may place or change orders again on its next update."
@@ -328,7 +328,7 @@ public sealed partial class ExecutionWorkspace : UserControl
     {
         // Only Submitted counts as acknowledged. Unknown keeps its own error code, separate from
         // rejection, because the broker outcome is still undetermined.
-        if (result.Status == ExecutionIntentStatus.Submitted) return;
+        if (result.Status == ExecutionIntentStatus.Acknowledged) return;
         throw new ExecutionException(
             result.Status == ExecutionIntentStatus.Unknown ? "Unknown" : "BrokerRejected",
             operation + " was not acknowledged (" + result.Status + "). " + ExecutionIntentPresentation.Description(result))

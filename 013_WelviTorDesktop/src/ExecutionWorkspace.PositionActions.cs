@@ -252,7 +252,7 @@ public sealed partial class ExecutionWorkspace
         var intent = session.Snapshot.Intents.FirstOrDefault(value => value.LocalOrderId == orderId);
         // The status message is written only once the intent reaches a terminal state. Until then
         // the confirmation stays pending.
-        if (intent?.Status is not (ExecutionIntentStatus.Filled or ExecutionIntentStatus.Cancelled or ExecutionIntentStatus.Rejected)) return;
+        if (intent?.Status is not (ExecutionIntentStatus.Reconciled or ExecutionIntentStatus.Reconciled or ExecutionIntentStatus.Rejected)) return;
         ExecutionPositionActionStatus.Text = $"Local request {orderId} · {intent.Order.Symbol} · {intent.Status}. Review the updated Positions and Journal before another position action.";
         _pendingPositionConfirmation = null;
     }

@@ -93,7 +93,7 @@ public sealed partial class ExecutionWorkspace
         {
             issue = "Review this strategy's code and parameters, then tick its trust acknowledgement.";
         }
-        else if (draft.Mode == ExecutionMarketMode.Live && CurrentLiveMarketSnapshot.Kind == LiveMarketSourceKind.None)
+        else if (draft.Mode == ExecutionMarketMode.Trades && CurrentLiveMarketSnapshot.Kind == LiveMarketSourceKind.None)
         {
             issue = "Choose a trade-capable source in Data, or select Quotes or QuoteMidpointBars in event feed settings.";
         }
@@ -382,7 +382,7 @@ public sealed partial class ExecutionWorkspace
 
     private void UpdateExecutionPositionHistoryControls(ExecutionSnapshot? snapshot)
     {
-        var lightspeed = snapshot?.Connection?.Provider == BrokerProvider.LightspeedX_Stage;
+        var lightspeed = snapshot?.Connection?.Provider == BrokerProvider.Lightspeed;
         _executionHistoryExplanation.Text =
             (lightspeed
                 ? "Closed quantities are attributed FIFO from recorded Lightspeed fills. PnL is gross in instrument currency, excluding fees; broker lot allocation may differ. Missing older entries have blank entry time, price and PnL."

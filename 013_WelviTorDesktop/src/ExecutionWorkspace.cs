@@ -187,8 +187,8 @@ public sealed partial class ExecutionWorkspace : UserControl
     private string _parameterPickerInstanceId;
     private readonly TextBlock _executionSelectedInstanceTitle;
     private readonly TextBlock _strategyUpdateStatus;
-    private CancellationTokenSource _strategyUpdateCancellation;
-    private StrategyInstanceDraft _strategyUpdateDraft;
+    private CancellationTokenSource? _strategyUpdateCancellation;
+    private StrategyInstanceDraft? _strategyUpdateDraft;
     private WrapPanel _ibkrSocketConfiguration;
     private bool _updatingIbkrSocketConfiguration;
 

@@ -11,7 +11,7 @@ public sealed partial class ExecutionWorkspace
     private static bool MatchesRow(BrokerPosition position, ExecutionPositionRow row) => position.Symbol == row.Symbol;
 
     private static bool IsSubmittedIntentForRow(ExecutionIntent intent, ExecutionPositionRow row) =>
-        intent.Order.Symbol == row.Symbol && intent.Status == ExecutionIntentStatus.Submitted;
+        intent.Order.Symbol == row.Symbol && intent.Status == ExecutionIntentStatus.Acknowledged;
 
     private static bool IsOtherInstrument(ExecutionInstrument instrument, ExecutionPositionRow row) => instrument.Symbol != row.Symbol;
 

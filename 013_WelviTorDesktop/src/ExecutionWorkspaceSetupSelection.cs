@@ -92,7 +92,7 @@ public sealed partial class ExecutionWorkspace
             if (connection is null ||
                 !ExecutionConnectionIdentity.Equivalent(connection, connection with { Instruments = maps }) ||
                 !ExecutionConnectionIdentity.SameQuoteScope(connection, connection with { QuoteSymbols = quoteSymbols }) ||
-                RequireExecution().Snapshot.State != (preserveRunning ? ExecutionState.Running : ExecutionState.Connected))
+                RequireExecution().Snapshot.State != (preserveRunning ? ExecutionState.Armed : ExecutionState.Connected))
             {
                 throw new ExecutionException("InstrumentMapping", "The account did not confirm the proposed instrument catalogue. Review the connection before trying again.");
             }

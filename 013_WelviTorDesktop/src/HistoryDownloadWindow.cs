@@ -276,7 +276,7 @@ public sealed class HistoryDownloadWindow : Window, IOwnedDataOperationDialog
                 throw new ArgumentException("Confirm both your licensed use and the historical research assumptions.");
             decimal tick = Finite(PriceTickEditor), step = Finite(QuantityStepEditor);
             HistoryAvailabilityMode availability = AvailabilitySelector.SelectedIndex == 1
-                ? HistoryAvailabilityMode.PublicationApproximation : HistoryAvailabilityMode.Snapshot;
+                ? HistoryAvailabilityMode.PublicationApproximation : HistoryAvailabilityMode.SnapshotFetchedUtc;
             if (SelectedKind == HistoryDownloadKind.NewsArticles)
             {
                 if (string.IsNullOrWhiteSpace(KeywordEditor.Text)) throw new ArgumentException("Enter a news search keyword.");
@@ -293,7 +293,7 @@ public sealed class HistoryDownloadWindow : Window, IOwnedDataOperationDialog
                 PriceBasis basis = kind == HistoryDownloadKind.FmpDailyPrices && PriceBasisSelector.SelectedIndex == 1
                     ? PriceBasis.SplitAdjusted : PriceBasis.Raw;
                 FmpHistoryRequest request = new(SymbolEditor.Text.Trim(), DateOnly.FromDateTime(from), DateOnly.FromDateTime(through),
-                    kind, basis, FinancialPeriodSelector.SelectedItem?.ToString() ?? "quarter", availability,
+                    (FmpHistoryKind)kind, basis, FinancialPeriodSelector.SelectedItem?.ToString() ?? "quarter", availability,
                     true, true, tick, step, CurrencyEditor.Text.Trim());
                 work = token => _owner.DownloadFmpHistoryAsync(request, key, token);
             }

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using DataFormat = WelviTor.Data.DataFormat;
 using System.Diagnostics.CodeAnalysis;
 using WelviTor.Engine;
 using WelviTor.StrategyHost;
@@ -108,7 +109,7 @@ public sealed partial class ImportDataWindow : Window, IOwnedDataOperationDialog
         kind.ItemsSource = new[] { DataKind.Trade, DataKind.Quote, DataKind.Bar };
         kind.SelectedIndex = -1;
         priceBasis.ItemsSource = Enum.GetValues<PriceBasis>();
-        priceBasis.SelectedItem = PriceBasis.Trade;
+        priceBasis.SelectedItem = PriceBasis.Raw;
         timeMode.ItemsSource = Enum.GetValues<TimestampMode>();
         timeMode.SelectedIndex = -1;
         barStamp.ItemsSource = Enum.GetValues<BarStamp>();
@@ -116,7 +117,7 @@ public sealed partial class ImportDataWindow : Window, IOwnedDataOperationDialog
         textFormat.ItemsSource = Enum.GetValues<TimestampTextFormat>();
         textFormat.SelectedItem = TimestampTextFormat.Auto;
         accounting.ItemsSource = Enum.GetValues<InstrumentAccounting>();
-        accounting.SelectedItem = InstrumentAccounting.Cash;
+        accounting.SelectedItem = InstrumentAccounting.CashEquity;
         delimiter.ItemsSource = new[] { "Comma", "Tab" }; delimiter.SelectedIndex = 0;
         python.Text = BundledImportReader.TryResolve(null)?.PythonPath ??
             Environment.GetEnvironmentVariable("WELVITOR_IMPORT_PYTHON") ?? DiscoverPython();
@@ -229,7 +230,7 @@ public sealed partial class ImportDataWindow : Window, IOwnedDataOperationDialog
     }
 
     public static string DescribeSavedImport(ImportRequest request) {
-        var time = request.Layout.Time is null ? "Not specified" : request.Layout.Time.Mode == TimestampMode.SourceZone ? request.Layout.Time.ZoneId :
+        var time = request.Layout.Time is null ? "Not specified" : request.Layout.Time.Mode == TimestampMode.TimeZone ? request.Layout.Time.ZoneId :
             request.Layout.Time.Mode == TimestampMode.ExplicitOffset ? "UTC offset " + request.Layout.Time.OffsetMinutes + " minutes" :
             request.Layout.Time.Mode.ToString();
         return "Saved import settings\n\n" +
@@ -272,7 +273,7 @@ public sealed partial class ImportDataWindow : Window, IOwnedDataOperationDialog
         identifierColumn.SelectedItem = prepared.Columns.Contains(priorIdentifier, StringComparer.Ordinal) ? priorIdentifier : "";
         // Mapped requests carry their own layout, and DBN settings come from the header, so
         // payload inference runs only for ordinary text sources.
-        if (mappedRequest is null && request.Format != DataFormat.Dbn) {
+        if (mappedRequest is null && request.Format != DataFormat.DbnZstd) {
             var inferred = await ImportInference.InspectPayloadAsync(prepared.PayloadPath, request.SourcePath, cancellation!.Token);
             // Inference awaits again, so the staleness check repeats before suggestions touch the
             // form.
@@ -375,16 +376,16 @@ public sealed partial class ImportDataWindow : Window, IOwnedDataOperationDialog
         BinaryImportOptions? binary = null;
         // Binary formats pin the reader script by its file hash; the DBN instrument ID is parsed
         // with the invariant culture.
-        if (format is DataFormat.Parquet or DataFormat.Dbn)
-            binary = new(python.Text.Trim(), bridge.Text.Trim(), BinaryImport.FileHash(bridge.Text.Trim()), format == DataFormat.Dbn ? uint.Parse(dbnId.Text, System.Globalization.CultureInfo.InvariantCulture) : null, normalize.IsChecked.GetValueOrDefault()) {
-                TimestampSource = format == DataFormat.Dbn ? dbnTimestampSource : null
+        if (format is DataFormat.Parquet or DataFormat.DbnZstd)
+            binary = new(python.Text.Trim(), bridge.Text.Trim(), BinaryImport.FileHash(bridge.Text.Trim()), format == DataFormat.DbnZstd ? uint.Parse(dbnId.Text, System.Globalization.CultureInfo.InvariantCulture) : null, normalize.IsChecked.GetValueOrDefault()) {
+                TimestampSource = format == DataFormat.DbnZstd ? dbnTimestampSource : null
             };
         // The probe request declares a UTC trade with timestamp and price columns only so that the
         // source can be opened and its header read.
         if (headerProbe) return DataProtocol.Snapshot(new(source.Text, format, new("Source inspection", "source_probe", "Unknown", DataKind.Trade,
-            new("PREVIEW", "USD", ExecutionFeedMode.Trades, null, null, 1m, InstrumentAccounting.Cash, null, null), PriceBasis.Trade, null), new(
+            new("PREVIEW", "USD", ExecutionFeedMode.Trade, null, null, 1m, InstrumentAccounting.CashEquity, null, null), PriceBasis.Raw, null), new(
                 new() { ["timestamp"] = "timestamp", ["price"] = "price" }, delimiter.SelectedIndex == 1 ? '\t' : ',',
-                new(TimestampMode.UtcZ, null, null), null, null), format == DataFormat.Zip ? archive.SelectedItem as string : null) { Binary = binary });
+                new(TimestampMode.ExplicitOffset, null, null), null, null), format == DataFormat.ZipCsv ? archive.SelectedItem as string : null) { Binary = binary });
         // Validation already required a data type, so the null-forgiving cast relies on it.
         var selectedKind = (DataKind)kind.SelectedItem!;
         if (string.IsNullOrWhiteSpace(symbol.Text))
@@ -411,7 +412,7 @@ public sealed partial class ImportDataWindow : Window, IOwnedDataOperationDialog
         // Validation guarantees a timestamp mode is selected before this unboxing cast.
         var timestampMode = (TimestampMode)timeMode.SelectedItem;
         var timestampRule = new TimestampRule(timestampMode,
-            timestampMode == TimestampMode.SourceZone ? SourceTimeZones.Normalize(zone.Text) : null,
+            timestampMode == TimestampMode.TimeZone ? SourceTimeZones.Normalize(zone.Text) : null,
             timestampMode == TimestampMode.ExplicitOffset ? int.Parse(offset.Text, System.Globalization.CultureInfo.InvariantCulture) : null) {
             TextFormat = (TimestampTextFormat)textFormat.SelectedItem,
             AllowDateOnly = IsFieldApplicable(dateOnly) && dateOnly.IsChecked == true ? true : null
@@ -424,12 +425,12 @@ public sealed partial class ImportDataWindow : Window, IOwnedDataOperationDialog
             selectedKind != DataKind.Bar || stamp == BarStamp.ExplicitOpenClose ? null : (long)(DataProtocol.ExactDecimal(interval.Text) * 10_000_000m)) { SkipInvalidRows = true };
         var selectedPriceBasis = (PriceBasis)priceBasis.SelectedItem!;
         var accountingMethod = (InstrumentAccounting)accounting.SelectedItem!;
-        var feed = selectedKind switch { DataKind.Trade => ExecutionFeedMode.Trades, DataKind.Quote => ExecutionFeedMode.Bbo, DataKind.Bar => ExecutionFeedMode.BarsOnly, _ => ExecutionFeedMode.Trades };
+        var feed = selectedKind switch { DataKind.Trade => ExecutionFeedMode.Trade, DataKind.Quote => ExecutionFeedMode.Quote, DataKind.Bar => ExecutionFeedMode.BarOpen, _ => ExecutionFeedMode.Trade };
         var instrument = new InstrumentConfig(symbol.Text.Trim(), currency.Text.Trim(), feed, Optional(tick), Optional(quantity), DataProtocol.ExactDecimal(multiplier.Text), accountingMethod);
         // The dataset id uses the first 16 hex digits of the source hash, or of the symbol's
         // SHA256 before a snapshot exists, plus the data kind.
         var dataset = new DatasetMetadata(name.Text.Trim(), "import_" + (prepared?.SourceSha256[..16] ?? Convert.ToHexStringLower(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(symbol.Text.Trim())))[..16]) + "_" + selectedKind, vendor.Text.Trim(), selectedKind, instrument,
-            selectedPriceBasis, selectedKind == DataKind.Fx ? fxBase.Text.Trim() : null) { SourceSchema = format == DataFormat.Dbn ? dbnSchema : null };
+            selectedPriceBasis, selectedKind == DataKind.FxRate ? fxBase.Text.Trim() : null) { SourceSchema = format == DataFormat.DbnZstd ? dbnSchema : null };
         // Source identifiers are read from the snapshot payload only once one exists; an empty
         // result leaves the layout without identifiers.
         if (prepared is not null) {
@@ -437,7 +438,7 @@ public sealed partial class ImportDataWindow : Window, IOwnedDataOperationDialog
             var identifiers = CsvEventReader.ReadSourceIdentifiers(prepared.PayloadPath, string.IsNullOrEmpty(selectedIdentifier) ? null : selectedIdentifier, layout.Delimiter);
             if (identifiers.Count > 0) layout = layout with { SourceIdentifiers = identifiers };
         }
-        return DataProtocol.Snapshot(new(source.Text, format, dataset, layout, format == DataFormat.Zip ? archive.SelectedItem as string : null) { Binary = binary });
+        return DataProtocol.Snapshot(new(source.Text, format, dataset, layout, format == DataFormat.ZipCsv ? archive.SelectedItem as string : null) { Binary = binary });
     }
 
     private void BuildMappings() {
@@ -454,7 +455,7 @@ public sealed partial class ImportDataWindow : Window, IOwnedDataOperationDialog
         var fields = Required(selected).Concat(["timeOfDay"]).Concat(selected switch {
             DataKind.Trade => ["volume"],
             DataKind.Quote => ["bidSize", "askSize"],
-            DataKind.Event => ["sourceUrl", "metricsJson"],
+            DataKind.Information => ["sourceUrl", "metricsJson"],
             DataKind.Bar when barStamp.SelectedItem is BarStamp selectedStamp && selectedStamp == BarStamp.ExplicitOpenClose => ["closeTimestamp", "closeTimeOfDay"],
             _ => Array.Empty<string>()
         });
@@ -491,12 +492,12 @@ public sealed partial class ImportDataWindow : Window, IOwnedDataOperationDialog
         DataKind.Trade => ["timestamp", "price"],
         DataKind.Quote => ["timestamp", "bid", "ask"],
         DataKind.Bar => ["timestamp", "open", "high", "low", "close", "volume"],
-        DataKind.Fx => ["timestamp", "rate"],
-        DataKind.Reference => ["timestamp", "price"],
-        DataKind.Event => ["timestamp", "provider", "eventId", "category", "headline", "publishedUtc", "snapshotFetchedUtc", "timingBasis"],
-        DataKind.Split => ["timestamp", "actionId", "ratio"],
-        DataKind.CashDividend => ["timestamp", "actionId", "amountPerUnit", "payableAtUtc"],
-        DataKind.IssuerName => ["timestamp", "actionId"],
+        DataKind.FxRate => ["timestamp", "rate"],
+        DataKind.FuturesSettlement => ["timestamp", "price"],
+        DataKind.Information => ["timestamp", "provider", "eventId", "category", "headline", "publishedUtc", "snapshotFetchedUtc", "timingBasis"],
+        DataKind.StockSplit => ["timestamp", "actionId", "ratio"],
+        DataKind.DividendPayment => ["timestamp", "actionId", "amountPerUnit", "payableAtUtc"],
+        DataKind.DividendEntitlement => ["timestamp", "actionId"],
         _ => throw new ArgumentOutOfRangeException(nameof(selected))
     };
 
@@ -561,8 +562,8 @@ public sealed partial class ImportDataWindow : Window, IOwnedDataOperationDialog
             : dataKind == DataKind.Bar ? new[] { "timestamp", "open", "high", "low", "close", "volume" }
             : new[] { "timestamp", "bid", "ask", "bidSize", "askSize" };
         SetAutomatic(kind, () => kind.SelectedItem = dataKind); SetAutomatic(symbol, () => symbol.Text = entry.Symbol); SetAutomatic(dbnId, () => dbnId.Text = entry.InstrumentId.ToString(System.Globalization.CultureInfo.InvariantCulture));
-        SetAutomatic(vendor, () => vendor.Text = "Databento"); SetAutomatic(priceBasis, () => priceBasis.SelectedItem = PriceBasis.Adjusted);
-        SetAutomatic(timeMode, () => timeMode.SelectedItem = TimestampMode.UtcZ); SetAutomatic(normalize, () => normalize.IsChecked = true);
+        SetAutomatic(vendor, () => vendor.Text = "Databento"); SetAutomatic(priceBasis, () => priceBasis.SelectedItem = PriceBasis.ProviderAdjusted);
+        SetAutomatic(timeMode, () => timeMode.SelectedItem = TimestampMode.ExplicitOffset); SetAutomatic(normalize, () => normalize.IsChecked = true);
         // Only known OHLCV schemas set a bar interval; other schemas return 0 and leave the bar
         // settings alone.
         var seconds = info.Schema switch { "ohlcv-1s" => 1, "ohlcv-1m" => 60, "ohlcv-1h" => 3600, "ohlcv-1d" or "ohlcv-eod" => 86400, _ => 0 };
@@ -572,7 +573,7 @@ public sealed partial class ImportDataWindow : Window, IOwnedDataOperationDialog
         }
         string instrumentNote;
         try {
-            var instrument = DatabentoImport.Profile(info.Dataset, entry.Symbol, dataKind == DataKind.Trade ? ExecutionFeedMode.Trades : dataKind == DataKind.Bar ? ExecutionFeedMode.BarsOnly : ExecutionFeedMode.Bbo);
+            var instrument = DatabentoImport.Profile(info.Dataset, entry.Symbol, dataKind == DataKind.Trade ? ExecutionFeedMode.Trade : dataKind == DataKind.Bar ? ExecutionFeedMode.BarOpen : ExecutionFeedMode.Quote);
             SetAutomatic(currency, () => currency.Text = instrument.Currency);
             SetAutomatic(tick, () => tick.Text = instrument.PriceTickSize?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "");
             SetAutomatic(quantity, () => quantity.Text = instrument.QuantityStep?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "");
@@ -608,7 +609,7 @@ public sealed partial class ImportDataWindow : Window, IOwnedDataOperationDialog
         archive.SelectionChanged += (_, _) => {
             // Only a user change of ZIP member restarts analysis; programmatic changes, busy
             // operations and mapped requests are ignored.
-            if (applyingSuggestions || configuringSource || busy || mappedRequest is not null || format != DataFormat.Zip) return;
+            if (applyingSuggestions || configuringSource || busy || mappedRequest is not null || format != DataFormat.ZipCsv) return;
             // Bumping the revision makes results still arriving for the old member discard
             // themselves.
             inferenceCancellation?.Cancel(); sourceRevision++; prepared?.Dispose(); prepared = null; preparedRequest = null;
@@ -675,7 +676,7 @@ public sealed partial class ImportDataWindow : Window, IOwnedDataOperationDialog
         var sourceFormat = format;
         var selectedArchive = archive.SelectedItem as string;
         try {
-            if (sourceFormat == DataFormat.Dbn) {
+            if (sourceFormat == DataFormat.DbnZstd) {
                 var options = new BinaryImportOptions(python.Text, bridge.Text, BinaryImport.FileHash(bridge.Text), null, false);
                 var info = await DatabentoImport.InspectAsync(path, options, owned.Token);
                 // Results for a closed window, an older revision, a cancelled run or a changed
@@ -728,12 +729,12 @@ public sealed partial class ImportDataWindow : Window, IOwnedDataOperationDialog
             if (rule.AllowDateOnly is { } allow) SetAutomatic(dateOnly, () => dateOnly.IsChecked = allow);
         }
         var assumptions = new List<string>();
-        bool Assumed(string field) => result.Fields.FirstOrDefault(f => f.Field == field) is { Confidence: ImportInferenceConfidence.Assumed };
+        bool Assumed(string field) => result.Fields.FirstOrDefault(f => f.Field == field) is { Confidence: ImportInferenceConfidence.Suggested };
         // Only when inference marks time as assumed does the machine's zone become a labelled
         // default.
         if (result.Time is null && Assumed("Time")) {
             var localZone = SourceTimeZones.Normalize(TimeZoneInfo.Local.Id);
-            SetAutomatic(timeMode, () => timeMode.SelectedItem = TimestampMode.SourceZone);
+            SetAutomatic(timeMode, () => timeMode.SelectedItem = TimestampMode.TimeZone);
             SetAutomatic(zone, () => zone.Text = localZone);
             assumptions.Add("Time zone not present in source: default " + localZone + " (this computer); change it if needed.");
         }
@@ -886,12 +887,12 @@ public sealed partial class ImportDataWindow : Window, IOwnedDataOperationDialog
             if (!applicable) ClearFieldError(control);
         }
         var selectedKind = kind.SelectedItem is DataKind s && s == DataKind.Bar;
-        Show(zone, timeMode.SelectedItem is TimestampMode mode && mode == TimestampMode.SourceZone);
+        Show(zone, timeMode.SelectedItem is TimestampMode mode && mode == TimestampMode.TimeZone);
         Show(offset, timeMode.SelectedItem is TimestampMode mode2 && mode2 == TimestampMode.ExplicitOffset);
         Show(barStamp, selectedKind);
         Show(interval, selectedKind && !(barStamp.SelectedItem is BarStamp stamp && stamp == BarStamp.ExplicitOpenClose));
-        Show(fxBase, kind.SelectedItem is DataKind fx && fx == DataKind.Fx);
-        Show(archive, format == DataFormat.Zip); Show(dbnId, format == DataFormat.Dbn);
+        Show(fxBase, kind.SelectedItem is DataKind fx && fx == DataKind.FxRate);
+        Show(archive, format == DataFormat.ZipCsv); Show(dbnId, format == DataFormat.DbnZstd);
         // Date-only parsing fits day-to-week bars only, an interval from 86400 to 604800 seconds
         // inclusive, and not explicit open/close bars.
         var dateOnlyApplicable = selectedKind && !(barStamp.SelectedItem is BarStamp exact && exact == BarStamp.ExplicitOpenClose) &&
@@ -969,18 +970,18 @@ public sealed partial class ImportDataWindow : Window, IOwnedDataOperationDialog
         for (var candidate = error; candidate is not null; candidate = candidate.InnerException) {
             if (candidate is TimestampInputException timestamp) {
                 var field = timestamp.Problem switch {
-                    TimestampInputProblem.ConflictingOffset => timeMode,
-                    TimestampInputProblem.MissingZone => IsFieldApplicable(zone) ? zone : timeMode,
-                    TimestampInputProblem.MissingTimestamp => IsFieldApplicable(dateOnly) ? dateOnly : IsFieldApplicable(interval) ? interval : textFormat,
+                    TimestampInputProblem.Offset => (Control)timeMode,
+                    TimestampInputProblem.TimeZone => IsFieldApplicable(zone) ? zone : timeMode,
+                    TimestampInputProblem.DateOnly => IsFieldApplicable(dateOnly) ? dateOnly : IsFieldApplicable(interval) ? interval : textFormat,
                     _ => textFormat
                 };
                 var message = timestamp.Problem switch {
-                    TimestampInputProblem.Ambiguous => "Choose DayMonthYear or MonthDayYear explicitly; an ambiguous date is never guessed.",
-                    TimestampInputProblem.MissingTimestamp => kind.SelectedItem is DataKind barKind && barKind == DataKind.Bar ? "For daily or weekly bars, declare the interval and bar stamp, then enable date-only timestamps. Intraday events require a time." : "Trade, quote and other intraday events require a time of day. Map separate Date and Time columns, or provide a complete timestamp in the source.",
-                    TimestampInputProblem.UnknownUnit => "Select the exact Unix seconds, milliseconds, microseconds or nanoseconds unit supplied by the vendor.",
-                    TimestampInputProblem.ConflictingOffset => "Match the source: ExplicitOffset requires Z or ±HH:mm; UTC, named-zone and fixed-offset modes require wall times without an offset.",
-                    TimestampInputProblem.MissingZone => "Check the source zone and DST ambiguity. For ambiguous local times provide a timestamp with an explicit offset.",
-                    TimestampInputProblem.InvalidTimestamp => "Source timestamps must be exactly representable at 100-nanosecond precision. Correct the source or use the supported binary precision-normalization option.",
+                    TimestampInputProblem.DateOrder => "Choose DayMonthYear or MonthDayYear explicitly; an ambiguous date is never guessed.",
+                    TimestampInputProblem.DateOnly => kind.SelectedItem is DataKind barKind && barKind == DataKind.Bar ? "For daily or weekly bars, declare the interval and bar stamp, then enable date-only timestamps. Intraday events require a time." : "Trade, quote and other intraday events require a time of day. Map separate Date and Time columns, or provide a complete timestamp in the source.",
+                    TimestampInputProblem.EpochUnit => "Select the exact Unix seconds, milliseconds, microseconds or nanoseconds unit supplied by the vendor.",
+                    TimestampInputProblem.Offset => "Match the source: ExplicitOffset requires Z or ±HH:mm; UTC, named-zone and fixed-offset modes require wall times without an offset.",
+                    TimestampInputProblem.TimeZone => "Check the source zone and DST ambiguity. For ambiguous local times provide a timestamp with an explicit offset.",
+                    TimestampInputProblem.Precision => "Source timestamps must be exactly representable at 100-nanosecond precision. Correct the source or use the supported binary precision-normalization option.",
                     _ => "Choose the actual source date syntax. Supported calendar forms include yyyy/MM/dd H:mm:ss, separated dates, and compact date/time columns."
                 };
                 // The message is keyed by automation id, so ClearParserErrors can find it again.

@@ -51,8 +51,8 @@ public sealed class JQuantsDownloadWindow : Window, IOwnedDataOperationDialog
         (HistoryKindSelector.SelectedItem as HistoryChoice)?.Kind;
     public HistoryAvailabilityMode SelectedAvailability =>
         InformationTimingSelector.SelectedIndex == 1
-            ? HistoryAvailabilityMode.HistoricalPublicationTime
-            : HistoryAvailabilityMode.ConservativeSnapshot;
+            ? HistoryAvailabilityMode.PublicationApproximation
+            : HistoryAvailabilityMode.SnapshotFetchedUtc;
     private bool HasDownloadedData => LastResult?.HasData == true || LastHistoryResult?.HasData == true;
     public string? LastFailureCode { get; private set; }
     public string StatusText => _status.Text;
@@ -179,7 +179,7 @@ public sealed class JQuantsDownloadWindow : Window, IOwnedDataOperationDialog
         PriceBasisSelector.ItemsSource = new[]
         {
             new PriceChoice("Raw OHLC · unadjusted", PriceBasis.Raw),
-            new PriceChoice("Provider-adjusted OHLC · splits and rights", PriceBasis.Adjusted)
+            new PriceChoice("Provider-adjusted OHLC · splits and rights", PriceBasis.ProviderAdjusted)
         };
         PriceBasisSelector.DisplayMemberPath = nameof(PriceChoice.Label);
         PriceBasisSelector.SelectedIndex = 0;
@@ -399,7 +399,7 @@ public sealed class JQuantsDownloadWindow : Window, IOwnedDataOperationDialog
         if (from.Date > through.Date) throw new ArgumentException("The From date must be on or before the Through date.");
         // A day difference of 30 means 31 inclusive calendar days. For example, 1 to 31 March is
         // allowed, while 1 March to 1 April is rejected.
-        if (SelectedHistoryKind == JQuantsHistoryKind.TradeTick && (through.Date - from.Date).TotalDays > 30)
+        if (SelectedHistoryKind == JQuantsHistoryKind.TradeTicks && (through.Date - from.Date).TotalDays > 30)
             throw new ArgumentException("Trade ticks use all-issue archives. Choose at most 31 inclusive calendar days.");
         if (PriceBasisSelector.SelectedItem is not PriceChoice priceChoice) throw new ArgumentException("Choose a historical price basis.");
         if (string.IsNullOrWhiteSpace(apiKey)) throw new ArgumentException("Enter your personal API V2 key, or reuse its protected saved value.");
@@ -416,7 +416,7 @@ public sealed class JQuantsDownloadWindow : Window, IOwnedDataOperationDialog
         // Raw, which matches the price selector being disabled in RefreshHistoryKind.
         return new JQuantsDailyRequest(CodeEditor.Text.Trim(), DateOnly.FromDateTime(from.Date), DateOnly.FromDateTime(through.Date),
             SelectedHistoryKind is null ? priceChoice.Value : PriceBasis.Raw,
-            ConfirmLicensedUse: true, AcceptDailySessionConvention: true, priceTick, quantityStep);
+            true, true, priceTick, quantityStep);
     }
 
     public void CancelDownload()
@@ -535,10 +535,10 @@ public sealed class JQuantsDownloadWindow : Window, IOwnedDataOperationDialog
         HistoryKindSelector.ItemsSource = new[]
         {
             new HistoryChoice("Daily OHLC · existing daily connector", null),
-            new HistoryChoice("1-minute bars · minute/tick add-on", JQuantsHistoryKind.Minute),
-            new HistoryChoice("Trade ticks · bulk CSV · minute/tick add-on", JQuantsHistoryKind.TradeTick),
-            new HistoryChoice("Fundamentals · disclosed financial summary", JQuantsHistoryKind.Financial),
-            new HistoryChoice("Financial statements · BS / PL / CF · Premium", JQuantsHistoryKind.FinancialStatement)
+            new HistoryChoice("1-minute bars · minute/tick add-on", JQuantsHistoryKind.MinuteBars),
+            new HistoryChoice("Trade ticks · bulk CSV · minute/tick add-on", JQuantsHistoryKind.TradeTicks),
+            new HistoryChoice("Fundamentals · disclosed financial summary", JQuantsHistoryKind.Fundamentals),
+            new HistoryChoice("Financial statements · BS / PL / CF · Premium", JQuantsHistoryKind.FinancialStatements)
         };
         HistoryKindSelector.DisplayMemberPath = nameof(HistoryChoice.Label);
         HistoryKindSelector.SelectedIndex = 0;
@@ -622,14 +622,14 @@ public sealed class JQuantsDownloadWindow : Window, IOwnedDataOperationDialog
     private void RefreshHistoryKind()
     {
         PriceBasisSelector.IsEnabled = SelectedHistoryKind is null;
-        InformationTimingSelector.IsEnabled = SelectedHistoryKind is JQuantsHistoryKind.Financial or JQuantsHistoryKind.FinancialStatement;
+        InformationTimingSelector.IsEnabled = SelectedHistoryKind is JQuantsHistoryKind.Fundamentals or JQuantsHistoryKind.FinancialStatements;
         DownloadButton.Content = SelectedHistoryKind is null ? "Download daily data" : "Download selected history";
         DownloadButton.ToolTip = DownloadButton.Content;
         _historyExplanation.Text = SelectedHistoryKind switch
         {
-            JQuantsHistoryKind.Minute => "Raw, unadjusted 1-minute OHLC. Provider JST start timestamps become UTC; a complete minute is available at start + 60 seconds. Missing minutes are not filled.",
-            JQuantsHistoryKind.TradeTick => "All-issue archives are streamed to disk; selected trades are sorted in bounded disk batches. Up to 31 selected days, 32 GiB per compressed file, 48 GiB compressed total, and 5 million selected rows. Provider files cannot be split by symbol; narrowing dates may still return the same physical archive. Temporary disk space is checked before transfer and publication. J-Quants documents a five-minute signed-download validity; connection speed still matters. Same-time/price executions may be aggregated; no quotes or order book are included.",
-            JQuantsHistoryKind.Financial or JQuantsHistoryKind.FinancialStatement => "Dates filter disclosure dates, not fiscal-period dates. Disclosure identity and time, corrections, missing values, and raw source are retained. Snapshot timing is conservative. Publication approximation enables historical event replay but cannot prove the provider's original availability or later corrections. Financial statement values retain their original reported units; some issuers report in currencies other than JPY.",
+            JQuantsHistoryKind.MinuteBars => "Raw, unadjusted 1-minute OHLC. Provider JST start timestamps become UTC; a complete minute is available at start + 60 seconds. Missing minutes are not filled.",
+            JQuantsHistoryKind.TradeTicks => "All-issue archives are streamed to disk; selected trades are sorted in bounded disk batches. Up to 31 selected days, 32 GiB per compressed file, 48 GiB compressed total, and 5 million selected rows. Provider files cannot be split by symbol; narrowing dates may still return the same physical archive. Temporary disk space is checked before transfer and publication. J-Quants documents a five-minute signed-download validity; connection speed still matters. Same-time/price executions may be aggregated; no quotes or order book are included.",
+            JQuantsHistoryKind.Fundamentals or JQuantsHistoryKind.FinancialStatements => "Dates filter disclosure dates, not fiscal-period dates. Disclosure identity and time, corrections, missing values, and raw source are retained. Snapshot timing is conservative. Publication approximation enables historical event replay but cannot prove the provider's original availability or later corrections. Financial statement values retain their original reported units; some issuers report in currencies other than JPY.",
             _ => "Daily data continues to use the explicit TSE session convention below."
         };
     }

@@ -103,7 +103,7 @@ public sealed class LiveDataFeedWindow : WpfWindow
         sourceSelector.Items.Add(new ComboBoxItem
         {
             Content = "Connected broker feed",
-            Tag = LiveMarketSourceKind.Broker
+            Tag = LiveMarketSourceKind.ConnectedBroker
         });
         sourceSelector.Items.Add(new ComboBoxItem
         {
@@ -575,7 +575,7 @@ public sealed class LiveDataFeedWindow : WpfWindow
                 // Success requires the broker feed to be selected and the snapshot state to be
                 // Connected. Selecting a broker feed that is still connecting leaves the window
                 // open.
-                connected = owner.IsBrokerLiveFeedSelected && owner.CurrentLiveMarketSnapshot.State == LiveMarketState.Connected;
+                connected = owner.IsBrokerLiveFeedSelected && owner.CurrentLiveMarketSnapshot.State == LiveMarketState.Streaming;
                 operationMessage = alreadySelected
                     ? "Broker feed is already selected; no additional connection was made."
                     : "Broker feed selected. Using the existing broker connection.";
@@ -601,7 +601,7 @@ public sealed class LiveDataFeedWindow : WpfWindow
                 try
                 {
                     await owner.ConnectDatabentoLiveFeedAsync(subscription, credential);
-                    connected = owner.CurrentLiveMarketSnapshot.State == LiveMarketState.Connected;
+                    connected = owner.CurrentLiveMarketSnapshot.State == LiveMarketState.Streaming;
                     operationMessage = "Databento feed connected.";
                     // The profile is saved only after a successful connect call, so a key that was
                     // never accepted is never remembered. If saving fails, the connection stays up

@@ -96,7 +96,7 @@ public sealed partial class MainWindow : Window
             {
                 // This is true only when no dataset holds trades, including when there are no
                 // datasets. Only then is the warm-up and entry hint added.
-                var hasBackTestData = outcome.Datasets.All(dataset => dataset.Metadata.Kind != DataKind.Trades);
+                var hasBackTestData = outcome.Datasets.All(dataset => dataset.Metadata.Kind != DataKind.Trade);
                 if (hasBackTestData)
                     _resultNote.Text += "\nNo fills: check the symbol, indicator warm-up and entry conditions. Candle strategies build completed bars from the selected quotes or trades; long periods may need more history. See Log for strategy diagnostics.";
             }

@@ -75,8 +75,8 @@ public sealed partial class MainWindow : Window
             cash,
             instruments,
             commission,
-            MarginModel.CashSecuritiesOrDerivativesPremium,
-            _liquidity.SelectedItem is LiquidityModel liquidity ? liquidity : LiquidityModel.FixedSpread,
+            MarginModel.ResearchLedger,
+            _liquidity.SelectedItem is LiquidityModel liquidity ? liquidity : LiquidityModel.EventVolume,
             ParseFormFxAge(operation)) { CaptureEquityTrace = _equityCaptureChoices[operation].IsChecked == true, CaptureTradeHistory = true, CurrentQuoteMarketOrders = _currentQuoteChoices[operation].IsChecked == true };
         replay = ApplyMixedFillForm(operation, replay, selectedDatasets);
         // Only the bundled round-trip example gets a Symbol constant, and it is taken from the
@@ -94,7 +94,7 @@ public sealed partial class MainWindow : Window
             ? [new("Quantity", ["1", "2", "3"])]
             : [];
         var method = _searchMethods.TryGetValue(operation, out var combo) && combo.SelectedItem is SearchMethod selected
-            ? selected : SearchMethod.TpeLike;
+            ? selected : SearchMethod.Genetic;
         var options = new SearchOptions(method, 100, SearchConcurrency.Automatic, -1, -1,
             false, 1, 10, 10, 20);
         FoldPlan[] folds = [];
@@ -157,7 +157,7 @@ public sealed partial class MainWindow : Window
         WorkspaceOutcome outcome;
         try
         {
-            if (operation == WorkflowOperation.Optimization)
+            if (operation == WorkflowOperation.Optimize)
             {
                 progress = new OptimizationProgressWindow(_session, request.Options.MaximumEvaluations,
                     CurrentTheme) { Owner = this };
@@ -188,7 +188,7 @@ public sealed partial class MainWindow : Window
         // in flight stale, so it cannot overwrite this run's view.
         _outcomeReadVersion++;
         _outcomeDisplayVersion++;
-        await RefreshResultRowsAsync(outcome.RunId);
+        await RefreshRunsAsync(outcome.RunId);
         await OpenRunAsync(outcome.RunId);
     }
     public void CancelCurrent() => _session.Cancel();
@@ -248,7 +248,7 @@ public sealed partial class MainWindow : Window
         foreach (var (page, element) in _pages)
         {
             var mutatesWorkspace = page is StudioPage.Data or
-                StudioPage.Backtest or StudioPage.Optimization or StudioPage.Research;
+                StudioPage.Backtest or StudioPage.Optimize or StudioPage.Research;
             // Results and Execution stay available while Studio is busy; the
             // busy guard below still prevents writable actions. Data remains
             // mutation-locked until the active operation releases its service.

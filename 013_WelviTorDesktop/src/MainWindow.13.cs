@@ -106,8 +106,8 @@ public sealed partial class MainWindow : Window
     {
         var panel = new StackPanel { Margin = new(0, 0, 0, 10) };
         var row = new WrapPanel();
-        row.Children.Add(Field(operation, nameof(ManualRunRequest.WindowStart), "Date From", Preferences.DisplayTimeZoneId));
-        row.Children.Add(Field(operation, nameof(ManualRunRequest.WindowEnd), "Date To (whole day)", Preferences.DisplayTimeZoneId));
+        row.Children.Add(Field(operation, nameof(WorkflowFormControls.WindowStart), "Date From", Preferences.DisplayTimeZoneId));
+        row.Children.Add(Field(operation, nameof(WorkflowFormControls.WindowEnd), "Date To (whole day)", Preferences.DisplayTimeZoneId));
         panel.Children.Add(row);
         // A date-only end value is widened to the whole day, while a value with a time is used as
         // the exact end.

@@ -118,7 +118,7 @@ public sealed partial class MainWindow : Window
         var instruments = WorkflowDatasetSelection.ResolveInstruments(selected, executionModes);
         // Ordinal sorting makes the stored ID list stable whatever order the chooser returns, so
         // equal selections compare and serialize the same.
-        var ids = selected.Select(item => item.ManifestId).Order(StringComparer.Ordinal).ToArray();
+        var ids = selected.Select(item => item.DatasetId).Order(StringComparer.Ordinal).ToArray();
         if (WorkflowMode(operation) == WorkflowInputMode.AdvancedJson)
         {
             var request = ReadDataChoiceJson(operation);
@@ -132,19 +132,19 @@ public sealed partial class MainWindow : Window
             var configuration = WorkflowForms.ApplyPipSizes(request.Configuration with { Instruments = instruments }, existingPipSizes);
             var existingExchangeTimeZones = request.Configuration.Instruments
                 .Where(instrument => instruments.Any(item => item.Symbol == instrument.Symbol))
-                .ToDictionary(instrument => instrument.Symbol, instrument => instrument.ExchangeTimeZone, StringComparer.Ordinal);
+                .ToDictionary(instrument => instrument.Symbol, instrument => instrument.ExchangeTimeZoneId, StringComparer.Ordinal);
             configuration = WorkflowForms.ApplyExchangeTimeZones(configuration, existingExchangeTimeZones);
-            // This looks up the old instruments from before the new list replaced them. The budget
-            // is restored only for quote datasets whose new instrument is exchange-timestamped,
-            // and only when the old entry had a value.
+            // This looks up the old instruments from before the new list replaced them. The
+            // market-order quote age is restored only for quote datasets, and only when the old
+            // entry had a value.
             var previousMixed = request.Configuration.Instruments
-                .ToDictionary(instrument => instrument.Symbol, instrument => instrument.MixedTimeBudgetMilliseconds, StringComparer.Ordinal);
-            var selectedQuoteSymbols = selected.Where(dataset => dataset.Kind == DataKind.Quote)
-                .Select(dataset => dataset.Symbol).ToHashSet(StringComparer.Ordinal);
+                .ToDictionary(instrument => instrument.Symbol, instrument => instrument.MarketOrderQuoteMaximumAgeTicks, StringComparer.Ordinal);
+            var selectedQuoteSymbols = selected.Where(dataset => dataset.Metadata.Kind == DataKind.Quote)
+                .Select(dataset => dataset.Metadata.Instrument.Symbol).ToHashSet(StringComparer.Ordinal);
             configuration = configuration with { Instruments = configuration.Instruments.Select(instrument =>
-                selectedQuoteSymbols.Contains(instrument.Symbol) && instrument.MixedExecutionTimeMode == MixedExecutionTimeMode.ExchangeTimestamped
+                selectedQuoteSymbols.Contains(instrument.Symbol)
                 && previousMixed.TryGetValue(instrument.Symbol, out var existing) && existing is not null
-                    ? instrument with { MixedTimeBudgetMilliseconds = existing.Value }
+                    ? instrument with { MarketOrderQuoteMaximumAgeTicks = existing.Value }
                     : instrument).ToArray() };
             request = request with { DatasetIds = ids, Configuration = configuration };
             RememberWorkflowPipSizes(operation, configuration.Instruments, ids);

@@ -61,7 +61,7 @@ public sealed partial class MainWindow : Window
         try
         {
             WorkflowRequirements requirements = WorkflowPreparation.Requirements(_session.StrategyType, artifact.SourceSha256);
-            foreach (WorkflowOperation operation in new[] { WorkflowOperation.Backtest, WorkflowOperation.Optimize, WorkflowOperation.Execute })
+            foreach (WorkflowOperation operation in new[] { WorkflowOperation.Backtest, WorkflowOperation.Optimize, WorkflowOperation.Research })
             {
                 if (!_workflowForms.TryGetValue(operation, out WorkflowFormControls state) || WorkflowMode(operation) != WorkflowInputMode.Automatic)
                 {
@@ -109,7 +109,7 @@ public sealed partial class MainWindow : Window
 
                 // Execute has no time range. For the others, a bound the user has typed is never
                 // overwritten.
-                if (operation != WorkflowOperation.Execute && !edits.Fields.Contains("WindowStart") && state.Fields.TryGetValue("WindowStart", out TextBox start))
+                if (operation != WorkflowOperation.Research && !edits.Fields.Contains("WindowStart") && state.Fields.TryGetValue("WindowStart", out TextBox start))
                 {
                     // The earliest first event across all selected datasets becomes the start. It
                     // is written in round-trip "O" form in UTC, so it parses back to the same
@@ -117,7 +117,7 @@ public sealed partial class MainWindow : Window
                     start.Text = datasets.Min(row => row.Events.FirstUtc).ToUniversalTime().ToString("O", CultureInfo.InvariantCulture);
                 }
 
-                if (operation != WorkflowOperation.Execute && !edits.Fields.Contains("WindowEnd") && state.Fields.TryGetValue("WindowEnd", out TextBox end))
+                if (operation != WorkflowOperation.Research && !edits.Fields.Contains("WindowEnd") && state.Fields.TryGetValue("WindowEnd", out TextBox end))
                 {
                     DateTimeOffset last = datasets.Max(row => row.Events.LastUtc);
                     // Skipping the end bound when the latest event is at DateTimeOffset.MaxValue
@@ -141,7 +141,7 @@ public sealed partial class MainWindow : Window
         }
         catch (Exception ex) when (ex is InvalidOperationException || ex is ArgumentException)
         {
-            foreach (WorkflowOperation operation in new[] { WorkflowOperation.Backtest, WorkflowOperation.Optimize, WorkflowOperation.Execute })
+            foreach (WorkflowOperation operation in new[] { WorkflowOperation.Backtest, WorkflowOperation.Optimize, WorkflowOperation.Research })
             {
                 WorkflowEditsFor(operation).Note = ex.Message;
             }
@@ -179,7 +179,7 @@ public sealed partial class MainWindow : Window
     private FrameworkElement WithWorkflowSummary(WorkflowOperation operation, FrameworkElement editor, Button run)
     {
         // Execute gets no summary panel and returns its editor unwrapped.
-        if (operation == WorkflowOperation.Execute)
+        if (operation == WorkflowOperation.Research)
         {
             return editor;
         }

@@ -57,7 +57,6 @@ public sealed partial class MainWindow : Window
             FlagWorkflowField(field, $"{name}: enter a whole number from {min} to {max}.", ref scope);
     }
 
-    private sealed record FolderChoice(string Label, string Value);
 
     private sealed class DataDisplayTimeConverter(MainWindow owner) : System.Windows.Data.IValueConverter
     {

@@ -48,7 +48,7 @@ public sealed partial class MainWindow : Window
                 (status.IssuerPolicyBounded ? "\nIssuer validity and feature policy verified." : "\nDevelopment trust supplied by the host.");
         // Removal is disabled only when no licence is present; expired or invalid states can still
         // be removed.
-        RemoveActivationButton?.SetCurrentValue(IsEnabledProperty, status.State != ActivationState.Unlicensed);
+        RemoveActivationButton?.SetCurrentValue(IsEnabledProperty, status.State != ActivationState.Preview);
         return status;
     }
 
@@ -146,7 +146,7 @@ public sealed partial class MainWindow : Window
     {
         // Only operations with a form in Load data mode follow the data currency. Other modes keep
         // their own setting.
-        if (!_workflowForms.ContainsKey(operation) || WorkflowMode(operation) != WorkflowDataMode.Load) return;
+        if (!_workflowForms.ContainsKey(operation) || WorkflowMode(operation) != WorkflowInputMode.Form) return;
         var market = datasets.Where(WorkflowPreparation.IsMarket).ToArray();
         // Ordinal sorting makes the key independent of selection order, so selecting A then B
         // gives the same "A|B" key as B then A. An unchanged market selection leaves a currency

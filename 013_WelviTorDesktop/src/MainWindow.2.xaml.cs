@@ -62,10 +62,10 @@ public sealed partial class MainWindow : Window
     {
         _installedUpdates = new InstalledUpdates(policy);
         var panel = new StackPanel();
-        TextBlock versionLabel = Label(_installedUpdates.InstalledVersion is { } version ? $"Installed version: {version}" : "Development build · not installed", 13, color: Muted);
+        TextBlock versionLabel = Label(_installedUpdates.InstalledVersion is { } version ? $"Installed version: {version}" : "Development build · not installed", 13, brush: Muted);
         IntegrationControls.Identify(versionLabel, "InstalledApplicationVersion");
         panel.Children.Add(versionLabel);
-        TextBlock message = Label("Checking for updates…", 13, color: Muted);
+        TextBlock message = Label("Checking for updates…", 13, brush: Muted);
         // checkForUpdates is assigned null! first because the click lambda refers to its own
         // button. The checking flag blocks overlapping clicks, and the finally block re-enables
         // the button even when the check throws.

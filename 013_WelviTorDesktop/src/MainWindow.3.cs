@@ -141,7 +141,7 @@ public sealed partial class MainWindow : Window
         // ticks or quotes; the id may still end up null.
         datasetId ??= (DataGrid.SelectedItem as CatalogRow)?.DatasetId
             ?? _datasets.FirstOrDefault(dataset => _selectedDatasetIds.Contains(dataset.DatasetId)
-                && dataset.Metadata.Kind is DataKind.Bars or DataKind.Ticks or DataKind.Quotes)?.DatasetId;
+                && dataset.Metadata.Kind is DataKind.Bar or DataKind.Trade or DataKind.Quote)?.DatasetId;
         var chart = new ChartWindow(_session, datasetId, ConsolidateDailyDatasets.IsChecked == true, _datasets) { Owner = this };
         _chartWindows.Add(chart);
         // Keeps the list equal to the charts still open, which the owner close logic relies on.

@@ -108,7 +108,7 @@ public sealed partial class MainWindow : Window
                 row.Children.Add(Field($"{instrument.Symbol} · Price tick size", price, 260));
                 row.Children.Add(Field($"{instrument.Symbol} · Quantity step", quantity, 260));
                 panel.Children.Add(row);
-                var help = Label("", 11, color: Muted);
+                var help = Label("", 11, brush: Muted);
                 help.TextWrapping = TextWrapping.Wrap;
                 help.Margin = new Thickness(0, 0, 0, 8);
                 panel.Children.Add(help);
@@ -116,7 +116,7 @@ public sealed partial class MainWindow : Window
                 // at least one raw-price dataset and whose datasets resolve to the Asia/Tokyo
                 // exchange zone.
                 if (instrument.Currency == "JPY"
-                    && instrument.Accounting == InstrumentAccounting.PriceMargin
+                    && instrument.Accounting == InstrumentAccounting.Futures
                     && ResolveFormDatasets(operation).Any(x => x.Metadata.Instrument.Symbol == instrument.Symbol
                         && x.Metadata.PriceBasis == PriceBasis.Raw)
                     && InstrumentObservationEstimates.ExchangeZone(
@@ -186,8 +186,8 @@ public sealed partial class MainWindow : Window
             // A symbol that lost a dataset, or already mixed kinds, changes its data too much for
             // its old conventions to carry over.
             if (!group.All(x => nextIds.Contains(x.DatasetId)) || previousKinds.Count != 1) continue;
-            if (!previousKinds.All(k => k is DataKind.Bars or DataKind.Trades) ||
-                !currentKinds.SetEquals([DataKind.Bars, DataKind.Trades])) continue;
+            if (!previousKinds.All(k => k is DataKind.Bar or DataKind.Trade) ||
+                !currentKinds.SetEquals([DataKind.Bar, DataKind.Trade])) continue;
             // Only conventions visible in the form are carried over; the tags keep the estimate
             // flags.
             if (_incrementEditors.TryGetValue(operation, out var editors) &&

@@ -31,7 +31,7 @@ public sealed partial class MainWindow : Window
             WorkflowOperation.Backtest => "Choose your inputs, review the account, then configure a reproducible replay.",
             WorkflowOperation.Optimize => "Compare parameter candidates with the same data, account, and search limits.",
             _ => "Define chronological training, validation, and out-of-sample windows."
-        },13,color:Muted);
+        },13,brush: Muted);
         intro.Margin=new(0,0,0,10);
         At(grid,intro,0);
         At(grid,BuildWorkflowStrategySummary(operation),1);
@@ -42,13 +42,13 @@ public sealed partial class MainWindow : Window
             financial.Children.Add(Field("Initial cash",_initialCash,170));
             financial.Children.Add(Field("Commission / fill",_commission,170));
             _liquidity.ItemsSource=Enum.GetValues<LiquidityModel>();
-            _liquidity.SelectedItem=LiquidityModel.Normal;
+            _liquidity.SelectedItem=LiquidityModel.EventVolume;
             AutomationProperties.SetAutomationId(_liquidity,"LiquidityModel");
             financial.Children.Add(Field("Liquidity",_liquidity,180));
         }
         else
         {
-            var method=new ComboBox{ItemsSource=Enum.GetValues<SearchMethod>(),SelectedItem=SearchMethod.Random};
+            var method=new ComboBox{ItemsSource=Enum.GetValues<SearchMethod>(),SelectedItem=SearchMethod.Genetic};
             AutomationProperties.SetAutomationId(method,operation.ToString()+"SearchMethod");
             _searchMethods[operation]=method;
             financial.Children.Add(Field("Search method",method,180));
@@ -63,7 +63,7 @@ public sealed partial class MainWindow : Window
             });
             _workflowInitialCashEditors[operation]=seedInitialCash;
             financial.Children.Add(Field("Initial cash",seedInitialCash,170));
-            var accountNote=Label("Account currency and commission are set in Backtest.",11,color:Muted);
+            var accountNote=Label("Account currency and commission are set in Backtest.",11,brush: Muted);
             accountNote.Margin=new(10,5,0,0);
             financial.Children.Add(accountNote);
         }
@@ -107,6 +107,9 @@ public sealed partial class MainWindow : Window
     {
         ValidateWorkflowFields(operation);
         var state=_workflowForms[operation];
+        int PositiveInteger(string key)=>int.TryParse(state.Fields[key].Text.Trim(),System.Globalization.NumberStyles.None,System.Globalization.CultureInfo.InvariantCulture,out var value)&&value>0
+            ?value:throw new FormatException(key+": enter a positive whole number.");
+        DateTimeOffset Utc(string text)=>ResearchDateInput.Parse(text,Preferences.DisplayTimeZoneId,false);
         var artifact=CurrentEditorArtifact();
         // The form is only applied against the schema compiled from the exact current editor
         // artifact and strategy type. A stale schema would produce constructor parameters and
@@ -211,7 +214,7 @@ public sealed partial class MainWindow : Window
             throw new InvalidOperationException("Validate the exact current source and strategy type before running.");
         // In form mode the request is rebuilt from the form just before running, so the JSON
         // editor text is overwritten by the current form values.
-        if(WorkflowMode(operation)==WorkflowRequestMode.Form)ApplyWorkflowForm(operation);
+        if(WorkflowMode(operation)==WorkflowInputMode.Form)ApplyWorkflowForm(operation);
         return await RunCurrentAsync(operation);
     }
 

@@ -40,7 +40,7 @@ public sealed partial class MainWindow
 
         var filters = new WrapPanel { Margin = new Thickness(0, 0, 0, 12) };
         _groupBy.ItemsSource = Enum.GetValues<CatalogGrouping>();
-        _groupBy.SelectedItem = CatalogGrouping.Contract;
+        _groupBy.SelectedItem = CatalogGrouping.Symbol;
         System.Windows.Automation.AutomationProperties.SetAutomationId(_groupBy, "CatalogGrouping");
         filters.Children.Add(Field("Group by", _groupBy, 140));
         filters.Children.Add(CatalogDateField("From · optional", _fromUtc, through: false));
@@ -67,7 +67,7 @@ public sealed partial class MainWindow
         downloadActions.Children.Add(DownloadHistoryDataButton);
         downloadActions.Children.Add(CreateMetadataButton());
         UnloadSelectedButton = AsyncButton("Unload selected", "UnloadSelectedData", async () => await ConfirmPermanentUnloadAsync(), false);
-        ManageUnloadedButton = Button("Previously unloaded…", "ManageUnloadedData", () => RunUi(OpenUnloadedDatasets), false);
+        ManageUnloadedButton = Button("Previously unloaded…", "ManageUnloadedData", () => RunUi(() => OpenUnloadedDatasets()), false);
         _refreshCatalogButton = AsyncButton("Refresh catalog", "RefreshCatalog", RefreshCatalogAsync, false);
         downloadActions.Children.Add(UnloadSelectedButton);
         downloadActions.Children.Add(_refreshCatalogButton);
@@ -103,8 +103,8 @@ public sealed partial class MainWindow
         AddSourceTimeZoneColumn();
         Column(DataGrid, "First UTC", nameof(CatalogRow.FirstUtc), 1.4);
         Column(DataGrid, "Last UTC", nameof(CatalogRow.LastUtc), 1.4);
-        ApplyDataGridDisplayTimes();
-        DisplayPreferencesChanged += _ => ApplyDataGridDisplayTimes();
+        ApplyDisplayTimeZone();
+        DisplayPreferencesChanged += _ => ApplyDisplayTimeZone();
         Grid.SetColumn(DataGrid, 1);
         content.Children.Add(DataGrid);
         At(page, content, 3);
@@ -113,7 +113,7 @@ public sealed partial class MainWindow
         StudioTheme.Bind(_selectionSummary, TextBlock.ForegroundProperty, "Studio.Success");
         _selectionSummary.TextWrapping = TextWrapping.Wrap;
         selection.Children.Add(ErrorPresentation.Wrap(_selectionSummary, "DataSelectionStatus"));
-        selection.Children.Add(Label("Double-click to preview the first 10 records. Ctrl+A selects the entire filtered list. Ctrl/Shift-click selects a custom range.", 11, foreground: Muted));
+        selection.Children.Add(Label("Double-click to preview the first 10 records. Ctrl+A selects the entire filtered list. Ctrl/Shift-click selects a custom range.", 11, brush: Muted));
         At(page, selection, 4);
 
         _provenanceSummary.TextWrapping = TextWrapping.Wrap;

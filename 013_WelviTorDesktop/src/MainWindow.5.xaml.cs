@@ -15,7 +15,7 @@ namespace WelviTor.Desktop;
 
 public sealed partial class MainWindow : Window
 {
-    async Task RefreshResultRunsAsync(string? completedRunId = null)
+    async Task RefreshRunsAsync(string? completedRunId = null)
     {
         // Each call takes a new version so a slower, older refresh can detect it was superseded
         // after any await.

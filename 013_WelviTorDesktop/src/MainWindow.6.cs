@@ -88,7 +88,7 @@ public sealed partial class MainWindow : Window
             // currently exist. Do not use the manifest's historical part ids:
             // retention and optimization may already have replaced those
             // materialized parquet objects.
-            var view = _catalogIndex.Apply(new CatalogFilter("", CatalogGrouping.Asset, null, null, null, true, Preferences.DisplayTimeZoneId));
+            var view = _catalogIndex.Apply(new CatalogFilter("", CatalogGrouping.Symbol, null, null, null, true, Preferences.DisplayTimeZoneId));
             ids = view.Rows
                 .Where(row => row.DatasetIds.Any(wanted.Contains))
                 .SelectMany(row => row.DatasetIds)
@@ -142,17 +142,17 @@ public sealed partial class MainWindow : Window
         {
             var grouping = _groupBy.SelectedItem is CatalogGrouping value
                 ? value
-                : CatalogGrouping.Asset;
+                : CatalogGrouping.Symbol;
             // resetFolder clears the folder both from the filter and from the restored selection.
             // When grouping is CustomFolder the folder comes from the tree; otherwise it comes
             // from the combo box.
             var folder = resetFolder
                 ? null
-                : grouping == CatalogGrouping.CustomFolder
+                : grouping == CatalogGrouping.Folders
                     ? DataFolders.SelectedPath
                     : (_folders.SelectedItem as FolderChoice)?.Value;
             var filter = new CatalogFilter(_catalogSearch.Text, grouping, folder,
-                CatalogDateInput.Parse(_fromUtc.Text, Preferences.DisplayTimeZoneId),
+                CatalogDateInput.Parse(_fromUtc.Text, Preferences.DisplayTimeZoneId, false),
                 CatalogDateInput.Parse(_throughUtc.Text, Preferences.DisplayTimeZoneId, true),
                 ConsolidateDailyDatasets.IsChecked == true, Preferences.DisplayTimeZoneId);
             var view = _catalogIndex.Apply(filter);
@@ -168,9 +168,9 @@ public sealed partial class MainWindow : Window
                 // If the previous folder no longer has a group, the selection falls back to "All
                 // groups".
                 _folders.SelectedItem = choices.FirstOrDefault(choice => choice.Value == folder) ?? choices[0];
-                DataFolders.Visibility = grouping == CatalogGrouping.CustomFolder
+                DataFolders.Visibility = grouping == CatalogGrouping.Folders
                     ? Visibility.Visible : Visibility.Collapsed;
-                _folders.Visibility = grouping == CatalogGrouping.CustomFolder
+                _folders.Visibility = grouping == CatalogGrouping.Folders
                     ? Visibility.Collapsed : Visibility.Visible;
                 DataFolders.SetFolders(view.Groups, folder);
                 DataGrid.ItemsSource = view.Rows;

@@ -7,7 +7,6 @@ using WelviTor.Data;
 using WelviTor.Distribution;
 using WelviTor.Engine;
 using WelviTor.Execution;
-using WelviTor.Execution.Database;
 using WelviTor.Providers;
 using WelviTor.Research;
 using WelviTor.StrategyHost;
@@ -88,7 +87,7 @@ public sealed partial class MainWindow : Window
     }
     FrameworkElement FundingNote()
     {
-        var note = Label("", 11, color: Muted);
+        var note = Label("", 11, brush: Muted);
         note.MaxWidth = 580;
         note.Margin = new Thickness(10,5,0,0);
         _fundingNotes.Add(note);
@@ -123,7 +122,7 @@ public sealed partial class MainWindow : Window
         // Estimates are shared by key across operations and forms. Once 64 entries are cached, up
         // to 32 completed ones are evicted; running tasks are never evicted, so the cache can
         // still exceed 64 while many estimates are in flight.
-        if(!_instrumentEstimates.TryGetValue(key,out task)){if(_instrumentEstimates.Count>=64)foreach(var stale in _instrumentEstimates.Where(x=>x.Value.IsCompleted).Select(x=>x.Key).Take(32).ToArray())_instrumentEstimates.Remove(stale);_instrumentEstimates[key]=task=Task.Run(()=>InstrumentObservationEstimates.FromSampledDatasets(inputs));}
+        if(!_instrumentEstimates.TryGetValue(key,out task)){if(_instrumentEstimates.Count>=64)foreach(var stale in _instrumentEstimates.Where(x=>x.Value.IsCompleted).Select(x=>x.Key).Take(32).ToArray())_instrumentEstimates.Remove(stale);_instrumentEstimates[key]=task=Task.Run(()=>ReadInstrumentEstimateAsync(inputs));}
         var completion=ApplyAsync();
         // Chains onto any earlier estimate for this operation so WaitForInstrumentEstimatesAsync
         // waits for every attached instrument, not just the last.
@@ -145,7 +144,7 @@ public sealed partial class MainWindow : Window
     {
         var section=new StackPanel{};
         _pipPanels.Add(operation,section);_pipEditors.Add(operation,new(StringComparer.Ordinal));_pipMetadata.Add(operation,new(StringComparer.Ordinal));
-        section.Children.Add(Label("Choose data to review instrument pip sizes.",11,color:Muted));
+        section.Children.Add(Label("Choose data to review instrument pip sizes.",11,brush: Muted));
         var forms=new StackPanel();
         forms.Children.Add(BuildInstrumentIncrementForm(operation));
         forms.Children.Add(section);
@@ -164,7 +163,7 @@ public sealed partial class MainWindow : Window
         {
             InstrumentConfig[] instruments;
             try { instruments=WorkflowDatasetSelection.ResolveInstruments(ResolveFormDatasets(operation),FormExecutionModes(operation)); }
-            catch(Exception ex)when(ex is InvalidOperationException or ArgumentException or InvalidDataException or JsonException){section.Children.Clear();section.Children.Add(Label("Choose compatible data to review instrument pip sizes.",11,color:Muted));_pipEditors[operation].Clear();_pipMetadata[operation].Clear();continue;}
+            catch(Exception ex)when(ex is InvalidOperationException or ArgumentException or InvalidDataException or JsonException){section.Children.Clear();section.Children.Add(Label("Choose compatible data to review instrument pip sizes.",11,brush: Muted));_pipEditors[operation].Clear();_pipMetadata[operation].Clear();continue;}
             var before=instruments.ToDictionary(item=>item.Symbol,item=>item.PipSize,StringComparer.Ordinal);var previousMetadata=_pipMetadata[operation];
             // The form is rebuilt only when the resolved symbols or their declared pip sizes
             // change; otherwise the editors and any typed text are kept.
@@ -207,8 +206,8 @@ public sealed partial class MainWindow : Window
 
     RunInstrumentConventions RunConventions=>_runConventions??=new RunInstrumentConventions(_session.Options.WorkspaceRoot);
     string IncrementSelection(WorkflowOperation operation)=>RunInstrumentConventions.SelectionKey(ResolveFormDatasets(operation).Select(x=>x.DatasetId));
-    public TextBox WorkflowPriceTickEditor(WorkflowOperation operation,string symbol){RefreshWorkflowIncrementForms();return _incrementEditors[operation][symbol].Tick;}
-    public TextBox WorkflowQuantityStepEditor(WorkflowOperation operation,string symbol){RefreshWorkflowIncrementForms();return _incrementEditors[operation][symbol].Step;}
+    public TextBox WorkflowPriceTickEditor(WorkflowOperation operation,string symbol){RefreshWorkflowIncrementForms();return _incrementEditors[operation][symbol].Price;}
+    public TextBox WorkflowQuantityStepEditor(WorkflowOperation operation,string symbol){RefreshWorkflowIncrementForms();return _incrementEditors[operation][symbol].Quantity;}
 
     FrameworkElement BuildInstrumentIncrementForm(WorkflowOperation operation)
     {

@@ -11,6 +11,8 @@ using WelviTor.Studio;
 using WelviTor.StrategyHost;
 using WelviTor.Workspace;
 using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
 using System.Text.RegularExpressions;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
@@ -99,62 +101,83 @@ public sealed partial class MainWindow:Window
     /// quote dataset, and every other instrument is kept unchanged.
     /// </summary>
     ReplayConfig ApplyMixedFillForm(WorkflowOperation operation,ReplayConfig config,DatasetManifest[] datasets)
-    {long? ticks=null;if(_mixedQuoteChoices[operation].IsChecked==true){var seconds=WorkflowForms.ParseDecimal(_workflowForms[operation].Fields["MarketQuoteAgeSeconds"].Text)*TimeSpan.TicksPerSecond;if(seconds<=0||seconds!=decimal.Truncate(seconds)||seconds>long.MaxValue)throw new FormatException("Market-order quote age must be positive seconds representable as whole .NET ticks.");ticks=(long)seconds;}var quotes=datasets.Where(static dataset=>dataset.Stream.Kind.IsL1Quote()).Select(static dataset=>dataset.DatasetId).ToHashSet(StringComparer.Ordinal);return config with{Instruments=config.Instruments.Select(i=>quotes.Contains(i.InstrumentId)?i with{MixedFillPolicy=new MixedFillPolicy{MarketOrdersMakerAtQuote=true,MaxQuoteAgeTicks=ticks}}:i).ToArray()};}
+    {long? ticks=null;if(_mixedQuoteChoices[operation].IsChecked==true){var seconds=WorkflowForms.ParseDecimal(_workflowForms[operation].Fields["MarketQuoteAgeSeconds"].Text)*TimeSpan.TicksPerSecond;if(seconds<=0||seconds!=decimal.Truncate(seconds)||seconds>long.MaxValue)throw new FormatException("Market-order quote age must be positive seconds representable as whole .NET ticks.");ticks=(long)seconds;}var quotes=datasets.Where(static dataset=>dataset.Metadata.Kind==DataKind.Quote).Select(static dataset=>dataset.Metadata.Instrument.Symbol).ToHashSet(StringComparer.Ordinal);return config with{Instruments=config.Instruments.Select(i=>i with{MarketOrderQuoteMaximumAgeTicks=i.ExecutionFeedMode!=default||!quotes.Contains(i.Symbol)?null:ticks}).ToArray()};}
     FrameworkElement BuildOnlineActivationPage()
     {
-        ActivationStatusClient client=_activation.Online;
+        OnlineActivationClient client=_activation.Online!;
         if(_allowOwnerDevelopmentLive)
             throw new InvalidOperationException("A production activation build cannot include owner/development trading authorization.");
         var page=new StackPanel();
         var status=new StackPanel();
-        var state=Label("Not activated",24,FontWeights.SemiBold);var expiry=Label("No active trial or licence has been confirmed on this PC.",13,foreground:Muted);var message=Label(client.Status.Message,13,foreground:Muted);
+        var state=Label("Not activated",24,FontWeights.SemiBold);var expiry=Label("No active trial or licence has been confirmed on this PC.",13,brush: Muted);var message=Label(client.Status.Message,13,brush: Muted);
         IntegrationControls.Identify(state,"OnlineActivationState");IntegrationControls.Identify(expiry,"OnlineActivationExpiry");IntegrationControls.Identify(message,"OnlineActivationStatus");
         status.Children.Add(state);status.Children.Add(expiry);status.Children.Add(message);
         page.Children.Add(Card(status));
         page.Children.Add(Label("Activate this PC",20,FontWeights.SemiBold));
-        page.Children.Add(Label("Your licence supports one active PC across Windows and Ubuntu. Copy and keep its key before deactivating this PC to transfer. Contact support if the old PC is lost.",13,foreground:Muted));
-        page.Children.Add(Label("Start a 14-day trial on first activation. No payment is taken automatically. A confirmed monthly subscription payment renews this same licence. Copy its key below when subscribing on store.example.",13,foreground:Muted));
-        page.Children.Add(Label("Licence key · masked",12,foreground:Muted));
+        page.Children.Add(Label("Your licence supports one active PC across Windows and Ubuntu. Copy and keep its key before deactivating this PC to transfer. Contact support if the old PC is lost.",13,brush: Muted));
+        page.Children.Add(Label("Start a 14-day trial on first activation. No payment is taken automatically. A confirmed monthly subscription payment renews this same licence. Copy its key below when subscribing on store.example.",13,brush: Muted));
+        page.Children.Add(Label("Licence key · masked",12,brush: Muted));
         var key=new PasswordBox{MaxLength=64,Width=420,HorizontalAlignment=HorizontalAlignment.Left,PasswordChar='*',Margin=new(0,0,0,12)};IntegrationControls.Input(key,"OnlineActivationKey","Licence key (masked)");page.Children.Add(key);
         var row=new WrapPanel();page.Children.Add(row);
-        var actionStatus=Label("",13,foreground:Muted);IntegrationControls.Identify(actionStatus,"OnlineActivationActionStatus");page.Children.Add(ErrorPresentation.Wrap(actionStatus,"OnlineActivationActionStatus"));
+        var actionStatus=Label("",13,brush: Muted);IntegrationControls.Identify(actionStatus,"OnlineActivationActionStatus");page.Children.Add(ErrorPresentation.Wrap(actionStatus,"OnlineActivationActionStatus"));
         var busy=false;var actionFailed=false;
-        var diagnostics=Label("",12,foreground:Muted);IntegrationControls.Identify(diagnostics,"OnlineActivationDiagnostics");page.Children.Add(new Expander{Header="Activation diagnostics",Content=diagnostics,Margin=new(0,8,0,8)});
+        var diagnostics=Label("",12,brush: Muted);IntegrationControls.Identify(diagnostics,"OnlineActivationDiagnostics");page.Children.Add(new Expander{Header="Activation diagnostics",Content=diagnostics,Margin=new(0,8,0,8)});
         Button trial=null!;
         async Task Reload()
         {
-            client.Invalidate();var snapshot=await client.RefreshAsync(forceServer:false);Apply(snapshot);
+            await client.RefreshAsync();Apply(client.Status);
         }
-        void Apply(ActivationSnapshot snapshot)
+        void Apply(ActivationStatus snapshot)
         {
             if(_allowOwnerDevelopmentLive)
                 throw new InvalidOperationException("A production activation build cannot include owner/development trading authorization.");
-            state.Text=ActivationDisplay.AccessText(snapshot.State);
-            expiry.Text=snapshot.Entitlement is null
+            CurrentActivationStatus=snapshot;
+            state.Text=snapshot.IsLicensed?snapshot.EntitlementKind=="trial"?"Trial active":"Licence active":snapshot.OnlinePhase switch
+            {
+                OnlineActivationPhase.Checking=>"Checking activation…",OnlineActivationPhase.Reconnecting=>"Reconnecting activation…",
+                OnlineActivationPhase.RecoveryRequired=>"Licence recovery needed",OnlineActivationPhase.StorageUnavailable=>"Activation storage needs attention",
+                OnlineActivationPhase.Expired=>"Trial or licence expired",_=>"Not activated"
+            };
+            expiry.Text=snapshot.LicenseExpiresUtc is not { } expires
                 ?"No active trial or licence has been confirmed on this PC."
-                :$"{ActivationDisplay.PlanText(snapshot.Entitlement.Plan)}\nValid until {snapshot.Entitlement.ExpiresUtc:yyyy-MM-dd HH:mm:ss} UTC";
+                :$"{(snapshot.EntitlementKind=="trial"?"Trial":"Licence")}\nValid until {expires.UtcDateTime:yyyy-MM-dd HH:mm:ss} UTC";
             message.Text=snapshot.Message;
-            var age=DateTime.UtcNow-snapshot.LastChecked.UtcDateTime;
+            var age=DateTime.UtcNow-(snapshot.LastCheckUtc?.UtcDateTime??DateTime.UtcNow);
             diagnostics.Text=
-"Health: "+snapshot.Health+Environment.NewLine
+"Health: "+snapshot.DiagnosticCode+Environment.NewLine
 +"Information: "+snapshot.Message+Environment.NewLine
-+"State: "+snapshot.State+Environment.NewLine
-+"Cached at: "+snapshot.LastChecked.ToString("u")+Environment.NewLine
++"State: "+(snapshot.OnlinePhase?.ToString()??snapshot.State.ToString())+Environment.NewLine
++"Cached at: "+(snapshot.LastCheckUtc?.ToString("u")??"never")+Environment.NewLine
 +"Age: "+Math.Max(0,age.TotalSeconds).ToString("0")+" seconds";
-            // The trial button stays enabled for every state except Active, Locked, Unreachable
-            // and Checking.
-            trial.IsEnabled=snapshot.State is var s && s is not ActivationState.Active and not ActivationState.Locked and not ActivationState.Unreachable and not ActivationState.Checking;
+            // The trial button is enabled only while this PC has no licence and no check is running.
+            trial.IsEnabled=!busy&&!snapshot.IsLicensed&&snapshot.OnlinePhase!=OnlineActivationPhase.Checking;
+            trial.Content=snapshot.CanStartTrial?"Start 14-day trial":"Restore saved licence";
         }
-        async Task Change(Func<Task<ActivationSnapshot>> work)
+        async Task Change(Func<Task<ActivationReply>> work)
         {
             // The busy flag drops clicks while an action is running. On failure the cached status
             // is shown with the error summary as its message, so the page still shows a full
             // state.
-            if(busy)return;busy=true;actionFailed=false;actionStatus.Text="";try{Apply(await work());}catch(Exception error){ErrorPresentation.Show(actionStatus,error,ErrorContext.Activation,"Activation action failed");actionFailed=true;Apply(client.Status with{Message=ErrorPresentation.Summarize(error,ErrorContext.Activation,"Activation action failed")});}finally{busy=false;}
+            // LastActivationError keeps the outcome for the status bar: null once this PC is
+            // licensed, otherwise the server's message or the sanitized failure.
+            if(busy)return;busy=true;row.IsEnabled=false;actionFailed=false;actionStatus.Text="Checking activation…";
+            try{await work();Apply(client.Status);actionFailed=!client.Status.IsLicensed;LastActivationError=actionFailed?client.Status.Message:null;
+                actionStatus.Text=client.Status.IsLicensed?"Activation confirmed for this PC. The expiry is shown above.":client.Status.Message;}
+            catch(Exception error){ErrorPresentation.Show(actionStatus,error,ErrorContext.Activation,"Activation action failed");actionFailed=true;LastActivationError=error is ActivationException?ErrorRecovery.Sanitize(error.Message):"Activation could not be confirmed. Your saved key is retained; check your connection and refresh the status.";Apply(client.Status with{Message=ErrorPresentation.Summarize(error,ErrorContext.Activation,"Activation action failed")});}
+            // The trial button's state is recomputed after busy clears; the page text stays as set above.
+            finally{busy=false;row.IsEnabled=true;trial.IsEnabled=!client.Status.IsLicensed&&client.Status.OnlinePhase!=OnlineActivationPhase.Checking;}
         }
-        trial=Button("Start 14-day trial","StartTrial",()=>Change(client.StartTrialAsync),true);row.Children.Add(trial);
-        row.Children.Add(Button("Activate licence key","ActivateThisPc",()=>Change(()=>client.ActivateAsync(key.Password))));
-        row.Children.Add(Button("Deactivate this PC","DeactivateThisPc",()=>Change(client.DeactivateAsync)));
+        trial=Button("Start 14-day trial","StartTrial",()=>Change(()=>client.Status.CanStartTrial?client.StartTrialAsync():client.RefreshAsync()),true);row.Children.Add(trial);
+        // The key box is cleared only after activation returns without throwing, so a failed
+        // attempt keeps the typed key.
+        row.Children.Add(Button("Activate licence key","ActivateThisPc",()=>Change(async()=>{var reply=await client.ActivateAsync(key.Password.Trim());key.Clear();return reply;})));
+        row.Children.Add(Button("Deactivate this PC","DeactivateThisPc",()=>
+        {
+            // Deactivation waits until no task runs and every execution tab can close.
+            if(_session.IsBusy||_executionWorkspaces.Any(w=>!w.CanClose))
+            {actionStatus.Text="The licence remains active. Stop active tasks and strategies, then disconnect broker sessions and data feeds before deactivating this PC.";return;}
+            _=Change(()=>client.DeactivateAsync());
+        }));
         row.Children.Add(Button("Copy licence key","CopyOnlineLicenseKey",()=>
         {
             // Copying is skipped while an activation action runs, because that action may change
@@ -164,13 +187,13 @@ public sealed partial class MainWindow:Window
             {
                 // A false result is turned into an exception so it is reported through the same
                 // catch path as any other copy failure.
-                if(!ExtendedClipboard.TrySetText(key.Password))throw new InvalidOperationException("Windows could not provide network-aware temporary sharing; copy the key manually.");
-                _session.ErrorLog.Record(ErrorContext.Activation,"Activation action failed","Licence key copied for ten minutes or after first paste in copied or later form, whichever comes first.",false);
+                if(!ExtendedClipboard.TrySetText(key.Password.Length>0?key.Password:client.SavedLicenseKey))throw new InvalidOperationException("Windows could not provide network-aware temporary sharing; copy the key manually.");
                 actionStatus.Text="Licence key copied for ten minutes or until first paste.";
             }
             catch(Exception error){ErrorPresentation.Show(actionStatus,error,ErrorContext.Activation,"Activation action failed");actionFailed=true;}}));
         row.Children.Add(Button("Refresh status","RefreshOnlineActivation",()=>Change(()=>client.RefreshAsync())));
-        var access=Label("Before activation, you can explore the Windows interface, edit strategies, import or download data and view saved results. Running Backtest, Optimize or Research and starting Paper or Live trading require an active trial or licence. Ubuntu workflow commands also require activation.",13,foreground:Muted);access.Margin=new(0,12,0,0);IntegrationControls.Identify(access,"OnlineActivationAccess");page.Children.Add(access);
+        client.StartRenewing();
+        var access=Label("Before activation, you can explore the Windows interface, edit strategies, import or download data and view saved results. Running Backtest, Optimize or Research and starting Paper or Live trading require an active trial or licence. Ubuntu workflow commands also require activation.",13,brush: Muted);access.Margin=new(0,12,0,0);IntegrationControls.Identify(access,"OnlineActivationAccess");page.Children.Add(access);
         // Applies the cached status every second so the age shown in diagnostics keeps counting.
         // The timer runs only while the page is loaded, and it also stops when the window closes.
         var clock=new DispatcherTimer(DispatcherPriority.DataBind){Interval=TimeSpan.FromSeconds(1)};

@@ -264,7 +264,7 @@ public sealed partial class MainWindow : Window
         // and 60 candidates make 12,000 combinations, which is refused.
         if(count>10_000)throw new ArgumentException("Full Grid search supports up to 10,000 evaluations per search. Narrow the ranges or use Genetic to sample this larger space.");
         context.Fields[nameof(WorkflowFormControls.MaximumEvaluations)].Text=count.ToString(CultureInfo.InvariantCulture);
-        _searchMethods[operation].SelectedItem=SearchMethod.FullGrid;
+        _searchMethods[operation].SelectedItem=SearchMethod.Grid;
         RefreshOptimizationSelection(operation);
         RefreshWorkflowPresentation();
         // In Research each training fold runs the full grid, so the shown count applies per fold.

@@ -40,7 +40,7 @@ public sealed partial class MainWindow
         _zonePanels.Add(operation, panel);
         _zoneEditors.Add(operation, new(StringComparer.Ordinal));
         _zoneMetadata.Add(operation, new(StringComparer.Ordinal));
-        panel.Children.Add(Label("Choose data to review exchange time zones.", 11, color: Muted));
+        panel.Children.Add(Label("Choose data to review exchange time zones.", 11, brush: Muted));
         return panel;
     }
 
@@ -79,7 +79,7 @@ public sealed partial class MainWindow
                 panel.Children.Add(Label(
                     "Choose compatible data to review exchange time zones.",
                     11,
-                    color: Muted));
+                    brush: Muted));
                 _zoneEditors[operation].Clear();
                 _zoneMetadata[operation].Clear();
                 continue;
@@ -165,7 +165,7 @@ public sealed partial class MainWindow
                         "Editable; no holiday/session rules are inferred.";
                     panel.Children.Add(Label(
                         "Estimated from source timestamps · " + inferredZone +
-                        " · verify the exchange region", 11, color: Muted));
+                        " · verify the exchange region", 11, brush: Muted));
                 }
             }
             _zoneEditors[operation] = zones;
@@ -190,7 +190,7 @@ public sealed partial class MainWindow
     {
         // Only cash-accounted JPY instruments receive tick rules; a null result leaves the
         // instrument unchanged.
-        if (instrument.Currency != "JPY" || instrument.Accounting != InstrumentAccounting.Cash)
+        if (instrument.Currency != "JPY" || instrument.Accounting != InstrumentAccounting.CashEquity)
             return null;
         try
         {
@@ -244,12 +244,11 @@ public sealed partial class MainWindow
     ReplayConfig ApplyJpxTickRules(WorkflowOperation operation, ReplayConfig configuration)
     {
         // The copy is taken so the caller's configuration keeps its original instrument list.
-        var result = configuration with { };
-        result.Instruments = [.. configuration.Instruments.Select(instrument =>
+        var result = configuration with { Instruments = [.. configuration.Instruments.Select(instrument =>
         {
             var rules = JpxRules(operation, instrument);
             return rules is null ? instrument : instrument with { JpxTickPeriods = rules };
-        })];
+        })] };
         // Any JPY instrument blocks the run once a reference error exists, even one whose
         // accounting skipped the lookup, because no estimated tick fallback is applied.
         if (_jpxReferenceError != null &&
@@ -268,8 +267,8 @@ public sealed partial class MainWindow
     {
         var root = new StackPanel { Margin = new(0, 12, 0, 0) };
         root.Children.Add(Label("Optional explicit calendar and accounting policy", 15, FontWeights.SemiBold));
-        root.Children.Add(Label("Keep explicit rules switched off to use the research ledger. Turn on only the calendar, funding, corporate-action and margin conventions required by your experiment.", 12, color: Muted));
-        var margin = new ComboBox { ItemsSource = new object[] { MarginModel.None, MarginModel.GrossNotional }, SelectedItem = MarginModel.None, MinWidth = 200 };
+        root.Children.Add(Label("Keep explicit rules switched off to use the research ledger. Turn on only the calendar, funding, corporate-action and margin conventions required by your experiment.", 12, brush: Muted));
+        var margin = new ComboBox { ItemsSource = new object[] { MarginModel.ResearchLedger, MarginModel.ExplicitGross }, SelectedItem = MarginModel.ResearchLedger, MinWidth = 200 };
         IntegrationControls.Identify(margin, operation + "MarginModel");
         _marketMarginSelectors.Add(operation, margin);
         root.Children.Add(Field("Margin policy", margin, 280));
@@ -316,7 +315,7 @@ public sealed partial class MainWindow
         buttons.Children.Add(Button("Review these rules", operation + "ValidateMarketRules", () => RunUi(() => ApplyWorkflowForm(operation)),
             false));
         root.Children.Add(buttons);
-        root.Children.Add(Label("Funding uses noncompounding actual/365 accrual. Explicit gross margin uses the supplied ratios: an initial limit can reject a fill; a maintenance breach restricts increases rather than inventing a liquidation. Use the switches and fields above to choose outside-session and corporate-action behaviour.", 11, color: Muted));
+        root.Children.Add(Label("Funding uses noncompounding actual/365 accrual. Explicit gross margin uses the supplied ratios: an initial limit can reject a fill; a maintenance breach restricts increases rather than inventing a liquidation. Use the switches and fields above to choose outside-session and corporate-action behaviour.", 11, brush: Muted));
         var section = new Expander { Header = "Calendar, funding and margin · optional",
             Content = root, IsExpanded = false,
             Margin = new(0, 0, 0, 12) };

@@ -201,7 +201,7 @@ public sealed partial class MainWindow : Window
         if (_incrementEditors.TryGetValue(operation, out var increments) && increments.TryGetValue(instrument.Symbol, out var fields))
         {                    // Using manual values preserves the separation between verified
             // data selection and strategy convention; suggestions follow the same rule.
-            tick = WorkflowForms.ParseInstrumentIncrement(fields.Tick.Text, "Price tick size");
+            tick = WorkflowForms.ParseInstrumentIncrement(fields.Price.Text, "Price tick size");
             quantity = WorkflowForms.ParseInstrumentIncrement(fields.Quantity.Text, "Quantity step");
         }
         if (_zoneEditors.TryGetValue(operation, out var zones) &&
@@ -221,7 +221,7 @@ public sealed partial class MainWindow : Window
         if (_session.IsBusy) throw new InvalidOperationException("Wait for the active run before changing search ranges.");
         // Pip forms are refreshed first so SuggestionInstrument reads current pip editors.
         RefreshWorkflowInstrumentPipForms();
-        RefreshSuggestedRanges(operation, replaceRanges: true, SuggestionInstrument(operation));
+        RefreshSuggestedRanges(operation, selectedOnly: true, SuggestionInstrument(operation));
         RememberOptimizationDrafts(); RefreshOptimizationSelection(operation); RefreshWorkflowPresentation();
     });
 
@@ -252,7 +252,7 @@ public sealed partial class MainWindow : Window
                 {
                 string name = definition.Name;
                 var value = Entry(operation + "Parameter_" + name, WorkflowParameterInitial(operation, definition));
-                if (definition.Kind == ParameterKind.String)
+                if (definition.Kind == ParameterKind.Text)
                 {
                     value.AcceptsReturn = true; value.TextWrapping = TextWrapping.Wrap;
                     value.MaxHeight = 100; value.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
@@ -269,7 +269,7 @@ public sealed partial class MainWindow : Window
                 // A saved draft is restored only for the same strategy type and an unchanged
                 // definition. Otherwise structured candidates are used, and finally the raw
                 // candidate text.
-                if (form.DraftOwner == _session.StrategyType && form.Drafts.TryGetValue(name, out var draft) && draft.Definition.HasSameDefinition(definition))
+                if (form.DraftOwner == _session.StrategyType && form.Drafts.TryGetValue(name, out var draft) && draft.Parameter.HasSameDefinition(definition))
                 {
                     row.Restore(draft.Draft);
                 }

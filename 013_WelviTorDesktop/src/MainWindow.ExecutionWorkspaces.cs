@@ -8,7 +8,6 @@ using System.Threading.Channels;
 using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
-using WelviTor.Core;
 using WelviTor.Charting;
 using WelviTor.Data;
 using WelviTor.Distribution;

@@ -244,7 +244,7 @@ public sealed partial class MainWindow
     private void PrepareResearchFolds(bool force = false)
     {
         if (!_workflowForms.TryGetValue(WorkflowOperation.Research, out var form) ||
-            WorkflowMode(WorkflowOperation.Research) != WorkflowFormMode.CatalogData)
+            WorkflowMode(WorkflowOperation.Research) != WorkflowInputMode.Form)
         {
             return;
         }

@@ -2,8 +2,6 @@ using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using WelviTor.Charting;
-using WelviTor.Desktop.Extensions;
-using WelviTor.Desktop.Packaging;
 using WelviTor.Activation;
 using WelviTor.Distribution;
 using WelviTor.Execution;
@@ -154,7 +152,7 @@ public sealed partial class ExecutionWorkspace : UserControl
             // Any request for this symbol whose outcome is unknown blocks the action, because the
             // broker quantity may already reflect, or may soon reflect, that request.
             if (snapshot.Intents.FirstOrDefault(x =>
-                x.Order.Symbol == row.Symbol && x.Status == ExecutionIntentStatus.UnknownOutcome) is { } pending)
+                x.Order.Symbol == row.Symbol && x.Status == ExecutionIntentStatus.Unknown) is { } pending)
                 throw new ExecutionException("Unresolved", $"Local request {pending.LocalOrderId} for {row.Symbol} is {pending.Status}. {ExecutionIntentPresentation.Description(pending)} Open Orders and reconcile the broker-confirmed request status before another position action. Do not resubmit it while its outcome is uncertain.");
             // Only applies when the caller asks for it; a row outside the applied quote symbols is
             // rejected even if the broker still holds it.
@@ -342,7 +340,7 @@ public sealed partial class ExecutionWorkspace : UserControl
         var typed = ExecutionCredentialEditor.Password.Length > 0;
         var rejected = scope != null && _rejectedExecutionCredentialScopes.Contains(scope);
         var saved = summary?.HasCredential == true;
-        var ibkrGateway = SelectedExecutionBroker == BrokerProvider.Ibkr;
+        var ibkrGateway = SelectedExecutionBroker == BrokerProvider.InteractiveBrokers;
         // An in-memory credential counts only while a session is not disconnected; with no session
         // the state is treated as Disconnected.
         var liveMemory = _executionDiscoveryCredential.Length > 0 &&

@@ -60,7 +60,7 @@ public sealed class MarketRulesEditor : StackPanel
     public ComboBox OutsideSessionSelector { get; } = new()
     {
         ItemsSource = Enum.GetValues<OutsideSessionPolicy>(),
-        SelectedItem = OutsideSessionPolicy.Unconstrained
+        SelectedItem = OutsideSessionPolicy.ObserveOnly
     };
     public ObservableCollection<SessionRow> Sessions { get; } = [];
     public ObservableCollection<FundingRow> FundingRates { get; } = [];
@@ -198,7 +198,7 @@ public sealed class MarketRulesEditor : StackPanel
                 // loading guard keeps LoadPolicy from overwriting the saved choice when it
                 // unchecks this box while restoring a policy with no calendar.
                 if (!loading && ReferenceEquals(enableState, CalendarChoice))
-                    OutsideSessionSelector.SelectedItem = OutsideSessionPolicy.Unconstrained;
+                    OutsideSessionSelector.SelectedItem = OutsideSessionPolicy.ObserveOnly;
                 ApplyVisibility();
                 Notify();
             };
@@ -332,7 +332,7 @@ public sealed class MarketRulesEditor : StackPanel
             CalendarIdEditor.Text = policy?.Calendar?.CalendarId ?? "";
             CoverageStartEditor.Text = policy?.Calendar?.CoverageStartUtc.ToString("O", CultureInfo.InvariantCulture) ?? "";
             CoverageEndEditor.Text = policy?.Calendar?.CoverageEndUtc.ToString("O", CultureInfo.InvariantCulture) ?? "";
-            OutsideSessionSelector.SelectedItem = policy?.OutsideSessionPolicy ?? OutsideSessionPolicy.Unconstrained;
+            OutsideSessionSelector.SelectedItem = policy?.OutsideSessionPolicy ?? OutsideSessionPolicy.ObserveOnly;
             Sessions.Clear();
             foreach (var row in sessions) Sessions.Add(row);
             FundingRates.Clear();

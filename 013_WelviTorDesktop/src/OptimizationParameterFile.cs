@@ -82,7 +82,7 @@ public static class OptimizationParameterSetCodec
                     "before saving or loading.");
             // Numeric ranges are rebuilt from Min, Max and Step rather than trusting the stored
             // Values list.
-            if (definition.Kind is ParameterKind.Integer or ParameterKind.Decimal &&
+            if (definition.Kind is ParameterKind.Int32 or ParameterKind.Decimal &&
                 !value.ExplicitValues) OptimizationParameterValues.Range(definition,
                     value.Minimum, value.Maximum, value.Step);
             else OptimizationParameterValues.Validate(definition, value.Values);

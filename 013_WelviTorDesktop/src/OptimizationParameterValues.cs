@@ -14,7 +14,7 @@ public static class OptimizationParameterValues
 {
     public static string[] Range(StrategyParameter definition, string minimum, string maximum, string step)
     {
-        if (definition.Kind is not (ParameterKind.Integer or ParameterKind.Decimal)) throw new ArgumentException("Only numeric parameters have a range.");
+        if (definition.Kind is not (ParameterKind.Int32 or ParameterKind.Decimal)) throw new ArgumentException("Only numeric parameters have a range.");
         decimal min = Number(minimum, definition.Kind), max = Number(maximum, definition.Kind), increment = Number(step, definition.Kind);
         if (increment <= 0) throw new ArgumentException($"{definition.Name}: Step must be greater than zero.");
         if (max < min) throw new ArgumentException($"{definition.Name}: Max must be at least Min.");
@@ -46,7 +46,7 @@ public static class OptimizationParameterValues
     private static decimal Number(string text, ParameterKind kind)
     {
         text = text.Trim();
-        if (kind == ParameterKind.Integer)
+        if (kind == ParameterKind.Int32)
         {
             // Integer input allows only an optional sign, so "1.0", "1e3" and thousands separators
             // are rejected.

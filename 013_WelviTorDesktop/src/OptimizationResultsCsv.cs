@@ -38,7 +38,7 @@ public static class OptimizationResultsCsv
         // spreadsheets read them as numbers; anything else, such as a leading minus that fails
         // parsing, goes through the text guard.
         string ExportValue(string name, string raw) =>
-            schema.FirstOrDefault(p => p.Name == name)?.Kind is ParameterKind.Integer or ParameterKind.Decimal
+            schema.FirstOrDefault(p => p.Name == name)?.Kind is ParameterKind.Int32 or ParameterKind.Decimal
             && decimal.TryParse(raw, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out _)
                 ? raw : Text(raw);
         Row(new[] { "Date", "Strategy Name", "# of Trades", "Profit %", "DD %", "Sharpe ratio", "Candidate", "Status", "Reason", "Best candidate", "Parameter values" }

@@ -1,5 +1,6 @@
 namespace WelviTor.Desktop;
 
+using System.Reflection.Metadata;
 using WelviTor.StrategyHost;
 using WelviTor.Strategies;
 using WelviTor.Workspace;

@@ -60,7 +60,7 @@ public static class SavedResultParameters
         saved.Request.Configuration with { CaptureEquityTrace = true, CaptureTradeHistory = true },
         Values(saved, trial),
         [],
-        new(Research.SearchMethod.GridSearch, 1000, 2),
+        new(Research.SearchMethod.Grid, 1000, 2),
         [],
         phaseWindow ?? saved.Request.Window,
         2,

@@ -30,6 +30,50 @@ public sealed class SaxoSignInPanel : StackPanel, IDisposable
         Margin = new Thickness(0, 0, 0, 8)
     };
 
+    /// <summary>
+    /// The environment is read when a sign-in starts. The system browser opens the authorization
+    /// page unless another opener is given; the client defaults to Saxo's OAuth endpoints.
+    /// </summary>
+    public SaxoSignInPanel(Func<BrokerEnvironment> environment, SaxoOAuthClient? client = null, Action<Uri>? openBrowser = null)
+    {
+        this.environment = environment ?? throw new ArgumentNullException(nameof(environment));
+        this.client = client ?? new SaxoOAuthClient();
+        this.openBrowser = openBrowser ?? (uri => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true })?.Dispose());
+        AccountIdEditor = new TextBox();
+        ApplicationKeyEditor = new TextBox();
+        RedirectEditor = new TextBox { Text = "http://localhost/callback" };
+        SignInButton = new Button { Content = "Sign in with Saxo", Margin = new Thickness(0, 8, 8, 0) };
+        CopyLinkButton = new Button { Content = "Copy sign-in link", Margin = new Thickness(0, 8, 8, 0) };
+        CancelButton = new Button { Content = "Cancel sign-in", Margin = new Thickness(0, 8, 8, 0) };
+        AccountSelector = new ComboBox { MinWidth = 320, HorizontalAlignment = HorizontalAlignment.Left };
+        ConnectAccountButton = new Button { Content = "Connect", Visibility = Visibility.Collapsed, Margin = new Thickness(0, 8, 0, 0) };
+        IntegrationControls.Identify(SignInButton, "SaxoSignIn", null);
+        IntegrationControls.Identify(CopyLinkButton, "SaxoCopySignInLink", null);
+        IntegrationControls.Identify(CancelButton, "SaxoCancelSignIn", null);
+        IntegrationControls.Identify(AccountSelector, "SaxoAccountSelector", null);
+        var fields = new WrapPanel();
+        AddField(fields, "Saxo account ID (optional before sign-in)", AccountIdEditor, "SaxoAccountId", 220);
+        AddField(fields, "Application key (AppKey)", ApplicationKeyEditor, "SaxoApplicationKey", 300);
+        AddField(fields, "Redirect URI (loopback)", RedirectEditor, "SaxoRedirectUri", 260);
+        Children.Add(fields);
+        var actions = new WrapPanel();
+        actions.Children.Add(SignInButton);
+        actions.Children.Add(CopyLinkButton);
+        actions.Children.Add(CancelButton);
+        Children.Add(actions);
+        accountChoice.Children.Add(new TextBlock { Text = "Account returned by Saxo", Margin = new Thickness(0, 0, 0, 6) });
+        accountChoice.Children.Add(AccountSelector);
+        accountChoice.Children.Add(ConnectAccountButton);
+        Children.Add(accountChoice);
+        Children.Add(status);
+        SignInButton.Click += SignIn_Click;
+        CopyLinkButton.Click += CopyLink_Click;
+        CancelButton.Click += Cancel_Click;
+        AccountSelector.SelectionChanged += AccountSelector_SelectionChanged;
+        foreach (var editor in new[] { AccountIdEditor, ApplicationKeyEditor, RedirectEditor }) editor.TextChanged += Account_TextChanged;
+        Refresh();
+    }
+
     public ComboBox AccountSelector { get; }
     public Button ConnectAccountButton { get; }
     public event Action? ConnectRequested

@@ -24,12 +24,12 @@ public static class SourceTimeZoneDisplay
                 return new("UTC",
                     "Source timestamps are explicitly declared as UTC." + DisplayNote);
 
-            case TimestampMode.ExplicitOffsets when rule.ZoneId is null && rule.OffsetMinutes is null:
+            case TimestampMode.ExplicitOffset when rule.ZoneId is null && rule.OffsetMinutes is null:
                 return new("Explicit offsets",
                     "Each source timestamp carries Z or a signed UTC offset. " +
                     "Offsets may vary; a named source timezone is not declared." + DisplayNote);
 
-            case TimestampMode.Zone when !string.IsNullOrWhiteSpace(rule.ZoneId) &&
+            case TimestampMode.TimeZone when !string.IsNullOrWhiteSpace(rule.ZoneId) &&
                                          rule.OffsetMinutes is null:
                 return new(rule.ZoneId,
                     $"Declared source timezone: {rule.ZoneId}. Source timestamps use that zone's " +

@@ -129,7 +129,7 @@ public sealed class StrategyLibraryWindow : Window
         // await.
         Loaded += async (_, _) =>
         {
-            try { _listing = await Task.Run(() => _store.List(includeStored: true)); Refresh(); }
+            try { _listing = await Task.Run(() => _store.List(includePreviousVersions: true)); Refresh(); }
             catch (Exception ex) { ErrorPresentation.Show(_summary, ex, ErrorContext.Strategy, "Library unavailable"); }
         };
     }

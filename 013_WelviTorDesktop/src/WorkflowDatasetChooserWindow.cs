@@ -31,6 +31,59 @@ public sealed class WorkflowDatasetChooserWindow : Window
     private readonly Dictionary<string, ComboBox> executionSelectors;
     private HashSet<string> shownDatasetIds;
     private readonly StrategyDataRequirement? dataRequirement;
+    /// <summary>
+    /// Chooses the datasets of one workflow run. The current choice starts selected and its feed
+    /// modes are kept; a declared strategy data requirement is checked before the choice is used.
+    /// </summary>
+    public WorkflowDatasetChooserWindow(DatasetManifest[] datasets, IEnumerable<string> chosenIds, string operationName,
+        StudioThemeMode theme, bool advancedJson, IReadOnlyDictionary<string, ExecutionFeedMode> currentModes,
+        string displayTimeZoneId, CatalogViewIndex? catalogIndex, StrategyDataRequirement? dataRequirement)
+    {
+        this.displayTimeZoneId = displayTimeZoneId;
+        index = catalogIndex ?? new CatalogViewIndex(datasets, displayTimeZoneId, false);
+        errorContext = operationName == nameof(WorkflowOperation.Optimize) ? ErrorContext.OptimizationInput : ErrorContext.ValidationInput;
+        var known = chosenIds.Where(index.ById.ContainsKey).ToArray();
+        selected = new(known, StringComparer.Ordinal);
+        previous = new(known, StringComparer.Ordinal);
+        executionOverrides = new(currentModes, StringComparer.Ordinal);
+        executionModes = new(currentModes, StringComparer.Ordinal);
+        executionSelectors = new(StringComparer.Ordinal);
+        shownDatasetIds = [];
+        this.dataRequirement = dataRequirement;
+        counts = new TextBlock { Margin = new Thickness(0, 8, 0, 6) };
+        validation = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
+        review = new TextBox { IsReadOnly = true, TextWrapping = TextWrapping.Wrap, MaxHeight = 220, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        inputSummary = new StackPanel();
+        executionPanel = new StackPanel();
+        DatasetsGrid = new DataGrid { AutoGenerateColumns = false, IsReadOnly = true, SelectionMode = DataGridSelectionMode.Extended, SelectionUnit = DataGridSelectionUnit.FullRow };
+        SearchEditor = new TextBox();
+        CombineDailyFiles = new CheckBox { Content = "Combine daily files", IsChecked = true, Margin = new Thickness(0, 6, 0, 0) };
+        UseSelectedButton = new Button { Content = "Use selected data", IsDefault = true };
+        CancelButton = new Button { Content = "Cancel", IsCancel = true };
+        Folders = new DatasetFolderTree();
+        AutomationProperties.SetAutomationId(DatasetsGrid, "WorkflowDatasetChoices");
+        AutomationProperties.SetAutomationId(SearchEditor, "WorkflowDatasetSearch");
+        AutomationProperties.SetAutomationId(CombineDailyFiles, "WorkflowCombineDailyFiles");
+        AutomationProperties.SetAutomationId(UseSelectedButton, "UseWorkflowDatasetChoices");
+        Title = "Choose data · " + operationName + " — WelviTorer Studio";
+        Width = Math.Min(1180, SystemParameters.WorkArea.Width);
+        Height = Math.Min(900, SystemParameters.WorkArea.Height);
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        ExecutionChartRendering.Install(this);
+        StudioTheme.Install(this, theme);
+        Content = BuildContent(operationName, advancedJson);
+        Folders.SetFolders(index.Apply(new CatalogFilter(GroupBy: CatalogGrouping.Folders, DisplayTimeZoneId: displayTimeZoneId)).Groups, null);
+        DatasetsGrid.SelectionChanged += SelectionChanged;
+        DatasetsGrid.PreviewKeyDown += DatasetListKeyDown;
+        SearchEditor.TextChanged += DatasetSearchChanged;
+        UseSelectedButton.Click += UseSelected;
+        CancelButton.Click += Cancel;
+        CombineDailyFiles.Checked += CombineDailyFilesChanged;
+        CombineDailyFiles.Unchecked += CombineDailyFilesChanged;
+        Folders.PathSelected += DatasetFolderSelected;
+        ApplyFilter();
+    }
+
     public void ClearSelection()
     {
         // Clearing previous and overrides as well stops earlier inputs and feed choices from
@@ -203,8 +256,8 @@ public sealed class WorkflowDatasetChooserWindow : Window
         // A result row with more than one part stays a CatalogRow standing for all its partitions;
         // a single-part row is reduced to its manifest, which is the shape ItemIds expects.
         var rows = index.Apply(new CatalogFilter(SearchEditor.Text, CatalogGrouping.None,
-            Folders.SelectedPath, CombinePartitions: CombineDailyFiles.IsChecked == true,
-            TimeZoneId: displayTimeZoneId))
+            Folders.SelectedPath, ConsolidateDaily: CombineDailyFiles.IsChecked == true,
+            DisplayTimeZoneId: displayTimeZoneId))
             .Rows.Select(row => row.PartCount > 1 ? (object)row : row.Manifest).ToArray();
         // Records every dataset ID now listed, so UpdateReview can count selected inputs that the
         // current search hides.

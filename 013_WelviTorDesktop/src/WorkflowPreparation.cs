@@ -24,8 +24,8 @@ public static class WorkflowPreparation
             "sample-trade-momentum" or "sample-multi-timezone-session" => [DataKind.Trade],
             "sample-quote-momentum" or "sample-passive-ladder" => [DataKind.Quote],
             "sample-quote-trade-confirmation" => [DataKind.Trade, DataKind.Quote],
-            "sample-news-filter-ma" => [DataKind.Ancillary],
-            "sample-jquants-statement-forecast" or "sample-jquants-fundamental-forecast" => [DataKind.OhlcvBar, DataKind.Ancillary],
+            "sample-news-filter-ma" => [DataKind.Information],
+            "sample-jquants-statement-forecast" or "sample-jquants-fundamental-forecast" => [DataKind.Bar, DataKind.Information],
             _ => Array.Empty<DataKind>()
         };
         var vendor = sample.Id == "sample-news-filter-ma" ? "NewsAPIai" : sample.Id is "sample-jquants-statement-forecast" or "sample-jquants-fundamental-forecast" ? "JQuantsV2" : null;
@@ -39,14 +39,14 @@ public static class WorkflowPreparation
         return new WorkflowRequirements(sample.Name, sample.Description, kinds, sample.Id == "sample-multi-symbol-trend" ? 2 : 1, vendor, true, prefix);
     }
 
-    public static bool IsMarket(DatasetManifest dataset) => dataset.Metadata.Kind is DataKind.Trade or DataKind.Quote or DataKind.OhlcvBar;
+    public static bool IsMarket(DatasetManifest dataset) => dataset.Metadata.Kind is DataKind.Trade or DataKind.Quote or DataKind.Bar;
 
     public static bool Eligible(DatasetManifest dataset, WorkflowRequirements requirements)
     {
         if (!IsMarket(dataset)) return false;
         // When any market kind is required, only those kinds are eligible; otherwise every market
         // kind is.
-        if (requirements.RequiredKinds.Any(kind => kind is DataKind.Trade or DataKind.Quote or DataKind.OhlcvBar))
+        if (requirements.RequiredKinds.Any(kind => kind is DataKind.Trade or DataKind.Quote or DataKind.Bar))
             return requirements.RequiredKinds.Contains(dataset.Metadata.Kind);
         return true;
     }
@@ -76,7 +76,7 @@ public static class WorkflowPreparation
         foreach (var symbol in symbols)
         {
             var rows = eligible.Where(row => row.Metadata.Instrument.Symbol == symbol).ToArray();
-            var kinds = requirements.RequiredKinds.Where(kind => kind is (DataKind.Trade or DataKind.Quote or DataKind.OhlcvBar)).ToArray();
+            var kinds = requirements.RequiredKinds.Where(kind => kind is (DataKind.Trade or DataKind.Quote or DataKind.Bar)).ToArray();
             if (kinds.Length == 0)
             {
                 // With no declared market kind, a symbol's rows must share one kind and validate
@@ -92,12 +92,12 @@ public static class WorkflowPreparation
                 selected.AddRange(chunks);
             }
 
-            if (requirements.RequiredKinds.Contains(DataKind.Ancillary))
+            if (requirements.RequiredKinds.Contains(DataKind.Information))
             {
                 // Information is searched in the whole catalog, not the eligible set, because
                 // Eligible rejects every non-market kind.
                 var information = catalog.Where(row =>
-                    row.Metadata.Kind == DataKind.Ancillary &&
+                    row.Metadata.Kind == DataKind.Information &&
                     row.Metadata.Instrument.Symbol == symbol &&
                     (requirements.InformationVendor is null || row.Metadata.Vendor == requirements.InformationVendor) &&
                     (requirements.InformationStreamPrefix is null || row.Metadata.StreamId.StartsWith(requirements.InformationStreamPrefix, StringComparison.Ordinal))).ToArray();
@@ -147,7 +147,7 @@ public static class WorkflowPreparation
             {
                 var rows = selected.Where(row => row.Metadata.Kind == kind && row.Metadata.Instrument.Symbol == symbol).ToArray();
                 if (rows.Length == 0) warnings.Add($"Missing {kind} data for {symbol}.");
-                else if (kind == DataKind.Ancillary)
+                else if (kind == DataKind.Information)
                 {
                     // A vendor mismatch is reported instead of a prefix mismatch, never both, for
                     // the same symbol.
@@ -155,7 +155,7 @@ public static class WorkflowPreparation
                     else if (requirements.InformationStreamPrefix is not null && !rows.Any(row => row.Metadata.StreamId.StartsWith(requirements.InformationStreamPrefix, StringComparison.Ordinal))) warnings.Add($"The selected information is not identified as this sample's expected dataset category ({requirements.InformationStreamPrefix}). Review its fields and availability timing.");
                 }
             }
-        if (requirements.RequiredKinds.Contains(DataKind.Ancillary)) warnings.Add("Information kind/vendor metadata does not verify required payload fields. Review the sample's field names, publication/snapshot timing and coverage.");
+        if (requirements.RequiredKinds.Contains(DataKind.Information)) warnings.Add("Information kind/vendor metadata does not verify required payload fields. Review the sample's field names, publication/snapshot timing and coverage.");
         foreach (var key in requirements.MinimumSymbols > 1 ? new[] { "Symbol", "OtherSymbol" } : new[] { "Symbol" })
             if (parameters.TryGetValue(key, out var value) && !symbols.Contains(value, StringComparer.Ordinal)) warnings.Add($"{key} '{value}' does not match a chosen execution symbol. Explicit values were preserved.");
         if (requirements.MinimumSymbols > 1 && parameters.TryGetValue("Symbol", out var value1) && parameters.TryGetValue("OtherSymbol", out var value2) && value1 == value2) warnings.Add("Symbol and OtherSymbol must be distinct for this sample.");

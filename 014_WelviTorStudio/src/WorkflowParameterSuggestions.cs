@@ -51,6 +51,27 @@ public static class WorkflowParameterSuggestions
             or "ticksize" or "priceticksize" or "quantitystep" or "pipsize" or "exchangetimezoneid";
     }
 
+    /// <summary>
+    /// A starting optimisation range for a numeric parameter: half to twice its current value (the
+    /// fixed text, else the run's value, else the default), inside the declared bounds, on the
+    /// declared step. Quantity parameters also keep to the instrument's quantity step. Instrument
+    /// facts and non-numeric parameters get none.
+    /// </summary>
+    public static ParameterRangeSuggestion? Range(StrategyParameter definition,string fixedValue,IReadOnlyDictionary<string,string> parameters,InstrumentConfig? instrument)
+    {
+        if(definition.Kind is not(ParameterKind.Int32 or ParameterKind.Decimal)||IsInstrumentParameter(definition))return null;
+        var text=fixedValue.Trim();
+        if(!Valid(definition,text))text=parameters.TryGetValue(definition.Name,out var run)&&Valid(definition,run)?run:definition.DefaultValue;
+        if(!Valid(definition,text))return null;
+        var current=Parse(text);
+        var magnitude=current!=0?Math.Abs(current):definition.Step is null?1m:Parse(definition.Step);
+        var min=definition.Minimum is null?current-magnitude/2:Math.Max(Parse(definition.Minimum),current-magnitude/2);
+        var max=definition.Maximum is null?current+magnitude:Math.Min(Parse(definition.Maximum),current+magnitude);
+        var key=Key(definition.Name);
+        decimal? quantityStep=key.Contains("quantity")||key is "qty"?instrument?.QuantityStep:null;
+        return Align(definition,current,min,max,magnitude/4,quantityStep,"Around the current value "+text+".");
+    }
+
     static ParameterRangeSuggestion? Align(StrategyParameter p,decimal current,decimal min,decimal max,decimal desiredStep,decimal? quantityStep,string reason)
     {
         decimal declaredStep=p.Step is null?p.Kind==ParameterKind.Int32?1:0m:Parse(p.Step);

@@ -1,0 +1,11 @@
+namespace WelviTor.Desktop;
+
+public enum CodeTokenKind
+{
+    Comment,
+    Directive,
+    Keyword,
+    Number,
+    String,
+    Type
+}

@@ -1,0 +1,7 @@
+namespace WelviTor.Desktop;
+
+public enum ExecutionPendingOrderGestureKind
+{
+    Cancel,
+    Modify
+}

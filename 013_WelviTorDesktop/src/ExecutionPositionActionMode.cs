@@ -1,0 +1,12 @@
+namespace WelviTor.Desktop;
+
+public enum ExecutionPositionActionMode
+{
+    Modify,
+    ModifySelected,
+    Close,
+    CloseSelected,
+    CloseAll,
+    CloseSlice,
+    CloseSlices
+}
