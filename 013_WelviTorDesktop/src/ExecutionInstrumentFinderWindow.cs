@@ -131,6 +131,7 @@ public sealed class ExecutionInstrumentFinderWindow : Window
         if (ResultsList.SelectedItem is not ResultRow row) return;
         _status.Text = "Resolving contract…";
         var instrument = await _discovery.ResolveAsync(_context, await CredentialAsync(token), row.Result, token);
+        instrument = instrument with { Symbol = _workspace.SuggestExecutionInstrumentAlias(instrument) };
         _add(_context, instrument);
         _status.Text = $"{instrument.Symbol} added. Review its alias and sizing rules before arming.";
     }

@@ -3,8 +3,8 @@ using WelviTor.Execution;
 namespace WelviTor.Desktop;
 
 /// <summary>
-/// What a quantity review reads: the account's instruments, the symbols in use, the armed or
-/// entered limits, and the latest session snapshot. The caps apply when no limits are given.
+/// What a quantity review reads: the account's instruments, the symbols in use, the given limits
+/// (else the armed ones), and the latest session snapshot. The entered caps apply when neither is set.
 /// </summary>
 public sealed record ExecutionQuantitySetupContext(
     ExecutionInstrument[] Instruments,
@@ -13,6 +13,7 @@ public sealed record ExecutionQuantitySetupContext(
     string AccountCurrency,
     ExecutionSnapshot? Snapshot)
 {
+    public ExecutionRiskLimits? Limits { get; init; } = Limits ?? Snapshot?.Risk;
     public decimal? OrderQuantityCap { get; init; }
     public decimal? AbsolutePositionCap { get; init; }
     public int? OpenOrderCap { get; init; }

@@ -138,11 +138,11 @@ public sealed partial class ExecutionWorkspace : UserControl
         {
             // Modify additionally needs exactly one row and is unavailable while live trading is
             // disabled, though cancel stays allowed.
-            ModifySelectedExecutionOrderMenuItem.IsEnabled = canCancel && selected.Length == 1 && PresentationSnapshot is not { State: ExecutionState.Reconciled };
+            ModifySelectedExecutionOrderMenuItem.IsEnabled = canCancel && selected.Length == 1 && PresentationSnapshot is not { State: ExecutionState.Connected };
             ModifySelectedExecutionOrderMenuItem.ToolTip = selected.Length > 1 ? "Select one order to modify its price or total quantity." : null;
         }
         var status = ExecutionPendingOrderActionStatusText;
-        if (PresentationSnapshot is { State: ExecutionState.Reconciled } && string.IsNullOrWhiteSpace(status))
+        if (PresentationSnapshot is { State: ExecutionState.Connected } && string.IsNullOrWhiteSpace(status))
             status = "Trading is paused. You can cancel these last-confirmed order IDs; the broker may report that an order has already filled or ended.";
         ExecutionPendingOrderActionStatus.Text = status; ExecutionPendingOrderActionStatus.Visibility = string.IsNullOrWhiteSpace(status) ? Visibility.Collapsed : Visibility.Visible;
     }
@@ -223,18 +223,18 @@ public sealed partial class ExecutionWorkspace : UserControl
         var snapshot = _execution.Snapshot; if (snapshot.State == ExecutionState.Disconnected) return false;
         // Recovery or unresolved requests take priority over quote polling, except that unresolved
         // requests are not recovered while live trading is disabled.
-        if (snapshot.State == ExecutionState.Faulted || (snapshot.State != ExecutionState.Reconciled && HasUnresolvedExecutionRequests(snapshot)))
+        if (snapshot.State == ExecutionState.Faulted || (snapshot.State != ExecutionState.Connected && HasUnresolvedExecutionRequests(snapshot)))
             return CanRecoverExecution(snapshot);
         if (snapshot.RequiredQuoteSymbols.Length == 0) return false;
         // Without a running strategy, polling pauses while editing windows or the instrument
         // finder are open.
-        return snapshot.State == ExecutionState.Reconciled || snapshot.StrategyRunning || (!IsInstrumentFinderOpen && !_executionNameEditing && CurrentInstanceInstrumentsWindow is null && CurrentExecutionStrategyPicker is null && CurrentExecutionParametersWindow is null);
+        return snapshot.State == ExecutionState.Connected || snapshot.StrategyRunning || (!IsInstrumentFinderOpen && !_executionNameEditing && CurrentInstanceInstrumentsWindow is null && CurrentExecutionStrategyPicker is null && CurrentExecutionParametersWindow is null);
     }
     private async Task RunExecutionPollAsync()
     {
         using var cancellation = new CancellationTokenSource(); _executionPollCancellation = cancellation;
         try { var snapshot = RequireExecution().Snapshot;
-            if (snapshot.State == ExecutionState.Faulted || (snapshot.State != ExecutionState.Reconciled && HasUnresolvedExecutionRequests(snapshot)))
+            if (snapshot.State == ExecutionState.Faulted || (snapshot.State != ExecutionState.Connected && HasUnresolvedExecutionRequests(snapshot)))
             { await RecoverExecutionObservationsAsync(HasUnresolvedExecutionRequests(snapshot)); } else { await PollExecutionCoreAsync(cancellation.Token); _executionRecoveryReadDiagnostic = null; } }
         catch (OperationCanceledException) when (cancellation.IsCancellationRequested || _executionBusy || _executionClosed) { }
         catch (Exception error) when (ExecutionRecoveryPolicy.IsTransientRead(error)) { _executionRecoveryReadDiagnostic = "Broker refresh is temporarily unavailable; Studio will check again."; }

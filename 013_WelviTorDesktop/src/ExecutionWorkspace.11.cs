@@ -56,7 +56,7 @@ public sealed partial class ExecutionWorkspace : UserControl
 				(recoveryText.Length == 0 ? "" : "\n" + recoveryText);
 			return;
 		}
-		if (selected is not null && selected.Status is ExecutionIntentStatus.Unknown or ExecutionIntentStatus.Acknowledged or ExecutionIntentStatus.Acknowledged)
+		if (selected is not null && selected.Status is ExecutionIntentStatus.Unknown or ExecutionIntentStatus.Prepared or ExecutionIntentStatus.Acknowledged)
 		{
 			ExecutionReconciliationStatus.Text = (snapshot is null ? "" : ExecutionUnresolvedRequestGuidance(snapshot, selected) + " ") + ExecutionIntentPresentation.Description(selected) +
 				(clearance is null ? "" : "\n" + clearance) +

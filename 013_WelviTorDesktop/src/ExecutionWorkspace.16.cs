@@ -59,9 +59,8 @@ public sealed partial class ExecutionWorkspace : UserControl
         // is used. An already open picker is brought forward and the event is marked handled, so
         // no second click action runs.
         bool chooseOnDouble = prefix is "ExecutionStrategyChoose" or "ExecutionStrategyInstruments";
-        // The click acts on the selected row, not on the row this button belongs to. An empty id
-        // is passed when nothing is selected.
-        text.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler((_, _) => action(_selectedExecutionInstance?.Id ?? "")));
+        // The click acts on the row this button belongs to (ExecutionWorkspaceInstanceRowActions.cs).
+        text.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler((sender, _) => OnExecutionInstanceRowClick(sender, action, false)));
         if (chooseOnDouble)
         {
             text.AddHandler(Control.PreviewMouseDoubleClickEvent, new MouseButtonEventHandler((_, eventArgs) =>

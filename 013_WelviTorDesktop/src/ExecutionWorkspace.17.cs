@@ -21,8 +21,8 @@ public sealed partial class ExecutionWorkspace : UserControl
         ((FrameworkElement)ExecutionAutomaticUpdates).ToolTip =
             "Validate C# / F5 applies matching named code to this instance. Running instances pause, cancel their own orders and resume after confirmation. Positions, parameters and instruments stay; private variables reinitialize.";
         panel.Children.Add(ExecutionAutomaticUpdates);
-        ((ToggleButton)ExecutionAutomaticUpdates).Checked += (_, _) => UpdateAutomaticUpdatesPresentation();
-        ((ToggleButton)ExecutionAutomaticUpdates).Unchecked += (_, _) => UpdateAutomaticUpdatesPresentation();
+        ((ToggleButton)ExecutionAutomaticUpdates).Checked += (_, _) => { ApplyAutomaticUpdatesChoice(); UpdateAutomaticUpdatesPresentation(); };
+        ((ToggleButton)ExecutionAutomaticUpdates).Unchecked += (_, _) => { ApplyAutomaticUpdatesChoice(); UpdateAutomaticUpdatesPresentation(); };
         CancelExecutionUpdateButton = Button("Cancel update · keep stopped", "ExecutionCancelUpdate", () => _strategyUpdateCancellation?.Cancel(), false);
         ((UIElement)CancelExecutionUpdateButton).Visibility = Visibility.Collapsed;
         panel.Children.Add(CancelExecutionUpdateButton);

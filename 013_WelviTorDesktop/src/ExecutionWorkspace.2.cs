@@ -278,7 +278,8 @@ try{catalogue=ReadExecutionInstrumentRows();}
 catch(ExecutionException){catalogue=Array.Empty<ExecutionInstrument>();}
 var snapshot=PresentationSnapshot;
 // Symbols are deduplicated and sorted ordinally so equal selections produce an identical context.
-return new ExecutionQuantitySetupContext(catalogue.Select(QuantitySetupInstrument).ToArray(),symbols.Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal).ToArray(),null,snapshot?.Connection?.Currency??ExecutionCurrencyEditor.Text,snapshot);
+return new ExecutionQuantitySetupContext(catalogue.Select(QuantitySetupInstrument).ToArray(),symbols.Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal).ToArray(),null,snapshot?.Connection?.Currency??ExecutionCurrencyEditor.Text,snapshot)
+{OrderQuantityCap=EnteredExecutionRiskLimit("MaximumOrderQuantity"),AbsolutePositionCap=EnteredExecutionRiskLimit("MaximumAbsolutePosition"),OpenOrderCap=(int?)EnteredExecutionRiskLimit("MaximumOpenOrders")};
 }
 ExecutionQuantitySetupReview ReadExecutionQuantitySetup()=>ReadExecutionQuantitySetup(_selectedExecutionInstance);
 ExecutionQuantitySetupReview ReadExecutionQuantitySetup(StrategyInstanceDraft? draft)
@@ -306,7 +307,7 @@ void CaptureExecutionRiskFieldFailure(Exception error)
 // Any earlier failure is discarded first, so a non-risk error clears a stale field highlight.
 _executionRiskFieldFailure=null;
 if(error is not ExecutionException { Code: "Risk", RiskViolation: { } violation }||_execution is not { } session)return;
-if(session.Snapshot is not { State: ExecutionState.Connected or ExecutionState.Armed, Connection: { } connection })return;
+if(session.Snapshot is not { State: ExecutionState.Reconciled or ExecutionState.Armed, Connection: { } connection })return;
 var instanceId=violation.StrategyInstanceId;
 // A violation for another instance is ignored; violations without an instance apply to the
 // selection.

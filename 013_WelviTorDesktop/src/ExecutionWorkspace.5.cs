@@ -82,7 +82,7 @@ public sealed partial class ExecutionWorkspace : UserControl
 
         // Quote polling starts only for an open tab with a settled connection and at least one
         // required symbol. With no symbols there is nothing to request.
-        if (!_executionClosed && execution.Snapshot.State == ExecutionState.Connected && execution.Snapshot.RequiredQuoteSymbols.Length > 0)
+        if (!_executionClosed && execution.Snapshot.State == ExecutionState.Reconciled && execution.Snapshot.RequiredQuoteSymbols.Length > 0)
         {
             _executionTimer.Start();
         }
@@ -163,7 +163,7 @@ public sealed partial class ExecutionWorkspace : UserControl
             // A failed cleanup counts as still connected, so the connection form stays locked and
             // Disconnect stays available for a retry.
             var disconnected = state == ExecutionState.Disconnected && !HasExecutionConnectionCleanupFailure;
-            var connectedSettled = state == ExecutionState.Connected;
+            var connectedSettled = state == ExecutionState.Reconciled;
             // Before connecting, Live is taken from the environment selector, so the live
             // acknowledgement and warnings appear before the first connect.
             var live = snapshot?.Connection?.Environment == BrokerEnvironment.Live || (disconnected && ExecutionEnvironmentSelector.SelectedItem is BrokerEnvironment environment && environment == BrokerEnvironment.Live);
@@ -186,7 +186,7 @@ public sealed partial class ExecutionWorkspace : UserControl
             ExecutionAllowShort.IsEnabled = !idle && state != ExecutionState.Armed;
             ExecutionLightspeedMarginShortSelling.IsEnabled = !idle && disconnected;
             ExecutionLiveAcknowledgement.IsEnabled = !idle && snapshot?.StrategyRunning != true;
-            SubmitExecutionOrderButton.IsEnabled = !idle && state is ExecutionState.Connected or ExecutionState.Armed && (!live || liveAuthorized && ExecutionLiveAcknowledgement.IsChecked == true);
+            SubmitExecutionOrderButton.IsEnabled = !idle && state is ExecutionState.Reconciled or ExecutionState.Armed && (!live || liveAuthorized && ExecutionLiveAcknowledgement.IsChecked == true);
             ExecutionLiveAcknowledgement.Visibility = live ? Visibility.Visible : Visibility.Collapsed;
             _executionLiveReason.Text = live && !liveAuthorized ? OwnerWindow.LiveExecutionAuthorizationHelp : live ? $"{(OwnerWindow.IsOwnerDevelopmentLiveEnabled ? "Owner/development Live mode · this session. " : "")}Live orders require your explicit acknowledgement and identified-account reconciliation." : "Simulation is selected. Start a strategy or submit a reviewed order after reconciliation.";
             if (!disconnected && !ExecutionMarketReady) _executionLiveReason.Text += "\nA complete fresh selected feed with confirmed trading status for the selected action and running strategies is required before trading. Choose Data to configure it; historical downloads do not satisfy this requirement.";

@@ -373,7 +373,7 @@ public sealed partial class ExecutionWorkspace : UserControl
         ExecutionSnapshot? snapshot = CurrentExecutionSnapshot;
         // Every later check assumes a Ready or Armed state with a complete broker snapshot, so
         // this gate runs first.
-        if (snapshot?.State is not (ExecutionState.Armed or ExecutionState.Armed) || snapshot.Broker?.Complete != true)
+        if (snapshot?.State is not (ExecutionState.Reconciled or ExecutionState.Armed) || snapshot.Broker?.Complete != true)
         {
             return "Connect and Reconcile account in Connection before submitting or starting a strategy.";
         }

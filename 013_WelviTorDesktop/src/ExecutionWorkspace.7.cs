@@ -39,7 +39,7 @@ public sealed partial class ExecutionWorkspace : UserControl
         // fingerprint, so incomplete broker data never starts a refresh.
         if (!IsVisible || CurrentExecutionPage is not (ExecutionWorkspacePage.Account or ExecutionWorkspacePage.History) ||
             _executionHistoryRefreshQueued || _executionHistoryBusy || _executionBusy || _liveFeedBusy || _executionClosed ||
-            snapshot?.State is null or ExecutionState.Disconnected or ExecutionState.Reconciled ||
+            snapshot?.State is null or ExecutionState.Disconnected or ExecutionState.Connected ||
             PositionHistoryFingerprint(snapshot) is not { } currentFingerprint) return;
         // An injected clock takes precedence, so cooldown and staleness checks follow it when one
         // is set.
@@ -111,7 +111,7 @@ public sealed partial class ExecutionWorkspace : UserControl
             { State: ExecutionState.Faulted, DirectTrading: false }
             ? "Stop all strategies on this account before changing the catalogue." :
         PresentationSnapshot is
-            { State: ExecutionState.Reconciled } && _execution?.CanConfigureInstruments == false
+            { State: ExecutionState.Connected } && _execution?.CanConfigureInstruments == false
             ? "No strategy is running. Account reconciliation failed. Choose Retry reconciliation in Instruments or Reconcile account in Connection. If the broker connection was lost, disconnect and reconnect." :
         !CanConnectSelectedExecutionProvider
             ? "This broker is reserved by another account tab. Disconnect it there before changing this tab's catalogue."

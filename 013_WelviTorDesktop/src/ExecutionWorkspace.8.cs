@@ -204,7 +204,7 @@ public sealed partial class ExecutionWorkspace : UserControl
     /// </summary>
     internal bool CanReconcileInstanceInstruments(ExecutionInstanceInstrumentsWindow dialog) =>
         CanEditInstanceInstrumentSelection(dialog) && !HasExecutionConnectionCleanupFailure &&
-        _execution?.Snapshot is { State: ExecutionState.Connected, StrategyRunning: false };
+        _execution?.Snapshot is { State: ExecutionState.Connected or ExecutionState.Reconciled, StrategyRunning: false };
 
     internal async Task<bool> ReconcileExecutionInstanceInstrumentsAsync(
         ExecutionInstanceInstrumentsWindow dialog)

@@ -156,7 +156,7 @@ public sealed partial class ExecutionWorkspace : UserControl
         // must still be anchored to a demonstrably current direct-trading account snapshot.
         if (connection is null
             || ExecutionConnectionIdentity.CanonicalJson(connection) != context.ConnectionIdentity
-            || snapshot.State is ExecutionState.Reconciled
+            || snapshot.State is ExecutionState.Connected
             || (!allowCancellation && snapshot.State is ExecutionState.Faulted))
             throw new ExecutionException("PendingOrder", "The account or instrument mapping changed or needs reconciliation. Select the current order again.");
         var broker = snapshot.Broker;

@@ -115,37 +115,39 @@ public sealed partial class ExecutionWorkspace
     private ExecutionInstrument QuantitySetupInstrument(ExecutionInstrument instrument) =>
         PresentationSnapshot?.WithVerifiedPrices(instrument) ?? instrument;
 
-    /// <summary>Reads the account limit fields; on failure names the first invalid field.</summary>
+    /// <summary>An entered account limit, or null while its field is missing or not a positive number.</summary>
+    private decimal? EnteredExecutionRiskLimit(string name) =>
+        _executionRisk.TryGetValue(name, out var field) && decimal.TryParse(field.Text.Trim(), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var value) && value > 0 ? value : null;
+
+    /// <summary>
+    /// Reads the account limit fields. Every unparseable field is recorded for its inline message;
+    /// on failure validationError names the first one.
+    /// </summary>
     private bool TryReadExecutionRiskLimits(out ExecutionRiskLimits limits, out string validationError)
     {
-        limits = null!;
-        validationError = "";
+        _executionRiskInputIssues.Clear();
+        int Invalid(string name, string issue) { _executionRiskInputIssues.TryAdd(name, issue); return 0; }
         decimal Decimal(string name) => decimal.TryParse(_executionRisk[name].Text.Trim(), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var value) && value > 0
-            ? value : throw new FormatException(name + ": enter a positive number, using a decimal point.");
+            ? value : Invalid(name, "enter a positive number, using a decimal point.");
         int Whole(string name, int maximum) => int.TryParse(_executionRisk[name].Text.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out var value) && value >= 1 && value <= maximum
-            ? value : throw new FormatException(name + $": enter a whole number from 1 to {maximum}.");
-        try
-        {
-            limits = new ExecutionRiskLimits(Decimal("MaximumOrderQuantity"), Decimal("MaximumOrderNotional"), Decimal("MaximumAbsolutePosition"),
-                Whole("MaximumOpenOrders", 10_000), Whole("MaximumOrdersPerMinute", 10_000), Whole("MaximumMarketAgeMilliseconds", 60_000),
-                Whole("MaximumReconcileAgeMilliseconds", 3_600_000), ExecutionAllowShort.IsChecked == true);
-            return true;
-        }
-        catch (FormatException error)
-        {
-            validationError = error.Message;
-            return false;
-        }
+            ? value : Invalid(name, $"enter a whole number from 1 to {maximum}.");
+        limits = new ExecutionRiskLimits(Decimal("MaximumOrderQuantity"), Decimal("MaximumOrderNotional"), Decimal("MaximumAbsolutePosition"),
+            Whole("MaximumOpenOrders", 10_000), Whole("MaximumOrdersPerMinute", 10_000), Whole("MaximumMarketAgeMilliseconds", 60_000),
+            Whole("MaximumReconcileAgeMilliseconds", 3_600_000), ExecutionAllowShort.IsChecked == true);
+        validationError = _executionRiskInputIssues.Select(issue => issue.Key + ": " + issue.Value).FirstOrDefault() ?? "";
+        return _executionRiskInputIssues.Count == 0;
     }
 
     /// <summary>
     /// The credential Connect uses: the typed one, else the one saved for this exact connection.
-    /// Saxo sign-in and the IBKR gateway authenticate without one.
+    /// Saxo sign-in hands on its session's current access token (the broker renews it through the
+    /// session); the IBKR gateway authenticates without one.
     /// </summary>
     private string ResolveExecutionCredential(string typed)
     {
+        if (UsesSaxoSignIn) return SaxoSignIn.Session?.CurrentAccessToken ?? "";
         if (typed.Length > 0) return typed;
-        if (UsesSaxoSignIn || SelectedExecutionBroker == BrokerProvider.InteractiveBrokers) return "";
+        if (SelectedExecutionBroker == BrokerProvider.InteractiveBrokers) return "";
         return CurrentExecutionScope() is { } scope ? _executionProfileStore.Load(scope)?.Credential ?? "" : "";
     }
 }

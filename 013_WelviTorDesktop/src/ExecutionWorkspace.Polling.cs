@@ -15,8 +15,9 @@ public sealed partial class ExecutionWorkspace
     }
 
     /// <summary>
-    /// The strategy polling loop's tick while a running strategy needs polling: a failed read is
-    /// kept for the status line instead of stopping the loop.
+    /// The strategy polling loop's tick while a running strategy needs polling: a transient read
+    /// failure becomes the recovery diagnostic (an empty one clears it), any other failure is kept
+    /// for the status line; neither stops the loop.
     /// </summary>
     private async Task PollStrategyHeartbeatAsync(CancellationToken token)
     {
@@ -24,7 +25,11 @@ public sealed partial class ExecutionWorkspace
         try
         {
             await PollExecutionCoreAsync(token);
-            _strategyHeartbeatError = null;
+            _strategyHeartbeatReadDiagnostic = "";
+        }
+        catch (Exception error) when (ExecutionRecoveryPolicy.IsTransientRead(error))
+        {
+            _strategyHeartbeatReadDiagnostic = "Broker refresh is temporarily unavailable; Studio will check again.";
         }
         catch (Exception error) when (error is not OperationCanceledException)
         {

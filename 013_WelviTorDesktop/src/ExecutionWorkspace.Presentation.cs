@@ -23,6 +23,7 @@ public sealed partial class ExecutionWorkspace
         var instanceRunning = IsExecutionInstanceRunning(draft?.Id);
         var quantities = ReadExecutionQuantitySetup();
         _executionQuantityReview.Text = quantities.Text;
+        UpdateExecutionRiskFieldFeedback(quantities);
         // The hint panel appears only when the selected instance has an error or is recovering its
         // feed; with no snapshot or no selection the comparison is not true and the panel stays
         // collapsed.
@@ -232,6 +233,8 @@ public sealed partial class ExecutionWorkspace
     {
         // Only account-limit issues are kept here; other quantity issues are reported elsewhere.
         _executionRiskQuantityIssues = review.FieldIssues.Where(x => x.Target == ExecutionQuantityFieldTarget.AccountLimit).ToArray();
+        // Reading the limit fields records the unparseable ones, once the risk fields exist.
+        if (_executionRisk.Count != 0) TryReadExecutionRiskLimits(out _, out _);
         ApplyExecutionRiskFieldFeedback();
         // The count includes fields whose message was set by ApplyExecutionRiskFieldFeedback, such
         // as unparseable inputs, not just the quantity review.

@@ -102,7 +102,7 @@ public sealed partial class ImportDataWindow
         Check(timeMode, timeMode.SelectedItem is not TimestampMode, "Select how the source states time.");
         Check(textFormat, textFormat.SelectedItem is not TimestampTextFormat, "Select the timestamp format.");
         Check(zone, timeMode.SelectedItem is TimestampMode.TimeZone && string.IsNullOrWhiteSpace(zone.Text), "Enter the source time zone, such as America/New_York.");
-        Check(offset, timeMode.SelectedItem is TimestampMode.ExplicitOffset or TimestampMode.FixedOffset &&
+        Check(offset, timeMode.SelectedItem is TimestampMode.FixedOffset &&
             !int.TryParse(offset.Text.Trim(), NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out _), "Enter the UTC offset in whole minutes.");
         Check(archive, format == DataFormat.ZipCsv && archive.SelectedItem is not string, "Choose the CSV member of the ZIP archive.");
         Check(python, format is DataFormat.Parquet or DataFormat.DbnZstd && string.IsNullOrWhiteSpace(python.Text), "Choose the Python interpreter for the binary reader.");

@@ -231,7 +231,7 @@ public sealed partial class ImportDataWindow : Window, IOwnedDataOperationDialog
 
     public static string DescribeSavedImport(ImportRequest request) {
         var time = request.Layout.Time is null ? "Not specified" : request.Layout.Time.Mode == TimestampMode.TimeZone ? request.Layout.Time.ZoneId :
-            request.Layout.Time.Mode == TimestampMode.ExplicitOffset ? "UTC offset " + request.Layout.Time.OffsetMinutes + " minutes" :
+            request.Layout.Time.Mode == TimestampMode.FixedOffset ? "UTC offset " + request.Layout.Time.OffsetMinutes + " minutes" :
             request.Layout.Time.Mode.ToString();
         return "Saved import settings\n\n" +
             "Dataset: " + request.Metadata.DisplayName + "\n" +
@@ -413,7 +413,7 @@ public sealed partial class ImportDataWindow : Window, IOwnedDataOperationDialog
         var timestampMode = (TimestampMode)timeMode.SelectedItem;
         var timestampRule = new TimestampRule(timestampMode,
             timestampMode == TimestampMode.TimeZone ? SourceTimeZones.Normalize(zone.Text) : null,
-            timestampMode == TimestampMode.ExplicitOffset ? int.Parse(offset.Text, System.Globalization.CultureInfo.InvariantCulture) : null) {
+            timestampMode == TimestampMode.FixedOffset ? int.Parse(offset.Text, System.Globalization.CultureInfo.InvariantCulture) : null) {
             TextFormat = (TimestampTextFormat)textFormat.SelectedItem,
             AllowDateOnly = IsFieldApplicable(dateOnly) && dateOnly.IsChecked == true ? true : null
         };
@@ -888,7 +888,7 @@ public sealed partial class ImportDataWindow : Window, IOwnedDataOperationDialog
         }
         var selectedKind = kind.SelectedItem is DataKind s && s == DataKind.Bar;
         Show(zone, timeMode.SelectedItem is TimestampMode mode && mode == TimestampMode.TimeZone);
-        Show(offset, timeMode.SelectedItem is TimestampMode mode2 && mode2 == TimestampMode.ExplicitOffset);
+        Show(offset, timeMode.SelectedItem is TimestampMode mode2 && mode2 == TimestampMode.FixedOffset);
         Show(barStamp, selectedKind);
         Show(interval, selectedKind && !(barStamp.SelectedItem is BarStamp stamp && stamp == BarStamp.ExplicitOpenClose));
         Show(fxBase, kind.SelectedItem is DataKind fx && fx == DataKind.FxRate);

@@ -370,6 +370,7 @@ public sealed partial class MainWindow : Window
     {
         Preferences = StudioPreferencesStore.Load(_session.Options.WorkspaceRoot, out var warning);
         _currency.Text = Preferences.BaseCurrency;
+        _currencyUsesPreferenceDefault = true;
         _currency.TextChanged += (_, _) =>
         {
             // Only a manual edit stops the field from following the preference, so programmatic

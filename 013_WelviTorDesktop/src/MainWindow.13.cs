@@ -37,6 +37,9 @@ public sealed partial class MainWindow : Window
         UseTrialParametersButton = AsyncButton("Use parameters in Backtest", "UseTrialParametersInBacktest", async () => await UseDisplayedParametersInBacktestAsync(), false);
         UseTrialParametersButton.IsEnabled = false;
         actions.Children.Add(UseTrialParametersButton);
+        SaveResultParameterButton = Button("Save parameters…", "SaveResultParameters", () => RunUi(SaveDisplayedParameters), false);
+        SaveResultParameterButton.IsEnabled = false;
+        actions.Children.Add(SaveResultParameterButton);
         actions.Children.Add(Button("Equity & drawdown", "TrialViewEquity", () => _resultTabs.SelectedIndex = 0, false));
         // Tab index 6 is assumed to be the trade history tab.
         actions.Children.Add(Button("Trade History", "TrialViewTrades", () => _resultTabs.SelectedIndex = 6, false));

@@ -109,7 +109,7 @@ public sealed partial class MainWindow : Window
         var state=_workflowForms[operation];
         int PositiveInteger(string key)=>int.TryParse(state.Fields[key].Text.Trim(),System.Globalization.NumberStyles.None,System.Globalization.CultureInfo.InvariantCulture,out var value)&&value>0
             ?value:throw new FormatException(key+": enter a positive whole number.");
-        DateTimeOffset Utc(string text)=>ResearchDateInput.Parse(text,Preferences.DisplayTimeZoneId,false);
+        DateTimeOffset Utc(string text,bool end=false)=>ResearchDateInput.Parse(text,Preferences.DisplayTimeZoneId,end);
         var artifact=CurrentEditorArtifact();
         // The form is only applied against the schema compiled from the exact current editor
         // artifact and strategy type. A stale schema would produce constructor parameters and
@@ -151,8 +151,8 @@ public sealed partial class MainWindow : Window
         // Research sets its dates per fold, so the single date range is only sent for backtest and
         // optimize. Folds are only built for research.
         var backtestWindow=operation==WorkflowOperation.Research?null:window;
-        var folds=operation==WorkflowOperation.Research?[.. state.FoldRows.Select(r=>new FoldPlan(r.Id,new(Utc(r.TrainStart),Utc(r.TrainEnd)),
-            new(Utc(r.ValidationStart),Utc(r.ValidationEnd)),new(Utc(r.OutOfSampleStart),Utc(r.OutOfSampleEnd))))]:Array.Empty<FoldPlan>();
+        var folds=operation==WorkflowOperation.Research?[.. state.FoldRows.Select(r=>new FoldPlan(ResearchDateInput.FoldId(r.Id),new(Utc(r.TrainStart),Utc(r.TrainEnd,true)),
+            new(Utc(r.ValidationStart),Utc(r.ValidationEnd,true)),new(Utc(r.OutOfSampleStart),Utc(r.OutOfSampleEnd,true))))]:Array.Empty<FoldPlan>();
         var settings=new WorkflowFormSettings(
             operation,_currency.Text.Trim(),WorkflowForms.ParseDecimal(_initialCash.Text),
             WorkflowForms.ParseDecimal(_commission.Text),

@@ -142,6 +142,8 @@ public sealed partial class MainWindow
         InitializeDataLifecycle();
         InitializeEditorRecovery();
         InitializeEditorWarmup();
+        SourceEditor.TextChanged += OnEditorTextChanged;
+        DisplayPreferencesChanged += _ => RefreshResultTimeLabels();
         _session.Changed += OnSessionChanged;
         Loaded += OnLoaded;
         Closing += OnClosing;

@@ -10,27 +10,9 @@ public sealed partial class MainWindow
 {
     private readonly DataGrid _tradeHistoryGrid = MakeGrid("TradeHistoryGrid");
 
-    /// <summary>
-    /// Adds a Results list column: the cell shows the bound value (through format when given),
-    /// sorts by sortMember, and shows the row property named helpKey as its tooltip.
-    /// </summary>
-    private void Column(string header, string binding, string sortMember, double width, string? format = null, string? helpKey = null)
-    {
-        var cell = new Binding(binding);
-        if (format is not null) cell.StringFormat = format.Contains('{') ? format : "{0:" + format + "}";
-        var column = new DataGridTextColumn
-        {
-            Header = header, Binding = cell, SortMemberPath = sortMember, MinWidth = 68,
-            Width = new DataGridLength(width, DataGridLengthUnitType.Star)
-        };
-        if (helpKey is not null)
-        {
-            var style = new Style(typeof(DataGridCell));
-            style.Setters.Add(new Setter(ToolTipProperty, new Binding(helpKey)));
-            column.CellStyle = style;
-        }
-        OutcomesGrid.Columns.Add(column);
-    }
+    /// <summary>Adds a Results list column; the list's own column builder is AddOutcomeColumn.</summary>
+    private void Column(string header, string binding, string sortMember, double width, string? format = null, string? helpKey = null) =>
+        AddOutcomeColumn(header, binding, sortMember, width, format, helpKey);
 
     private ResultsRunSummary ReadRunSummary(string runId)
     {

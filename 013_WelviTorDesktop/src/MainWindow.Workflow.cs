@@ -80,6 +80,16 @@ public sealed partial class MainWindow
         panel.Children.Add(state.ParameterPanel);
         if (_workflowSchema is not null) BuildWorkflowParameters(operation, state, _workflowSchema);
         else state.ParameterPanel.Children.Add(Label("Validate the strategy to list its parameters.", 12, null, Muted));
+        var parameterTools = new WrapPanel { Margin = new Thickness(0, 4, 0, 8) };
+        parameterTools.Children.Add(Button("Load parameters…", operation + "LoadParameters", () => RunUi(() => LoadWorkflowParameters(operation)), false));
+        if (operation == WorkflowOperation.Optimize)
+        {
+            parameterTools.Children.Add(Button("Save Opt. param…", "SaveOptimizationParameters", () => RunUi(SaveOptimizationParameters), false));
+            parameterTools.Children.Add(Button("Load Opt. param…", "LoadOptimizationParameters", () => RunUi(LoadOptimizationParameters), false));
+        }
+        if (operation != WorkflowOperation.Backtest)
+            parameterTools.Children.Add(Button("Evaluate all combinations", operation + "EvaluateAll", () => RunUi(() => EvaluateAllCombinations(operation)), false));
+        panel.Children.Add(parameterTools);
 
         if (operation == WorkflowOperation.Research)
         {
