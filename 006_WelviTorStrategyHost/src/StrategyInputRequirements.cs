@@ -79,6 +79,25 @@ public sealed record StrategyDataRequirement(
 
 public static class StrategyInputRequirements
 {
+    // Builds the reflection-style full name, such as Ns.Outer+Inner, which is what
+    // strategyType is compared against. The 128 bound stops a cyclic or very deep
+    // declaring-type chain.
+    internal static string TypeName(MetadataReader metadata, TypeDefinitionHandle handle)
+    {
+        var names = new List<string>();
+        var namespaceName = "";
+        while (!handle.IsNil)
+        {
+            if (names.Count >= 128) throw new InvalidDataException("Strategy type nesting exceeds the supported bound.");
+            var type = metadata.GetTypeDefinition(handle);
+            names.Add(metadata.GetString(type.Name));
+            namespaceName = metadata.GetString(type.Namespace);
+            handle = type.GetDeclaringType();
+        }
+        names.Reverse();
+        return (namespaceName.Length == 0 ? "" : namespaceName + ".") + string.Join("+", names);
+    }
+
     /// <summary>
     /// Reads the RequiresExecutionFeedAttribute on the named type from metadata alone, without
     /// loading the assembly. Returns null when the type or the attribute is absent.
@@ -93,24 +112,7 @@ public static class StrategyInputRequirements
         stream.Position = 0;
         using var pe = new PEReader(stream);
         var metadata = pe.GetMetadataReader();
-        // Builds the reflection-style full name, such as Ns.Outer+Inner, which is what
-        // strategyType is compared against. The 128 bound stops a cyclic or very deep
-        // declaring-type chain.
-        string Name(TypeDefinitionHandle handle)
-        {
-            var names = new List<string>();
-            var namespaceName = "";
-            while (!handle.IsNil)
-            {
-                if (names.Count >= 128) throw new InvalidDataException("Strategy type nesting exceeds the supported bound.");
-                var type = metadata.GetTypeDefinition(handle);
-                names.Add(metadata.GetString(type.Name));
-                namespaceName = metadata.GetString(type.Namespace);
-                handle = type.GetDeclaringType();
-            }
-            names.Reverse();
-            return (namespaceName.Length == 0 ? "" : namespaceName + ".") + string.Join("+", names);
-        }
+        string Name(TypeDefinitionHandle handle) => TypeName(metadata, handle);
         foreach (var type in metadata.TypeDefinitions)
         {
             if (Name(type) != strategyType) continue;

@@ -27,7 +27,7 @@ public static class StrategyTypeDiscovery
             var type = metadata.GetTypeDefinition(handle);
             if (!Visible(metadata, type) || (type.Attributes & (TypeAttributes.Abstract | TypeAttributes.Interface)) != 0
                 || type.GetGenericParameters().Count != 0 || !DerivesFromStrategy(metadata, type)) continue;
-            result.Add(Name(metadata, handle));
+            result.Add(StrategyInputRequirements.TypeName(metadata, handle));
         }
         return [.. result.Order(StringComparer.Ordinal)];
     }
@@ -68,20 +68,5 @@ public static class StrategyTypeDiscovery
             }
         }
         throw new InvalidDataException("Strategy inheritance exceeds the supported bound.");
-    }
-
-    static string Name(MetadataReader metadata, TypeDefinitionHandle handle)
-    {
-        var names = new List<string>();
-        var namespaceName = "";
-        while (!handle.IsNil)
-        {
-            var type = metadata.GetTypeDefinition(handle);
-            names.Add(metadata.GetString(type.Name));
-            namespaceName = metadata.GetString(type.Namespace);
-            handle = type.GetDeclaringType();
-        }
-        names.Reverse();
-        return (namespaceName.Length == 0 ? "" : namespaceName + ".") + string.Join("+", names);
     }
 }

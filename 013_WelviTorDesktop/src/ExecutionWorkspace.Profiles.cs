@@ -49,12 +49,10 @@ public sealed partial class ExecutionWorkspace
             ExecutionCurrencyEditor.Text = profile.Currency;
             ExecutionRouteEditor.Text = profile.Route;
             ExecutionCertificatePinEditor.Text = profile.CertificatePin;
-            ExecutionLightspeedMarginShortSelling.IsChecked = profile.LightspeedMarginShortSelling;
-            if (profile.SaxoSignIn is { } signIn && SaxoSignIn is not null)
-            {
-                SaxoAuthenticationSelector.SelectedIndex = 0;
-                SaxoSignIn.Restore(signIn);
-            }
+            ExecutionLightspeedMarginShortSelling.IsChecked = profile.Provider == BrokerProvider.Lightspeed && profile.LightspeedMarginShortSelling;
+            // As in ApplyExecutionSetup: a currency restored from a profile is explicit.
+            _executionCurrencyIsExplicit = true;
+            RestoreSaxoAuthentication(profile);
             _saxoRealtimeChoices[profile.ScopeId] = profile.SaxoRealtimeOnConnect;
             ExecutionCredentialEditor.Clear();
             _editedExecutionScope = profile.ScopeId;
