@@ -30,7 +30,10 @@ public sealed class LocalDeviceIdentity(string? directory = null) : IDeviceIdent
     {
         Directory.CreateDirectory(folder);
         var temporary = Path.Combine(folder, $".state-{Guid.NewGuid():N}.tmp");
-        File.WriteAllBytes(temporary, JsonSerializer.SerializeToUtf8Bytes(state, OnlineProtocol.Json));
+        // Holds the licence key, so it is readable by this user only, like device.key.
+        var options = new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write };
+        if (!OperatingSystem.IsWindows()) options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+        using (var stream = new FileStream(temporary, options)) stream.Write(JsonSerializer.SerializeToUtf8Bytes(state, OnlineProtocol.Json));
         File.Move(temporary, Path.Combine(folder, "state.json"), overwrite: true);
     }
 

@@ -115,10 +115,10 @@ public static class ChartProjection
                     // A bar is two events: a BarOpen, then its BarClose, which counts as the
                     // single processed row.
                     if (pending is null) { pending = observation as BarOpen ?? throw new InvalidDataException("A chart bar must begin with its matching BarOpen."); break; }
-                    // Unless bars are stamped at their close, the open-to-close span must equal
-                    // the declared bar width exactly.
+                    // Only bars stamped at their open derive their close from the declared width, so
+                    // only their open-to-close span must equal it exactly.
                     if (observation is not BarClose close || close.Open != pending.Open || close.Timestamp <= pending.Timestamp ||
-                        (manifest.Layout.BarStamp != BarStamp.Close && (close.Timestamp - pending.Timestamp).Ticks != manifest.Layout.BarIntervalTicks))
+                        (manifest.Layout.BarStamp == BarStamp.Open && (close.Timestamp - pending.Timestamp).Ticks != manifest.Layout.BarIntervalTicks))
                         throw new InvalidDataException("A chart bar must close its matching declared source interval.");
                     processedRows = checked(processedRows + 1);
                     var bar = new ChartCandle(pending.Timestamp, close.Timestamp, close.Open, close.High, close.Low, close.Close, close.Volume, 1);

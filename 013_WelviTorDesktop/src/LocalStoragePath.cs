@@ -6,6 +6,8 @@ public static class LocalStoragePath
     public static string ResolveParentDirectories(string path)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(path);
+        // A relative path is returned as given, so the caller's absolute-path check still sees it.
+        if (!Path.IsPathFullyQualified(path)) return path;
         var full = Path.GetFullPath(path);
         var root = Path.GetPathRoot(full) ?? throw new ArgumentException("The storage path has no root.", nameof(path));
         var resolved = root;

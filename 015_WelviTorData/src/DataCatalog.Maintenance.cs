@@ -18,7 +18,7 @@ public sealed partial class DataCatalog
     {
         using var storage = StorageLease();
         CheckCatalog();
-        long examined = 0, compacted = 0, already = 0, skipped = 0, failed = 0;
+        long examined = 0, compacted = 0, already = 0, skipped = 0, failed = 0, protectedCount = 0;
         DatasetCompactionResult? last = null;
         foreach (var id in Directory.EnumerateDirectories(datasets).Select(Path.GetFileName).OfType<string>().Order(StringComparer.Ordinal).ToArray())
         {
@@ -28,11 +28,11 @@ public sealed partial class DataCatalog
             catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException or ArgumentException or InvalidOperationException or JsonException)
             { last = new(id, "failed", error.Message); }
             examined++;
-            _ = last.Status switch { "compacted" => compacted++, "already_compact" => already++, "failed" => failed++, _ => skipped++ };
+            _ = last.Status switch { "compacted" => compacted++, "already_compact" => already++, "failed" => failed++, "protected" => protectedCount++, _ => skipped++ };
             progress?.Report(Current());
         }
         return new StorageCompactionSummary(Current(), false);
-        StorageCompactionProgress Current() => new(examined, compacted, already, skipped, failed, last);
+        StorageCompactionProgress Current() => new(examined, compacted, already, skipped, failed, last) { Protected = protectedCount };
     }, token);
 
     /// <summary>
@@ -48,6 +48,8 @@ public sealed partial class DataCatalog
             CheckSafePath(directory);
             if (IsPermanentlyUnloaded(id) || !Directory.Exists(directory)) return new(id, "not_found");
             if (ReadState(id) is { State: "purging" or "purged" }) return new(id, "skipped", "The dataset is being removed.");
+            // Protected data keeps its files as they are.
+            if (ReadState(id)?.Protected == true) return new(id, "protected");
             try { lease = OpenLease(id, true); }
             catch (IOException) { return new(id, "busy", "The dataset is being read; compact it after the reader finishes."); }
         }

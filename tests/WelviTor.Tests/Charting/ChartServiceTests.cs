@@ -74,6 +74,31 @@ public sealed class ChartServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task ChartsExplicitOpenCloseDailyBarsNativeAndWeekly()
+    {
+        // Ten weekday sessions (Mon 1 Jan to Fri 12 Jan 2024), each with its own close-time column and no declared width.
+        var path = Path.Combine(root, "daily.csv");
+        var days = Enumerable.Range(0, 14).Where(d => d % 7 < 5).Select(d => new DateTimeOffset(2024, 1, 1 + d, 14, 30, 0, TimeSpan.Zero)).ToArray();
+        File.WriteAllLines(path, ["open_time,close_time,open,high,low,close,volume", .. days.Select((day, i) =>
+            string.Create(CultureInfo.InvariantCulture, $"{day:O},{day.AddHours(6.5):O},{100 + i},{102 + i},{99 + i},{101 + i},10"))]);
+        var catalog = new DataCatalog(root);
+        var manifest = await catalog.ImportAsync(new ImportRequest(path, DataFormat.Csv,
+            new DatasetMetadata("ABC daily", "abc-daily", "Test", DataKind.Bar, new InstrumentConfig("ABC", "USD", ExecutionFeedMode.BarOpen), PriceBasis.Raw),
+            new CsvLayout(new() { ["timestamp"] = "open_time", ["closeTimestamp"] = "close_time", ["open"] = "open", ["high"] = "high", ["low"] = "low", ["close"] = "close", ["volume"] = "volume" },
+                ',', new TimestampRule(TimestampMode.ExplicitOffset), BarStamp.ExplicitOpenClose)), CancellationToken.None);
+        var service = new ChartService(catalog);
+
+        var native = await service.LoadSeriesProgressivelyAsync(new ChartRequest(manifest.DatasetId), [manifest], null, CancellationToken.None);
+        Assert.Equal(10, native.Candles.Length);
+        Assert.Equal(new ChartCandle(days[9], days[9].AddHours(6.5), 109m, 111m, 108m, 110m, 10m, 1), native.Candles[^1]);
+
+        var weekly = await service.LoadSeriesProgressivelyAsync(new ChartRequest(manifest.DatasetId, ChartInterval.Week1), [manifest], null, CancellationToken.None);
+        Assert.Equal([
+            new ChartCandle(new(2024, 1, 1, 0, 0, 0, TimeSpan.Zero), new(2024, 1, 8, 0, 0, 0, TimeSpan.Zero), 100m, 106m, 99m, 105m, 50m, 5),
+            new ChartCandle(new(2024, 1, 8, 0, 0, 0, TimeSpan.Zero), new(2024, 1, 15, 0, 0, 0, TimeSpan.Zero), 105m, 111m, 104m, 110m, 50m, 5)], weekly.Candles);
+    }
+
+    [Fact]
     public async Task RejectsRequestThatDoesNotStartAtTheFirstPartition()
     {
         var (catalog, parts) = await FillAsync();

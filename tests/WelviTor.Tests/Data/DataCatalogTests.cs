@@ -180,6 +180,8 @@ public sealed class DataCatalogTests : IDisposable
         Assert.Equal("restored", (await catalog.RestoreAsync([id])).Items.Single().Status);
         Assert.Equal("protected", (await catalog.ProtectAsync([id])).Items.Single().Status);
         Assert.Equal("protected", (await catalog.UnloadAsync([id])).Items.Single().Status);
+        var compaction = (await catalog.CompactStorageAsync(null)).Progress;
+        Assert.Equal((1L, 0L), (compaction.Protected, compaction.Skipped));
         var other = (await catalog.ImportAsync(Bars(Write("es2.csv", BarsCsv.Replace("10.5,100", "10.5,99"))))).DatasetId;
         await catalog.UnloadAsync([other]);
         clock.Now = clock.Now.AddDays(31);

@@ -87,4 +87,40 @@ public sealed class LightspeedBrokerTests
         Assert.Equal("lsorder-0000000001", (string)transport.Sent[^1]["OrigClientOrderID"]!);
         Assert.Empty((await broker.ReconcileAsync()).Orders);
     }
+
+    /// <summary>A streaming market source holding one live MSFT quote.</summary>
+    private sealed class QuoteFeed(DateTimeOffset observed) : ILiveMarketFeed
+    {
+        private static readonly DatabentoLiveSubscription Subscription = new("XNAS.ITCH", [new("MSFT", "MSFT", "USD")], true);
+        public LiveMarketSnapshot Snapshot { get; } = new(LiveMarketSourceKind.Databento, LiveMarketState.Streaming, "q1", "XNAS.ITCH", "mbp-1", Subscription,
+            [new(new("q1", "XNAS.ITCH", "mbp-1", "MSFT", "MSFT", "USD", 1, 1), 412.4m, 412.5m, 100, 100, observed, observed, 0, 0, 0, 1, 0, true)], [], observed, 0, null);
+        public LiveMarketRecord[] ReadAfter(long ordinal) => [];
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    }
+
+    [Fact]
+    public async Task ArmedSessionSendsAnOrderWithinTheLimitsAndRefusesOnePastThem()
+    {
+        var clock = new TestClock(Noon);
+        var transport = new FakeTransport(clock);
+        var root = Directory.CreateTempSubdirectory("execution-").FullName;
+        try
+        {
+            await using var session = new ExecutionSession(root, new LightspeedExecutionBroker(new LightspeedBrokerOptions(LightspeedBrokerOptions.PaperEndpoint), () => transport, clock), clock);
+            var stock = LightspeedStockPriceRules.Resolve(new ExecutionInstrument("MSFT", 0, "Stock", 0.01m, 1m, 1m) { Currency = "USD" });
+            await session.ConnectAsync(new(BrokerProvider.Lightspeed, BrokerEnvironment.Simulation, "LS1", "LSCO", "USD", [stock]), "api-key");
+            await session.AttachMarketSourceAsync(new QuoteFeed(Noon.AddSeconds(-1)));
+            await session.ReconcileAsync();
+            await session.ArmForInstrumentsAsync(new(1000, 1_000_000, 100, 2, 60), false, true, ["MSFT"]);
+            var placed = await session.SubmitManualAsync(new("MSFT", OrderSide.Buy, 10, OrderType.Market), "lsarmed-000000001");
+            Assert.Equal((ExecutionIntentStatus.Acknowledged, null), (placed.Status, placed.ErrorCode));
+            Assert.Equal(("OrderSingle", "MARKET", "10"), ((string)transport.Sent[^1]["MsgType"]!, (string)transport.Sent[^1]["OrderType"]!, (string)transport.Sent[^1]["OrderQty"]!));
+            // One hundred and fifty shares pass the absolute position limit of 100.
+            var sent = transport.Sent.Count(m => (string)m["MsgType"]! == "OrderSingle");
+            var refused = await Assert.ThrowsAsync<ExecutionException>(() => session.SubmitManualAsync(new("MSFT", OrderSide.Buy, 150, OrderType.Market), "lsarmed-000000002"));
+            Assert.Equal(ExecutionRiskField.MaximumAbsolutePosition, refused.RiskViolation!.Field);
+            Assert.Equal(sent, transport.Sent.Count(m => (string)m["MsgType"]! == "OrderSingle"));
+        }
+        finally { Directory.Delete(root, true); }
+    }
 }
