@@ -1,4 +1,6 @@
 using System.Globalization;
+using Parquet;
+using Parquet.Schema;
 using WelviTor.Data;
 using WelviTor.Engine;
 using WelviTor.Execution;
@@ -7,6 +9,7 @@ using WelviTor.ProvidersServer;
 using WelviTor.Research;
 using WelviTor.StrategyHost;
 using WelviTor.Studio;
+using WelviTor.Tests.Data;
 using WelviTor.Tests.Execution;
 using WelviTor.Workspace;
 
@@ -84,6 +87,31 @@ public sealed class StudioSessionJobTests : IDisposable
         Assert.Equal(WorkflowOperation.Research, session.ReadVerifiedRun(research.RunId).Request.Operation);
         Assert.Equal(3, (await session.DeleteRunsAsync([.. session.ListRunIds(), backtest.RunId])).Deleted);
         Assert.Empty(session.GetRuns());
+    }
+
+    [Fact]
+    public async Task ParquetAndDbnFilesImportTogetherInOneBatch()
+    {
+        // A UTC-adjusted timestamp becomes ISO text ending in Z; symbol and currency columns settle the instrument.
+        var fields = new DataField[] { new DateTimeDataField("timestamp", DateTimeFormat.Timestamp, isAdjustedToUTC: true, unit: DateTimeTimeUnit.Micros),
+            new DataField<double>("price"), new DataField<long>("volume"), new DataField<string>("symbol"), new DataField<string>("currency") };
+        string parquet = Path.Combine(root, "msft-trades.parquet");
+        await using (var stream = File.Create(parquet))
+        await using (var writer = await ParquetWriter.CreateAsync(new ParquetSchema(fields), stream))
+        using (var group = writer.CreateRowGroup())
+        {
+            await group.WriteAsync<DateTime>(fields[0], Enumerable.Range(0, 3).Select(i => Day.UtcDateTime.AddMinutes(i)).ToArray());
+            await group.WriteAsync<double>(fields[1], new[] { 410.5, 410.75, 411 });
+            await group.WriteAsync<long>(fields[2], new long[] { 5, 7, 9 });
+            await group.WriteAsync(fields[3], new[] { "MSFT", "MSFT", "MSFT" });
+            await group.WriteAsync(fields[4], new[] { "USD", "USD", "USD" });
+        }
+
+        var result = await Session().ImportFilesAsync([parquet, DbnImportTests.WriteTrades(root)], ImportReader.Options());
+
+        Assert.All(result.Items, x => Assert.True(x.Status == "Imported", x.Status + ": " + x.Details));
+        Assert.Equal([("MSFT", DataKind.Trade, 3L), ("AAPL", DataKind.Trade, 3L)],
+            result.Items.Select(x => Assert.Single(x.Datasets)).Select(x => (x.Metadata.Instrument.Symbol, x.Metadata.Kind, x.Events.Rows)));
     }
 
     [Fact]
