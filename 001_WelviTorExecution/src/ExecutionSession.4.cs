@@ -249,7 +249,8 @@ public sealed partial class ExecutionSession : IAsyncDisposable
     {
         // The incoming command's own intent (same idempotency key) is already journaled as Prepared
         // when the broker preflight re-checks it, so it is left out and does not count against itself.
-        var unresolved = IntentIndex.Pending.Concat(queued).Where(i => i.IdempotencyKey != incoming?.IdempotencyKey && i.Status is ExecutionIntentStatus.Prepared or ExecutionIntentStatus.Unknown ||
+        // Queued intents are Prepared too but not yet sent, so only journaled intents are read.
+        var unresolved = IntentIndex.Pending.Where(i => i.IdempotencyKey != incoming?.IdempotencyKey && i.Status is ExecutionIntentStatus.Prepared or ExecutionIntentStatus.Unknown ||
             false).ToArray();
         // If a pending order change has no broker order left to match, the exposure it would add
         // can't be bounded, so every risk check fails until terminal reconciliation.

@@ -52,4 +52,44 @@ public sealed class ExecutionStrategyTests
         }
         finally { Directory.Delete(root, true); }
     }
+
+    [Fact]
+    public async Task ArmedStrategySendsBothOrdersItSubmitsInOneCallback()
+    {
+        const string pair = """
+            using WelviTor.Engine;
+            using WelviTor.Strategies;
+            public sealed class PairBuyer : ResearchStrategy
+            {
+                private bool sent;
+                public override void OnQuote(ReplayContext context, Quote quote)
+                {
+                    if (sent) return;
+                    sent = true;
+                    context.SubmitOrder("AAPL", OrderSide.Buy, 1, OrderType.Market, null, null, TimeInForce.Day);
+                    context.SubmitOrder("AAPL", OrderSide.Buy, 1, OrderType.Market, null, null, TimeInForce.Day);
+                }
+            }
+            """;
+        var compiled = await new StrategyCompiler(InstalledSdk.Toolchain())
+            .CompileAsync(pair, "PairBuyer.cs", Directory.CreateTempSubdirectory("execution-compile-").FullName, TimeSpan.FromMinutes(5));
+        var artifact = compiled.Artifact ?? throw new InvalidOperationException(compiled.Status + string.Join("\n", compiled.Diagnostics.Select(d => d.Message)));
+        var noon = new DateTimeOffset(2026, 12, 14, 12, 0, 0, TimeSpan.Zero);
+        var clock = new TestClock(noon);
+        var gateway = new IbkrGateway(clock);
+        var root = Directory.CreateTempSubdirectory("execution-").FullName;
+        try
+        {
+            await using var session = new ExecutionSession(root, gateway.Broker(clock.Faster(100)), clock);
+            await session.ConnectAsync(IbkrGateway.Connection, "");
+            await session.ReconcileAsync();
+            await session.ArmForInstrumentsAsync(new(1000, 1_000_000, 100, 5, 60), false, true, ["AAPL"]);
+            await session.StartStrategyInstanceAsync(new("s1", "Pair buyer", new("pb", pair, artifact.LogicalName, "PairBuyer", artifact, []), ["AAPL"], new(ExecutionMarketMode.Quotes)));
+            clock.Now = noon.AddSeconds(1);
+            await session.PollAsync();
+            Assert.Null(session.Snapshot.StrategyInstances.Single().Error);
+            Assert.Equal(2, gateway.Orders.Count);
+        }
+        finally { Directory.Delete(root, true); }
+    }
 }
