@@ -31,9 +31,7 @@ public sealed class LocalDeviceIdentity(string? directory = null) : IDeviceIdent
         Directory.CreateDirectory(folder);
         var temporary = Path.Combine(folder, $".state-{Guid.NewGuid():N}.tmp");
         // Holds the licence key, so it is readable by this user only, like device.key.
-        var options = new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write };
-        if (!OperatingSystem.IsWindows()) options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
-        using (var stream = new FileStream(temporary, options)) stream.Write(JsonSerializer.SerializeToUtf8Bytes(state, OnlineProtocol.Json));
+        using (var stream = CreateOwnerOnly(temporary)) stream.Write(JsonSerializer.SerializeToUtf8Bytes(state, OnlineProtocol.Json));
         File.Move(temporary, Path.Combine(folder, "state.json"), overwrite: true);
     }
 
@@ -44,11 +42,16 @@ public sealed class LocalDeviceIdentity(string? directory = null) : IDeviceIdent
         if (File.Exists(path)) { rsa.ImportPkcs8PrivateKey(File.ReadAllBytes(path), out _); return rsa; }
         rsa.KeySize = 3072;
         Directory.CreateDirectory(folder);
-        // Readable by this user only where the platform has Unix permissions.
+        using (var stream = CreateOwnerOnly(path)) stream.Write(rsa.ExportPkcs8PrivateKey());
+        return rsa;
+    }
+
+    /// <summary>Readable by this user only where the platform has Unix permissions.</summary>
+    static FileStream CreateOwnerOnly(string path)
+    {
         var options = new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write };
         if (!OperatingSystem.IsWindows()) options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
-        using (var stream = new FileStream(path, options)) stream.Write(rsa.ExportPkcs8PrivateKey());
-        return rsa;
+        return new FileStream(path, options);
     }
 
     public void Dispose() { lock (gate) key?.Dispose(); }

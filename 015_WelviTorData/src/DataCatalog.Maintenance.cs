@@ -47,9 +47,10 @@ public sealed partial class DataCatalog
         {
             CheckSafePath(directory);
             if (IsPermanentlyUnloaded(id) || !Directory.Exists(directory)) return new(id, "not_found");
-            if (ReadState(id) is { State: "purging" or "purged" }) return new(id, "skipped", "The dataset is being removed.");
+            var state = ReadState(id);
+            if (state is { State: "purging" or "purged" }) return new(id, "skipped", "The dataset is being removed.");
             // Protected data keeps its files as they are.
-            if (ReadState(id)?.Protected == true) return new(id, "protected");
+            if (state?.Protected == true) return new(id, "protected");
             try { lease = OpenLease(id, true); }
             catch (IOException) { return new(id, "busy", "The dataset is being read; compact it after the reader finishes."); }
         }

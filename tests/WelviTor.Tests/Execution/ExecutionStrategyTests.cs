@@ -24,9 +24,7 @@ public sealed class ExecutionStrategyTests
     [Fact]
     public async Task CompiledStrategyTradesOnLiveQuotesAndItsStopCancelsItsOrder()
     {
-        var compiled = await new StrategyCompiler(InstalledSdk.Toolchain())
-            .CompileAsync(Source, "QuoteBuyer.cs", Directory.CreateTempSubdirectory("execution-compile-").FullName, TimeSpan.FromMinutes(5));
-        var artifact = compiled.Artifact ?? throw new InvalidOperationException(compiled.Status + string.Join("\n", compiled.Diagnostics.Select(d => d.Message)));
+        var artifact = await InstalledSdk.CompileAsync(Source, "QuoteBuyer.cs");
         var strategy = new ExecutionStrategySource("qb", Source, artifact.LogicalName, "QuoteBuyer", artifact, []);
         var noon = new DateTimeOffset(2026, 12, 14, 12, 0, 0, TimeSpan.Zero);
         var clock = new TestClock(noon);
@@ -71,9 +69,7 @@ public sealed class ExecutionStrategyTests
                 }
             }
             """;
-        var compiled = await new StrategyCompiler(InstalledSdk.Toolchain())
-            .CompileAsync(pair, "PairBuyer.cs", Directory.CreateTempSubdirectory("execution-compile-").FullName, TimeSpan.FromMinutes(5));
-        var artifact = compiled.Artifact ?? throw new InvalidOperationException(compiled.Status + string.Join("\n", compiled.Diagnostics.Select(d => d.Message)));
+        var artifact = await InstalledSdk.CompileAsync(pair, "PairBuyer.cs");
         var noon = new DateTimeOffset(2026, 12, 14, 12, 0, 0, TimeSpan.Zero);
         var clock = new TestClock(noon);
         var gateway = new IbkrGateway(clock);
