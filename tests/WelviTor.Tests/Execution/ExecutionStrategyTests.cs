@@ -17,12 +17,13 @@ public sealed class ExecutionStrategyTests
                 if (sent) return;
                 sent = true;
                 context.SubmitOrder("AAPL", OrderSide.Buy, 2, OrderType.Limit, quote.Bid, null, TimeInForce.Day);
+                context.SubmitOrder("AAPL", OrderSide.Buy, 2, OrderType.Limit, quote.Bid, null, TimeInForce.Day);
             }
         }
         """;
 
     [Fact]
-    public async Task CompiledStrategyTradesOnLiveQuotesAndItsStopCancelsItsOrder()
+    public async Task CompiledStrategySendsBothOrdersOfOneQuoteCallbackAndItsStopCancelsThem()
     {
         var artifact = await InstalledSdk.CompileAsync(Source, "QuoteBuyer.cs");
         var strategy = new ExecutionStrategySource("qb", Source, artifact.LogicalName, "QuoteBuyer", artifact, []);
@@ -40,51 +41,12 @@ public sealed class ExecutionStrategyTests
             Assert.Equal(ExecutionStrategyInstanceState.Running, session.Snapshot.StrategyInstances.Single().State);
             clock.Now = noon.AddSeconds(1);
             await session.PollAsync();
-            var order = Assert.Single(gateway.Orders.Values);
-            Assert.Equal(("BUY", 2m, 100.00m), ((string)order["side"]!, (decimal)order["totalSize"]!, (decimal)order["price"]!));
-            var intent = session.Snapshot.Intents.Single();
-            Assert.Equal(("s1", false), (intent.StrategyInstanceId, intent.IsManual));
-            await session.StopStrategyInstanceAsync("s1");
-            Assert.Equal("Cancelled", (string)order["status"]!);
-            Assert.Equal(ExecutionStrategyInstanceState.Stopped, session.Snapshot.StrategyInstances.Single().State);
-        }
-        finally { Directory.Delete(root, true); }
-    }
-
-    [Fact]
-    public async Task ArmedStrategySendsBothOrdersItSubmitsInOneCallback()
-    {
-        const string pair = """
-            using WelviTor.Engine;
-            using WelviTor.Strategies;
-            public sealed class PairBuyer : ResearchStrategy
-            {
-                private bool sent;
-                public override void OnQuote(ReplayContext context, Quote quote)
-                {
-                    if (sent) return;
-                    sent = true;
-                    context.SubmitOrder("AAPL", OrderSide.Buy, 1, OrderType.Market, null, null, TimeInForce.Day);
-                    context.SubmitOrder("AAPL", OrderSide.Buy, 1, OrderType.Market, null, null, TimeInForce.Day);
-                }
-            }
-            """;
-        var artifact = await InstalledSdk.CompileAsync(pair, "PairBuyer.cs");
-        var noon = new DateTimeOffset(2026, 12, 14, 12, 0, 0, TimeSpan.Zero);
-        var clock = new TestClock(noon);
-        var gateway = new IbkrGateway(clock);
-        var root = Directory.CreateTempSubdirectory("execution-").FullName;
-        try
-        {
-            await using var session = new ExecutionSession(root, gateway.Broker(clock.Faster(100)), clock);
-            await session.ConnectAsync(IbkrGateway.Connection, "");
-            await session.ReconcileAsync();
-            await session.ArmForInstrumentsAsync(new(1000, 1_000_000, 100, 5, 60), false, true, ["AAPL"]);
-            await session.StartStrategyInstanceAsync(new("s1", "Pair buyer", new("pb", pair, artifact.LogicalName, "PairBuyer", artifact, []), ["AAPL"], new(ExecutionMarketMode.Quotes)));
-            clock.Now = noon.AddSeconds(1);
-            await session.PollAsync();
-            Assert.Null(session.Snapshot.StrategyInstances.Single().Error);
             Assert.Equal(2, gateway.Orders.Count);
+            Assert.All(gateway.Orders.Values, order => Assert.Equal(("BUY", 2m, 100.00m), ((string)order["side"]!, (decimal)order["totalSize"]!, (decimal)order["price"]!)));
+            Assert.Equal([("s1", false), ("s1", false)], session.Snapshot.Intents.Select(intent => (intent.StrategyInstanceId, intent.IsManual)));
+            await session.StopStrategyInstanceAsync("s1");
+            Assert.All(gateway.Orders.Values, order => Assert.Equal("Cancelled", (string)order["status"]!));
+            Assert.Equal(ExecutionStrategyInstanceState.Stopped, session.Snapshot.StrategyInstances.Single().State);
         }
         finally { Directory.Delete(root, true); }
     }

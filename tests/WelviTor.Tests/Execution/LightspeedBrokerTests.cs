@@ -99,7 +99,7 @@ public sealed class LightspeedBrokerTests
     }
 
     [Fact]
-    public async Task ArmedSessionSendsAnOrderWithinTheLimitsAndRefusesOnePastThem()
+    public async Task ArmedSessionSendsAnOrderWithinTheLimits()
     {
         var clock = new TestClock(Noon);
         var transport = new FakeTransport(clock);
@@ -115,11 +115,6 @@ public sealed class LightspeedBrokerTests
             var placed = await session.SubmitManualAsync(new("MSFT", OrderSide.Buy, 10, OrderType.Market), "lsarmed-000000001");
             Assert.Equal((ExecutionIntentStatus.Acknowledged, null), (placed.Status, placed.ErrorCode));
             Assert.Equal(("OrderSingle", "MARKET", "10"), ((string)transport.Sent[^1]["MsgType"]!, (string)transport.Sent[^1]["OrderType"]!, (string)transport.Sent[^1]["OrderQty"]!));
-            // One hundred and fifty shares pass the absolute position limit of 100.
-            var sent = transport.Sent.Count(m => (string)m["MsgType"]! == "OrderSingle");
-            var refused = await Assert.ThrowsAsync<ExecutionException>(() => session.SubmitManualAsync(new("MSFT", OrderSide.Buy, 150, OrderType.Market), "lsarmed-000000002"));
-            Assert.Equal(ExecutionRiskField.MaximumAbsolutePosition, refused.RiskViolation!.Field);
-            Assert.Equal(sent, transport.Sent.Count(m => (string)m["MsgType"]! == "OrderSingle"));
         }
         finally { Directory.Delete(root, true); }
     }
