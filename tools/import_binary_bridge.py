@@ -46,10 +46,8 @@ def number_text(value):
     """Plain decimal text without an exponent, so the catalogue reads the exact value."""
     if isinstance(value, bool):
         return "true" if value else "false"
-    if isinstance(value, float):
-        if value != value or value in (float("inf"), float("-inf")):
-            return str(value)
-        return format(decimal.Decimal(repr(value)), "f")
+    if isinstance(value, (float, decimal.Decimal)):
+        return format(decimal.Decimal(str(value)), "f")
     return str(value)
 
 
@@ -125,7 +123,40 @@ def convert_parquet(request, payload, floor):
     return {"pyarrow": pa.__version__}
 
 
+def mbo_quotes(undefined):
+    """The book of resting orders by id, with their sizes summed per side and price; a quote row of its top at the last
+    record of each event (F_LAST) while both a best bid and a best ask stand, else None."""
+    orders, levels = {}, {}
+
+    def rest(order, sign):
+        levels[order[:2]] = levels.get(order[:2], 0) + sign * order[2]
+        if not levels[order[:2]]:
+            del levels[order[:2]]
+
+    def quote(r):
+        if r.action == "R":
+            orders.clear()
+            levels.clear()
+        elif r.action in ("A", "M", "C"):
+            old = orders.pop(r.order_id, None)
+            new = (old and (old[0], old[1], old[2] - r.size)) if r.action == "C" else (r.side, r.price, r.size)
+            if old:
+                rest(old, -1)
+            if new and new[2] > 0:
+                orders[r.order_id] = new
+                rest(new, 1)
+        bids = [price for side, price in levels if side == "B"]
+        asks = [price for side, price in levels if side == "A"]
+        if not r.flags & 0x80 or not bids or not asks:
+            return None
+        bid, ask = max(bids), min(asks)
+        return [price_text(bid, undefined), price_text(ask, undefined), levels["B", bid], levels["A", ask]]
+    return quote
+
+
 def dbn_columns(schema, undefined):
+    if schema == "mbo":
+        return ["bid", "ask", "bidSize", "askSize"], mbo_quotes(undefined)
     if schema == "trades":
         return ["price", "volume"], lambda r: [price_text(r.price, undefined), r.size]
     if schema in ("mbp-1", "tbbo", "bbo-1s", "bbo-1m"):
@@ -149,12 +180,13 @@ def convert_dbn(request, payload, floor):
     if received and schema.startswith("ohlcv-"):
         raise BridgeError("DBN bars carry no receive timestamp.")
     columns, values = dbn_columns(schema, databento_dbn.UNDEF_PRICE)
-    payload.write(["timestamp"] + columns + ["instrument_id", "_qr_source_row"] + (["_qr_timestamp_ns"] if floor else []))
+    payload.write(["timestamp"] + columns + ["instrument_id", "_source_timestamp_ns", "_source_sequence"])
     for row, record in enumerate(store, 1):
-        if record.instrument_id != instrument:
+        cells = values(record) if record.instrument_id == instrument else None
+        if cells is None:
             continue
         ns = record.ts_recv if received else record.ts_event
-        payload.write([timestamp_text(ns, floor, True)] + values(record) + [record.instrument_id, row] + ([ns] if floor else []))
+        payload.write([timestamp_text(ns, floor, True)] + cells + [record.instrument_id, ns, row])
     return {"databento": databento.__version__, "databento-dbn": databento_dbn.__version__}
 
 

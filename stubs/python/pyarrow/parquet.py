@@ -2,6 +2,8 @@
 # not installed. It decodes flat Parquet files from their bytes, following the Apache Parquet format specification.
 """ParquetFile: footer, schema and column-chunk pages; SNAPPY and ZSTD need python3-snappy and python3-zstandard."""
 
+import datetime
+import decimal
 import gzip
 import struct
 
@@ -18,6 +20,7 @@ _ENCODINGS = {0: "PLAIN", 2: "PLAIN_DICTIONARY", 3: "RLE", 4: "BIT_PACKED", 5: "
               6: "DELTA_LENGTH_BYTE_ARRAY", 7: "DELTA_BYTE_ARRAY", 8: "RLE_DICTIONARY", 9: "BYTE_STREAM_SPLIT"}
 _PLAIN, _PLAIN_DICTIONARY, _RLE, _RLE_DICTIONARY = 0, 2, 3, 8
 _UNIX_JULIAN_DAY, _NANOS_PER_DAY = 2440588, 86400 * 10**9
+_UNIX_EPOCH_DATE = datetime.date(1970, 1, 1)
 
 
 class _Thrift:
@@ -90,12 +93,13 @@ class _Column:
         self.name = element.get(4, b"").decode("utf-8")
         self.physical = _PHYSICAL[element[1]] if element.get(1, -1) in range(8) else None
         self.optional = element.get(3) == 1
-        self.type = self._arrow_type(element.get(6), element.get(10) or {})
+        self.length, self.scale = element.get(2), element.get(7, 0)  # FIXED_LEN_BYTE_ARRAY size, legacy DECIMAL scale
+        self.type = self._arrow_type(element.get(6), element.get(10) or {}, element.get(8))
         self.unsigned_bits = 0
         if str(self.type).startswith("uint"):
             self.unsigned_bits = 32 if self.physical == "INT32" else 64
 
-    def _arrow_type(self, converted, logical):
+    def _arrow_type(self, converted, logical, precision):
         p = self.physical
         annotation = " ".join(_LOGICAL.get(k, f"logical type {k}") for k in logical) or (
             _CONVERTED[converted] if converted in range(len(_CONVERTED)) else "")
@@ -115,6 +119,12 @@ class _Column:
             return DataType(("" if logical[10].get(2, True) else "u") + f"int{logical[10].get(1, 64)}")
         if p in ("INT32", "INT64") and converted in range(11, 19) and not logical:  # UINT_8 .. INT_64
             return DataType(["uint8", "uint16", "uint32", "uint64", "int8", "int16", "int32", "int64"][converted - 11])
+        if p == "INT32" and (6 in logical or converted == 6 and not logical):  # DATE: days since 1970-01-01
+            return DataType("date32[day]")
+        if p in ("INT32", "INT64", "FIXED_LEN_BYTE_ARRAY") and (5 in logical or converted == 5 and not logical):
+            if 5 in logical:  # DECIMAL(scale, precision) supersedes the legacy scale and precision
+                self.scale, precision = logical[5].get(1, 0), logical[5].get(2)
+            return DataType(f"decimal128({precision}, {self.scale})")
         if logical or converted is not None:
             raise unsupported
         plain = {"BOOLEAN": "bool", "INT32": "int32", "INT64": "int64", "FLOAT": "float", "DOUBLE": "double",
@@ -132,12 +142,13 @@ class _Column:
                 raise ValueError("a string value is not valid UTF-8") from None
         if self.unsigned_bits:
             return [v & ((1 << self.unsigned_bits) - 1) for v in values]
+        if str(self.type) == "date32[day]":
+            return [_UNIX_EPOCH_DATE + datetime.timedelta(days=v) for v in values]
+        if str(self.type).startswith("decimal"):  # unscaled integers, big-endian in a byte array
+            if self.physical == "FIXED_LEN_BYTE_ARRAY":
+                values = [int.from_bytes(v, "big", signed=True) for v in values]
+            return [decimal.Decimal(f"{n}E{-self.scale}") for n in values]
         return values
-
-
-class FileMetaData:
-    def __init__(self, num_rows):
-        self.num_rows = num_rows
 
 
 class ParquetFile:
@@ -150,10 +161,8 @@ class ParquetFile:
             head = f.read(4)
             f.seek(max(size - 8, 0))
             tail = f.read(8)
-            if size < 12 or head != _MAGIC or tail[4:] not in (_MAGIC, b"PARE"):
+            if size < 12 or head != _MAGIC or tail[4:] != _MAGIC:
                 raise ValueError(f"{source} is not a Parquet file (PAR1 magic bytes not found)")
-            if tail[4:] == b"PARE":
-                raise ValueError(f"{source} is an encrypted Parquet file, which this reader does not support")
             length = struct.unpack("<I", tail[:4])[0]
             if length > size - 12:
                 raise ValueError(f"{source} has a damaged Parquet footer (length {length})")
@@ -162,7 +171,6 @@ class ParquetFile:
         try:
             meta = _Thrift(footer).struct()
             elements, self._row_groups = meta[2], meta.get(4, [])
-            self.metadata = FileMetaData(meta[3])
             leaves = elements[1:]
             nested = elements[0].get(5, 0) != len(leaves) or any(e.get(5) or e.get(3) == 2 or 1 not in e for e in leaves)
         except (ValueError, IndexError, KeyError, TypeError, AttributeError, struct.error) as e:
@@ -184,8 +192,7 @@ class ParquetFile:
                                      f"expected {len(self._columns)}")
                 data = [self._read_chunk(f, column, chunk, rows) for column, chunk in zip(self._columns, chunks)]
                 for start in range(0, rows, batch_size):
-                    yield RecordBatch([Array(c.type, d[start:start + batch_size]) for c, d in zip(self._columns, data)],
-                                      min(batch_size, rows - start))
+                    yield RecordBatch([Array(c.type, d[start:start + batch_size]) for c, d in zip(self._columns, data)])
 
     def _read_chunk(self, f, column, chunk, rows):
         try:
@@ -213,7 +220,8 @@ def _decode_chunk(data, column, codec, count):
         kind, size = header[1], header[3]
         page, pos = data[reader.pos:reader.pos + size], reader.pos + size
         if kind == 2:  # dictionary page
-            dictionary = column.convert(_plain(_decompress(codec, page, header[2]), 0, column.physical, header[7][1]))
+            dictionary = column.convert(_plain(_decompress(codec, page, header[2]), 0, column.physical, header[7][1],
+                                               column.length))
         elif kind == 0:  # data page v1: levels and values compressed together
             h = header[5]
             body, at, defined = _decompress(codec, page, header[2]), 0, None
@@ -228,7 +236,7 @@ def _decode_chunk(data, column, codec, count):
             repeated, levels = h.get(6, 0), h[5]
             defined = _hybrid(page, repeated, repeated + levels, 1, h[1]) if column.optional else None
             body = page[repeated + levels:]
-            if h.get(7, True):
+            if h.get(7, True) and body:
                 body = _decompress(codec, body, header[2] - repeated - levels)
             values += _page_values(body, 0, column, h[4], h[1], defined, dictionary)
     return values
@@ -237,7 +245,7 @@ def _decode_chunk(data, column, codec, count):
 def _page_values(body, at, column, encoding, count, defined, dictionary):
     present = count - defined.count(0) if defined is not None else count
     if encoding == _PLAIN:
-        found = column.convert(_plain(body, at, column.physical, present))
+        found = column.convert(_plain(body, at, column.physical, present, column.length))
     elif encoding in (_PLAIN_DICTIONARY, _RLE_DICTIONARY):
         if dictionary is None:
             raise ValueError("dictionary indices without a dictionary page")
@@ -273,7 +281,7 @@ def _hybrid(data, pos, end, width, count):
     return out[:count]
 
 
-def _plain(data, pos, physical, count):
+def _plain(data, pos, physical, count, length):
     if physical == "BOOLEAN":
         return [(data[pos + i // 8] >> (i % 8)) & 1 == 1 for i in range(count)]
     if physical in ("INT32", "INT64", "FLOAT", "DOUBLE"):
@@ -282,6 +290,9 @@ def _plain(data, pos, physical, count):
     if physical == "INT96":  # nanoseconds of the day, then the Julian day
         return [(day - _UNIX_JULIAN_DAY) * _NANOS_PER_DAY + nanos
                 for nanos, day in struct.iter_unpack("<qi", data[pos:pos + 12 * count])]
+    if physical == "FIXED_LEN_BYTE_ARRAY":
+        run = struct.unpack_from(f"{length * count}s", data, pos)[0]
+        return [run[i:i + length] for i in range(0, len(run), length)]
     values = []  # BYTE_ARRAY: 4-byte length, then the bytes
     for _ in range(count):
         n = struct.unpack_from("<I", data, pos)[0]

@@ -107,11 +107,18 @@ public sealed class StudioSessionJobTests : IDisposable
             await group.WriteAsync(fields[4], new[] { "USD", "USD", "USD" });
         }
 
-        var result = await Session().ImportFilesAsync([parquet, DbnImportTests.WriteTrades(root)], ImportReader.Options());
+        var session = Session();
+        var result = await session.ImportFilesAsync([parquet, DbnImportTests.WriteTrades(root)], ImportReader.Options());
 
         Assert.All(result.Items, x => Assert.True(x.Status == "Imported", x.Status + ": " + x.Details));
         Assert.Equal([("MSFT", DataKind.Trade, 3L), ("AAPL", DataKind.Trade, 3L)],
             result.Items.Select(x => Assert.Single(x.Datasets)).Select(x => (x.Metadata.Instrument.Symbol, x.Metadata.Kind, x.Events.Rows)));
+        // The DBN trades are those of AAPL's instrument id, at their receive timestamps (ts_event + 1,234 ns, floored to 100 ns ticks).
+        var dbn = result.Items[1].Datasets[0];
+        Assert.Equal((42u, "ts_recv"), (dbn.Source.Conversion!.DbnInstrumentId, dbn.Source.Conversion.TimestampSource));
+        using var lease = await session.Catalog.AcquireForReplayAsync(dbn.DatasetId);
+        Assert.Equal([DbnImportTests.Received(0), DbnImportTests.Received(1), DbnImportTests.Received(3)],
+            EventFiles.Read(lease.Dataset.Stream.Path).Select(x => x.Timestamp));
     }
 
     [Fact]
