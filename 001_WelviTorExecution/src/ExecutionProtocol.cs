@@ -114,12 +114,12 @@ public static class ExecutionProtocol {
     /// <summary>
     /// Records copied with "with" share their arrays and dictionaries, so each mutable collection
     /// is re-created here. Elements such as fills, orders and quotes are copied by reference into
-    /// new arrays, not cloned. MarketData is passed on with a null-forgiving operator, so a
-    /// snapshot without market data relies on the overload accepting null.
+    /// new arrays, not cloned. MarketData is copied only when present, so a
+    /// snapshot without market data keeps it null.
     /// </summary>
     public static ExecutionSnapshot Snapshot(ExecutionSnapshot value)=>value with{Connection=value.Connection is null?null:value.Connection with{Instruments=CopyInstruments(value.Connection.Instruments),QuoteSymbols=value.Connection.QuoteSymbols?.ToArray()},Risk=value.Risk?.ReferenceCurrencyRates is null?value.Risk:value.Risk with{ReferenceCurrencyRates=value.Risk.ReferenceCurrencyRates with{PerEuro=new(value.Risk.ReferenceCurrencyRates.PerEuro,value.Risk.ReferenceCurrencyRates.PerEuro.Comparer)}},
         Broker=value.Broker is null?null:value.Broker with{Positions=[..value.Broker.Positions],Orders=[..value.Broker.Orders],Fills=[..value.Broker.Fills],Quotes=[..value.Broker.Quotes],OrderHistory=[..value.Broker.OrderHistory]},
-        Intents=[..value.Intents],DisplayFills=[..value.DisplayFills],VerifiedPriceInstruments=CopyInstruments(value.VerifiedPriceInstruments),StrategyInstances=value.StrategyInstances.Select(instance=>instance with{Symbols=instance.Symbols.ToArray(),Parameters=new(instance.Parameters,instance.Parameters.Comparer)}).ToArray(),AppliedQuoteSymbols=value.AppliedQuoteSymbols.ToArray(),RequiredQuoteSymbols=value.RequiredQuoteSymbols.ToArray(),MarketData=Snapshot(value.MarketData!)};
+        Intents=[..value.Intents],DisplayFills=[..value.DisplayFills],VerifiedPriceInstruments=CopyInstruments(value.VerifiedPriceInstruments),StrategyInstances=value.StrategyInstances.Select(instance=>instance with{Symbols=instance.Symbols.ToArray(),Parameters=new(instance.Parameters,instance.Parameters.Comparer)}).ToArray(),AppliedQuoteSymbols=value.AppliedQuoteSymbols.ToArray(),RequiredQuoteSymbols=value.RequiredQuoteSymbols.ToArray(),MarketData=value.MarketData is null?null:Snapshot(value.MarketData)};
     public static LiveMarketSnapshot Snapshot(LiveMarketSnapshot value)=>value with{Subscription=value.Subscription is null?null:value.Subscription with{Symbols=[..value.Subscription.Symbols]},Quotes=[..value.Quotes],Trades=[..value.Trades]};
     /// <summary>
     /// Tick bands are immutable records, so copying the array is enough to detach it from the
