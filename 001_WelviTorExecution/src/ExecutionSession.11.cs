@@ -77,9 +77,8 @@ public sealed partial class ExecutionSession : IAsyncDisposable
                 // unknown, this check does not apply.
                 if (previous?.FilledQuantity is { } previousFilled && order.FilledQuantity is { } observedFilled && observedFilled < previousFilled)
                     throw ExecutionProtocol.Error("LifecycleConflict", "A strategy-owned order's observed cumulative fill regressed.");
-                // The new state is stored before the terminal and quantity checks, so a repeated
-                // terminal snapshot still matches previous on the next call.
-                lifecycleOrders[order.BrokerOrderId] = order;
+                // The new state is stored only after the terminal and quantity checks pass, so a
+                // conflicting snapshot is rejected again on the next call.
                 var current = ObservedOrderKind(order);
                 var previousKind = previous is null ? null : ObservedOrderKind(previous);
                 // A partial fill needs a known quantity strictly between zero and the order size;
@@ -95,8 +94,10 @@ public sealed partial class ExecutionSession : IAsyncDisposable
                     // state is rejected.
                     if (current != previousKind)
                         throw ExecutionProtocol.Error("LifecycleConflict", "A terminal strategy-owned order changed its observed terminal state.");
+                    lifecycleOrders[order.BrokerOrderId] = order;
                     continue;
                 }
+                lifecycleOrders[order.BrokerOrderId] = order;
                 // Any broker-side change to an open order is reported as OpenStateObserved; an
                 // unchanged Working state, or a PartiallyFilled state with the same fill, emits no
                 // event.
