@@ -735,13 +735,13 @@ public sealed partial class ExecutionSession : IAsyncDisposable
 
             if (liveMarketSource is null || data.LastOrdinal > slot.QuoteWaitOrdinal)
             {
-                if (!slot.QuoteWaitQuotes.Any(pair =>
+                if (slot.QuoteWaitQuotes.All(pair =>
                     {
                         var then = pair.Value;
                         var now = data.Quotes.SingleOrDefault(
                             q => q.Source.Symbol == pair.Key);
-                        return now is null ||
-                               (then is not null &&
+                        return now is not null &&
+                               (then is null ||
                                 (now.ReceivedUtc > then.ReceivedUtc ||
                                  now.ObservedUtc >
                                  then.ObservedUtc ||
