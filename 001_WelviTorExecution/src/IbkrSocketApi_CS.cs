@@ -58,28 +58,30 @@ public sealed class IbkrSocketApi : IIbkrSocketApi, IAsyncDisposable
         {
             sdk = SdkContext.LoadSdk(path);
             var proxy = (IbkrSocketCallbackProxy)DispatchProxy.Create(sdk.GetType("IBApi.EWrapper", true)!, typeof(IbkrSocketCallbackProxy));
-            proxy.Callback = (name, args) => { if (!stopping) Message?.Invoke(name, args); };
+            object? own = null; proxy.Callback = (name, args) => { if (!stopping && ReferenceEquals(own, client)) Message?.Invoke(name, args); };
             signal = Activator.CreateInstance(sdk.GetType("IBApi.EReaderMonitorSignal", true)!)!;
-            client = Activator.CreateInstance(sdk.GetType("IBApi.EClientSocket", true)!, [proxy, signal])!;
+            client = own = Activator.CreateInstance(sdk.GetType("IBApi.EClientSocket", true)!, [proxy, signal])!;
             // Reset only after the client exists, because a prior Disconnect left it true and the
             // callback filter and pump loop both stop while it is set.
             stopping = false;
-            var connect = Task.Run(() => Invoke(client, "eConnect", options.Host, options.Port, options.ClientId, false));
+            var connect = Task.Run(() => Invoke(own, "eConnect", options.Host, options.Port, options.ClientId, false));
             try { await connect.WaitAsync(TimeSpan.FromMilliseconds(options.TimeoutMilliseconds), token).ConfigureAwait(false); }
-            catch { Disconnect(); _ = connect.ContinueWith(_ => Disconnect(), TaskScheduler.Default); throw; }
+            catch { Disconnect(); _ = connect.ContinueWith(_ => { try { Invoke(own, "eDisconnect", true); } catch { } }, TaskScheduler.Default); throw; }
             if (!IsConnected) throw new ExecutionException("IbkrSocketConnect", "IB Gateway/TWS did not accept the socket connection. Check its port, API settings and unused client ID.");
             // The reader is created only after the connection is accepted, since it reads from the
             // connected socket.
             reader = Activator.CreateInstance(sdk.GetType("IBApi.EReader", true)!, [client, signal])!;
             Invoke(reader, "Start");
+            var c = client!; var s = signal!; var r = reader;
+            bool Live() => !stopping && ReferenceEquals(c, client);
             pump = Task.Run(() => {
                 // Each signal wakes the loop once; Disconnect issues a signal so a blocked wait
                 // returns and the loop sees stopping.
-                try { while (!stopping && IsConnected) { Invoke(signal, "waitForSignal"); if (!stopping) Invoke(reader, "processMsgs"); }
+                try { while (Live() && Invoke(c, "IsConnected") is true) { Invoke(s, "waitForSignal"); if (Live()) Invoke(r, "processMsgs"); }
                     // connectionClosed is raised only for a drop not started by Disconnect,
                     // whether the loop ends normally or by an exception.
-                    if (!stopping) Message?.Invoke("connectionClosed", Array.Empty<object?>()); }
-                catch { if (!stopping) Message?.Invoke("connectionClosed", Array.Empty<object?>()); }
+                    if (Live()) Message?.Invoke("connectionClosed", Array.Empty<object?>()); }
+                catch { if (Live()) Message?.Invoke("connectionClosed", Array.Empty<object?>()); }
             });
         }
         catch (ExecutionException) { throw; }
