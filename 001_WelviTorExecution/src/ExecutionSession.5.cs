@@ -632,8 +632,8 @@ public sealed partial class ExecutionSession : IAsyncDisposable
                     : missing)
                 .ToDictionary(
                     symbol => symbol,
-                    symbol => data.Quotes.SingleOrDefault(
-                        q => q.Source.Symbol == symbol),
+                    symbol => data.Quotes.Count(q => q.Source.Symbol == symbol) == 1
+                        ? data.Quotes.Single(q => q.Source.Symbol == symbol) : null,
                     StringComparer.Ordinal);
             // A partial bar built before the gap is discarded rather than completed with post-gap
             // data.

@@ -146,7 +146,7 @@ public sealed partial class ExecutionSession : IAsyncDisposable
         slot.Error = null; slot.SellCapacityReconcileAfter = accountReconciliationSequence;
         slot.QuoteWaitOrdinal = liveMarketCursor; var market = CurrentMarketData();
         slot.QuoteWaitQuotes = slot.Definition!.Symbols.ToDictionary(symbol => symbol,
-            symbol => market.Quotes.SingleOrDefault(q => q.Source.Symbol == symbol), StringComparer.Ordinal);
+            symbol => market.Quotes.Count(q => q.Source.Symbol == symbol) == 1 ? market.Quotes.Single(q => q.Source.Symbol == symbol) : null, StringComparer.Ordinal);
         slot.FormingBars.Clear();
         slot.QuoteWaitStatus = "Waiting for broker sell-capacity reconciliation and a fresh quote. " +
             "The unsent targets are retired; a new strategy decision resumes automatically. " +

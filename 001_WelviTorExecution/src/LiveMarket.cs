@@ -55,7 +55,8 @@ public static class LiveMarketReadiness
     /// </summary>
     public static bool IsReady(LiveMarketSnapshot feed, IEnumerable<string> symbols, DateTimeOffset now, int maximumAgeMilliseconds, bool quoteAgeIsInformational = false, ExecutionConnection? connection = null)
         => feed.State == LiveMarketState.Streaming && symbols.All(symbol =>
-            feed.Quotes.SingleOrDefault(q => q.Source.Symbol == symbol) is { Bid: > 0 } q && q.Ask >= q.Bid
+            feed.Quotes.Count(q => q.Source.Symbol == symbol) == 1
+            && feed.Quotes.Single(q => q.Source.Symbol == symbol) is { Bid: > 0 } q && q.Ask >= q.Bid
             && q is { IsDelayed: false, IsSnapshot: false } && TradingStatusAllowsExecution(q.IsTrading, connection, feed)
             && now >= q.ObservedUtc && now >= q.ReceivedUtc
             && ((quoteAgeIsInformational && !AllowsUnknownTradingStatus(connection, feed))
