@@ -204,7 +204,7 @@ public sealed partial class SaxoOpenApiBroker : IExecutionCommandPreflight, IExe
         }
         // Each distinct foreign currency gets exactly one conversion task, shared by every
         // instrument in that currency and awaited inside each quote task.
-        var conversions = currencies.ToDictionary(i => i.Currency, i => Guarded(i.Currency, () => Conversion(i, batch.Token)), StringComparer.Ordinal);
+        var conversions = currencies.Where(i => conversionPairs!.ContainsKey(i.Currency)).ToDictionary(i => i.Currency, i => Guarded(i.Currency, () => Conversion(i, batch.Token)), StringComparer.Ordinal);
         var quotes = instruments.Select(i => Guarded(i.Symbol, async () => await Quote(i, batch.Token).ConfigureAwait(false)
             with { CurrencyToAccountRate = i.Currency is not null && conversions.TryGetValue(i.Currency, out var pair) ? (await pair.ConfigureAwait(false)).Rate : null }
         )).ToArray();
