@@ -385,7 +385,8 @@ public sealed class ReplayEngine
 
     private static void ExpireOrders(ReplayState state, DateTimeOffset timestamp)
     {
-        // Only day orders are counted here, so a run with no day orders skips the walk entirely.
+        // Day, GTD and opening-auction orders, the only ones with an expiry, are all counted in
+        // DayOrderCount, so a run with none of them skips the walk entirely.
         if (state.DayOrderCount == 0)
         {
             return;
