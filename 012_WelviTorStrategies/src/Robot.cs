@@ -346,8 +346,8 @@ public abstract class Robot : ResearchStrategy, IStrategyContextAware, IStrategy
         if (_limitOrderSets.TryGetValue(quote.Symbol, out var orders)) orders.Suspend(context);
         if (_automaticLimitOrderSets.TryGetValue(quote.Symbol, out var automatic)) automatic.Suspend(context);
         OrderState = orders?.Status ?? automatic?.Status ?? "Outside configured trading hours";
-        // After a session change that is otherwise allowed, the new key is stored but this quote
-        // is still rejected, so trading resumes on the next quote.
+        // After a session change that is otherwise allowed, the old session's orders are suspended,
+        // the new key is stored and this quote is still handled, so trading resumes at once.
         if (allowed) managedSessions[quote.Symbol] = LimitOrderSessionKey(quote.Symbol, observed)!;
         return allowed;
     }
