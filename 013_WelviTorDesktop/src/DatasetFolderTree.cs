@@ -45,6 +45,9 @@ public sealed class DatasetFolderTree : TreeView
             updating = true;
             try
             {
+                // A selection missing from the tree falls back to the root.
+                if (Find(Items, selection) is null)
+                    selection = null;
                 SelectPath(selection);
                 // The change handler is muted at this point, so SelectedPath is set by hand.
                 SelectedPath = selection;
