@@ -137,11 +137,12 @@ public sealed class DatasetPreviewWindow : Window
         // columns, with ordinal comparison so names differing only by case stay separate.
         var columns = data.Records.SelectMany(row => row.Fields.Keys).Distinct(StringComparer.Ordinal).ToArray();
         var table = new DataTable();
-        // Record and display time are added before the field columns, so a field named "Record" or
-        // "Display time" would collide with them.
+        // Record and display time are added before the field columns; field columns get generated
+        // names with the field name as caption, so a field named "Record" or "Display time" cannot
+        // collide with them.
         table.Columns.Add("Record", typeof(int));
         table.Columns.Add("Display time", typeof(string));
-        foreach (var column in columns) table.Columns.Add(column, typeof(string));
+        foreach (var column in columns) table.Columns.Add().Caption = column;
         foreach (var record in data.Records)
         {
             var row = table.NewRow();
@@ -155,7 +156,7 @@ public sealed class DatasetPreviewWindow : Window
                 ? owner.FormatDisplayTime(instant, "yyyy-MM-dd HH:mm:ss.fffffff zzz") : "";
             // A field missing from this record becomes DBNull, which the grid shows as an empty
             // cell.
-            foreach (var column in columns) row[column] = record.Fields.GetValueOrDefault(column) is { } value
+            for (var i = 0; i < columns.Length; i++) row[2 + i] = record.Fields.GetValueOrDefault(columns[i]) is { } value
                 ? value : DBNull.Value;
             table.Rows.Add(row);
         }
@@ -163,7 +164,7 @@ public sealed class DatasetPreviewWindow : Window
         foreach (DataColumn column in table.Columns)
             RecordsGrid.Columns.Add(new DataGridTextColumn
             {
-                Header = column.ColumnName,
+                Header = column.Caption,
                 Binding = new System.Windows.Data.Binding($"[{column.ColumnName}]"),
                 MinWidth = 80, MaxWidth = 460,
                 Width = DataGridLength.SizeToCells
