@@ -49,7 +49,7 @@ public static class ErrorRecovery
             chain.Any(item => item is JsonException) ? "The saved settings or service response could not be read. For an imported settings file, choose a valid exported file or reopen the form and save its settings again. If a service returned this error, retry the operation and use Copy details if it persists." :
             error is ActivationException ? "Open Activation and review this PC's status. Start the 14-day trial or activate your licence key in the installed edition; preview editions use a signed licence file. No order is retried automatically." :
             IntegrityFailure(error) ? "Restore the original file or install a complete verified Studio bundle. Keep the existing saved evidence intact; do not edit a manifest or checksum to make it pass." :
-            context == ErrorContext.Download ? DownloadRecovery(download?.Code ?? jQuants?.Code, diagnostic) :
+            context == ErrorContext.Download ? DownloadRecovery(download?.Code ?? jQuants?.Code, withheld ? string.Empty : diagnostic) :
             context is ErrorContext.Connection or ErrorContext.MarketData ? ExecutionRecovery(execution, diagnostic, context) :
             ContextRecovery(context, diagnostic);
         return Create(operation ?? DefaultOperation(context), code, diagnostic, recovery);
