@@ -346,7 +346,7 @@ internal sealed class ExecutionPositionActionWindow : Window
     /// the fallback, so "1,5" also parses where the comma is the decimal separator.
     /// </summary>
     private static bool TryDecimal(string text, out decimal value) =>
-            decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out value)
+            decimal.TryParse(text, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value)
             || decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out value);
 
     private sealed record ReviewRow(
