@@ -102,7 +102,7 @@ public sealed partial class MainWindow : Window
             }
             // The positions grid and the orders grid are replaced on each render, so a result
             // without a portfolio clears stale rows.
-            PositionsGrid.ItemsSource = portfolio.Positions;
+            PositionsGrid.ItemsSource = portfolio?.Positions;
             OrdersGrid.ItemsSource = result.PendingOrders;
             // The note names whose portfolio is shown: the selected trial, the final fold's
             // out-of-sample run, or the best search candidate.
