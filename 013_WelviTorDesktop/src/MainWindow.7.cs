@@ -105,6 +105,7 @@ public sealed partial class MainWindow : Window
         // marker only when the dataset declares no tick size of its own.
         tick.Tag=instrument.PriceTickSize is null&&saved?.PriceTickIsEstimate==true?"observed-estimate":null;
         step.Tag=instrument.QuantityStep is null&&saved?.QuantityStepIsEstimate==true?"observed-estimate":null;
+        tickEdited=instrument.PriceTickSize is null&&tick.Tag is null&&!string.IsNullOrWhiteSpace(tick.Text);stepEdited=instrument.QuantityStep is null&&step.Tag is null&&!string.IsNullOrWhiteSpace(step.Text);
         // Typing sets the edited flag only outside applying, so estimate writes never count as
         // manual edits.
         tick.TextChanged+=(_,_)=>{if(!applying)tickEdited=true;Render();};step.TextChanged+=(_,_)=>{if(!applying)stepEdited=true;Render();};
