@@ -403,9 +403,9 @@ public sealed partial class MainWindow : Window
             // BigInteger is used because up to 128 rows of candidates can exceed any fixed-width
             // integer, and an overflowing long would report a wrong count.
             BigInteger combinations = 1;
-            // Rows that are not checked still contribute, so the product covers every row with
-            // candidate values. For example, three rows with 5, 4 and 10 candidates give 200,
-            // whatever is checked. A row with zero candidate values is skipped and leaves the
+            // Only checked rows contribute: an unchecked row is held at its fixed value and
+            // CandidateValues returns none for it. For example, three checked rows with 5, 4 and
+            // 10 candidates give 200. A row with zero candidate values is skipped and leaves the
             // product unchanged.
             foreach (OptimizationParameterRow row in state.OptimizationRows.Values)
             {
