@@ -224,12 +224,9 @@ public static class CsvEventReader
             var required = Required(key);
             // A NUMERIC snapshot mapping keeps the declared epoch convention for its event
             // instants too (H-18): an offset cannot apply to a bare epoch value.
-            var proof = new TimestampRule(TimestampMode.ExplicitOffset, null, null) { TextFormat = request.Layout.Time.TextFormat switch
-            {
-                { } format when TimestampSyntax.IsEpoch(request.Layout.Time.TextFormat) =>
-                    TimestampTextFormat.Auto,
-                var format => format,
-            } };
+            var proof = TimestampSyntax.IsEpoch(request.Layout.Time.TextFormat)
+                ? new TimestampRule(TimestampMode.Utc) { TextFormat = request.Layout.Time.TextFormat }
+                : new TimestampRule(TimestampMode.ExplicitOffset, null, null) { TextFormat = request.Layout.Time.TextFormat };
             return DataProtocol.Timestamp(required, proof);
         }
         // A separate time column is joined with its date column before parsing, removing a

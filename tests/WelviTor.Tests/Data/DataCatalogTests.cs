@@ -92,6 +92,13 @@ public sealed class DataCatalogTests : IDisposable
         Assert.Equal(new DateTimeOffset(2024, 1, 2, 9, 0, 0, TimeSpan.Zero).AddTicks(12), DataProtocol.Timestamp("1704186000000001200", rule));
         Assert.Equal(TimestampInputProblem.Precision, Assert.Throws<TimestampInputException>(() => DataProtocol.Timestamp("1704186000000001234", rule)).Problem);
         Assert.Throws<ArgumentException>(() => DataProtocol.Timestamp("1704186000", rule with { Mode = TimestampMode.ExplicitOffset }));
+        // A dividend file in epoch seconds keeps that unit for its payable instant; a day-first file keeps its day-first order.
+        ImportRequest Dividends(string csv, TimestampRule time) => new(Write("div.csv", csv), DataFormat.Csv,
+            new DatasetMetadata("ES dividends", "es_div", "Test", DataKind.DividendEntitlement, new InstrumentConfig("ES", "USD", ExecutionFeedMode.BarOpen)),
+            new CsvLayout(new() { ["timestamp"] = "time", ["actionId"] = "id", ["amountPerUnit"] = "amount", ["payableAtUtc"] = "payable" }, ',', time, null, null));
+        DateTimeOffset Payable(ImportRequest request) => Assert.IsType<DividendEntitlement>(Assert.Single(CsvEventReader.Read(request.SourcePath, request))).PayableAtUtc;
+        Assert.Equal(new DateTimeOffset(2024, 1, 3, 9, 0, 0, TimeSpan.Zero), Payable(Dividends("time,id,amount,payable\n1704186000,d1,0.5,1704272400\n", rule with { TextFormat = TimestampTextFormat.UnixSeconds })));
+        Assert.Equal(new DateTimeOffset(2024, 1, 4, 9, 0, 0, TimeSpan.Zero), Payable(Dividends("time,id,amount,payable\n03/01/2024 09:00,d1,0.5,04/01/2024 09:00Z\n", new TimestampRule(TimestampMode.Utc) { TextFormat = TimestampTextFormat.DayMonthYear })));
     }
 
     [Fact]
