@@ -49,7 +49,7 @@ public sealed partial class DataCatalog
     /// </summary>
     private bool IsRetiredIdentity(string id) => ReadRetirements().Any(receipt => receipt.Policy.Definitions.Any(definition => definition.DatasetId == id));
     /// <summary>
-    /// Retirement runs in three phases: plan under a shared control lease, verify fully without it,
+    /// Retirement runs in three phases: plan under an exclusive control lease, verify fully without it,
     /// then recheck under a second lease before committing. Per-dataset leases held in retained
     /// span all three phases and are released only in the finally block.
     /// </summary>
