@@ -274,8 +274,7 @@ public sealed class DatasetSnapshot : IDisposable
         {
             // When another stream has already found every window, this stream returns without
             // opening its file.
-            Task? source = Volatile.Read(in remaining) == 0 ? Task.CompletedTask : null;
-            if (source is not null) return source;
+            if (Volatile.Read(in remaining) == 0) return Task.CompletedTask;
             foreach (var value in EventFiles.Read(_streams[index].Path))
             {
                 stop.ThrowIfCancellationRequested();

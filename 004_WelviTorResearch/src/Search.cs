@@ -17,7 +17,7 @@ public sealed class ParameterSpace
     /// Each distinct gene vector is instead given the next sequential ordinal as it is first
     /// registered.
     /// </summary>
-    public bool UsesGeneVectors => CombinationCount > 10_000_000L;
+    public bool UsesGeneVectors => CombinationCount > ResearchProtocol.MaximumCombinations;
     private readonly List<int[]> sampledGenes = [];
     private readonly Dictionary<string, int> sampledOrdinals = new(StringComparer.Ordinal);
 
@@ -496,11 +496,9 @@ public sealed class ResearchCoordinator
                 }
 
                 stage = "aggregate";
-                var aggregateBeforeFold = aggregate;
-                var oosScore = oosRanked[0].Score;
                 // The aggregate is never null here, because it starts at 0m and only AddExact
                 // assigns it inside the loop.
-                aggregate = AddExact(aggregateBeforeFold!.Value, oosScore!.Value);
+                aggregate = AddExact(aggregate!.Value, oosRanked[0].Score!.Value);
                 hadFailures |= foldHadFailures;
                 folds[activeFold] = folds[activeFold] with
                 {
@@ -646,20 +644,17 @@ public sealed class ResearchCoordinator
         var first = ParseDecimal(left);
         var second = ParseDecimal(right);
         var sum = ParseDecimal(value);
-        var firstCoefficient = first.Coefficient;
-        var secondCoefficient = second.Coefficient;
-        var sumCoefficient = sum.Coefficient;
         // The largest of the three scales is used so that every coefficient scales up by a
         // non-negative power of ten and no digits are dropped.
         var scale = Math.Max(Math.Max(first.Scale, second.Scale), sum.Scale);
-        var exact = firstCoefficient * BigInteger.Pow(10, scale - first.Scale)
-            + secondCoefficient * BigInteger.Pow(10, scale - second.Scale);
+        var exact = first.Coefficient * BigInteger.Pow(10, scale - first.Scale)
+            + second.Coefficient * BigInteger.Pow(10, scale - second.Scale);
         // The decimal addition may round when the exact sum needs more than 96 bits of coefficient
         // or more than 28 scale digits. Both sides are therefore compared as integers at a shared
         // scale. For example, 1.5 + 2.25 aligns to scale 2 as 150 + 225 = 375, which matches 3.75,
         // so it passes. Any rounding makes them differ and throws rather than reporting an inexact
         // profit.
-        if (exact != sumCoefficient * BigInteger.Pow(10, scale - sum.Scale))
+        if (exact != sum.Coefficient * BigInteger.Pow(10, scale - sum.Scale))
         {
             throw new OverflowException("Independent out-of-sample net profit cannot be represented exactly as a decimal.");
         }
