@@ -9,12 +9,12 @@ public static class DiagnosticText
     /// Matches to the end of text when the END line is missing, so a cut-off key block is still
     /// removed.
     /// </summary>
-    private static readonly Regex PrivateKey = new(@"-----BEGIN[^\r\n]*PRIVATE KEY-----[\s\S]*?(?:-----END[^\r\n]*PRIVATE KEY-----|$)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(100));
-    private static readonly Regex Url = new(@"(?:https?|wss?)://[^\s<>\""']+", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(100));
-    private static readonly Regex CookieHeaders = new(@"(?m)^(?<key>\s*(?:Cookie|Set-Cookie)\s*:)\s*[^\r\n]*", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(100));
-    private static readonly Regex Assignments = new(@"(?<key>[""']?(?:api[ _-]?key|access[ _-]?token|refresh[ _-]?token|token|password|passwd|secret|client[ _-]?secret|account[ _-]?key|authorization|cookie|set-cookie|signature|csrf)[""']?\s*[:=]\s*)(?:""(?:\\.|[^""\\])*(?:""|$)|'(?:\\.|[^'\\])*(?:'|$)|[^\s,;]+)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(100));
-    private static readonly Regex Bearer = new(@"\b(?:Bearer|Basic)\s+[A-Za-z0-9+/_.=~-]+", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(100));
-    private static readonly Regex Jwt = new(@"\beyJ[A-Za-z0-9_-]+\.[A-Za-z0-9_-]+\.[A-Za-z0-9_-]+\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(100));
+    private static readonly Regex PrivateKey = new(@"-----BEGIN[^\r\n]*PRIVATE KEY-----[\s\S]*?(?:-----END[^\r\n]*PRIVATE KEY-----|$)", Options, TimeSpan.FromMilliseconds(100));
+    private static readonly Regex Url = new(@"(?:https?|wss?)://[^\s<>\""']+", Options, TimeSpan.FromMilliseconds(100));
+    private static readonly Regex CookieHeaders = new(@"(?m)^(?<key>\s*(?:Cookie|Set-Cookie)\s*:)\s*[^\r\n]*", Options, TimeSpan.FromMilliseconds(100));
+    private static readonly Regex Assignments = new(@"(?<key>[""']?(?:api[ _-]?key|access[ _-]?token|refresh[ _-]?token|token|password|passwd|secret|client[ _-]?secret|account[ _-]?key|authorization|cookie|set-cookie|signature|csrf)[""']?\s*[:=]\s*)(?:""(?:\\.|[^""\\])*(?:""|$)|'(?:\\.|[^'\\])*(?:'|$)|[^\s,;]+)", Options, TimeSpan.FromMilliseconds(100));
+    private static readonly Regex Bearer = new(@"\b(?:Bearer|Basic)\s+[A-Za-z0-9+/_.=~-]+", Options, TimeSpan.FromMilliseconds(100));
+    private static readonly Regex Jwt = new(@"\beyJ[A-Za-z0-9_-]+\.[A-Za-z0-9_-]+\.[A-Za-z0-9_-]+\b", Options, TimeSpan.FromMilliseconds(100));
 
     public static string Sanitize(string value)
     {

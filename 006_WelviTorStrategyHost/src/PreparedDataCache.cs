@@ -141,9 +141,7 @@ public sealed class PreparedDataCache
                     Remove(cached);
                 }
             token.ThrowIfCancellationRequested();
-            // guardedSource keeps the output path for the catch block, which deletes whatever
-            // create left there.
-            string path = Path.Combine(directory, Guid.NewGuid().ToString("N") + ".ndjson"), guardedSource = path;
+            string path = Path.Combine(directory, Guid.NewGuid().ToString("N") + ".ndjson");
             ProtectedFile? guard = null;
             try
             {
@@ -178,7 +176,7 @@ public sealed class PreparedDataCache
             {
                 guard?.Dispose();
                 // A failed build never leaves its output behind.
-                File.Delete(guardedSource);
+                File.Delete(path);
                 throw;
             }
         }

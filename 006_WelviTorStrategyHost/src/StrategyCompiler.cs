@@ -239,11 +239,11 @@ public sealed class StrategyCompiler
             throw new ArgumentException("CompilerPath must explicitly select an installed SDK csc.dll.");
         }
         ArgumentException.ThrowIfNullOrWhiteSpace(toolchain.SdkVersion);
-        var sdk = new DirectoryInfo(Path.GetDirectoryName(compiler)!);
+        var compilerDirectory = new DirectoryInfo(Path.GetDirectoryName(compiler)!);
         // The compiler must be sdk/<SdkVersion>/Roslyn/bincore/csc.dll so the reported version
         // matches the folder it came from.
-        if (sdk.Name != "bincore" || sdk.Parent?.Name != "Roslyn" ||
-            sdk.Parent.Parent?.Name != toolchain.SdkVersion || sdk.Parent.Parent.Parent?.Name != "sdk")
+        if (compilerDirectory.Name != "bincore" || compilerDirectory.Parent?.Name != "Roslyn" ||
+            compilerDirectory.Parent.Parent?.Name != toolchain.SdkVersion || compilerDirectory.Parent.Parent.Parent?.Name != "sdk")
         {
             throw new ArgumentException("CompilerPath must identify sdk/<SdkVersion>/Roslyn/bincore/csc.dll.");
         }

@@ -202,9 +202,9 @@ public static class StrategyInputRequirements
                 if (attribute.Constructor.Kind != HandleKind.MemberReference) continue;
                 var ctor = metadata.GetMemberReference((MemberReferenceHandle)attribute.Constructor);
                 if (ctor.Parent.Kind != HandleKind.TypeReference || metadata.GetString(ctor.Name) != ".ctor") continue;
-                var part = metadata.GetTypeReference((TypeReferenceHandle)ctor.Parent);
-                if (metadata.GetString(part.Namespace) != "WelviTor.Strategies" || metadata.GetString(part.Name) != "SingleSymbolDataAttribute"
-                    || part.ResolutionScope.Kind != HandleKind.AssemblyReference || metadata.GetString(metadata.GetAssemblyReference((AssemblyReferenceHandle)part.ResolutionScope).Name) != "WelviTor.Strategies") continue;
+                var typeRef = metadata.GetTypeReference((TypeReferenceHandle)ctor.Parent);
+                if (metadata.GetString(typeRef.Namespace) != "WelviTor.Strategies" || metadata.GetString(typeRef.Name) != "SingleSymbolDataAttribute"
+                    || typeRef.ResolutionScope.Kind != HandleKind.AssemblyReference || metadata.GetString(metadata.GetAssemblyReference((AssemblyReferenceHandle)typeRef.ResolutionScope).Name) != "WelviTor.Strategies") continue;
                 var reader = metadata.GetBlobReader(attribute.Value);
                 if (requirement is not null || reader.ReadUInt16() != 1) throw new InvalidDataException("Invalid single-symbol data requirement declaration.");
                 // Constructor arguments are read in declaration order: two Int32 flag values, then

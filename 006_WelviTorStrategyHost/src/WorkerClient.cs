@@ -193,11 +193,11 @@ public sealed partial class WorkerClient
             var requestPath = Path.Combine(ownedDirectory, "request.json");
             var responsePath = Path.Combine(ownedDirectory, "response.json");
             stage = "request";
-            await using (var request_stream = new FileStream(
+            await using (var requestStream = new FileStream(
                              requestPath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
                 await JsonSerializer.SerializeAsync(
-                    request_stream, request, Protocol.JsonOptions, cancellationToken).ConfigureAwait(false);
+                    requestStream, request, Protocol.JsonOptions, cancellationToken).ConfigureAwait(false);
             }
 
             var startInfo = new ProcessStartInfo(_dotnetPath) { WorkingDirectory = ownedDirectory };
@@ -466,9 +466,9 @@ public sealed partial class WorkerClient
         ArgumentNullException.ThrowIfNull(parameters);
         if (parameters.Count > 128) throw new ArgumentException("At most 128 parameters may be supplied.");
         var copy = new Dictionary<string, string>(StringComparer.Ordinal);
-        foreach (var value in parameters)
-            if (copy.Count == 128 || string.IsNullOrWhiteSpace(value.Key) || value.Key.Length > 64 ||
-                value.Value is null || value.Value.Length > 4096 || !copy.TryAdd(value.Key, value.Value))
+        foreach (var pair in parameters)
+            if (copy.Count == 128 || string.IsNullOrWhiteSpace(pair.Key) || pair.Key.Length > 64 ||
+                pair.Value is null || pair.Value.Length > 4096 || !copy.TryAdd(pair.Key, pair.Value))
                 throw new ArgumentException(
                     "Supplied parameters must have unique bounded names and non-null bounded values.");
         return copy;
