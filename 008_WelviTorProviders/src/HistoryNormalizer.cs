@@ -46,7 +46,7 @@ internal sealed class HistoryNormalizer(FmpHistoryRequest fmp, NewsHistoryReques
                 // A financial response with 1,000 or more rows is treated as possibly truncated
                 // and rejected rather than published partially. Daily prices are exempt from this
                 // check.
-                if (fmpRequest.Kind != FmpHistoryKind.DailyPrices && rows.GetArrayLength() >= 1_000) throw HistoryProtocol.Error("Limit", "Financial history reached the provider limit; no possibly truncated dataset was published.");
+                if (fmpRequest.Kind != FmpHistoryKind.DailyPrices && rows.GetArrayLength() >= HistoryProtocol.FinancialLimit) throw HistoryProtocol.Error("Limit", "Financial history reached the provider limit; no possibly truncated dataset was published.");
             }
             else
             {
@@ -54,14 +54,14 @@ internal sealed class HistoryNormalizer(FmpHistoryRequest fmp, NewsHistoryReques
                 rows = HistoryJson.Required(articles, "results");
                 if (rows.ValueKind != JsonValueKind.Array) throw HistoryProtocol.Error("Response", "News results must be an array.");
                 int total = HistoryJson.Integer(articles, "totalResults"), actualPage = HistoryJson.Integer(articles, "page"), count = HistoryJson.Integer(articles, "count"), pages = HistoryJson.Integer(articles, "pages");
-                if (total is < 0 or > 10_000) throw HistoryProtocol.Error("Limit", "News search exceeds 10,000 articles; narrow the query.");
+                if (total is < 0 or > HistoryProtocol.MaximumNewsRows) throw HistoryProtocol.Error("Limit", "News search exceeds 10,000 articles; narrow the query.");
                 // Pages hold 100 rows, so a total of 250 gives 3 expected pages, and page 3 must
                 // carry 250 - 200 = 50 rows. A page past the end expects 0 rows.
-                int expectedPages = (total + 99) / 100, expected = Math.Min(100, Math.Max(0, total - ((page - 1) * 100)));
+                int expectedPages = (total + HistoryProtocol.NewsPageSize - 1) / HistoryProtocol.NewsPageSize, expected = Math.Min(HistoryProtocol.NewsPageSize, Math.Max(0, total - ((page - 1) * HistoryProtocol.NewsPageSize)));
                 // Any mismatch with the page number, the derived page count, the row count for
                 // this page or the total seen on earlier pages rejects the page. An empty search
                 // may report one page, and a full page may report a count of 100.
-                if (actualPage != page || pages != expectedPages && !(total == 0 && pages == 1) || page > Math.Max(1, expectedPages) || rows.GetArrayLength() != expected || count != 100 && count != expected || newsTotal is not null and { } discovered && discovered != total) throw HistoryProtocol.Error("Response", "News pagination changed, is incomplete or has inconsistent page metadata.");
+                if (actualPage != page || pages != expectedPages && !(total == 0 && pages == 1) || page > Math.Max(1, expectedPages) || rows.GetArrayLength() != expected || count != HistoryProtocol.NewsPageSize && count != expected || newsTotal is not null and { } discovered && discovered != total) throw HistoryProtocol.Error("Response", "News pagination changed, is incomplete or has inconsistent page metadata.");
                 newsTotal = total;
                 NewsPages = Math.Max(1, expectedPages);
             }
@@ -69,7 +69,7 @@ internal sealed class HistoryNormalizer(FmpHistoryRequest fmp, NewsHistoryReques
             // The row total is accumulated across pages with overflow checking, and the cap
             // applies to the running total rather than to a single page.
             SourceRows = checked(SourceRows + LastPageRows);
-            if (SourceRows > 20_000) throw HistoryProtocol.Error("Limit", "History exceeds 20,000 source rows.");
+            if (SourceRows > HistoryProtocol.MaximumRows) throw HistoryProtocol.Error("Limit", "History exceeds 20,000 source rows.");
             foreach (var row in rows.EnumerateArray())
             {
                 token.ThrowIfCancellationRequested();
@@ -125,7 +125,7 @@ internal sealed class HistoryNormalizer(FmpHistoryRequest fmp, NewsHistoryReques
         var bytes = new UTF8Encoding(false, true).GetBytes(builder.ToString());
         // The limit of 67,108,864 bytes equals 64 MiB. It is checked after encoding because
         // non-ASCII characters can push the byte count past the character count.
-        return bytes.Length <= 67_108_864 ? bytes : throw HistoryProtocol.Error("Limit", "Normalized history exceeds 64 MiB.");
+        return bytes.Length <= HistoryProtocol.MaximumCsvBytes ? bytes : throw HistoryProtocol.Error("Limit", "Normalized history exceeds 64 MiB.");
     }
 
     private void ReadPrice(JsonElement row, HistoryHttpRequest query)

@@ -88,8 +88,8 @@ public static class JQuantsArchiveBudget
     {
         // Each input is range-checked first so the checked arithmetic below cannot overflow from a
         // negative or huge argument; the raw limit is 48 GiB plus the 256 MiB reserve.
-        if (rawBytes is < 0 or > 48L * 1024 * 1024 * 1024 + 256L * 1024 * 1024 ||
-            csvBytes is < 0 or > 2L * 1024 * 1024 * 1024 ||
+        if (rawBytes is < 0 or > JQuantsProtocol.MaximumCompressedBytes + DiskReserveBytes ||
+            csvBytes is < 0 or > JQuantsHistoryProtocol.MaximumCsvBytes ||
             selectedRows is < 0 or > JQuantsHistoryProtocol.MaximumSelectedRows)
         {
             throw JQuantsProtocol.Error("Limit", "Invalid publication storage bounds.");

@@ -76,18 +76,18 @@ public static class JQuantsArchiveSize
         {
             return false;
         }
-        var exp = raw.Split(['e', 'E']);
+        var parts = raw.Split(['e', 'E']);
         int exponent = 0;
         // More than one exponent marker, an unparsable exponent or one beyond ±64 is rejected,
         // which bounds the power of ten computed below.
-        if (exp.Length > 2 || (exp.Length == 2 &&
-            (!int.TryParse(exp[1], System.Globalization.NumberStyles.AllowLeadingSign,
+        if (parts.Length > 2 || (parts.Length == 2 &&
+            (!int.TryParse(parts[1], System.Globalization.NumberStyles.AllowLeadingSign,
                 System.Globalization.CultureInfo.InvariantCulture, out exponent) ||
              Math.Abs((long)exponent) > 64)))
         {
             return false;
         }
-        var decimalForm = exp[0];
+        var decimalForm = parts[0];
         var point = decimalForm.IndexOf('.', StringComparison.Ordinal);
         var fractionDigits = point < 0 ? 0 : decimalForm.Length - point - 1;
         // Fraction digits shift the scale down. For 1.96E+7 the digits 196 get scale 7 - 2 = 5,

@@ -46,7 +46,7 @@ internal sealed class JQuantsHistoryCapture
             else ReadInformation(row);
             // The cap counts rows kept across all pages so far, including spooled trades, not just
             // rows on this page.
-            if (ImportedRows > 5000000L)
+            if (ImportedRows > JQuantsHistoryProtocol.MaximumSelectedRows)
                 throw JQuantsProtocol.Error("Limit", "Too many selected rows; narrow the date range.");
         }
         if (!root.TryGetProperty("pagination_key", out var token) ||
@@ -285,7 +285,7 @@ internal sealed class JQuantsHistoryCapture
         await writer.FlushAsync(token);
         // The size check happens after flushing, so an oversized file has already been written in
         // full when this throws.
-        if (writer.BaseStream.Length > 2147483648L)
+        if (writer.BaseStream.Length > JQuantsHistoryProtocol.MaximumCsvBytes)
             throw JQuantsProtocol.Error("Limit", "Normalized data exceeds two GiB; narrow the range.");
     }
 

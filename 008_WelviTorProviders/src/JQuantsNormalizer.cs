@@ -73,15 +73,15 @@ internal sealed class JQuantsNormalizer
         // when it came from an earlier page.
         if (_rows.ContainsKey(day)) throw JQuantsProtocol.Error("Response", "Duplicate issue/date records occurred within or across response pages.");
         var values = new[] { "O", "H", "L", "C", "Vo", "Va" }.Select(name => NullableNumber(Required(row, name))).ToArray();
-        var availability = values.Count(value => value is null);
+        var missing = values.Count(value => value is null);
         // A row either has all six raw fields or none; a partial row is rejected rather than taken
         // as a non-trading day.
-        if (availability != 0 && availability != values.Length) throw JQuantsProtocol.Error("Response", "Daily raw prices, volume and value must be either all present or all null.");
-        var adjained = new[] { "AdjO", "AdjH", "AdjL", "AdjC", "AdjVo" };
-        var adjusted = new decimal?[adjained.Length];
-        for (var i = 0; i < adjained.Length; i++)
+        if (missing != 0 && missing != values.Length) throw JQuantsProtocol.Error("Response", "Daily raw prices, volume and value must be either all present or all null.");
+        var adjustedNames = new[] { "AdjO", "AdjH", "AdjL", "AdjC", "AdjVo" };
+        var adjusted = new decimal?[adjustedNames.Length];
+        for (var i = 0; i < adjustedNames.Length; i++)
         {
-            if (!row.TryGetProperty(adjained[i], out var value))
+            if (!row.TryGetProperty(adjustedNames[i], out var value))
             {
                 if (_request.PriceBasis == PriceBasis.ProviderAdjusted) throw JQuantsProtocol.Error("Response", "ProviderAdjusted requires every adjusted OHLC and volume field.");
                 continue;
@@ -89,11 +89,11 @@ internal sealed class JQuantsNormalizer
             adjusted[i] = NullableNumber(value);
             // Raw volume/value availability is already fixed above; adjusted fields must
             // follow exactly the same day-level availability convention.
-            if ((availability == values.Length) == adjusted[i].HasValue) throw JQuantsProtocol.Error("Response", "Adjusted field availability contradicts the raw trading record.");
+            if ((missing == values.Length) == adjusted[i].HasValue) throw JQuantsProtocol.Error("Response", "Adjusted field availability contradicts the raw trading record.");
         }
         // A null entry keeps the date so that duplicates are still caught and the date is listed
         // in SkippedDates, while Csv leaves it out.
-        if (availability == values.Length) { _rows.Add(day, null); return; } // non-trading date is surfaced separately, outside bars.csv
+        if (missing == values.Length) { _rows.Add(day, null); return; } // non-trading date is surfaced separately, outside bars.csv
         ValidatePrices(values[0]!.Value, values[1]!.Value, values[2]!.Value, values[3]!.Value, values[4]!.Value);
         // Raw volume and value must be positive on a trading day, although ValidatePrices also
         // accepts a zero volume.

@@ -167,7 +167,7 @@ internal sealed class JQuantsTradeSpool
           await writer.FlushAsync(token).ConfigureAwait(false);
           // The limit is 2 GiB (2,147,483,648 bytes). It is checked only at each flush, so it can
           // be exceeded by up to one batch.
-          if (writer.BaseStream.Length > 2_147_483_648L)
+          if (writer.BaseStream.Length > JQuantsHistoryProtocol.MaximumCsvBytes)
             throw JQuantsProtocol.Error("Limit", "Selected normalized trades exceed two GiB; narrow the selected dates.");
           requireSpace(2_097_152L);
           mergedProgress?.Invoke(written);
