@@ -15,7 +15,7 @@ internal static class ChartValidation
         DataProtocol.ValidateDatasetId(request.DatasetId);
         if (!Enum.IsDefined(request.Interval))
             throw new ArgumentOutOfRangeException(nameof(request.Interval));
-        if (request.MaximumCandles is < 1 or > 5000)
+        if (request.MaximumCandles is < 1 or > ChartIndicatorCalculator.MaximumCandles)
             throw new ArgumentOutOfRangeException(nameof(request.MaximumCandles),
                 "Expected 1..5000 candles.");
         // Offsets must be exactly zero; an equal instant given with another offset is still

@@ -121,20 +121,20 @@ internal sealed class IndicatorEngine
                 // Summing differences from the first slot keeps the accumulated value small, which
                 // limits cancellation when prices are large and close together. Callers read Mean
                 // only when count is above zero.
-                var offset = values[0];
+                var baseline = values[0];
                 var delta = 0.0;
-                for (var value = 1; value < count; value++)
-                    delta += values[value] - offset;
-                return offset + delta / count;
+                for (var index = 1; index < count; index++)
+                    delta += values[index] - baseline;
+                return baseline + delta / count;
             }
         }
 
         internal double PopulationDeviation(double mean)
         {
             var sum = 0.0;
-            for (var value = 0; value < count; value++)
+            for (var index = 0; index < count; index++)
             {
-                var difference = values[value] - mean;
+                var difference = values[index] - mean;
                 sum += difference * difference;
             }
             // Divides by count, not count minus one, so this is the population deviation.
@@ -294,14 +294,14 @@ internal sealed class IndicatorEngine
             var low = (double)candle.Low;
             // On the first candle there is no previous close, so the true range is just high minus
             // low.
-            var maximum = high - low;
+            var trueRange = high - low;
             if (previousClose is double previous)
             {
-                maximum = Math.Max(maximum, Math.Max(
+                trueRange = Math.Max(trueRange, Math.Max(
                     Math.Abs(high - previous), Math.Abs(low - previous)));
             }
             // The first ATR value is the mean of the first period true ranges.
-            values[offset] = average.Add(maximum);
+            values[offset] = average.Add(trueRange);
             previousClose = (double)candle.Close;
         }
     }
