@@ -222,8 +222,8 @@ public static class Program
     }
     private static async Task<int> CompileAsync(Dictionary<string, string> values, string workspace, CancellationToken token)
     {
-        string code, outputPath;
-        code = Absolute(values["source"], "source");
+        string sourcePath, outputPath;
+        sourcePath = Absolute(values["source"], "source");
         outputPath = Absolute(values["output"], "output");
         // The output is checked before compiling so an existing artifact is never overwritten;
         // CreateNew below also fails if it appears meanwhile.
@@ -238,7 +238,7 @@ public static class Program
         }
         var toolchain = new CompilerToolchain(Absolute(values["dotnet"], "dotnet"), Absolute(values["compiler"],
             "compiler"), Absolute(values["references"], "references"), values["sdk-version"]);
-        byte[] sourceBytes = ReadBounded(code, 1024 * 1024);
+        byte[] sourceBytes = ReadBounded(sourcePath, 1024 * 1024);
         // A leading UTF-8 byte order mark is skipped so it does not become part of the source
         // text; the strict encoding throws on any invalid byte sequence instead of substituting
         // characters.
