@@ -369,7 +369,7 @@ public sealed partial class StudioSession
     {
         // The key hashes the source hash, a newline and the type. One source with two strategy
         // types gives two entries.
-        var snapshot = new ExecutionStrategySource(
+        return new ExecutionStrategySource(
             Protocol.HashBytes(Encoding.UTF8.GetBytes(artifact.SourceSha256 + "\n" + type)),
             source, name, type,
             artifact with { Toolchain = artifact.Toolchain with { } },
@@ -378,7 +378,6 @@ public sealed partial class StudioSession
             ParameterSchema = schema.Select(x => x with { }).ToArray(),
             ValidatedUtc = validatedUtc
         };
-        return snapshot;
     }
     static void ValidateSavedIdentity(SavedExecutionSnapshot saved, string expectedKey)
     {

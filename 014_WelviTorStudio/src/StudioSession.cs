@@ -300,7 +300,6 @@ namespace WelviTor.Studio
                     "Select between 1 and 32 distinct bundled strategy sources.");
             }
             ActiveOperation operation;
-            long initialRevision;
             lock (gate)
             {
                 // Preparation never cancels a user operation: if another
@@ -310,8 +309,6 @@ namespace WelviTor.Studio
                 // Preparation has a hard five-minute limit on top of the caller's token, so
                 // bundled work cannot hold the session for long.
                 operation.Cancellation.CancelAfter(TimeSpan.FromMinutes(5));
-                // initialRevision is captured here but not read in the work shown.
-                initialRevision = revision;
                 bundledPreparation = new(
                     "preparing",
                     entries.Length,
@@ -572,7 +569,7 @@ namespace WelviTor.Studio
                 ValidateSavedIdentity(saved, key);
                 // Only version 2 snapshots carry the runtime-host identity. Version 1 is reported
                 // as needing a new validation, and any other version is rejected.
-                if (saved.Version != 2)
+                if (saved.Version != ExecutionRegistryVersion)
                     throw new RegistryValidationException(saved.Version == 1
                         ? "This version was validated by an earlier Studio build without the current runtime-host identity. Validate its source for this build."
                         : "This saved snapshot version is not supported.");
@@ -729,15 +726,15 @@ namespace WelviTor.Studio
         public Task<DatasetManifest> ImportAsync(ImportRequest request, CancellationToken cancellationToken = default)
         {
             ImportRequest snapshot;
-            ActiveOperation active;
+            ActiveOperation operation;
             lock (gate)
             {
                 EnsureIdle();
                 snapshot = DataProtocol.Snapshot(request);
-                active = Begin("Importing dataset…", cancellationToken);
+                operation = Begin("Importing dataset…", cancellationToken);
             }
             NotifyChanged();
-            return ExecuteAsync(active, token => Catalog.ImportAsync(
+            return ExecuteAsync(operation, token => Catalog.ImportAsync(
                 snapshot, token), result => $"Imported {result.Metadata.DisplayName} · dropped {result.Source.Quality?.DroppedRows ?? 0:N0} invalid row(s).");
         }
         public Task<SampleInstallResult> InstallSamplesAsync(CancellationToken cancellationToken = default)
@@ -745,7 +742,7 @@ namespace WelviTor.Studio
         public Task<WorkspaceOutcome> RunAsync(StudioRunRequest request, CancellationToken cancellationToken = default)
         {
             WorkspaceRequest snapshot;
-            ActiveOperation active;
+            ActiveOperation operation;
             lock (gate)
             {
                 EnsureIdle(); if (request is null) throw new ArgumentNullException(nameof(request));
@@ -753,12 +750,12 @@ namespace WelviTor.Studio
                 // edits never run.
                 if (validatedArtifact is null || validatedType is null) throw new InvalidOperationException("Validate the current strategy before running.");
                 snapshot = WorkspaceProtocol.Snapshot(new WorkspaceRequest(request.Operation, validatedArtifact, validatedType, request.Parameters, request.DatasetIds, request.Configuration, request.Domains, request.Options, request.Folds, request.Window, request.ValidationShortlist, request.TimeoutMilliseconds));
-                active = Begin("Running " + request.Operation.ToString().ToLowerInvariant() + "…", cancellationToken);
+                operation = Begin("Running " + request.Operation.ToString().ToLowerInvariant() + "…", cancellationToken);
                 // Research progress is enabled only for this run; ExecuteAsync turns it off again.
                 researchProgressEnabled = true; researchProgressOperation = request.Operation;
             }
             NotifyChanged();
-            return ExecuteAsync(active, token => { CheckOwnedPath(compiledRoot); CheckOwnedPath(workersRoot); return workspace.RunAsync(snapshot, token); }, result => result.Operation + " " + result.Status + ". Run " + result.RunId + ".");
+            return ExecuteAsync(operation, token => { CheckOwnedPath(compiledRoot); CheckOwnedPath(workersRoot); return workspace.RunAsync(snapshot, token); }, result => result.Operation + " " + result.Status + ". Run " + result.RunId + ".");
         }
         public DatasetManifest[] GetDatasets() => Catalog.List();
         public RunReceipt[] GetRuns() => workspace.ListRuns();
@@ -844,8 +841,7 @@ namespace WelviTor.Studio
         /// </summary>
         private static void CheckOwnedPath(string path)
         {
-            string full = Path.GetFullPath(path);
-            string? current = full;
+            string? current = Path.GetFullPath(path);
             while (current is not null)
             {
                 try { if ((File.GetAttributes(current) & FileAttributes.ReparsePoint) != 0) throw new IOException("Studio-owned paths cannot contain symbolic links or reparse points."); }

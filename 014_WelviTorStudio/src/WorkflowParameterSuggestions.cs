@@ -120,7 +120,7 @@ public static class WorkflowParameterSuggestions
             finish=start;
         }
         if(start>maximum||finish<minimum)return null;
-        var values2=new List<string>();
+        var candidates=new List<string>();
         for(var i=start;i<=finish;i+=step)
         {
             var v=Text(i,scale);
@@ -128,13 +128,13 @@ public static class WorkflowParameterSuggestions
             // value off the quantity grid, drops the whole suggestion rather than returning a
             // partial one.
             if(!Valid(p,v)||(quantityStep is>0&&Parse(v)%quantityStep.Value!=0))return null;
-            values2.Add(v);
+            candidates.Add(v);
         }
-        int count=values2.Count;
+        int count=candidates.Count;
         // An empty list or more than 21 values is rejected, matching the 20-interval cap applied
         // above.
         if(count<1||count>21)return null;
-        return new(values2[0],values2[^1],Text(step,scale),reason+" Declared bounds and step are respected. This is a starting range, not a predicted optimum.");
+        return new(candidates[0],candidates[^1],Text(step,scale),reason+" Declared bounds and step are respected. This is a starting range, not a predicted optimum.");
     }
 
     // Rounds toward negative infinity for any integer unit with a positive denominator.
