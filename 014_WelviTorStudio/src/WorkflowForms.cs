@@ -1,228 +1,245 @@
 using System.Security.Cryptography;
-using System.Text;
-using System.Text.Json;
 using WelviTor.Data;
 using WelviTor.Engine;
-using WelviTor.Execution;
-using WelviTor.Providers;
 using WelviTor.Research;
-using WelviTor.StrategyHost;
 using WelviTor.Strategies;
+using WelviTor.StrategyHost;
 using WelviTor.Workspace;
+
 namespace WelviTor.Studio;
 
-public static class RegionalCurrencyDefaults
+/// <summary>Validated conversion from structured Studio controls to the durable request.</summary>
+public static class WorkflowForms
 {
-    public static string ForTimeZone(string timeZone)
+    public static decimal? ParseInstrumentIncrement(string? text, string field)
     {
-        var zone = SourceTimeZones.Normalize(timeZone);
-        if (zone == "Asia/Tokyo") return "JPY";
-        // These Atlantic zones are grouped with Europe; any other zone, including one that fails
-        // to match, falls back to USD.
-        return zone.StartsWith("Europe/", StringComparison.Ordinal) ||
-               zone is "Atlantic/Azores" or "Atlantic/Canary" or "Atlantic/Faroe" or "Atlantic/Madeira" or "Atlantic/Reykjavik"
-            ? "EUR"
-            : "USD";
+        if (string.IsNullOrWhiteSpace(text)) return null;
+        var value = ParseDecimal(text);
+        if (value <= 0m) throw new FormatException(field + " must be positive, or left blank when unspecified.");
+        return value;
     }
-}
-public sealed record ResearchFoldSuggestion(FoldPlan[] Folds, string Explanation);
 
-public static class ResearchFoldPlanner
-{
-    public static ResearchFoldSuggestion Suggest(IEnumerable<DatasetManifest> datasets, TimeWindow? range = null)
+    public static ReplayConfig ApplyInstrumentIncrements(
+        ReplayConfig configuration,
+        IReadOnlyDictionary<string, RunInstrumentConvention> supplied)
     {
-        var market = datasets.Where(x => x.Metadata.Kind is DataKind.Bar or DataKind.Trade or DataKind.Quote).ToArray();
-        if (market.Length == 0) return new([], "Choose market data to suggest research folds.");
-        var groups = market.GroupBy(x => x.Metadata.Instrument.Symbol).ToArray();
-        // LastUtc at MaxValue would overflow when CoveredPeriods adds one tick to form an
-        // exclusive end.
-        if (market.Any(static x => x.Events.LastUtc == DateTimeOffset.MaxValue))
-            return new([], "The selected data ends beyond the supported research date range.");
-        var coverage = CoveredPeriods(groups[0]);
-        foreach (var group in groups.Skip(1)) coverage = Intersect(coverage, CoveredPeriods(group));
-        if (coverage.Length == 0)
-            return new([], "Cannot suggest folds: selected symbols have no shared time range. Use Clear data, then choose symbols with overlapping dates. " +
-                String.Join(" · ", groups.Take(8).Select(static g => $"{g.Key}: {g.Min(x => x.Events.FirstUtc):yyyy-MM-dd} to {g.Max(x => x.Events.LastUtc):yyyy-MM-dd} UTC")));
-        if (range is not null)
+        // Work on a round-tripped copy so the caller's configuration is never mutated and the
+        // result passes the same engine validation as any other configuration.
+        var copy = ReplayConfig.FromEngine(configuration.ToEngine());
+        // Every supplied key must name a selected instrument; a convention for a symbol that is
+        // not in the run is rejected rather than silently dropped.
+        if (supplied.Keys.Any(key => copy.Instruments.All(i => i.Symbol != key)))
+            throw new ArgumentException("Instrument convention supplied for an unselected symbol.");
+        return copy with
         {
-            // Only UTC bounds are accepted, so comparisons against the UTC coverage periods are
-            // not skewed by offsets.
-            if (range.Start >= range.End || range.Start.Offset != TimeSpan.Zero || range.End.Offset != TimeSpan.Zero)
-                throw new ArgumentException("The research date range must have an end after its start.");
-            coverage = Intersect(coverage, new[] { range });
-            if (coverage.Length == 0)
-                return new([], "The selected date range has no shared market history. Review Date From / Date To.");
-        }
-        var start = coverage[0].Start;
-        var end = coverage[^1].End;
-        var source = groups[0].GroupBy(static x => x.Metadata.Kind).OrderBy(static g => g.Key).First()
-            .OrderBy(static x => x.Events.FirstUtc).ToArray();
-        // Daily mode holds only when every chosen dataset is one adjusted bar, so each dataset
-        // start is one session date.
-        var isDaily = source.All(static x => x.Metadata.Kind == DataKind.Bar && x.Events.Rows == 1);
-        var daily = isDaily
-            ? source.Select(static x => x.Events.FirstUtc).Where(x => coverage.Any(p => x >= p.Start && x < p.End)).Distinct().Order().ToArray()
-            : Array.Empty<DateTimeOffset>();
-        var observations = isDaily
-            ? daily.Length
-            : groups.Min(static g => g.GroupBy(static x => x.Metadata.Kind)
-                .Max(static k => k.Sum(static x => x.Events.Rows)));
-        if (observations < 3) return new([], "At least three observations are needed for training, validation and out-of-sample windows.");
-        // Training keeps about three fifths of the observations but always leaves at least two for
-        // validation and test. With 10 observations, minimum is 6; with 3 observations, minimum is
-        // 1.
-        var minimum = Math.Min(observations - 2, Math.Max(1L, observations * 3 / 5));
-        // Each fold needs at least one validation and one test observation after minimum, so at
-        // most (observations - minimum) / 2 folds fit, capped at three.
-        var count = (int)Math.Min(3L, (observations - minimum) / 2);
-        if (count == 0) return new([], "The selected data does not have room for three chronological windows.");
-        DateTimeOffset Boundary(long index)
-        {
-            // The last boundary is the coverage end, because daily[observations] would index past
-            // the array.
-            if (index == observations) return end;
-            if (daily.Length == 0)
+            Instruments = copy.Instruments.Select(i =>
             {
-                // For intraday data the index is spread proportionally over covered time only, so
-                // gaps between periods take no share of any window. Decimal keeps
-                // index/observations from truncating to zero before it is scaled by the tick
-                // total.
-                var remaining = (long)((decimal)index / observations * coverage.Sum(p => p.End.UtcTicks - p.Start.UtcTicks));
-                foreach (var period in coverage)
+                if (!supplied.TryGetValue(i.Symbol, out var increments)) return i;
+                // A null increment means unspecified and passes; only an explicit zero or negative
+                // value is rejected.
+                if (increments.PriceTickSize is <= 0m || increments.QuantityStep is <= 0m)
+                    throw new ArgumentException("Instrument increments must be positive.");
+                // Dataset metadata wins: a supplied value may fill a blank but never override a
+                // different declared value. Equal values are accepted.
+                if (i.PriceTickSize is decimal priceTick && increments.PriceTickSize is decimal suppliedTick && priceTick != suppliedTick
+                    || i.QuantityStep is decimal quantityStep && increments.QuantityStep is decimal suppliedStep && quantityStep != suppliedStep)
+                    throw new ArgumentException($"Instrument increments for '{i.Symbol}' conflict with declared dataset metadata.");
+                // Declared values are kept through the null-coalescing, so only unspecified
+                // increments take the supplied ones.
+                return i with
                 {
-                    var duration = period.End.UtcTicks - period.Start.UtcTicks;
-                    if (remaining < duration) return period.Start.AddTicks(remaining);
-                    remaining -= duration;
-                }
-                return end;
-            }
-            return daily[(int)index];
-        }
-        var folds = new List<FoldPlan>();
-        for (var i = 0; i < count; i++)
-        {
-            // Fold i ends training at 2i/(2·count), validation at (2i+1)/(2·count) and test at
-            // (2i+2)/(2·count) of the span after minimum. With 100 observations, minimum is 60 and
-            // count is 3, so the ends are 60/66/73, 73/80/86 and 86/93/100, giving test windows
-            // that abut without overlapping.
-            var trainEnd = minimum + (observations - minimum) * (2L * i) / (2L * count);
-            var validateEnd = minimum + (observations - minimum) * (2L * i + 1) / (2L * count);
-            var testEnd = minimum + (observations - minimum) * (2L * i + 2) / (2L * count);
-            var trainBoundary = Boundary(trainEnd);
-            var validateBoundary = Boundary(validateEnd);
-            var testBoundary = Boundary(testEnd);
-            // Rounding, or daily sessions that share a date, can collapse a boundary; a fold is
-            // added only when all three windows are non-empty and strictly ordered, so fewer than
-            // count folds may be returned.
-            if (start < trainBoundary && trainBoundary < validateBoundary && validateBoundary < testBoundary)
-                folds.Add(new($"Fold_{i + 1}", new(start, trainBoundary), new(trainBoundary, validateBoundary), new(validateBoundary, testBoundary)));
-        }
-        return new(folds.ToArray(), $"{folds.Count} expanding fold(s) suggested from the selected history. " +
-            $"{(daily.Length != 0 ? "Boundaries follow the observed daily sessions. " : "Boundaries follow available data periods, excluding known gaps. Actual observations are checked before training. ")}" +
-            "Training expands between folds; out-of-sample windows do not overlap. You can edit every value.");
+                    PriceTickSize = i.PriceTickSize ?? increments.PriceTickSize,
+                    QuantityStep = i.QuantityStep ?? increments.QuantityStep
+                };
+            }).ToArray()
+        };
     }
-    public static bool HasPossibleObservations(IEnumerable<DatasetManifest> datasets, TimeWindow window)
-        => datasets.Any(x => x.Events.Rows > 0 && x.Events.FirstUtc < window.End && x.Events.LastUtc >= window.Start);
-    private static TimeWindow[] CoveredPeriods(IEnumerable<DatasetManifest> datasets)
-    {
-        var result = new List<TimeWindow>();
-        foreach (var dataset in datasets.Where(static x => x.Events.Rows > 0).OrderBy(static x => x.Events.FirstUtc))
-        {
-            // LastUtc is inclusive, so one tick is added to make an exclusive end. Datasets that
-            // touch or overlap merge into one period, because the merge test is strictly End <
-            // Start.
-            var next = new TimeWindow(dataset.Events.FirstUtc, dataset.Events.LastUtc.AddTicks(1));
-            if (result.Count == 0 || result[^1].End < next.Start) result.Add(next);
-            else if (next.End > result[^1].End) result[^1] = result[^1] with { End = next.End };
-        }
-        return result.ToArray();
-    }
-    private static TimeWindow[] Intersect(TimeWindow[] left, TimeWindow[] right)
-    {
-        var result = new List<TimeWindow>();
-        var i = 0;
-        var j = 0;
-        while (i < left.Length && j < right.Length)
-        {
-            var start = left[i].Start > right[j].Start ? left[i].Start : right[j].Start;
-            var end = left[i].End < right[j].End ? left[i].End : right[j].End;
-            if (start < end) result.Add(new(start, end));
-            // Advance whichever window ends first; its partner may still overlap the next window
-            // on the other side. Both inputs must be sorted and non-overlapping.
-            if (left[i].End < right[j].End) i++;
-            else j++;
-        }
-        return result.ToArray();
-    }
-}
 
-public sealed record RunInstrumentConvention(
-    decimal? PriceTickSize,
-    decimal? QuantityStep,
-    string? ExchangeTimeZoneId = null)
-{
-    public bool JpxRawPricesConfirmed { get; init; }
-    public bool PriceTickIsEstimate { get; init; }
-    public bool QuantityStepIsEstimate { get; init; }
-}
-public sealed class RunInstrumentConventions
-{
-    private readonly string path;
-    private Dictionary<string, RunInstrumentConvention> values;
-    public RunInstrumentConventions(string workspace)
+    public static Dictionary<string, string> Defaults(StrategyParameter[] schema)
+        => new ParameterSpace(schema, new Dictionary<string, string>(StringComparer.Ordinal), []).BaseParameters;
+
+    public static decimal ParseDecimal(string text)
     {
-        path = Path.Combine(Path.GetFullPath(workspace), "run-instrument-conventions.json");
-        // The same 4 MiB limit is enforced on write, so a larger file is rejected before it is
-        // read.
-        if (File.Exists(path) && new FileInfo(path).Length > 4 * 1024 * 1024)
-            throw new InvalidDataException("Saved instrument conventions exceed the supported size.");
-        values = File.Exists(path)
-            ? JsonSerializer.Deserialize<Dictionary<string, RunInstrumentConvention>>(File.ReadAllText(path), Protocol.JsonOptions)
-                ?? throw new InvalidDataException("Invalid saved instrument conventions.")
-            : new(StringComparer.Ordinal);
-        foreach (var value in values.Values) Validate(value);
+        ArgumentNullException.ThrowIfNull(text);
+        return DataProtocol.ExactDecimal(text.Trim());
     }
-    public static string SelectionKey(IEnumerable<string> datasetIds)
-        => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(String.Join(
-            '\n', datasetIds.Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal)))));
-    private static string Key(string selection, string symbol) => selection + ":" + symbol;
-    public RunInstrumentConvention? Get(string selection, string symbol)
-        => values.GetValueOrDefault(Key(selection, symbol));
-    public void Save(IEnumerable<string> datasetIds, IEnumerable<InstrumentConfig> instruments,
-        IReadOnlyDictionary<string, (bool Price, bool Quantity)>? estimates = null)
+
+    public static DateTimeOffset ParseUtc(string text)
     {
-        var selection = SelectionKey(datasetIds);
-        // Changes go into a copy and only replace values after the file has been moved into place,
-        // so a failed write leaves memory matching the disk.
-        var next = new Dictionary<string, RunInstrumentConvention>(values, StringComparer.Ordinal);
-        foreach (var instrument in instruments)
+        ArgumentNullException.ThrowIfNull(text);
+        text = text.Trim();
+        // Offsets other than UTC are refused outright instead of being converted, so the entered
+        // text always means the same instant.
+        if (!text.EndsWith('Z') && !text.EndsWith("+00:00", StringComparison.Ordinal))
+            throw new FormatException("Enter an explicit UTC timestamp ending in Z or +00:00, for example 2026-01-02T00:00:00Z.");
+        return DataProtocol.Timestamp(text, new TimestampRule(TimestampMode.ExplicitOffset));
+    }
+
+    public static string[] ParseCandidates(string text)
+    {
+        ArgumentNullException.ThrowIfNull(text);
+        // An empty field means no candidates, but a lone newline splits into empty values and is
+        // rejected below.
+        if (text.Length == 0) return [];
+        // CRLF is folded first so Windows line endings split cleanly; any remaining bare CR means
+        // multiline text and is rejected.
+        var candidates = text.Replace("\r\n", "\n", StringComparison.Ordinal).Split('\n');
+        if (candidates.Any(value => value.Length == 0 || value.Contains('\r')))
+            throw new FormatException("Candidate lists require one nonempty value per line, without blank lines. Use advanced JSON for empty or multiline text candidates.");
+        return candidates;
+    }
+
+    public static StudioRunRequest Build(
+        WorkflowFormSettings settings,
+        IEnumerable<DatasetManifest> datasets,
+        StrategyParameter[] schema,
+        CompiledStrategy validatedArtifact,
+        string strategyType,
+        IReadOnlyDictionary<string, ExecutionFeedMode>? executionModes = null)
+    {
+        ArgumentNullException.ThrowIfNull(settings);
+        ArgumentNullException.ThrowIfNull(datasets);
+        var selected = datasets.Select(DataProtocol.ValidateManifest).ToArray();
+        // Called only for its validation; the computed identity is discarded and the call throws
+        // on an inconsistent dataset selection.
+        _ = WorkspaceProtocol.DataIdentity(selected);
+        var requirement = StrategyInputRequirements.ReadData(validatedArtifact, strategyType);
+        // First pass checks the settings exactly as entered, including concrete values for
+        // parameters that are later swept.
+        StrategyDatasetContract.Validate(requirement, selected, settings.Parameters, settings.Domains);
+        var instruments = WorkflowDatasetSelection.ResolveInstruments(selected, executionModes);
+        var candidateFree = new ParameterSpace(schema, settings.Parameters, settings.Domains);
+        var domains = candidateFree.Domains;
+        var fixedParameters = candidateFree.BaseParameters;
+        // The effective fixed value is the exposed domain default when a parameter is swept.
+        // Its original concrete setting was validated above and remains recoverable from the
+        // domain; validating the request defaults here would reject a valid candidate default.
+        foreach (var domain in domains) fixedParameters.Remove(domain.Name);
+        // Second pass checks what the run will actually use: fixed parameters without swept names,
+        // plus the domains.
+        StrategyDatasetContract.Validate(requirement, selected, fixedParameters, domains);
+        var configuration = new ReplayConfig(
+            settings.Currency,
+            settings.InitialCash,
+            instruments,
+            settings.CommissionPerFill,
+            settings.MarginModel,
+            settings.Liquidity,
+            settings.FxMaximumAgeTicks)
+        { MarketRules = settings.MarketRules };
+        // The request is built from the snapshot, not from the settings, so the returned values
+        // are the normalized ones.
+        var request = WorkspaceProtocol.Snapshot(new WorkspaceRequest(
+            settings.Operation,
+            validatedArtifact,
+            strategyType,
+            fixedParameters,
+            selected.Select(item => item.DatasetId).ToArray(),
+            configuration,
+            domains,
+            settings.Search,
+            settings.Folds,
+            settings.Window,
+            settings.ValidationShortlist,
+            settings.TimeoutMilliseconds));
+        return new StudioRunRequest(
+            request.Operation,
+            request.DatasetIds,
+            request.Configuration,
+            request.Parameters,
+            request.Domains,
+            request.Options,
+            request.Folds,
+            request.Window,
+            request.ValidationShortlist,
+            request.TimeoutMilliseconds);
+    }
+
+    /// <summary>
+    /// Convert the optional text field to a validated pip size. Blank means
+    /// leave metadata unspecified.
+    /// </summary>
+    public static decimal? ParsePipSize(string? text)
+    {
+        // Unlike the increment parser, null throws here; only blank or whitespace text means
+        // unspecified.
+        ArgumentNullException.ThrowIfNull(text);
+        if (string.IsNullOrWhiteSpace(text)) return null;
+        var value = ParseDecimal(text);
+        if (value <= 0m) throw new FormatException("Pip size must be positive, or left blank when unspecified.");
+        return value;
+    }
+
+    /// <summary>Apply normalized pip overrides to exactly the selected instruments.</summary>
+    public static ReplayConfig ApplyPipSizes(
+        ReplayConfig configuration,
+        IReadOnlyDictionary<string, decimal?> pipSizes)
+    {
+        ArgumentNullException.ThrowIfNull(configuration);
+        ArgumentNullException.ThrowIfNull(pipSizes);
+        var copy = ReplayConfig.FromEngine(configuration.ToEngine());
+        var symbols = copy.Instruments
+            .Select(item => item.Symbol)
+            .ToHashSet(StringComparer.Ordinal);
+        // All keys are checked before any instrument is changed, so a bad entry fails the whole
+        // call without a partial result.
+        foreach (var (symbol, pipSize) in pipSizes)
+            if (!symbols.Contains(symbol))
+                throw new ArgumentException($"Pip size supplied for an unselected symbol '{symbol}'.");
+            else if (pipSize is <= 0m)
+                throw new ArgumentException($"Pip size for '{symbol}' must be positive.");
+
+        var instruments = copy.Instruments.Select(item =>
         {
-            var value = new RunInstrumentConvention(instrument.PriceTickSize, instrument.QuantityStep,
-                instrument.ExchangeTimeZoneId) {
-                JpxRawPricesConfirmed = instrument.JpxRawPricesConfirmed,
-                PriceTickIsEstimate = estimates?.GetValueOrDefault(instrument.Symbol).Price == true,
-                QuantityStepIsEstimate = estimates?.GetValueOrDefault(instrument.Symbol).Quantity == true
-            };
-            Validate(value);
-            next[Key(selection, instrument.Symbol)] = value;
-        }
-        var bytes = JsonSerializer.SerializeToUtf8Bytes(next, Protocol.JsonOptions);
-        if (bytes.Length > 4 * 1024 * 1024) throw new InvalidDataException("Too many saved instrument conventions.");
-        if (File.Exists(path) && (File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0)
-            throw new IOException("Saved instrument conventions cannot be a symbolic link.");
-        var temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        // Writing to a unique temporary file and then moving it over the target means readers
-        // never see a partly written file. The finally block removes the temporary file whenever
-        // the move did not happen.
-        try { File.WriteAllBytes(temporary, bytes); File.Move(temporary, path, true); values = next; }
-        finally { if (File.Exists(temporary)) File.Delete(temporary); }
+            // A null value for a selected symbol leaves that instrument unchanged instead of
+            // clearing a declared pip size.
+            if (!pipSizes.TryGetValue(item.Symbol, out var pipSize) || pipSize is null) return item;
+            // A declared pip size may be restated but never replaced with a different value.
+            if (item.PipSize is decimal declared && declared != pipSize)
+                throw new ArgumentException($"Pip size for '{item.Symbol}' conflicts with its declared dataset metadata.");
+            return item with { PipSize = pipSize };
+        }).ToArray();
+        // Revalidate the updated convention and unchanged account settings as one record.
+        return ReplayConfig.FromEngine((copy with { Instruments = instruments }).ToEngine());
     }
-    private static void Validate(RunInstrumentConvention value)
+
+    /// <summary>
+    /// Convert the optional text field to a validated IANA zone. Blank leaves the execution
+    /// contract unspecified rather than inventing a site-specific venue default.
+    /// </summary>
+    public static string? ParseExchangeTimeZone(string? text)
+        => string.IsNullOrWhiteSpace(text) ? null : ExchangeTimeZones.Normalize(text);
+
+    /// <summary>Apply normalized exchange-time overrides to exactly the selected symbols.</summary>
+    public static ReplayConfig ApplyExchangeTimeZones(
+        ReplayConfig configuration,
+        IReadOnlyDictionary<string, string?> zones)
     {
-        // Null increments are allowed; only supplied values that are zero or negative are
-        // rejected.
-        if (value.PriceTickSize is <= 0 || value.QuantityStep is <= 0)
-            throw new InvalidDataException("Instrument increments must be positive when supplied.");
-        WorkflowForms.ParseExchangeTimeZone(value.ExchangeTimeZoneId ?? "");
+        ArgumentNullException.ThrowIfNull(configuration);
+        ArgumentNullException.ThrowIfNull(zones);
+        var copy = ReplayConfig.FromEngine(configuration.ToEngine());
+        var symbols = copy.Instruments.Select(item => item.Symbol).ToHashSet(StringComparer.Ordinal);
+        // Zones are normalized before comparison, so two spellings that normalize to the same
+        // identifier do not count as a conflict.
+        var normalized = zones.ToDictionary(
+            pair => pair.Key,
+            pair => pair.Value is null ? null : ExchangeTimeZones.Normalize(pair.Value),
+            StringComparer.Ordinal);
+        foreach (var key in normalized.Keys)
+            if (!symbols.Contains(key))
+                throw new ArgumentException($"Exchange time zone supplied for an unselected symbol '{key}'.");
+        return copy with
+        {
+            Instruments = copy.Instruments.Select(item =>
+            {
+                // A null zone means no override, and a declared zone is never cleared.
+                if (!normalized.TryGetValue(item.Symbol, out var zone) || zone is null) return item;
+                var declared = item.ExchangeTimeZoneId;
+                if (declared is not null && declared != zone)
+                    throw new ArgumentException($"Exchange time zone for '{item.Symbol}' conflicts with its declared dataset metadata.");
+                return item with { ExchangeTimeZoneId = zone };
+            }).ToArray()
+        };
     }
+
 }
