@@ -53,7 +53,7 @@ public static class BinaryImport
         var policy = options.AllowSubTickNormalization ? "floor-to-100ns-retain-original-ns-and-source-order" : "exact-100ns-required";
         // A JSON null becomes a null instrument ID, which is what Parquet requests carry;
         // GetUInt32 throws on negative or fractional values.
-        var ts = root.GetProperty("dbnInstrumentId"); uint? recorded = ts.ValueKind == JsonValueKind.Null ? null : ts.GetUInt32();
+        var instrumentIdProperty = root.GetProperty("dbnInstrumentId"); uint? recorded = instrumentIdProperty.ValueKind == JsonValueKind.Null ? null : instrumentIdProperty.GetUInt32();
         var recordedTimestamp = root.TryGetProperty("timestampSource", out var timestampProperty) ? timestampProperty.GetString() : null;
         // A missing timestampSource property counts as null, so it matches only a request that
         // also left the source unset.

@@ -106,7 +106,7 @@ public static class CsvEventReader
         // Guarded source identifiers are not optional.
         foreach (var guarded in guardedColumns) allOptional[guarded.Index] = false;
 
-        long rows = 0, accepted = 0, timestamp = 0;
+        long rows = 0, accepted = 0, sequence = 0;
         DateTimeOffset? previousTimestamp = null;
         while (true)
         {
@@ -135,12 +135,12 @@ public static class CsvEventReader
                             $"source identifier '{guarded.Header}' differs from declared '{guarded.Expected}'. " +
                             "Mixed instruments must be split before import.");
                 }
-                parsed = ParseRow(fields, indices, request, timestamp);
+                parsed = ParseRow(fields, indices, request, sequence);
                 // Each new row's first event must not be earlier than the last instant of the
                 // previous accepted row. For bars, that instant is the previous close, so an open
                 // equal to the previous close passes, while an earlier open fails as an overlap.
-                if (previousTimestamp is { } accepted0 &&
-                    parsed.First.Timestamp < accepted0)
+                if (previousTimestamp is { } lastAccepted &&
+                    parsed.First.Timestamp < lastAccepted)
                 {
                     throw new FormatException(request.Metadata.Kind == DataKind.Bar
                         ? "bars overlap, duplicate, or decrease; each open must follow or equal the previous close."
@@ -161,7 +161,7 @@ public static class CsvEventReader
                 // exception message cannot inflate the issue report.
                 rowDropped?.Invoke(new ImportRowIssue(
                     source, message.Length > 1024 ? message[..1024] : message));
-                // The provenance record (C-02 / REQ-03-035) carries the ORIGINAL file's row
+                // The provenance record carries the ORIGINAL file's row
                 // number -- from the injected `_qr_source_row` column, not the event ordinal,
                 // so a rejected row stays traceable after earlier good rows were dropped.
                 var originalRow = source;
@@ -185,7 +185,7 @@ public static class CsvEventReader
             // The sequence advances by the number of events produced: 1 for most kinds, 2 for a
             // bar. For example, bar rows get sequences 0/1, then 2/3, and so on. checked makes an
             // overflow throw instead of wrapping.
-            timestamp = checked(timestamp + (parsed.Second is null ? 1 : 2));
+            sequence = checked(sequence + (parsed.Second is null ? 1 : 2));
             rowProcessed?.Invoke(accepted);
             cancellationToken.ThrowIfCancellationRequested();
             yield return parsed.First;
@@ -223,7 +223,7 @@ public static class CsvEventReader
         {
             var required = Required(key);
             // A NUMERIC snapshot mapping keeps the declared epoch convention for its event
-            // instants too (H-18): an offset cannot apply to a bare epoch value.
+            // instants too: an offset cannot apply to a bare epoch value.
             var proof = TimestampSyntax.IsEpoch(request.Layout.Time.TextFormat)
                 ? new TimestampRule(TimestampMode.Utc) { TextFormat = request.Layout.Time.TextFormat }
                 : new TimestampRule(TimestampMode.ExplicitOffset, null, null) { TextFormat = request.Layout.Time.TextFormat };
@@ -258,7 +258,7 @@ public static class CsvEventReader
                 return new ParsedRow(new Trade(timestamp, symbol, sequence, Decimal("price"), OptionalDecimal("volume")));
             case DataKind.Quote:
             {
-                // Mirrored-loader guard (C-01 / REQ-03-041): a payload carrying the DBN
+                // Mirrored-loader guard: a payload carrying the DBN
                 // decoder's UNDEF_PRICE sentinel as a price means an empty or one-sided book
                 // and must be rejected here, not admitted as a market event.
                 if (request.Format == DataFormat.DbnZstd)
@@ -415,7 +415,7 @@ public static class CsvEventReader
         // guarded value is taken from this row.
         var firstRow = records.Read(1) ?? throw new InvalidDataException(
             "CSV payload contains no data rows.");
-        // An optional field may be omitted as trailing bytes only (REQ-03-029), whether the
+        // An optional field may be omitted as trailing bytes only, whether the
         // omitted column is this row's own or the caller's additional ingestion column.
         var widthOptional = CsvOptionalColumns.FromHeader(header);
         // The caller's column must be present in the first row, not omitted.
@@ -507,7 +507,7 @@ public static class CsvEventReader
                     Add(); return fields.ToArray();
                 }
                 var character = (char)value;
-                // Real vendor exports truncate or zero-fill to NULs (H-17): a U+0000
+                // Real vendor exports truncate or zero-fill to NULs: a U+0000
                 // character is already a mangled row and must never be classified as a
                 // field delimiter by the newline check below.
                 if (character == '\0') { throw RowError(row, "source contains a NUL (U+0000) byte. The CSV may be truncated or zero-filled; re-export the source. Missing prices cannot be reconstructed."); }

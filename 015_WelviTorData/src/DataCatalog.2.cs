@@ -55,7 +55,7 @@ CatalogIndex ReadCompactIndex(CancellationToken token, IProgress<CatalogLoadProg
   // One core is left free, and parallelism is capped at 8. Each worker writes only its own slot,
   // so no locking is needed.
   Parallel.For(0,batch,new ParallelOptions{CancellationToken=token,MaxDegreeOfParallelism=Math.Clamp(Environment.ProcessorCount-1,1,8)},i=>
-   entries[offset+i]=DecoderPool(()=>new JsonEncoder(),encoder=>Parse(inputs[i],encoder)));
+   entries[offset+i]=DecoderPool(()=>new IndexEntryDecoder(),decoder=>Parse(inputs[i],decoder)));
   for(int i=0;i<batch;i++)
   {
    // Interning runs on the single thread after the parallel step, because the pool is not used

@@ -186,16 +186,16 @@ public sealed partial class DataCatalog {
                     bool had = previous != null; states[id] = NewActive(DatasetManifest.FromProtocol(previous?.Manifest ?? ReadManifest(id)), previous?.ManifestSha256 ?? HashManifest(Path.Combine(datasets, id)), previous?.Protected == true) with { State = "unloaded", Revision = batch, UnloadedUtc = occurred };
                     quarantined.Add((id, batch)); marked.Add(new(id, had ? "marked" : "already_removed"));
                 }
-                var publishedAt = DateTimeOffset.UtcNow; HashSet<string> filterIds = new(quarantined.Select(x => x.Id), StringComparer.Ordinal); var current = LoadEntries(false);
-                var lifecycle = new DatasetLifecycleResult([.. marked]);
+                var publishedAt = DateTimeOffset.UtcNow; var current = LoadEntries(false);
+                var result = new DatasetLifecycleResult([.. marked]);
                 // The unload record is written before the removal batch is committed, and indexes
                 // are quarantined afterwards, so the id list and the published catalogue are
                 // filtered against the committed batch.
-                WriteUnloadBatch(batch, lifecycle, publishedAt, cancellationToken); CommitRemovalBatch([.. quarantined.Select(x => x.Id)], batch, cancellationToken); QuarantineMaterializedIndexes(batch); CatalogIndex? stateOnlyIndex = LoadIndexSnapshot(cancellationToken); var remaining = FilterPermanentUnloads(current, cancellationToken);
+                WriteUnloadBatch(batch, result, publishedAt, cancellationToken); CommitRemovalBatch([.. quarantined.Select(x => x.Id)], batch, cancellationToken); QuarantineMaterializedIndexes(batch); CatalogIndex? stateOnlyIndex = LoadIndexSnapshot(cancellationToken); var remaining = FilterPermanentUnloads(current, cancellationToken);
                 CatalogIndex? stateOnlyFull; var stateOnlySummaryPages = LoadSummaryPages(out stateOnlyFull, remaining, stateOnlyIndex);
                 records = remaining.Select(x => new DatasetRecord(x, 1)).ToArray();
                 progress?.Report(new("Marked", ids.Length, ids.Length));
-                return lifecycle;
+                return result;
             } finally { control.Dispose(); }
         }, cancellationToken);
     }

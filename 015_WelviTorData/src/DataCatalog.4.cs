@@ -303,7 +303,7 @@ public sealed partial class DataCatalog
 
     private sealed record ZipEnvelope(long[] Headers, long DirectoryOffset);
 
-    private static int ReadVerifiedGzipBits(ref GzipHeaderState header)
+    private static int ReadGzipHeaderByte(ref GzipHeaderState header)
     {
         header.cancellationToken.ThrowIfCancellationRequested();
         // The last 8 bytes (the gzip CRC32 and size trailer) are never consumed as header bytes.
@@ -313,28 +313,28 @@ public sealed partial class DataCatalog
         header.headerCrc.Append((byte)value);
         return value;
     }
-    private static void AddStoredRow(ref PreviewState reader)
+    private static void AddStoredRow(ref PreviewState preview)
     {
         // Strict UTF-8 throws on invalid bytes. The trailing CR is trimmed so CRLF lines parse the
         // same as LF lines.
-        var text = new UTF8Encoding(false, true).GetString(reader.line.GetBuffer(), 0, (int)reader.line.Length).TrimEnd('\r');
+        var text = new UTF8Encoding(false, true).GetString(preview.line.GetBuffer(), 0, (int)preview.line.Length).TrimEnd('\r');
 
         using var document = JsonDocument.Parse(text, new JsonDocumentOptions { MaxDepth = 8 });
         if (document.RootElement.ValueKind != JsonValueKind.Object) throw new InvalidDataException("Stored record must be a JSON object.");
         var fields = new Dictionary<string, string?>(StringComparer.Ordinal);
         foreach (var property in document.RootElement.EnumerateObject())
             if (!fields.TryAdd(property.Name, property.Value.ValueKind is JsonValueKind.String ? property.Value.GetString() : property.Value.ValueKind is JsonValueKind.Null ? null : property.Value.GetRawText())) throw new InvalidDataException("Duplicate stored field: " + property.Name);
-        reader.rows.Add(new DatasetPreviewRow(reader.rows.Count + 1, text, fields));
-        reader.line.SetLength(0);
+        preview.rows.Add(new DatasetPreviewRow(preview.rows.Count + 1, text, fields));
+        preview.line.SetLength(0);
     }
 
-    private static void Write<T>(T item, ref IndexCancellationState cancellation, ref IndexWriterState writer, ref IndexBudgetState output)
+    private static void Write<T>(T item, ref IndexCancellationState cancellation, ref IndexWriterState writer, ref IndexBudgetState budget)
     {
         cancellation.token.ThrowIfCancellationRequested();
         var body = JsonSerializer.SerializeToUtf8Bytes(item, IndexJson);
         // Each record is limited to 2 << 20 = 2,097,152 bytes, and the running total is limited by
         // MaximumExpandedIndexBytes. Records are written as a length prefix followed by the body.
-        if (body.Length > 2 << 20 || (output.expanded += body.Length) > MaximumExpandedIndexBytes) throw new InvalidDataException("Discovery snapshot exceeds its storage budget.");
+        if (body.Length > 2 << 20 || (budget.expanded += body.Length) > MaximumExpandedIndexBytes) throw new InvalidDataException("Discovery snapshot exceeds its storage budget.");
         writer.writer.Write(body.Length);
         writer.writer.Write(body);
     }

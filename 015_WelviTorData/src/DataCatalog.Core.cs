@@ -226,13 +226,13 @@ public sealed partial class DataCatalog
     {
         using var input = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read, BufferSize);
         var header = new GzipHeaderState(token, input);
-        if (ReadVerifiedGzipBits(ref header) != 0x1f || ReadVerifiedGzipBits(ref header) != 0x8b || ReadVerifiedGzipBits(ref header) != 8) throw new InvalidDataException("Source is not a deflate gzip file.");
-        int flags = ReadVerifiedGzipBits(ref header);
+        if (ReadGzipHeaderByte(ref header) != 0x1f || ReadGzipHeaderByte(ref header) != 0x8b || ReadGzipHeaderByte(ref header) != 8) throw new InvalidDataException("Source is not a deflate gzip file.");
+        int flags = ReadGzipHeaderByte(ref header);
         if ((flags & 0xE0) != 0) throw new InvalidDataException("Gzip header uses reserved flags.");
-        for (int i = 0; i < 6; i++) ReadVerifiedGzipBits(ref header);
-        if ((flags & 4) != 0) { int length = ReadVerifiedGzipBits(ref header) | ReadVerifiedGzipBits(ref header) << 8; for (int i = 0; i < length; i++) ReadVerifiedGzipBits(ref header); }
-        if ((flags & 8) != 0) while (ReadVerifiedGzipBits(ref header) != 0) { }
-        if ((flags & 16) != 0) while (ReadVerifiedGzipBits(ref header) != 0) { }
+        for (int i = 0; i < 6; i++) ReadGzipHeaderByte(ref header);
+        if ((flags & 4) != 0) { int length = ReadGzipHeaderByte(ref header) | ReadGzipHeaderByte(ref header) << 8; for (int i = 0; i < length; i++) ReadGzipHeaderByte(ref header); }
+        if ((flags & 8) != 0) while (ReadGzipHeaderByte(ref header) != 0) { }
+        if ((flags & 16) != 0) while (ReadGzipHeaderByte(ref header) != 0) { }
         if ((flags & 2) != 0)
         {
             uint expected = header.headerCrc.Value & 0xFFFF;
@@ -312,14 +312,14 @@ public sealed partial class DataCatalog
         return use(state);
     }
 
-    private sealed class JsonEncoder
+    private sealed class IndexEntryDecoder
     {
         public readonly JsonTypeInfo<IndexEntry> Entry = (JsonTypeInfo<IndexEntry>)IndexJson.GetTypeInfo(typeof(IndexEntry));
     }
 
-    private static IndexEntry Parse(byte[] frame, JsonEncoder encoder)
+    private static IndexEntry Parse(byte[] frame, IndexEntryDecoder decoder)
     {
-        var entry = JsonSerializer.Deserialize(frame, encoder.Entry) ?? throw new InvalidDataException("Empty catalogue snapshot entry.");
+        var entry = JsonSerializer.Deserialize(frame, decoder.Entry) ?? throw new InvalidDataException("Empty catalogue snapshot entry.");
         return entry with { Manifest = DataProtocol.ValidateManifest(entry.Manifest) };
     }
 

@@ -71,7 +71,7 @@ public sealed partial class DataCatalog
         if(!Path.IsPathFullyQualified(destination))throw new ArgumentException("Export destination must be absolute.");
         return Task.Run(()=>
         {
-            FileStream? barrier;
+            FileStream? lease;
             LifecycleState? expectedState;
             using(AcquireControl(token))
             {
@@ -83,9 +83,9 @@ public sealed partial class DataCatalog
                 // The lease is opened while holding control and is then held without it. This lets
                 // the long copy run without blocking other catalogue operations while keeping the
                 // dataset pinned.
-                barrier=OpenLease(datasetId,false);
+                lease=OpenLease(datasetId,false);
             }
-            using(barrier)
+            using(lease)
             {
             var manifest=ReadManifest(datasetId);
             // The manifest hash recorded in the state must still match, so the export cannot use a
@@ -132,13 +132,13 @@ public sealed partial class DataCatalog
     private DatasetHeadPreview ReadHeadPreview(string id, int maximumRecords, CancellationToken token)
     {
         token.ThrowIfCancellationRequested();
-        FileStream barrier;
+        FileStream lease;
         using (AcquireControl(token))
         {
             if (!IsActive(id)) throw new InvalidOperationException("Dataset is unloaded. Restore it before previewing.");
-            barrier = OpenLease(id, false);
+            lease = OpenLease(id, false);
         }
-        using (barrier)
+        using (lease)
         {
         var manifest = ReadManifest(id);
         var state = ReadState(id);
@@ -194,7 +194,7 @@ public sealed partial class DataCatalog
     private string IndexWorkspace => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(root)));
     public DatasetManifest[] ReadCachedCatalog(CancellationToken token = default)
     {
-        using var leases = AcquireControl(token);
+        using var control = AcquireControl(token);
         var index = ReadIndex(token);
         if (index == null || index.Revision != IndexRevision()) return null;
         return FilterPermanentUnloads([.. index.Entries.Select(e => e.Manifest)], token);
@@ -202,7 +202,7 @@ public sealed partial class DataCatalog
 
     public DatasetManifest[] ListIndexed(IProgress<CatalogLoadProgress> progress = null, CancellationToken token = default)
     {
-        using var leases = AcquireControl(token);
+        using var control = AcquireControl(token);
         CheckCatalog();
         return RefreshIndexCore(ReadIndex(token, progress), progress, token);
     }
@@ -280,7 +280,7 @@ public sealed partial class DataCatalog
         var path = Path.Combine(directory, "manifest.json");
         CheckSafePath(path);
         var info = new FileInfo(path);
-        if (!info.Exists || info.Length > 1048576) throw new InvalidDataException("Dataset manifest is missing or exceeds 1 MiB.");
+        if (!info.Exists || info.Length > MaximumManifestBytes) throw new InvalidDataException("Dataset manifest is missing or exceeds 1 MiB.");
         return new(info.Length, info.LastWriteTimeUtc.Ticks, info.CreationTimeUtc.Ticks);
     }
 
@@ -326,7 +326,7 @@ public sealed partial class DataCatalog
 
     public DatasetManifest[] LoadStartupCatalog(IProgress<CatalogLoadProgress> progress=null,CancellationToken token=default)
     {
-        using var leases=AcquireControl(token);
+        using var control=AcquireControl(token);
         CheckCatalog();
         var snapshot = ReadIndex(token, progress);
         if (snapshot != null)

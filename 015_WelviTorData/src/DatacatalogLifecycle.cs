@@ -11,12 +11,12 @@ public sealed partial class DataCatalog
     {
         token.ThrowIfCancellationRequested();
         var directory = Path.Combine(datasets, id);
-        var manifest = ReadManifest(id); var comp = ReadStorage(directory, manifest);
-        var path = Path.Combine(directory, comp is null ? "events.ndjson" : CompressedEventsName); CheckSafePath(path);
+        var manifest = ReadManifest(id); var storage = ReadStorage(directory, manifest);
+        var path = Path.Combine(directory, storage is null ? "events.ndjson" : CompressedEventsName); CheckSafePath(path);
         // The on-disk file is checked against the compact length when compressed, and against the
         // manifest length otherwise. The imported evidence keeps both lengths.
-        long stored = comp?.Events.Bytes ?? manifest.Events.Bytes; if (new FileInfo(path).Length != stored) throw new InvalidDataException("Imported replay file size differs from its receipt.");
-        return new VerifiedDataset(manifest, new StreamFile(manifest.Metadata.StreamId, path, comp?.Events.Sha256 ?? manifest.Events.Sha256)
+        long stored = storage?.Events.Bytes ?? manifest.Events.Bytes; if (new FileInfo(path).Length != stored) throw new InvalidDataException("Imported replay file size differs from its receipt.");
+        return new VerifiedDataset(manifest, new StreamFile(manifest.Metadata.StreamId, path, storage?.Events.Sha256 ?? manifest.Events.Sha256)
         { ImportedEvidence = new(manifest.Events.Sha256, manifest.Events.Bytes, stored, manifest.Events.Count) }) { StoredEventBytes = stored };
     }
 
