@@ -926,16 +926,16 @@ public sealed partial class IbkrClientPortalBroker : IExecutionBroker, IExecutio
                 if (bid <= 0 || ask < bid) throw Invalid("Invalid broker bid/ask.");
                 // Field 6509 is the market-data availability code; a leading R is read as live
                 // data, and anything else, including absence, as delayed.
-                var delayed = Text(row, "6509")?.StartsWith("R", StringComparison.Ordinal) ?? false;
+                var realTime = Text(row, "6509")?.StartsWith("R", StringComparison.Ordinal) ?? false;
                 var observed = Epoch(row, "_updated");
                 // A quote stamped later than the local clock fails reconciliation instead of being
                 // clamped.
                 if (observed > clock.GetUtcNow()) throw Invalid("The broker quote is from the future.");
                 // A leading H in field 31 marks the last price as a halt, so the quote is reported
                 // as not tradeable.
-                var frozen = Text(row, "31")?.StartsWith("H", StringComparison.Ordinal) ?? false;
-                quotes.Add(new(instrument.Symbol, bid.Value, ask.Value, observed, !delayed,
-                    scheduleOpen[id] && !frozen && Text(row, "7184") == "1"));
+                var halted = Text(row, "31")?.StartsWith("H", StringComparison.Ordinal) ?? false;
+                quotes.Add(new(instrument.Symbol, bid.Value, ask.Value, observed, !realTime,
+                    scheduleOpen[id] && !halted && Text(row, "7184") == "1"));
             }
             // knownOrders is replaced only after every check above has passed, so a failed
             // reconcile keeps the previous set that ExecuteAsync relies on.

@@ -8,8 +8,8 @@ public sealed class IbkrSocketApi : IIbkrSocketApi, IAsyncDisposable
 {
     private sealed class SdkContext : AssemblyLoadContext
     {
-        private string dad; private readonly AssemblyDependencyResolver resolver; private static readonly Dictionary<string, Assembly> Loaded = new(StringComparer.OrdinalIgnoreCase);
-        public SdkContext(string path) : base(false) { dad = path; resolver = new(dad); }
+        private string libraryPath; private readonly AssemblyDependencyResolver resolver; private static readonly Dictionary<string, Assembly> Loaded = new(StringComparer.OrdinalIgnoreCase);
+        public SdkContext(string path) : base(false) { libraryPath = path; resolver = new(libraryPath); }
         /// <summary>
         /// Loaded assemblies are cached per full path for the process lifetime, so a second connect
         /// to the same library reuses the first load instead of creating another context; the
@@ -25,9 +25,9 @@ public sealed class IbkrSocketApi : IIbkrSocketApi, IAsyncDisposable
             // default context try.
             if (dependency is null && name.Name == "Google.Protobuf")
             {
-                var local = Path.Combine(Path.GetDirectoryName(dad)!, "Google.Protobuf.dll");
-                var franken = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(dad)!, "..", "net48", "Google.Protobuf.dll"));
-                dependency = File.Exists(local) ? local : File.Exists(franken) ? franken : null;
+                var local = Path.Combine(Path.GetDirectoryName(libraryPath)!, "Google.Protobuf.dll");
+                var net48Copy = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(libraryPath)!, "..", "net48", "Google.Protobuf.dll"));
+                dependency = File.Exists(local) ? local : File.Exists(net48Copy) ? net48Copy : null;
             }
             if (dependency is not null)
             {

@@ -1373,7 +1373,7 @@ public sealed partial class IbkrSocketBroker :
         // When neither cash field exists, cash is reported as zero with CashIsKnown set to false,
         // rather than inferred.
         var cash = Value("TotalCashBalance") ?? Value("TotalCashValue");
-        var values2 = new BrokerAccount(selected.AccountKey, selected.Currency, cash ?? 0m, net,
+        var account = new BrokerAccount(selected.AccountKey, selected.Currency, cash ?? 0m, net,
             Value("BuyingPower"), Value("RealizedPnL"), null,
             Value("UnrealizedPnL"))
         { CashIsKnown = cash is not null, SettledFunds = Value("SettledCash") };
@@ -1391,7 +1391,7 @@ public sealed partial class IbkrSocketBroker :
                 Number(row[3]), Number(row[4]), Number(row[7]), null, Number(row[6]))
             { Currency = instrument.Currency, MarketValueCurrency = instrument.Currency };
         }
-        return (values2, [.. positions.Values]);
+        return (account, [.. positions.Values]);
     }
 
     public async Task<string> GetAccountCurrencyAsync(ExecutionDiscoveryContext context, string credential,

@@ -26,7 +26,7 @@ public static class LightspeedStockPriceRules
         // are cleared so the band applies to both.
         return instrument with
         {
-            PriceTickSize = 0.01m,
+            PriceTickSize = BaseTickSize,
             LimitPriceTickSize = null,
             StopPriceTickSize = null,
             PriceTickBands = [new ExecutionPriceTickBand(1.00m, 0.0001m) { HighPriceExclusive = true }]
@@ -60,7 +60,7 @@ public static class LightspeedStockPriceRules
         return [.. instruments.Select(i => provider == BrokerProvider.Lightspeed
                                                && i is not null
                                                && Supports(i, currency)
-                                               && i.PriceTickSize is 0.01m or 1m
+                                               && i.PriceTickSize is BaseTickSize or 1m
                                                && i.PriceTickBands is null
                                                && i.LimitPriceTickSize is null
                                                && i.StopPriceTickSize is null

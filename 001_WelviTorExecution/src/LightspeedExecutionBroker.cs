@@ -338,7 +338,7 @@ public sealed class LightspeedExecutionBroker(LightspeedBrokerOptions options, F
                         symbol,
                         broker,
                         "Stock",
-                        0.01m,
+                        LightspeedStockPriceRules.BaseTickSize,
                         1,
                         1)
                     {

@@ -20,13 +20,13 @@ public sealed partial class SaxoOpenApiBroker : IExecutionCommandPreflight, IExe
             var version = Interlocked.Read(ref sessionEvidenceVersion);
             var created = await Json(HttpMethod.Post, "root/v1/sessions/events/subscriptions", JsonSerializer.SerializeToElement(new
             {
-                ContextId = context, ReferenceId = "Session", Format = "application/json", RefreshRate = 1000
+                ContextId = context, ReferenceId = SessionSubscription.Reference, Format = "application/json", RefreshRate = 1000
             }), token).ConfigureAwait(false);
             // Saxo must echo the context and reference this call sent; any other identity means
             // the reply belongs to a different subscription, so it is rejected rather than
             // applied.
             if (!StringComparer.OrdinalIgnoreCase.Equals(S(created, "ContextId"), context) ||
-                !StringComparer.OrdinalIgnoreCase.Equals(S(created, "ReferenceId"), "Session"))
+                !StringComparer.OrdinalIgnoreCase.Equals(S(created, "ReferenceId"), SessionSubscription.Reference))
                 throw new InvalidDataException("Saxo session subscription identity changed.");
             // The broker-assigned inactivity timeout drives the staleness check in the receive
             // loop; values outside 1 to 3600 seconds are refused instead of clamped.
@@ -337,7 +337,7 @@ public sealed partial class SaxoOpenApiBroker : IExecutionCommandPreflight, IExe
                                     var referenceId = reference?.GetValue<string>() ?? "";
                                     if (subscriptions.ContainsKey(referenceId)) relevant = true;
                                     // A reset session subscription is retired and its entitlement becomes Unknown.
-                                    if (StringComparer.OrdinalIgnoreCase.Equals(referenceId, "Session"))
+                                    if (StringComparer.OrdinalIgnoreCase.Equals(referenceId, SessionSubscription.Reference))
                                     {
                                         sessionSubscription.NeedsRead = true;
                                         sessionSubscription.Created = false;
@@ -360,7 +360,7 @@ public sealed partial class SaxoOpenApiBroker : IExecutionCommandPreflight, IExe
                                 foreach (var item in heartbeats)
                                 {
                                     // Heartbeats prove connectivity, not data freshness. Reason is mandatory for data-loss checks.
-                                    if (StringComparer.OrdinalIgnoreCase.Equals((string?)item?["OriginatingReferenceId"], "Session"))
+                                    if (StringComparer.OrdinalIgnoreCase.Equals((string?)item?["OriginatingReferenceId"], SessionSubscription.Reference))
                                     {
                                         sessionSubscription.Seen = requestClock.GetUtcNow();
                                         // NoNewData leaves the last granted entitlement in place.
@@ -394,7 +394,7 @@ public sealed partial class SaxoOpenApiBroker : IExecutionCommandPreflight, IExe
                             }
                             continue;
                         }
-                        if (StringComparer.OrdinalIgnoreCase.Equals(message.ReferenceId, "Session"))
+                        if (StringComparer.OrdinalIgnoreCase.Equals(message.ReferenceId, SessionSubscription.Reference))
                         {
                             // A retired session subscription is ignored until a reconnect creates
                             // a new one; capabilities come from polling meanwhile.
@@ -404,7 +404,7 @@ public sealed partial class SaxoOpenApiBroker : IExecutionCommandPreflight, IExe
                                     foreach (var envelope in DisplayEnvelopes(message.Payload))
                                     {
                                         if (envelope.ContainsKey("ReferenceId") &&
-                                            !StringComparer.OrdinalIgnoreCase.Equals((string?)envelope["ReferenceId"], "Session"))
+                                            !StringComparer.OrdinalIgnoreCase.Equals((string?)envelope["ReferenceId"], SessionSubscription.Reference))
                                             throw new InvalidDataException("Saxo session reference changed.");
                                         ReadSessionCapabilities(envelope["Data"] ?? envelope);
                                     }
