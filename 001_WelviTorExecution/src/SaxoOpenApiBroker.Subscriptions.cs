@@ -28,7 +28,7 @@ public sealed partial class SaxoOpenApiBroker : IExecutionCommandPreflight, IExe
     private sealed record ParsedQuote(decimal Bid, decimal Ask, DateTimeOffset Timestamp, bool? Delayed, bool MarketOpen);
     private sealed partial record ConversionPair;
 
-#if SAXO_LOCAL_QUOTE_BATCH // older local-function copy of CollectRequiredQuotes (SaxoOpenApiBroker.5.cs)
+#if SAXO_LOCAL_QUOTE_BATCH // older local-function copy of CollectRequiredQuotes (SaxoOpenApiBroker.PositionsAndQuotes.cs)
     private bool IncludesConversionSource(ExecutionInstrument i) => includeCurrencyConversion &&
         (i.Currency ?? selected.Currency) != selected.Currency;
     private async Task<T> Request<T>(ExecutionInstrument instrument, string stage, Func<Task<T>> request) {
