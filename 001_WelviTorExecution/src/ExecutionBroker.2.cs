@@ -56,7 +56,7 @@ public sealed class SaxoQuoteStreamDecoder {
             // Bounding the length before the int cast keeps header plus payload within the limit.
             if (payloadLength > Limit - header || all[offset + 11 + referenceLength] != 0)
                 throw new InvalidDataException("Unsupported Saxo quote payload.");
-            if (all.Length - offset < header + (long)payloadLength) break;
+            if (all.Length - offset < header + payloadLength) break;
             var id = Encoding.ASCII.GetString(all, offset + 11, referenceLength);
             if (id.Length == 0 || id.Any(c => !char.IsAsciiLetterOrDigit(c) && c is not '-' and not '_'))
                 throw new InvalidDataException("Invalid Saxo quote reference.");

@@ -415,8 +415,8 @@ public static partial class ExecutionCommandDiagnostics
         {
             brokerMessage += " This account restricts currency conversion to its base currency. Buying USDJPY acquires USD; selling acquires JPY. Confirm the account's permitted conversions with IBKR. Studio cannot override this restriction and will not reverse or resend the order.";
         }
-        var adapter = value.AdapterErrorCode is { } code2
-            ? " Adapter reason: " + code2 + "."
+        var adapter = value.AdapterErrorCode is { } adapterCode
+            ? " Adapter reason: " + adapterCode + "."
             : "";
         var deadline = value.TimeoutMilliseconds is { } timeout
             ? " Deadline: " + timeout.ToString(CultureInfo.InvariantCulture) + " ms."

@@ -206,7 +206,7 @@ public sealed partial class ExecutionSession : IAsyncDisposable
         await Locked(async () =>
         {
             ArgumentNullException.ThrowIfNull(selected);
-            // HOST-4.1 permits multiple running instances; hidden recovery detaches only its
+            // Multiple running instances are permitted; hidden recovery detaches only its
             // admitted checkpoint, and a changed update still needs every peer to leave cleanly.
             if (strategyUpdates.Count != 0) throw StrategyProtocol.Rejected("Strategy instance update is already in progress");
             ExecutionProtocol.Text(selected.Id, 64);
@@ -231,20 +231,20 @@ public sealed partial class ExecutionSession : IAsyncDisposable
                     (status?.LightspeedSessionConnected == true ? status.LightspeedReceiverHostname : connection.Hostname).Value, instrument.Route!, instrument.ConfigHash!) : null;
             var runtime = FallbackManager.WithFeedFallback(new ExecutionStrategyRuntime(selected, marketIdentity));
             if (journal.Data.RejectedActivations?.Contains(activation.ActivationId) == true) throw StrategyProtocol.Rejected("Strategy activation already exists");
-            // A100.2.2/A107.1: do not admit nor state-hash a slot unless the ready broker
+            // Do not admit nor state-hash a slot unless the ready broker
             // image proves its selected feed. HISTORICAL demands the benchmark source and
-            // requires its feed-scoped Studio/Lightspeed option (STRAT-4.6) before LIVE.
+            // requires its feed-scoped Studio/Lightspeed option before LIVE.
             if (state == ExecutionState.Armed && status is null) throw StrategyProtocol.Invalid("ReadinessUnknown");
             if (status is not null && FallbackManager.FeedValidationFailure(runtime.Definition, BrokerAccountSnapshot.Empty, status) is { } feedFailure)
                 throw StrategyProtocol.Rejected(feedFailure.Code, feedFailure.Diagnostic, feedFailure.Remediation);
             if (update is null)
             {
-                // Oracle uses the existing lifecycle invariant in STRAT-4.4; extra symbols
+                // Oracle uses the existing lifecycle invariant; extra symbols
                 // prove multi-symbol IStrategy signal arrays reach the engine unchanged.
                 var expected = string.Join('|', selected.Symbols.Order(StringComparer.Ordinal));
                 if (selected.Source.LogicalName is "WelviTor.Oracle.OracleHarness" && (runtime.Strategy.Symbols.Length != selected.Symbols.Length || runtime.Strategy.Symbols.Order(StringComparer.Ordinal).Any(s => !selected.Symbols.Contains(s, StringComparer.Ordinal))))
                     throw StrategyProtocol.Rejected("Symbols", $"Event Oracle lifecycle expects exactly {expected}"); var schedule = StrategyScheduleEvaluator.CompileSchedule(runtime.Strategy.WakeRules);
-                // A100.12.3: validate/publish every chart bounded buffer before first callback.
+                // Validate/publish every chart bounded buffer before first callback.
                 foreach (var symbol in selected.Symbols) foreach (var interval in selected.Feed.ChartIntervals.OrderBy(v => v, StringComparer.Ordinal))
                         if (schedule.HistoryRuleIds.TryGetValue(interval, out var rules)) foreach (var id in rules) if (runtime.PreflightHistory(symbol, interval, runtime.ScheduleHistoryBounds(new(id, default, StrategyWakeKind.Every, 0, activation.Version), DateTimeOffset.MinValue, 0)) is { } failure) throw failure;
                 // The log is cleared for a fresh instance, but sequences continue past the last
@@ -276,7 +276,7 @@ public sealed partial class ExecutionSession : IAsyncDisposable
             // Reset/discard above is synchronous and could mark a peer as retired.
             // Preserve Studio v3's only-one-update invariant at the actual slot insertion.
             if (strategyUpdates.Count != 0) throw StrategyProtocol.Rejected("Strategy instance update is already in progress");
-            // HOST-4.1: competing replacement is rejected instead of overwriting the peer.
+            // A competing replacement is rejected instead of overwriting the peer.
             if (strategySlots.ContainsKey(selected.Id)) throw StrategyProtocol.Rejected("Strategy instance already exists");
             // A slot carries either an update or a feed recovery, never both.
             if (update is not null) strategyUpdates[selected.Id] = update;
@@ -285,7 +285,7 @@ public sealed partial class ExecutionSession : IAsyncDisposable
             currentSlot = slot;
             warmingSlot = slot;
         }, cancellationToken, releaseOwnership: false).ConfigureAwait(false);
-        // A10.1.4: chart-scope history runs outside the session lock and before LIVE.
+        // Chart-scope history runs outside the session lock and before LIVE.
         if (warmingSlot is not null && requests.Length is not 0)
             await WarmIndicators(warmingSlot, activation!, requests, cancellationToken).ConfigureAwait(false);
 #endif
@@ -305,7 +305,7 @@ public sealed partial class ExecutionSession : IAsyncDisposable
         {
             // Only a stopped slot can be removed. A missing id is not an error.
             if (slot.Runtime is not null) throw ExecutionProtocol.Error("StrategyInstance", "Stop this strategy instance before removing it.");
-            // STRAT-7.5 A118/A120/A137: remove only the identified stopped terminal and a
+            // Remove only the identified stopped terminal and a
             // stopped candidate; a terminal peer cannot subsequently graft its vanished callback
             // or order history onto it. A newly running peer remains an independent conflict.
             strategyUpdates.Remove(instanceId); RevokeFeedRecovery(instanceId);

@@ -6,7 +6,7 @@ namespace WelviTor.Execution;
 /// <summary>The command dispatch, risk reservation and strategy lifecycle bookkeeping of the session.</summary>
 public sealed partial class ExecutionSession
 {
-    private struct Critical { public decimal filled; }
+    private struct ReportedFill { public decimal filled; }
 
     /// <summary>Rebuilt only when the journal's intent rows are replaced.</summary>
     private IntentLookup IntentIndex =>
@@ -47,8 +47,8 @@ public sealed partial class ExecutionSession
     /// <summary>The part of an order that can still fill: its quantity less the broker-reported fill.</summary>
     private static ExecutionOrder Reserve(ExecutionOrder order, ref decimal filled)
     {
-        var critical = new Critical { filled = filled };
-        return Remaining(order, ref critical);
+        var fill = new ReportedFill { filled = filled };
+        return Remaining(order, ref fill);
     }
 
     /// <summary>

@@ -223,7 +223,7 @@ public sealed partial class ExecutionSession
     /// Subtracts the filled amount and clamps at zero, so an overfill gives 0, not a negative
     /// quantity.
     /// </summary>
-    private static ExecutionOrder Remaining(ExecutionOrder value,ref Critical critical)=>value with{Quantity=Math.Max(0m,value.Quantity-critical.filled)};
+    private static ExecutionOrder Remaining(ExecutionOrder value,ref ReportedFill fill)=>value with{Quantity=Math.Max(0m,value.Quantity-fill.filled)};
     private PositionSnapshot Research(BrokerPosition p)
     {
         // Research portfolio accounting needs every accounting field. Missing values are never
