@@ -193,7 +193,7 @@ public sealed partial class ExecutionSession : IAsyncDisposable
     public Task StartStrategyInstanceAsync(ExecutionStrategyInstanceDefinition selected, CancellationToken cancellationToken = default) => StartStrategyInstanceCoreAsync(selected, null, cancellationToken);
     private async Task StartStrategyInstanceCoreAsync(ExecutionStrategyInstanceDefinition selected, StrategyUpdate? update, CancellationToken cancellationToken, FeedRecovery? recovery = null)
     {
-        // The instance start of the session generation that this build uses (ExecutionSession.9.cs).
+        // The instance start of the session generation that this build uses (ExecutionSession.StrategyStart.cs).
         await Locked(() =>
         {
             if (recovery is not null) feedRecoveries[selected.Id] = recovery;
