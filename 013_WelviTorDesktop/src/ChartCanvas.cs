@@ -416,14 +416,14 @@ public sealed class ChartCanvas : FrameworkElement
             var x = X(index);
             var open = Y((double)candle.Open);
             var close = Y((double)candle.Close);
-            var top2 = new Point(x, Y((double)candle.High));
+            var wickTop = new Point(x, Y((double)candle.High));
             var bottom = new Point(x, Y((double)candle.Low));
             // A body is at least 1.1 px tall, so a candle with open equal to close still shows.
             var rect = new Rect(x - width / 2, Math.Min(open, close), width, Math.Max(1.1, Math.Abs(close - open)));
             var brush = candle.Close >= candle.Open ? UpBrush : DownBrush;
-            drawing.DrawLine(new Pen(brush, 1.1), top2, bottom);
+            drawing.DrawLine(new Pen(brush, 1.1), wickTop, bottom);
             drawing.DrawRectangle(brush, null, rect);
-            candleGeometry.Add(new(index, rect, top2, bottom));
+            candleGeometry.Add(new(index, rect, wickTop, bottom));
         }
         drawing.Pop();
         if (visibleVolume)

@@ -886,21 +886,21 @@ public sealed partial class ImportDataWindow : Window, IOwnedDataOperationDialog
             control.IsEnabled = applicable; if (fieldPanels.TryGetValue(control, out var panel)) panel.Visibility = applicable ? Visibility.Visible : Visibility.Collapsed;
             if (!applicable) ClearFieldError(control);
         }
-        var selectedKind = kind.SelectedItem is DataKind s && s == DataKind.Bar;
+        var barSelected = kind.SelectedItem is DataKind s && s == DataKind.Bar;
         Show(zone, timeMode.SelectedItem is TimestampMode mode && mode == TimestampMode.TimeZone);
         Show(offset, timeMode.SelectedItem is TimestampMode mode2 && mode2 == TimestampMode.FixedOffset);
-        Show(barStamp, selectedKind);
-        Show(interval, selectedKind && !(barStamp.SelectedItem is BarStamp stamp && stamp == BarStamp.ExplicitOpenClose));
+        Show(barStamp, barSelected);
+        Show(interval, barSelected && !(barStamp.SelectedItem is BarStamp stamp && stamp == BarStamp.ExplicitOpenClose));
         Show(fxBase, kind.SelectedItem is DataKind fx && fx == DataKind.FxRate);
         Show(archive, format == DataFormat.ZipCsv); Show(dbnId, format == DataFormat.DbnZstd);
         // Date-only parsing fits day-to-week bars only, an interval from 86400 to 604800 seconds
         // inclusive, and not explicit open/close bars.
-        var dateOnlyApplicable = selectedKind && !(barStamp.SelectedItem is BarStamp exact && exact == BarStamp.ExplicitOpenClose) &&
+        var dateOnlyApplicable = barSelected && !(barStamp.SelectedItem is BarStamp exact && exact == BarStamp.ExplicitOpenClose) &&
             decimal.TryParse(interval.Text, System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.InvariantCulture, out var seconds) &&
             seconds is >= 86400 and <= 604800;
         // The checkbox stays visible for any bar kind, but is enabled only when the interval
         // qualifies.
-        applicableFields[dateOnly] = dateOnlyApplicable; dateOnly.IsEnabled = dateOnlyApplicable; dateOnly.Visibility = selectedKind ? Visibility.Visible : Visibility.Collapsed;
+        applicableFields[dateOnly] = dateOnlyApplicable; dateOnly.IsEnabled = dateOnlyApplicable; dateOnly.Visibility = barSelected ? Visibility.Visible : Visibility.Collapsed;
         if (!dateOnlyApplicable) ClearFieldError(dateOnly);
     }
 

@@ -365,9 +365,9 @@ private readonly Dictionary<Control,object> _invalidWorkflowFields;
             row.Children.Add(Button("Refresh status","RefreshActivation",()=>RunActivationAction(RefreshActivation)));
         actions.Children.Add(row);
         status.Children.Add(Card(actions));
-        var v2Off = Label("Independent preview build. Activation is separate from payments and does not enable a broker connection or arm order submission. This build does not issue licences.",12,null,Muted);
-        v2Off.Margin = new(2,16,0,0);
-        status.Children.Add(v2Off);
+        var previewNote = Label("Independent preview build. Activation is separate from payments and does not enable a broker connection or arm order submission. This build does not issue licences.",12,null,Muted);
+        previewNote.Margin = new(2,16,0,0);
+        status.Children.Add(previewNote);
         // The owner development controls are added only when the window was created with that
         // option enabled.
         if (_allowOwnerDevelopmentLive) status.Children.Add(BuildOwnerDevelopmentLiveControls());

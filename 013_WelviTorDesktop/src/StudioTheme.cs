@@ -859,12 +859,12 @@ public static class StudioTheme
         // The drop-down is at least as wide as the ComboBox itself.
         popupPanel.SetBinding(FrameworkElement.MinWidthProperty,
             Parent("ActualWidth"));
-        var scroll2 = Element(typeof(ScrollViewer));
-        scroll2.SetValue(FrameworkElement.MaxHeightProperty, 320.0);
-        scroll2.SetValue(ScrollViewer.CanContentScrollProperty, true);
-        scroll2.SetValue(ScrollViewer.VerticalScrollBarVisibilityProperty, ScrollBarVisibility.Auto);
-        scroll2.AppendChild(Element(typeof(ItemsPresenter)));
-        popupPanel.AppendChild(scroll2);
+        var popupScroll = Element(typeof(ScrollViewer));
+        popupScroll.SetValue(FrameworkElement.MaxHeightProperty, 320.0);
+        popupScroll.SetValue(ScrollViewer.CanContentScrollProperty, true);
+        popupScroll.SetValue(ScrollViewer.VerticalScrollBarVisibilityProperty, ScrollBarVisibility.Auto);
+        popupScroll.AppendChild(Element(typeof(ItemsPresenter)));
+        popupPanel.AppendChild(popupScroll);
         popup.AppendChild(popupPanel);
         grid.AppendChild(popup);
         comboTemplate.VisualTree = grid;
@@ -935,16 +935,16 @@ public static class StudioTheme
         listItem.Setters.Add(new Setter(Control.TemplateProperty, listItemTemplate));
         resources[typeof(ListBoxItem)] = listItem;
 
-        var grid2 = new Style(typeof(DataGrid));
-        grid2.Setters.Add(Resource(Control.BackgroundProperty, Surface));
-        grid2.Setters.Add(Resource(Control.ForegroundProperty, Text));
-        grid2.Setters.Add(Resource(Control.BorderBrushProperty, Border));
-        grid2.Setters.Add(Resource(DataGrid.HorizontalGridLinesBrushProperty, Border));
-        grid2.Setters.Add(Resource(DataGrid.RowBackgroundProperty, Surface));
-        grid2.Setters.Add(Resource(DataGrid.AlternatingRowBackgroundProperty, Raised));
-        grid2.Setters.Add(new Setter(DataGrid.RowHeightProperty, 33.0));
-        grid2.Setters.Add(new Setter(DataGrid.ColumnHeaderHeightProperty, 36.0));
-        resources[typeof(DataGrid)] = grid2;
+        var dataGrid = new Style(typeof(DataGrid));
+        dataGrid.Setters.Add(Resource(Control.BackgroundProperty, Surface));
+        dataGrid.Setters.Add(Resource(Control.ForegroundProperty, Text));
+        dataGrid.Setters.Add(Resource(Control.BorderBrushProperty, Border));
+        dataGrid.Setters.Add(Resource(DataGrid.HorizontalGridLinesBrushProperty, Border));
+        dataGrid.Setters.Add(Resource(DataGrid.RowBackgroundProperty, Surface));
+        dataGrid.Setters.Add(Resource(DataGrid.AlternatingRowBackgroundProperty, Raised));
+        dataGrid.Setters.Add(new Setter(DataGrid.RowHeightProperty, 33.0));
+        dataGrid.Setters.Add(new Setter(DataGrid.ColumnHeaderHeightProperty, 36.0));
+        resources[typeof(DataGrid)] = dataGrid;
 
         var header = new Style(typeof(Primitives.DataGridColumnHeader));
         header.Setters.Add(Resource(Control.BackgroundProperty, Raised));

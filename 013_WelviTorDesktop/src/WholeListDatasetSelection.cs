@@ -135,7 +135,7 @@ internal sealed class WholeListDatasetSelection
         var ordered=grid.Items.SortDescriptions.Count==0?grid.ItemsSource as object[]:null;
         ordered??=grid.Items.Cast<object>().ToArray();
         var lo=Math.Min(first,last);var hi=Math.Max(first,last);
-        // Both ends are inclusive: first 10 and last 3 select seven... items 3 through 10, eight
+        // Both ends are inclusive: first 10 and last 3 select items 3 through 10, eight
         // in all.
         Pending=SelectLogicalAsync(new ArraySegment<object>(ordered,lo,hi-lo+1));
     }
