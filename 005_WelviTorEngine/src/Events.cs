@@ -10,7 +10,7 @@ public sealed record JpxMarket : MarketEvent
     public JpxMarket(DateTimeOffset timestamp, string symbol, long sequence, JpxMarketData data) : base(timestamp, symbol, sequence)
     {
         ArgumentNullException.ThrowIfNull(data);
-        __Status(data.Status); __Status(data.StatusFlag); __Status(data.ShortSaleRegulation);
+        ValidateStatus(data.Status); ValidateStatus(data.StatusFlag); ValidateStatus(data.ShortSaleRegulation);
         // Trade prices must be positive multiples of 0.0001. Quantity may be absent, but if given
         // it must be a nonnegative whole number of shares.
         if (data.Trade is { } trade && (trade.Price <= 0m || trade.Price % 0.0001m != 0m || (trade.Quantity is { } quantity && (quantity < 0m || quantity % 1m != 0m))))
@@ -20,7 +20,7 @@ public sealed record JpxMarket : MarketEvent
         if ((data.Bids is null) != (data.Asks is null)) { throw new ArgumentException("JPX book updates require both sides, including explicit empty sides."); }
         // Depth sides are replaced by read-only wrappers over fresh arrays, so later changes to
         // the caller's lists do not reach this event.
-        Data = data with { Bids = __Depth(data.Bids, true), Asks = __Depth(data.Asks, false) };
+        Data = data with { Bids = CopyDepth(data.Bids, true), Asks = CopyDepth(data.Asks, false) };
     }
 
     public JpxMarketData Data { get; }
@@ -28,8 +28,8 @@ public sealed record JpxMarket : MarketEvent
     /// <summary>
     /// Null statuses are accepted; only the length is limited.
     /// </summary>
-    internal static void __Status(string? value) { if (value?.Length > 16) { throw new ArgumentException("JPX status is too long."); } }
-    internal static IReadOnlyList<JpxDepthLevel>? __Depth(IReadOnlyList<JpxDepthLevel>? levels, bool bids)
+    internal static void ValidateStatus(string? value) { if (value?.Length > 16) { throw new ArgumentException("JPX status is too long."); } }
+    internal static IReadOnlyList<JpxDepthLevel>? CopyDepth(IReadOnlyList<JpxDepthLevel>? levels, bool bids)
     {
         if (levels is null) { return null; }
         if (levels.Count > 10) { throw new ArgumentException("JPX auction replay supports up to ten depth levels per side."); }

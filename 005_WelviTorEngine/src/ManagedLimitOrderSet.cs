@@ -227,7 +227,7 @@ public sealed class ManagedLimitOrderSet
         var sellCapacity = context.SellLimitCapacity(symbol);
         // Remaining sell quantity is quantity minus filled, or the full quantity when fill
         // information is absent.
-        if (sellCapacity is { } capacity1 && book.Values.Where(o => o.Side == OrderSide.Sell).Sum(o => o.FilledQuantityOrNull is { } done ? o.Quantity - done : o.Quantity) > capacity1)
+        if (sellCapacity is { } capacity && book.Values.Where(o => o.Side == OrderSide.Sell).Sum(o => o.FilledQuantityOrNull is { } done ? o.Quantity - done : o.Quantity) > capacity)
         {
             foreach (var id in book.Values.Where(o => o.Side == OrderSide.Sell).Select(o => o.Id)) if (context.CancelOrder(id)) owned[id] = true;
             Status = "Waiting for sell cancellation confirmation after available long capacity decreased";

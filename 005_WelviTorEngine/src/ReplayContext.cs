@@ -479,8 +479,8 @@ public sealed class ReplayContext
         if (current is null || current.Quantity == 0) return null;
         // The close is refused if id, size or entry changed since the caller read the position.
         // This stops a close from acting on a position that has moved.
-        if (current.Id != observed.Id || (decimal)current.Quantity != observed.Quantity ||
-            (decimal?)current.EntryPrice != observed.EntryPrice)
+        if (current.Id != observed.Id || current.Quantity != observed.Quantity ||
+            current.EntryPrice != observed.EntryPrice)
             throw new InvalidOperationException(
                 "The net position changed. Read Positions again before closing.");
         // The close cache lasts one event ordinal. A repeated close in the same event returns the

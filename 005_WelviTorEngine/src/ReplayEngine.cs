@@ -498,7 +498,7 @@ public sealed class ReplayEngine
                 _ => throw new InvalidOperationException()
             };
             // A quote side without a price or with an explicit zero size offers nothing to trade.
-            if (observation is Quote side && (price <= 0 || (order.Side == OrderSide.Buy ? side.AskSize : side.BidSize) == 0)) continue;
+            if (observation is Quote bookQuote && (price <= 0 || (order.Side == OrderSide.Buy ? bookQuote.AskSize : bookQuote.BidSize) == 0)) continue;
             if (order.Type is OrderType.Stop or OrderType.StopLimit && !order.IsTriggered)
             {
                 // A buy stop triggers at or above its stop and a sell stop at or below it.

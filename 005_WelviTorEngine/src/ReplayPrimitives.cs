@@ -270,8 +270,7 @@ internal static class ReplayCleanup
     /// </summary>
     internal static void Attach(Exception primaryFailure, Exception cleanupFailure)
     {
-        const string key = DisposalErrorsKey;
-        primaryFailure.Data[key] = primaryFailure.Data[key] is Exception existing
+        primaryFailure.Data[DisposalErrorsKey] = primaryFailure.Data[DisposalErrorsKey] is Exception existing
             ? new AggregateException("Multiple cleanup operations failed.", existing, cleanupFailure)
             : cleanupFailure;
     }

@@ -246,8 +246,8 @@ internal sealed partial class ReplayState(
         // A JPX timer beyond the session's declared coverage end is dropped silently instead of
         // being queued.
         if (Configuration.GetInstrument(symbol).ExecutionFeedMode == ExecutionFeedMode.JpxAuction &&
-            JpxBook(symbol).Session?.CoverageThrough is { } constituentEnd &&
-            timestamp > constituentEnd)
+            JpxBook(symbol).Session?.CoverageThrough is { } coverageEnd &&
+            timestamp > coverageEnd)
             return;
         // This caps the pending timers; a failed schedule leaves the queue and the serial
         // untouched.
@@ -590,7 +590,7 @@ internal sealed partial class ReplayState(
         // Delivered plus queued notifications are capped at 4096 per operation, which stops
         // callbacks that trigger endless further events. The failure is also latched for
         // ThrowIfAborted.
-        if (_lifecycleDelivered + _lifecycleQueue!.Count >= 4096)
+        if (_lifecycleDelivered + _lifecycleQueue!.Count >= StrategyLifecycleLimits.MaximumNotificationsPerOperation)
         {
             var exception = new StrategyLifecycleLimitException();
             _lifecycleFailure ??= ExceptionDispatchInfo.Capture(exception);

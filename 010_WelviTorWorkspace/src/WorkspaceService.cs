@@ -211,7 +211,7 @@ public sealed partial class WorkspaceService
         // The failure skeleton must fit under 128 MiB minus 64 KiB. That headroom is for the
         // bounded error text and status fields added later, so even the minimal outcome document
         // is known to be persistable.
-        using (var sizer = new BoundedWriteStream(Stream.Null, 128L * 1024 * 1024 - 65536))
+        using (var sizer = new BoundedWriteStream(Stream.Null, MaximumDocumentBytes - 65536))
             JsonSerializer.Serialize(sizer, new WorkspaceOutcome(1, runId, request.Operation.ToString(),
                 "failed", started, started, requestSha256, dataSha256, datasets, null, null, null, null),
                 Protocol.JsonOptions);
@@ -278,7 +278,7 @@ public sealed partial class WorkspaceService
                 }
         }
         stop.ThrowIfCancellationRequested();
-        var search2 = new SearchRequest(request.Artifact, request.StrategyType, request.Parameters,
+        var searchRequest = new SearchRequest(request.Artifact, request.StrategyType, request.Parameters,
             request.Domains, configuration, streams, request.Options);
         switch (request.Operation)
         {
@@ -299,14 +299,14 @@ public sealed partial class WorkspaceService
             case WorkflowOperation.Optimize:
                 var coordinator = new SearchCoordinator(trackingExecutor, workflows, inputCache);
                 coordinator.TrialProgress += ReportSearchTrial;
-                var result = await coordinator.RunAsync(search2, stop).ConfigureAwait(false);
+                var result = await coordinator.RunAsync(searchRequest, stop).ConfigureAwait(false);
                 search = result;
                 status = result.Status;
                 error = result.Error;
                 break;
             case WorkflowOperation.Research:
                 var folds = await new ResearchCoordinator(trackingExecutor, workflows, inputCache)
-                    .RunAsync(new ResearchRequest(search2, request.Folds,
+                    .RunAsync(new ResearchRequest(searchRequest, request.Folds,
                         request.ValidationShortlist, request.TimeoutMilliseconds), stop).ConfigureAwait(false);
                 research = folds;
                 status = folds.Status;
@@ -379,7 +379,7 @@ public sealed partial class WorkspaceService
                 finished,
                 elapsedTicks);
         }
-        var outcome2 = new WorkspaceOutcome(1, runId, request.Operation.ToString(), status, started,
+        var workspaceOutcome = new WorkspaceOutcome(1, runId, request.Operation.ToString(), status, started,
             logicalFinished, requestSha256, dataSha256, datasets, backtest, search, research, Bound(error))
         { ClockAnomaly = clockAnomaly,
           EquityCapture = new WorkflowEquityCapture(1, request.Configuration.CaptureEquityTrace) };
@@ -388,13 +388,13 @@ public sealed partial class WorkspaceService
         {
             // Only DocumentLimitException falls back to a stripped failure outcome. Any other
             // persistence error propagates, and Persist has already removed its staging directory.
-            Persist(request, outcome2);
+            Persist(request, workspaceOutcome);
         }
         catch (DocumentLimitException)
         {
             // Fail closed if a result contains an individually too-large worker record. No partial
             // evidence can masquerade as a completed, reusable workflow.
-            outcome2 = outcome2 with
+            workspaceOutcome = workspaceOutcome with
             {
                 Status = "failed",
                 Backtest = null,
@@ -402,7 +402,7 @@ public sealed partial class WorkspaceService
                 Research = null,
                 Error = "Result metadata exceeded 128 MiB or an individual worker record exceeded 513 MiB. Complete evidence was not saved; this workflow cannot be treated as successful."
             };
-            Persist(request, outcome2);
+            Persist(request, workspaceOutcome);
         }
         // The result is returned by reading it back from disk, so callers always get the
         // hash-verified saved form rather than the in-memory outcome.

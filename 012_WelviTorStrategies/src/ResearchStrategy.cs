@@ -229,9 +229,8 @@ public abstract class ResearchStrategy : IStrategyLifecycle, IReplayStrategy, IR
 
     public virtual void OnEvent(ReplayContext context, MarketEvent marketEvent)
     {
-        // The cast to object allows type patterns on concrete event types; an event of an unlisted
-        // type is dropped without notice.
-        switch ((object)marketEvent)
+        // An event of an unlisted type is dropped without notice.
+        switch (marketEvent)
         {
             case JpxAuctionSession session: OnJpxAuctionSession(context, session); break;
             case JpxMarket market: OnJpxMarket(context, market); break;
@@ -256,7 +255,7 @@ public abstract class ResearchStrategy : IStrategyLifecycle, IReplayStrategy, IR
     public virtual void OnBarClosed(ReplayContext context, BarClose bar) { }
     public virtual void OnTick(ReplayContext context, MarketEvent tick)
     {
-        switch ((object)tick)
+        switch (tick)
         {
             case Trade trade: OnTrade(context, trade); break;
             case Quote quote: OnQuote(context, quote); break;

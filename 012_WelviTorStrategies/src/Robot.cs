@@ -65,11 +65,11 @@ public abstract class Robot : ResearchStrategy, IStrategyContextAware, IStrategy
         // state, so no further orders are placed for this symbol while one exists.
         if (_targetOrders.Values.Any(o => o.Symbol == symbol && !o.Submitted)) { OrderState = "Paused: submitted order has not appeared in the pending snapshot; reconcile before restarting."; return; }
         var owned = context.PendingOrders.Where(o => o.Symbol == symbol && _targetOrders.ContainsKey(o.Id)).ToArray();
-        var desiredPosition = context.TradingPositions.Where(p => p.Symbol == symbol).Sum(p => p.Quantity);
+        var currentPosition = context.TradingPositions.Where(p => p.Symbol == symbol).Sum(p => p.Quantity);
         // The target counts as covered when the net position plus the signed unfilled remainder of
         // owned pending orders equals it. For example, a position of 3 with an owned buy of 5
         // filled 1 gives 3 + 4 = 7.
-        if (desiredPosition + owned.Sum(o => (o.Side == OrderSide.Buy ? 1m : -1m) * (o.Quantity - o.FilledQuantity)) == desired) { OrderState = "Target covered by position and known pending orders"; return; }
+        if (currentPosition + owned.Sum(o => (o.Side == OrderSide.Buy ? 1m : -1m) * (o.Quantity - o.FilledQuantity)) == desired) { OrderState = "Target covered by position and known pending orders"; return; }
         // Only orders tracked in _targetOrders are cancelled, and each is cancelled at most once.
         // Cancelling is set only when CancelOrder returns true.
         foreach (var order in owned) { var ownership = _targetOrders[order.Id]; if (!ownership.Cancelling && context.CancelOrder(order.Id)) _targetOrders[order.Id] = ownership with { Cancelling = true }; }
@@ -79,8 +79,8 @@ public abstract class Robot : ResearchStrategy, IStrategyContextAware, IStrategy
         if (_targetOrders.Values.Any(o => o.Symbol == symbol)) { OrderState = "Waiting for owned cancellation acknowledgements"; return; }
         // The position is read again because the cancellations above may have changed what is
         // held.
-        desiredPosition = context.TradingPositions.Where(p => p.Symbol == symbol).Sum(p => p.Quantity);
-        var delta = desired - desiredPosition;
+        currentPosition = context.TradingPositions.Where(p => p.Symbol == symbol).Sum(p => p.Quantity);
+        var delta = desired - currentPosition;
         // Submitted is true only if the new id is already in the pending snapshot. Otherwise the
         // pause rule above applies until the order is observed.
         if (delta != 0) { var id = SubmitMarketOrder(delta > 0 ? OrderSide.Buy : OrderSide.Sell, symbol, Math.Abs(delta)); _targetOrders.Add(id,(symbol,context.PendingOrders.Any(o=>o.Id==id),false)); OrderState = "Submitted; waiting for authoritative pending/fill observations"; }

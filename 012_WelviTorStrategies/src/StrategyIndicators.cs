@@ -69,7 +69,7 @@ public sealed class StrategyIndicators
         [CallerLineNumber] int line = 0,
         [CallerArgumentExpression(nameof(value))] string expression = "")
     {
-        var (state,x)=State<EmaState>(period,0,0,0,key,file,member,line,expression,()=>new EmaState(period)); return state.Update(new(value,0,0),x);
+        var (state,ordinal)=State<EmaState>(period,0,0,0,key,file,member,line,expression,()=>new EmaState(period)); return state.Update(new(value,0,0),ordinal);
     }
     /// <summary>Returns the Wilder relative strength index of the supplied value through the current event.</summary>
     public RelativeStrengthIndex RelativeStrengthIndex(
@@ -78,7 +78,7 @@ public sealed class StrategyIndicators
         [CallerLineNumber] int line = 0,
         [CallerArgumentExpression(nameof(value))] string expression = "")
     {
-        var (state,x)=State<RsiState>(period,0,0,0,key,file,member,line,expression,()=>new RsiState(period)); return state.Update(new(value,0,0),x);
+        var (state,ordinal)=State<RsiState>(period,0,0,0,key,file,member,line,expression,()=>new RsiState(period)); return state.Update(new(value,0,0),ordinal);
     }
     /// <summary>Returns Bollinger Bands of the supplied value through the current event.</summary>
     public BollingerBands BollingerBands(
@@ -88,7 +88,7 @@ public sealed class StrategyIndicators
         [CallerArgumentExpression(nameof(value))] string expression = "")
     {
         if (deviations <= 0) throw new ArgumentOutOfRangeException(nameof(deviations), "Use a positive deviation multiplier.");
-        var (state,x)=State<BandsState>(period,0,0,deviations,key,file,member,line,expression,()=>new BandsState(period,deviations)); return state.Update(new(value,0,0),x);
+        var (state,ordinal)=State<BandsState>(period,0,0,deviations,key,file,member,line,expression,()=>new BandsState(period,deviations)); return state.Update(new(value,0,0),ordinal);
     }
     /// <summary>Returns MACD components of the supplied value through the current event.</summary>
     public MovingAverageConvergenceDivergence MovingAverageConvergenceDivergence(
@@ -99,7 +99,7 @@ public sealed class StrategyIndicators
     {
         Period(fastPeriod); Period(slowPeriod); Period(signalPeriod);
         if (fastPeriod >= slowPeriod) throw new ArgumentException("Fast period must be less than slow period.", nameof(fastPeriod));
-        var (state,x)=State<MacdState>(fastPeriod,slowPeriod,signalPeriod,0,key,file,member,line,expression,()=>new MacdState(fastPeriod,slowPeriod,signalPeriod)); return state.Update(new(value,0,0),x);
+        var (state,ordinal)=State<MacdState>(fastPeriod,slowPeriod,signalPeriod,0,key,file,member,line,expression,()=>new MacdState(fastPeriod,slowPeriod,signalPeriod)); return state.Update(new(value,0,0),ordinal);
     }
     /// <summary>Returns Wilder ATR using the supplied high, low and close of the current event.</summary>
     public AverageTrueRange AverageTrueRange(
@@ -113,7 +113,7 @@ public sealed class StrategyIndicators
         if (high < low || close < low || close > high) throw new ArgumentException("Require low <= close <= high.", nameof(high));
         // The three argument texts are joined into one expression, so the identity depends on all
         // three inputs at the call site.
-        var (state,x)=State<AtrState>(period,0,0,0,key,file,member,line,highExpression+"\n"+lowExpression+"\n"+closeExpression,()=>new AtrState(period)); return state.Update(new(high,low,close),x);
+        var (state,ordinal)=State<AtrState>(period,0,0,0,key,file,member,line,highExpression+"\n"+lowExpression+"\n"+closeExpression,()=>new AtrState(period)); return state.Update(new(high,low,close),ordinal);
     }
 
     static void Period(int period) { if (period is < 1 or > 1000000) throw new ArgumentOutOfRangeException(nameof(period), "Use 1..1,000,000 observations."); }
@@ -138,25 +138,25 @@ public sealed class StrategyIndicators
         return(new object(),()=>{if(run!=generation) throw new InvalidOperationException("This indicator belongs to an earlier run. Create it again in OnStart.");});
     }
     T Registered<TState,T>(Input input,int first,int second,int third,decimal factor,object identity,Func<TState> create) where TState:Cached<T>
-    { var (state,x)=State<TState>(first,second,third,factor,null,"","",0,"",create,identity); return state.Update(input,x); }
+    { var (state,ordinal)=State<TState>(first,second,third,factor,null,"","",0,"",create,identity); return state.Update(input,ordinal); }
     /// <summary>Creates one incrementally updated live simple moving average.</summary>
     public SimpleMovingAverageIndicator CreateSimpleMovingAverage(int period)
-    { Period(period); var first=Register(); return new(new(period,0,0),first.Live,v=>UpdateAverage(v,period,null,"","",0,"",first.Identity)); }
+    { Period(period); var registration=Register(); return new(new(period,0,0),registration.Live,v=>UpdateAverage(v,period,null,"","",0,"",registration.Identity)); }
     /// <summary>Creates one incrementally updated live exponential moving average.</summary>
     public ExponentialMovingAverageIndicator CreateExponentialMovingAverage(int period)
-    { Period(period); var first=Register(); return new(new(period,0,0),first.Live,v=>Registered<EmaState,ExponentialMovingAverage>(new(v,0,0),period,0,0,0,first.Identity,()=>new EmaState(period))); }
+    { Period(period); var registration=Register(); return new(new(period,0,0),registration.Live,v=>Registered<EmaState,ExponentialMovingAverage>(new(v,0,0),period,0,0,0,registration.Identity,()=>new EmaState(period))); }
     /// <summary>Creates one incrementally updated live Wilder RSI.</summary>
     public RelativeStrengthIndexIndicator CreateRelativeStrengthIndex(int period)
-    { Period(period); var first=Register(); return new(new(period,0,50),first.Live,v=>Registered<RsiState,RelativeStrengthIndex>(new(v,0,0),period,0,0,0,first.Identity,()=>new RsiState(period))); }
+    { Period(period); var registration=Register(); return new(new(period,0,50),registration.Live,v=>Registered<RsiState,RelativeStrengthIndex>(new(v,0,0),period,0,0,0,registration.Identity,()=>new RsiState(period))); }
     /// <summary>Creates one incrementally updated live Bollinger band calculation.</summary>
     public BollingerBandsIndicator CreateBollingerBands(int period=20,decimal deviations=2m)
-    { Period(period); if(deviations<=0)throw new ArgumentOutOfRangeException(nameof(deviations)); var first=Register(); return new(new(period,0,deviations,0,0,0),first.Live,v=>Registered<BandsState,BollingerBands>(new(v,0,0),period,0,0,deviations,first.Identity,()=>new BandsState(period,deviations))); }
+    { Period(period); if(deviations<=0)throw new ArgumentOutOfRangeException(nameof(deviations)); var registration=Register(); return new(new(period,0,deviations,0,0,0),registration.Live,v=>Registered<BandsState,BollingerBands>(new(v,0,0),period,0,0,deviations,registration.Identity,()=>new BandsState(period,deviations))); }
     /// <summary>Creates one incrementally updated live MACD calculation.</summary>
     public MovingAverageConvergenceDivergenceIndicator CreateMovingAverageConvergenceDivergence(int fastPeriod=12,int slowPeriod=26,int signalPeriod=9)
-    { Period(fastPeriod);Period(slowPeriod);Period(signalPeriod);if(fastPeriod>=slowPeriod)throw new ArgumentException("Fast period must be less than slow period.",nameof(fastPeriod));var first=Register();return new(new(fastPeriod,slowPeriod,signalPeriod,0,0,0,0),first.Live,v=>Registered<MacdState,MovingAverageConvergenceDivergence>(new(v,0,0),fastPeriod,slowPeriod,signalPeriod,0,first.Identity,()=>new MacdState(fastPeriod,slowPeriod,signalPeriod))); }
+    { Period(fastPeriod);Period(slowPeriod);Period(signalPeriod);if(fastPeriod>=slowPeriod)throw new ArgumentException("Fast period must be less than slow period.",nameof(fastPeriod));var registration=Register();return new(new(fastPeriod,slowPeriod,signalPeriod,0,0,0,0),registration.Live,v=>Registered<MacdState,MovingAverageConvergenceDivergence>(new(v,0,0),fastPeriod,slowPeriod,signalPeriod,0,registration.Identity,()=>new MacdState(fastPeriod,slowPeriod,signalPeriod))); }
     /// <summary>Creates one incrementally updated live Wilder ATR calculation.</summary>
     public AverageTrueRangeIndicator CreateAverageTrueRange(int period=14)
-    { Period(period);var first=Register();return new(new(period,0,0),first.Live,(h,l,c)=>{if(h<l||c<l||c>h)throw new ArgumentException("Require low <= close <= high.","high");return Registered<AtrState,AverageTrueRange>(new(h,l,c),period,0,0,0,first.Identity,()=>new AtrState(period));}); }
+    { Period(period);var registration=Register();return new(new(period,0,0),registration.Live,(h,l,c)=>{if(h<l||c<l||c>h)throw new ArgumentException("Require low <= close <= high.","high");return Registered<AtrState,AverageTrueRange>(new(h,l,c),period,0,0,0,registration.Identity,()=>new AtrState(period));}); }
 
     readonly record struct SeriesKey(string FileOrKey,string Member,int Line,string Expression,int Period,string Symbol,Type EventType,object? Registration=null);
     readonly record struct ExtendedKey(SeriesKey Site,Type Result,int Second,int Third,decimal Factor);
@@ -235,8 +235,8 @@ public sealed class StrategyIndicators
         // This cap applies to distinct (symbol, timeframe, source) series. Reuse of an existing
         // series returns before the cap and registration.
         if (barSeries.Count >= 128) throw new InvalidOperationException("Register at most 128 bar series per strategy.");
-        var first = Register();
-        var created = new StrategyBarSeries(symbol, timeframe, source, first.Live);
+        var registration = Register();
+        var created = new StrategyBarSeries(symbol, timeframe, source, registration.Live);
         barSeries.Add(id, created);
         return created;
     }

@@ -32,12 +32,12 @@ public sealed class StrategySymbol
     public string Name => Read().Name;
 
     /// <summary>The instrument's price increment; configure it in the run's Instrument conventions or resolve broker metadata.</summary>
-    public decimal TickSize { get { var v = Read(); return RequireTick(v.Context.PriceTickSize(v.Name), v.Name); } }
+    public decimal TickSize { get { var read = Read(); return RequireTick(read.Context.PriceTickSize(read.Name), read.Name); } }
 
     /// <summary>
     /// A tick of null, zero or negative is rejected with the same message as TickSize.
     /// </summary>
-    public decimal TickSizeAt(decimal price) { var v = Read(); return RequireTick(v.Context.PriceTickSizeAt(v.Name, price), v.Name); }
+    public decimal TickSizeAt(decimal price) { var read = Read(); return RequireTick(read.Context.PriceTickSizeAt(read.Name, price), read.Name); }
 
     /// <summary>The instrument exchange timezone.</summary>
     public TimeZoneInfo TimeZone
