@@ -40,7 +40,7 @@ public sealed partial class ExecutionDomLadderControl : UserControl
     /// Snapshot of every input that changes projected rows; Render compares it with the current
     /// inputs and skips the rebuild when nothing moved, which keeps focus and selection.
     /// </summary>
-    private (decimal? b,decimal? a,decimal? bs,decimal? @as,decimal? c,int n,bool f,(long revision,decimal? tick))? renderedProjection;
+    private (decimal? bid,decimal? ask,decimal? bidSize,decimal? askSize,decimal? center,int requested,bool following,(long revision,decimal? tick))? renderedProjection;
     private ExecutionPriceTickBand[] renderedBands = [];
     /// <summary>
     /// Summary text depends on the build count, staleness and status only, so it is refreshed on

@@ -56,9 +56,9 @@ public static class ExecutionQuantitySetup
         Binding? binding=source is null?null:Identities.GetValue(source,x=>new Identity(Bundled.FirstOrDefault(y=>y.Source==x.SourceText&&y.Type==x.StrategyType).Binding)).Binding;string? firstBlocker=null;
         if(source is not null&&binding is not null)
         {
-        if(source.ParameterSchema.FirstOrDefault(x=>x.Name==binding.Parameter&&x.Kind is ParameterKind.Int32 or ParameterKind.Decimal) is {} definitionB&&values.TryGetValue(binding.Parameter,out string? raw))
+        if(source.ParameterSchema.FirstOrDefault(x=>x.Name==binding.Parameter&&x.Kind is ParameterKind.Int32 or ParameterKind.Decimal) is {} definition&&values.TryGetValue(binding.Parameter,out string? raw))
         {
-            lines.Add($"{binding.Parameter} = {raw} · {binding.Purpose}. {Declaration(definitionB)}");
+            lines.Add($"{binding.Parameter} = {raw} · {binding.Purpose}. {Declaration(definition)}");
             // Only symbol parameters that are also among the selected symbols are checked. Unset
             // parameters are dropped by OfType, and duplicates are removed.
             if(Number(raw,out decimal configured)){foreach(string symbol in binding.SymbolParameters.Select(values.GetValueOrDefault).OfType<string>().Where(symbols.Contains).Distinct(StringComparer.Ordinal)){var matches=context.Instruments.Where(x=>x.Symbol==symbol).ToArray();if(matches.Length==1&&matches[0] is {} instrument){
@@ -72,7 +72,7 @@ public static class ExecutionQuantitySetup
                     // and a minimum that is either absent or positive. Otherwise the advice stays
                     // as text only.
                     if(instrument.QuantityStep>0&&(instrument.MinimumQuantity is not {} reportedMinimum||reportedMinimum>0))issues.Add(new(ExecutionQuantityFieldTarget.Parameter,binding.Parameter,$"Needs review: {issue}{(binding.ImmediateEntry?"":" This is a configured target or per-level request; actual orders may differ with exposure or inventory clipping.")}",true));
-                    if(instrument.MinimumQuantity is {} minimum&&definitionB.Maximum is {} ceilingText&&Number(ceilingText,out decimal ceiling)&&ceiling<minimum)
+                    if(instrument.MinimumQuantity is {} minimum&&definition.Maximum is {} ceilingText&&Number(ceilingText,out decimal ceiling)&&ceiling<minimum)
                         lines.Add($"This version's declared maximum {ceilingText} is below the broker minimum {Format(minimum)}. Choose a suitable current strategy version or explicitly edit and validate its source.");
                     if(binding.ImmediateEntry&&configured>0&&instrument.QuantityStep>0&&(instrument.MinimumQuantity is not {} immediateMinimum||immediateMinimum>0))
                     {

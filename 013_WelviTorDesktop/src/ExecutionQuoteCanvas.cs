@@ -1209,9 +1209,9 @@ public sealed class ExecutionQuoteCanvas : FrameworkElement
         double limit = plot.Bottom - 2;
         // Second pass, from bottom to top. Labels pushed past the plot bottom are moved back up,
         // and each one pushes the label above it up as well.
-        for (int kept0 = kept.Count - 1; kept0 >= 0; kept0--)
+        for (int keptPosition = kept.Count - 1; keptPosition >= 0; keptPosition--)
         {
-            int index = kept[kept0]; var rect = result[index]; double top = Math.Min(rect.Top, limit - rect.Height);
+            int index = kept[keptPosition]; var rect = result[index]; double top = Math.Min(rect.Top, limit - rect.Height);
             result[index] = new(rect.Left, top, rect.Width, rect.Height); limit = top - gap;
         }
         return result;

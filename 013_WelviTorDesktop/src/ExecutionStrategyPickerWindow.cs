@@ -249,7 +249,7 @@ status.Text=allSources.Length==0
 : "Applying an update with the same strategy name and C# type keeps saved parameters and selected instruments. New parameters use their defaults; incompatible saved values must be corrected first. Choosing a different strategy resets its setup. Show previous versions to inspect earlier code. Double-click Validated time to inspect; double-click other cells to apply. The strategy stays stopped.";
 // The notice lists at most 12 issues. With 15 issues it shows 12 and ends with "3 additional saved
 // versions need validation."
-var issues=readRegistryIssues?.Invoke()??[];SavedVersionsNotice.Visibility=issues.Length==0?Visibility.Collapsed:Visibility.Visible;((HeaderedContentControl)SavedVersionsNotice).Header=$"{issues.Length} older saved version(s) need validation before reuse";registryNotice.Text=issues.Length==0?"":
+var issues=readRegistryIssues?.Invoke()??[];SavedVersionsNotice.Visibility=issues.Length==0?Visibility.Collapsed:Visibility.Visible;SavedVersionsNotice.Header=$"{issues.Length} older saved version(s) need validation before reuse";registryNotice.Text=issues.Length==0?"":
  (allSources.Length==0?"No verified versions are available yet. ":"Available verified versions remain selectable. ")+
  "A saved version is unavailable when its source, compiled file or validation environment cannot be verified. A changed runtime or API requires explicit validation of older versions. Open the affected source on Strategies, choose Validate C#, then refresh this list. Validation compiles and inspects the source; it is never started by opening or refreshing this chooser.\n\n"
  +string.Join("\n\n",issues.Take(12))

@@ -18,13 +18,13 @@ public sealed partial class ExecutionWorkspace : UserControl
     private void BuildAutomaticStrategyUpdates(StackPanel panel)
     {
         IntegrationControls.Check(ExecutionAutomaticUpdates, "Apply validated updates automatically", "ExecutionAutomaticUpdates");
-        ((FrameworkElement)ExecutionAutomaticUpdates).ToolTip =
+        ExecutionAutomaticUpdates.ToolTip =
             "Validate C# / F5 applies matching named code to this instance. Running instances pause, cancel their own orders and resume after confirmation. Positions, parameters and instruments stay; private variables reinitialize.";
         panel.Children.Add(ExecutionAutomaticUpdates);
-        ((ToggleButton)ExecutionAutomaticUpdates).Checked += (_, _) => { ApplyAutomaticUpdatesChoice(); UpdateAutomaticUpdatesPresentation(); };
-        ((ToggleButton)ExecutionAutomaticUpdates).Unchecked += (_, _) => { ApplyAutomaticUpdatesChoice(); UpdateAutomaticUpdatesPresentation(); };
+        ExecutionAutomaticUpdates.Checked += (_, _) => { ApplyAutomaticUpdatesChoice(); UpdateAutomaticUpdatesPresentation(); };
+        ExecutionAutomaticUpdates.Unchecked += (_, _) => { ApplyAutomaticUpdatesChoice(); UpdateAutomaticUpdatesPresentation(); };
         CancelExecutionUpdateButton = Button("Cancel update · keep stopped", "ExecutionCancelUpdate", () => _strategyUpdateCancellation?.Cancel(), false);
-        ((UIElement)CancelExecutionUpdateButton).Visibility = Visibility.Collapsed;
+        CancelExecutionUpdateButton.Visibility = Visibility.Collapsed;
         panel.Children.Add(CancelExecutionUpdateButton);
         panel.Children.Add(_strategyUpdateStatus);
     }
@@ -33,9 +33,9 @@ public sealed partial class ExecutionWorkspace : UserControl
         // Presentation can be requested before BuildAutomaticStrategyUpdates has created the
         // cancel button; nothing is updated until then.
         if (CancelExecutionUpdateButton is null) return;
-        ((UIElement)ExecutionAutomaticUpdates).IsEnabled = !_executionClosed && _selectedExecutionInstance is not null;
-        ((UIElement)CancelExecutionUpdateButton).Visibility = _strategyUpdateCancellation is null ? Visibility.Collapsed : Visibility.Visible;
-        ((UIElement)CancelExecutionUpdateButton).IsEnabled = _strategyUpdateCancellation?.IsCancellationRequested == false;
+        ExecutionAutomaticUpdates.IsEnabled = !_executionClosed && _selectedExecutionInstance is not null;
+        CancelExecutionUpdateButton.Visibility = _strategyUpdateCancellation is null ? Visibility.Collapsed : Visibility.Visible;
+        CancelExecutionUpdateButton.IsEnabled = _strategyUpdateCancellation?.IsCancellationRequested == false;
         // A draft currently being updated takes precedence over the selected instance's status.
         _strategyUpdateStatus.Text = _strategyUpdateDraft is { } updated
             ? $"{updated.Name} · {updated.UpdateStatus}"
@@ -429,7 +429,7 @@ public sealed partial class ExecutionWorkspace : UserControl
     private void AddLiveDataFeedButton(WrapPanel tabs)
     {
         LiveDataFeedButton = Button("Data", "ExecutionLiveDataFeed", () => OpenLiveDataFeedWindow(), false);
-        ((FrameworkElement)LiveDataFeedButton).ToolTip = "Review the selected broker feed or connect an external Databento feed; order routing remains separate";
+        LiveDataFeedButton.ToolTip = "Review the selected broker feed or connect an external Databento feed; order routing remains separate";
         tabs.Children.Add(LiveDataFeedButton);
     }
 

@@ -95,7 +95,7 @@ public sealed partial class ExecutionWorkspace : UserControl
             CaptureLiveFeedHistory(feed);
             _liveFeedStatus.Text=LiveDataFeedStatusText;
             _liveFeedFreshnessTip.Text=ExecutionQuoteFreshnessDetails;
-            ((FrameworkElement)_liveFeedStatus).ToolTip=_liveFeedFreshnessTip.Text.Length==0?null:_liveFeedFreshnessTip;
+            _liveFeedStatus.ToolTip=_liveFeedFreshnessTip.Text.Length==0?null:_liveFeedFreshnessTip;
             AutomationProperties.SetHelpText(_liveFeedStatus,_liveFeedFreshnessTip.Text);
             // A broker read error is shown unless the broker display feed itself is still
             // streaming.

@@ -94,17 +94,17 @@ SaxoSignIn.Invalidate();
 // While a profile is loading, the profile's own authentication choice is kept rather than
 // overwritten by the environment default.
 if(!_loadingExecutionProfile)
-((Selector)SaxoAuthenticationSelector).SelectedIndex=
+SaxoAuthenticationSelector.SelectedIndex=
 environment==BrokerEnvironment.Live?0:1;
 }
 }
-((UIElement)_executionEndpointField).Visibility=provider==BrokerProvider.Saxo?Visibility.Collapsed:Visibility.Visible;
+_executionEndpointField.Visibility=provider==BrokerProvider.Saxo?Visibility.Collapsed:Visibility.Visible;
 // Keep adapter-owned provider fields out of view until needed.
-((UIElement)_executionCertificateField).Visibility=provider==BrokerProvider.InteractiveBrokers?Visibility.Visible:Visibility.Collapsed;
-((UIElement)_executionRouteField).Visibility=provider==BrokerProvider.Lightspeed?Visibility.Visible:Visibility.Collapsed;((UIElement)ExecutionLightspeedMarginShortSelling).Visibility=((UIElement)_executionRouteField).Visibility;
-((UIElement)_executionClientField).Visibility=provider==BrokerProvider.InteractiveBrokers?Visibility.Collapsed:Visibility.Visible;
-((UIElement)_executionCredentialField).Visibility=provider==BrokerProvider.InteractiveBrokers?Visibility.Collapsed:Visibility.Visible;
-UpdateExecutionFieldLabels(provider);RefreshIbkrSocketConfiguration();if(_saxoHelp!=null){((UIElement)_saxoHelp).Visibility=provider==BrokerProvider.Saxo?Visibility.Visible:Visibility.Collapsed;}
+_executionCertificateField.Visibility=provider==BrokerProvider.InteractiveBrokers?Visibility.Visible:Visibility.Collapsed;
+_executionRouteField.Visibility=provider==BrokerProvider.Lightspeed?Visibility.Visible:Visibility.Collapsed;ExecutionLightspeedMarginShortSelling.Visibility=_executionRouteField.Visibility;
+_executionClientField.Visibility=provider==BrokerProvider.InteractiveBrokers?Visibility.Collapsed:Visibility.Visible;
+_executionCredentialField.Visibility=provider==BrokerProvider.InteractiveBrokers?Visibility.Collapsed:Visibility.Visible;
+UpdateExecutionFieldLabels(provider);RefreshIbkrSocketConfiguration();if(_saxoHelp!=null){_saxoHelp.Visibility=provider==BrokerProvider.Saxo?Visibility.Visible:Visibility.Collapsed;}
 _executionBrokerHelp.Text=provider==BrokerProvider.InteractiveBrokers
 ?"IBKR Client Portal Gateway is required: start it separately and complete browser sign-in before Connect. TWS and IBKR Desktop do not provide this Web API endpoint. Select the exact paper/live account. The gateway must use HTTPS on loopback with a trusted certificate or the exact optional certificate SHA256 pin; TLS validation is never disabled. No IBKR password or token is collected. Instrument IDs are explicit IBKR conids. Broker warnings remain pending for separate review; Studio never auto-confirms them."
 :provider==BrokerProvider.Lightspeed

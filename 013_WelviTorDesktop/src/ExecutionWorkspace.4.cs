@@ -93,7 +93,7 @@ public sealed partial class ExecutionWorkspace : UserControl
         limitRows.Children.Add(limits);
         limitRows.Children.Add(ExecutionStockDefaultStatus);
         BuildExecutionCurrencyReference(limitRows);
-        ((TextBox)ExecutionCurrencyEditor).TextChanged += (_, _) => RefreshExecutionRiskDefaults();
+        ExecutionCurrencyEditor.TextChanged += (_, _) => RefreshExecutionRiskDefaults();
         IntegrationControls.Check(ExecutionAllowShort, "Allow short positions within the explicit limits.", "ExecutionAllowShort");
         limitRows.Children.Add(ExecutionAllowShort);
         // Short positions start allowed; the risk limits above still bound them.

@@ -365,11 +365,11 @@ public sealed partial class ExecutionWorkspace : UserControl
                 // session is never returned.
                 if (!ReferenceEquals(session, SaxoSignIn.Session) || !MatchesExecutionDiscoveryContext(context))
                     throw new ExecutionException("Auth", "The sign-in or account changed. Reopen the finder.");
-                var token0 = await session.GetAccessTokenAsync(token);
+                var accessToken = await session.GetAccessTokenAsync(token);
                 DemandSaxoSignInContext();
                 if (!ReferenceEquals(session, SaxoSignIn.Session) || !MatchesExecutionDiscoveryContext(context))
                     throw new ExecutionException("Auth", "The sign-in or account changed. Reopen the finder.");
-                return token0;
+                return accessToken;
             };
         return window;
     }
