@@ -46,7 +46,7 @@ public sealed class ExecutionQuoteHistory
         if (nextIdentity != feedIdentity) { feedValues.Clear(); feedRevisions.Clear(); feedRevision++; feedIdentity = nextIdentity; }
         switch (snapshot.State)
         {
-            // Disabled keeps the existing history; any state other than Running clears it.
+            // Disconnected keeps the existing history; any state other than Streaming clears it.
             case LiveMarketState.Disconnected: return;
             case LiveMarketState.Streaming: break;
             default: if (feedValues.Count > 0) { feedValues.Clear(); feedRevisions.Clear(); feedRevision++; } return;

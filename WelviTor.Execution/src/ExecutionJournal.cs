@@ -99,15 +99,15 @@ internal sealed class ExecutionJournal : IDisposable
                 throw ExecutionProtocol.Error("Journal", "Broker reconciliation diagnostic contains invalid metadata.");
             new WelviTor.Engine.StrategyOrderOptions(i.Label, i.Comment, null, null).Validate();
             ExecutionProtocol.Order(i.Order, data.Connection, false);
-            // Sell-capacity evidence is only accepted for Lightspeed market buy orders that are
+            // Sell-capacity evidence is only accepted for Lightspeed sell limit orders that are
             // not cancels.
             if (i.SellCapacityAtDecision is { } sellCapacity)
             {
                 if (!sellCapacity.Valid ||
                     data.Connection.Provider != BrokerProvider.Lightspeed ||
                     i.Kind == ExecutionCommandKind.Cancel ||
-                    i.Order.Side != WelviTor.Engine.OrderSide.Buy ||
-                    i.Order.Type != WelviTor.Engine.OrderType.Market)
+                    i.Order.Side != WelviTor.Engine.OrderSide.Sell ||
+                    i.Order.Type != WelviTor.Engine.OrderType.Limit)
                     throw ExecutionProtocol.Error(
                         "Journal", "Sell-capacity decision evidence is invalid.");
             }

@@ -65,10 +65,11 @@ public sealed partial class ExecutionSession : IAsyncDisposable
             currentLiveRecord = nextRecord;
             if (AutomaticallyWaitForFreshQuotes && nextRecord.InvalidatedSymbol is { } missing)
             {
-                // An invalidated instrument pauses the affected strategies until
+                // An invalidated instrument pauses the strategies that use it until
                 // a new valid observation arrives; the record is not delivered.
                 foreach (StrategySlot slot in RunningSlots().Where(slot =>
-                    slot.Strategy is IReplayStrategy && slot.WaitingForQuotes is null))
+                    slot.Strategy is IReplayStrategy && slot.WaitingForQuotes is null
+                    && slot.QuoteSymbols.Contains(missing, StringComparer.Ordinal)))
                     PauseForQuotes(slot, missing + ": quote or trading status unavailable.");
                 continue;
             }

@@ -109,9 +109,10 @@ public sealed partial class ExecutionSession : IAsyncDisposable
             && order.BrokerOrderId != command.BrokerOrderId))
             reserved += Math.Max(0, unsent.Where(intent => intent.BrokerOrderId == order.BrokerOrderId)
                 .Select(intent => intent.Order.Quantity).Append(order.Quantity).Max() - (order.FilledQuantity ?? 0));
-        // Every other unsent sell-open intent for the symbol also counts in full; only the
-        // command's own local order is left out.
-        reserved += unsent.Where(intent => intent.IdempotencyKey != command.IdempotencyKey).Sum(intent => intent.Order.Quantity);
+        // Every other unsent sell-open submit for the symbol also counts in full; only the
+        // command's own local order is left out, and a replace is counted with its order above.
+        reserved += unsent.Where(intent => intent.IdempotencyKey != command.IdempotencyKey
+            && intent.Kind != ExecutionCommandKind.Replace).Sum(intent => intent.Order.Quantity);
         // A replace keeps the short-sale flag of its target order. A new order may short only when
         // nothing is held and nothing is reserved, margin short selling is enabled, and either
         // direct trading or the risk policy allows shorts.
